@@ -22,7 +22,7 @@ internal static class DeadVoices
 
     internal static void Init()
     {
-        ModChannel.Register(ModChannel.Kind.DeadPlayers, OnDeadVoices);
+        ModChannel.Register(ModChannel.Kind.DeadVoices, OnDeadVoices);
     }
 
     internal static bool IsMoved(PlayerAvatar a) => a != null && Moved.Contains(a);

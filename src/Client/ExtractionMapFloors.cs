@@ -124,7 +124,7 @@ namespace LateJoin.Client
             // Registers the handler once, however often Init is called.
             if (_registered) return;
             _registered = true;
-            ModChannel.Register(ModChannel.Kind.Gimmick, OnMessage);
+            ModChannel.Register(ModChannel.Kind.Gimmicks, OnMessage);
         }
 
         static void OnMessage(object payload)

@@ -16,7 +16,7 @@ namespace LateJoin.Client
 
         internal static void Init()
         {
-            ModChannel.Register(ModChannel.Kind.MapRooms, OnRooms);
+            ModChannel.Register(ModChannel.Kind.ExploredRooms, OnRooms);
         }
 
         static void OnRooms(object payload)

@@ -13,7 +13,7 @@ internal static class ValuableJoinerFixes
 {
     internal static void Init()
     {
-        ModChannel.Register(ModChannel.Kind.ValuableState, OnWreckedVehicles);
+        ModChannel.Register(ModChannel.Kind.WreckedVehicles, OnWreckedVehicles);
     }
 
     private static void OnWreckedVehicles(object payload)

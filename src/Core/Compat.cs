@@ -17,10 +17,10 @@ namespace LateJoin.Core
         /// </summary>
         static readonly string[] LateJoinGuids =
         {
-            "authora.repo.latejoinplus", "authorf.latejoinnow", "repolatejoin.unified",
-            "authorg.LateJoinSimple", "authorh.latejoin", "authori.laterepo",
-            "laterepo.fix.runtime", "jp.laterepo.introfix", "authorj.latejoin",
-            "com.repo.latejoinfixed", "authork.latejoin",
+            "ricketywrecked.repo.latejoinplus", "zichen.latejoinnow", "repolatejoin.unified",
+            "cn_xc.LateJoinSimple", "ozoka.latejoin", "chaos.holz.laterepo",
+            "laterepo.fix.runtime", "jp.laterepo.introfix", "knightmike.latejoin",
+            "com.repo.latejoinfixed", "rebateman.latejoin",
         };
 
         /// <summary>
@@ -43,12 +43,12 @@ namespace LateJoin.Core
             var infos = Chainloader.PluginInfos;
             foreach (var guid in LateJoinGuids)
                 if (infos.ContainsKey(guid)) { OtherLateJoinMod = guid; break; }
-            FixesPlus = infos.ContainsKey("authora.repo.fixesplus");
-            SharePermissions = infos.ContainsKey("AuthorC.SharePermissions");
-            SharedUpgradesPlus = infos.ContainsKey("AuthorB.SharedUpgradesPlus");
-            JoinPlayerAudit = infos.ContainsKey("authord.joinplayeraudit");
+            FixesPlus = infos.ContainsKey("ricketywrecked.repo.fixesplus");
+            SharePermissions = infos.ContainsKey("RED.SharePermissions");
+            SharedUpgradesPlus = infos.ContainsKey("Vippy.SharedUpgradesPlus");
+            JoinPlayerAudit = infos.ContainsKey("veltafen.joinplayeraudit");
             RepoLib = infos.ContainsKey("REPOLib");
-            RepoAdminMenu = infos.ContainsKey("authore.REPO.RepoAdminMenu");
+            RepoAdminMenu = infos.ContainsKey("proferabg.REPO.RepoAdminMenu");
 
             if (SharePermissions)
             {
@@ -86,7 +86,7 @@ namespace LateJoin.Core
                 // The plugin is looked up on every call, so the answer follows the current config
                 // value rather than one read at startup. Instance is null if the plugin never
                 // loaded.
-                if (!Chainloader.PluginInfos.TryGetValue("authora.repo.fixesplus", out var info) || info.Instance == null) return false;
+                if (!Chainloader.PluginInfos.TryGetValue("ricketywrecked.repo.fixesplus", out var info) || info.Instance == null) return false;
                 foreach (var kv in info.Instance.Config)
                 {
                     // Only a bool entry in section Fixes counts. A missing key, a non-bool entry
@@ -104,7 +104,7 @@ namespace LateJoin.Core
             if (!SharedUpgradesPlus) return false;
             try
             {
-                if (!Chainloader.PluginInfos.TryGetValue("AuthorB.SharedUpgradesPlus", out var info)
+                if (!Chainloader.PluginInfos.TryGetValue("Vippy.SharedUpgradesPlus", out var info)
                     || info.Instance == null) return false;
                 foreach (var kv in info.Instance.Config)
                     if (kv.Key.Key == "LateJoinSync" && kv.Value.BoxedValue is bool b) return b;

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using BepInEx;
 using HarmonyLib;
-using MonoMod.Utils;
 using Photon.Pun;
 using Photon.Realtime;
 using UnityEngine;

@@ -329,7 +329,7 @@ namespace LateJoin.Host.Steps;
                 foreach (var rv in p.RoomVolumeCheck.CurrentRooms)
                     if (rv != null && rv.Module != null) puppeted.Add(rv.Module);
         var mines = UnityEngine.Object.FindObjectsByType<ItemMine>(FindObjectsSortMode.None)
-            .Where(m => m != null && m.state != ItemMine.State.Inactive).Select(m => m.transform.position).ToList();
+            .Where(m => m != null && m.state != ItemMine.States.Inactive).Select(m => m.transform.position).ToList();
         var toured = UnityEngine.Object.FindObjectsByType<RoomVolume>(FindObjectsSortMode.None).Where(Toured).ToArray();
         foreach (var rvs in toured.GroupBy(r => r.Module))
         {

@@ -67,9 +67,9 @@ namespace LateJoin.Host.Steps
                 foreach (var target in PhotonNetwork.PlayerListOthers)
                 {
                     var tj = JoinTracker.Get(target);
-                    // Other joiners below Phase.Targeted are skipped. This joiner and untracked
+                    // Other joiners below Generated are skipped. This joiner and untracked
                     // players always receive it.
-                    if (tj != null && tj != e && tj.Phase < Phase.Targeted) continue;
+                    if (tj != null && tj != e && tj.Phase < JoinPhase.Generated) continue;
                     if (Net.Rpc(health.photonView, "UpdateHealthRPC", target, hp, max, false, false)) sent++;
                 }
                 Log.Info(stale

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using LateJoin.Core;
-using MonoMod.Utils;
 using Photon.Pun;
 using Photon.Realtime;
 using UnityEngine;

@@ -173,7 +173,7 @@ internal sealed class WorldExtractionStep : ICatchUpStep
         {
             ExtractionWithhold.ReleaseAll(e, points);
             ExtractionWithhold.End(e);
-            foreach (var t in ctx.Tokens) HostHold.Done(t);
+            foreach (var t in ctx.Tokens) HostHold.Done(t, 0f);
         }
     }
 

@@ -1,0 +1,270 @@
+// Stand-in for Photon Realtime: players, the room (hosted here or joined), the client connection
+// with its events and operation responses, and the callback interfaces.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using ExitGames.Client.Photon;
+using Photon.Pun;
+
+namespace Photon.Realtime
+{
+    public enum ClientState
+    {
+        PeerCreated, Authenticating, Authenticated, JoiningLobby, JoinedLobby, DisconnectingFromMasterServer,
+        ConnectingToGameServer, ConnectedToGameServer, Joining, Joined, Leaving, DisconnectingFromGameServer,
+        ConnectingToMasterServer, Disconnecting, Disconnected, ConnectedToMasterServer, ConnectingToNameServer,
+        ConnectedToNameServer, DisconnectingFromNameServer, ConnectWithFallbackProtocol,
+    }
+
+    public enum ServerConnection { MasterServer, GameServer, NameServer }
+    public enum ReceiverGroup : byte { Others = 0, All = 1, MasterClient = 2 }
+    public enum EventCaching : byte
+    {
+        DoNotCache = 0, MergeCache = 1, ReplaceCache = 2, RemoveCache = 3, AddToRoomCache = 4, AddToRoomCacheGlobal = 5,
+        RemoveFromRoomCache = 6, RemoveFromRoomCacheForActorsLeft = 7, SliceIncreaseIndex = 10, SliceSetIndex = 11,
+        SlicePurgeIndex = 12, SlicePurgeUpToIndex = 13,
+    }
+
+    public class RaiseEventOptions
+    {
+        public static readonly RaiseEventOptions Default = new RaiseEventOptions();
+        public EventCaching CachingOption;
+        public byte InterestGroup;
+        public int[] TargetActors;
+        public ReceiverGroup Receivers;
+    }
+
+    public class RoomOptions
+    {
+        public bool IsVisible = true;
+        public bool IsOpen = true;
+        public int MaxPlayers;
+        public Hashtable CustomRoomProperties;
+        public string[] CustomRoomPropertiesForLobby;
+    }
+
+    public class EnterRoomParams
+    {
+        public string RoomName;
+        public RoomOptions RoomOptions;
+    }
+
+    public class FriendInfo
+    {
+        public string UserId;
+        public bool IsOnline;
+    }
+
+    public class Player
+    {
+        internal Room room;
+        public Player(int actorNumber, string nickName, string userId = null)
+        {
+            ActorNumber = actorNumber;
+            NickName = nickName;
+            UserId = userId ?? "user" + actorNumber;
+        }
+        public int ActorNumber { get; }
+        public string NickName { get; set; }
+        public string UserId { get; set; }
+        public bool IsInactive { get; set; }
+        public Hashtable CustomProperties { get; } = new Hashtable();
+        public bool IsLocal => PhotonNetwork.LocalPlayer != null && ReferenceEquals(PhotonNetwork.LocalPlayer, this);
+        public bool IsMasterClient => room != null && room.MasterClientId == ActorNumber;
+        public bool SetCustomProperties(Hashtable props)
+        {
+            foreach (var kv in props) CustomProperties[kv.Key] = kv.Value;
+            return true;
+        }
+        public override string ToString() => $"#{ActorNumber:00} '{NickName}'";
+    }
+
+    public class RoomInfo
+    {
+        public RoomInfo(string name, Hashtable properties = null)
+        {
+            Name = name;
+            if (properties != null) foreach (var kv in properties) CustomProperties[kv.Key] = kv.Value;
+        }
+        public string Name { get; }
+        public bool RemovedFromList { get; set; }
+        public Hashtable CustomProperties { get; } = new Hashtable();
+        public virtual int PlayerCount { get; set; }
+        public virtual int MaxPlayers { get; set; } = 6;
+        public virtual bool IsOpen { get; set; } = true;
+        public virtual bool IsVisible { get; set; } = true;
+    }
+
+    /// <summary>Stand-in API: AddPlayer and RemovePlayer make players come and go, firing the
+    /// callbacks of the registered targets.</summary>
+    public class Room : RoomInfo
+    {
+        public Room(string name) : base(name) { }
+        public Dictionary<int, Player> Players { get; } = new Dictionary<int, Player>();
+        public int MasterClientId { get; internal set; }
+        public override int PlayerCount { get => Players.Count; set { } }
+        public string[] PropertiesListedInLobby { get; private set; } = Array.Empty<string>();
+        int _nextActor = 1;
+
+        public bool SetCustomProperties(Hashtable propertiesToSet)
+        {
+            foreach (var kv in propertiesToSet) CustomProperties[kv.Key] = kv.Value;
+            PhotonNetwork.Callbacks<IInRoomCallbacks>(t => t.OnRoomPropertiesUpdate(propertiesToSet));
+            return true;
+        }
+
+        public bool SetPropertiesListedInLobby(string[] lobbyProps)
+        {
+            PropertiesListedInLobby = lobbyProps ?? Array.Empty<string>();
+            return true;
+        }
+
+        public Player GetPlayer(int id, bool findMaster = false)
+        {
+            if (id == 0 && findMaster) id = MasterClientId;
+            return Players.TryGetValue(id, out var p) ? p : null;
+        }
+
+        internal Player Add(string nick, string userId, bool callbacks)
+        {
+            var p = new Player(_nextActor++, nick, userId) { room = this };
+            Players[p.ActorNumber] = p;
+            if (MasterClientId == 0) MasterClientId = p.ActorNumber;
+            if (callbacks) PhotonNetwork.Callbacks<IInRoomCallbacks>(t => t.OnPlayerEnteredRoom(p));
+            return p;
+        }
+
+        public Player AddPlayer(string nickName, string userId = null) => Add(nickName, userId, true);
+
+        public void RemovePlayer(Player p)
+        {
+            if (p == null || !Players.Remove(p.ActorNumber)) return;
+            PhotonNetwork.Callbacks<IInRoomCallbacks>(t => t.OnPlayerLeftRoom(p));
+            if (p.ActorNumber == MasterClientId && Players.Count > 0)
+            {
+                MasterClientId = Players.Keys.Min();
+                var m = Players[MasterClientId];
+                PhotonNetwork.Callbacks<IInRoomCallbacks>(t => t.OnMasterClientSwitched(m));
+            }
+        }
+
+        public override string ToString() => $"Room '{Name}' {PlayerCount}/{MaxPlayers} open={IsOpen} visible={IsVisible}";
+    }
+
+    public class LoadBalancingClient
+    {
+        protected internal ClientState state = ClientState.PeerCreated;
+        private EnterRoomParams enterRoomParamsCache;
+
+        public ClientState State { get => state; set => state = value; }
+        public PhotonPeer LoadBalancingPeer { get; } = new PhotonPeer();
+        public ServerConnection Server { get; set; } = ServerConnection.MasterServer;
+        public string CurrentServerAddress { get; set; } = "";
+        public string GameServerAddress { get; set; } = "";
+        public string CloudRegion { get; set; } = "eu";
+        public Room CurrentRoom { get; internal set; }
+        public Player LocalPlayer { get; internal set; }
+        public bool IsConnected => state != ClientState.Disconnected && state != ClientState.PeerCreated;
+        public bool InRoom => CurrentRoom != null && state == ClientState.Joined;
+
+        public event Action<EventData> EventReceived;
+        public event Action<OperationResponse> OpResponseReceived;
+
+        public virtual bool OpRaiseEvent(byte eventCode, object customEventContent, RaiseEventOptions raiseEventOptions, SendOptions sendOptions)
+        {
+            if (!InRoom) return false;
+            var opts = raiseEventOptions ?? RaiseEventOptions.Default;
+            Wire.Add(new WireRecord
+            {
+                Kind = WireKind.Event, EventCode = eventCode, Content = customEventContent, Options = opts,
+                Reliable = sendOptions.Reliability, TargetActors = opts.TargetActors, Receivers = opts.Receivers,
+                Caching = opts.CachingOption,
+            });
+            bool toLocal = opts.TargetActors != null ? opts.TargetActors.Contains(LocalPlayer.ActorNumber)
+                : opts.Receivers == ReceiverGroup.All || opts.Receivers == ReceiverGroup.MasterClient && LocalPlayer.IsMasterClient;
+            if (toLocal) Deliver(eventCode, customEventContent, LocalPlayer.ActorNumber);
+            return true;
+        }
+
+        internal void Deliver(byte code, object content, int sender)
+        {
+            var ev = new EventData { Code = code, CustomData = content, Sender = sender };
+            ev.Parameters[245] = content;
+            ev.Parameters[254] = sender;
+            EventReceived?.Invoke(ev);
+        }
+
+        /// <summary>Sends a room create to the master server; its answer comes back through
+        /// OnOperationResponse.</summary>
+        public virtual bool OpCreateRoom(EnterRoomParams enterRoomParams)
+        {
+            if (state != ClientState.ConnectedToMasterServer && state != ClientState.JoinedLobby) return false;
+            enterRoomParamsCache = enterRoomParams;
+            state = ClientState.Joining;
+            Wire.Add(new WireRecord { Kind = WireKind.Operation, EventCode = 227, Content = enterRoomParams });
+            return true;
+        }
+
+        public virtual bool OpJoinRoom(EnterRoomParams enterRoomParams)
+        {
+            if (state != ClientState.ConnectedToMasterServer && state != ClientState.JoinedLobby) return false;
+            enterRoomParamsCache = enterRoomParams;
+            state = ClientState.Joining;
+            Wire.Add(new WireRecord { Kind = WireKind.Operation, EventCode = 226, Content = enterRoomParams });
+            return true;
+        }
+
+        /// <summary>An answer from the server. A create or join answered with an address moves the
+        /// client on to that game server.</summary>
+        public virtual void OnOperationResponse(OperationResponse operationResponse)
+        {
+            if (operationResponse == null) return;
+            if ((operationResponse.OperationCode == 227 || operationResponse.OperationCode == 226) && Server == ServerConnection.MasterServer)
+            {
+                if (operationResponse.ReturnCode == 0 && operationResponse[230] is string address)
+                {
+                    GameServerAddress = address;
+                    CurrentServerAddress = address;
+                    Server = ServerConnection.GameServer;
+                    state = ClientState.ConnectingToGameServer;
+                }
+                else if (operationResponse.ReturnCode != 0)
+                {
+                    state = ClientState.ConnectedToMasterServer;
+                    var code = operationResponse.ReturnCode;
+                    var msg = operationResponse.DebugMessage;
+                    if (operationResponse.OperationCode == 226)
+                        PhotonNetwork.Callbacks<IMatchmakingCallbacks>(t => t.OnJoinRoomFailed(code, msg));
+                    else
+                        PhotonNetwork.Callbacks<IMatchmakingCallbacks>(t => t.OnCreateRoomFailed(code, msg));
+                }
+            }
+            OpResponseReceived?.Invoke(operationResponse);
+        }
+    }
+
+    public interface IInRoomCallbacks
+    {
+        void OnPlayerEnteredRoom(Player newPlayer);
+        void OnPlayerLeftRoom(Player otherPlayer);
+        void OnRoomPropertiesUpdate(Hashtable propertiesThatChanged);
+        void OnPlayerPropertiesUpdate(Player targetPlayer, Hashtable changedProps);
+        void OnMasterClientSwitched(Player newMasterClient);
+    }
+
+    public interface IMatchmakingCallbacks
+    {
+        void OnFriendListUpdate(List<FriendInfo> friendList);
+        void OnCreatedRoom();
+        void OnCreateRoomFailed(short returnCode, string message);
+        void OnJoinedRoom();
+        void OnJoinRoomFailed(short returnCode, string message);
+        void OnJoinRandomFailed(short returnCode, string message);
+        void OnLeftRoom();
+    }
+
+    public interface ILobbyCallbacks
+    {
+        void OnRoomListUpdate(List<RoomInfo> roomList);
+    }
+}
