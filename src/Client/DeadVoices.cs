@@ -106,3 +106,12 @@ internal static class VoiceLinkedBeforeStart
         Log.Info($"client: {a.playerName}'s voice was linked before it started; moved it back to the living");
     }
 }
+
+/// <summary>A revived player's voice goes back to the living.</summary>
+[ClientFix]
+[HarmonyPatch(typeof(PlayerAvatar), nameof(PlayerAvatar.ReviveRPC))]
+internal static class DeadVoicesRevive
+{
+    [HarmonyPostfix, HarmonyWrapSafe]
+    private static void Postfix(PlayerAvatar __instance) => DeadVoices.Release(__instance);
+}

@@ -92,6 +92,68 @@ namespace LateJoin.Client
         }
     }
 
+    /// <summary>
+    /// A late joiner's extraction points collected their map floors before this machine's map
+    /// had drawn their rooms, so the host's replayed Complete paints none. Complete waits until
+    /// the map has the point's floors (at most <see cref="MaxWait"/>), and after its first frame
+    /// the floors found on the map are painted as the point's done state.
+    /// </summary>
+    internal static class ExtractionMapFloors
+    {
+        const float MaxWait = 10f;
+        /// <summary>
+        /// When each point's Complete was first held back.
+        /// </summary>
+        static readonly Dictionary<ExtractionPoint, float> Deferred = new Dictionary<ExtractionPoint, float>();
+        /// <summary>
+        /// Points this machine saw reach TaxReturn live: their floors were drawn by then.
+        /// </summary>
+        static readonly HashSet<ExtractionPoint> TaxReturnSeen = new HashSet<ExtractionPoint>();
+
+        internal static bool Active => ClientState.MaybeLate && !PhotonNetwork.IsMasterClient;
+
+        internal static bool MapPending(ExtractionPoint p)
+        {
+            if (TaxReturnSeen.Contains(p)) return false;
+            // Waits no longer than MaxWait from the first hold, so a room the map never draws
+            // cannot keep the point from completing.
+            if (Deferred.TryGetValue(p, out float since) && Time.realtimeSinceStartup - since > MaxWait) return false;
+            return Floors(p).Count == 0;
+        }
+
+        /// <summary>True on the first hold of this point only.</summary>
+        internal static bool FirstDefer(ExtractionPoint p)
+        {
+            if (Deferred.ContainsKey(p)) return false;
+            Deferred[p] = Time.realtimeSinceStartup;
+            return true;
+        }
+
+        internal static void OnCompleteStart(ExtractionPoint p) => Deferred.Remove(p);
+
+        internal static void OnTaxReturnStart(ExtractionPoint p) => TaxReturnSeen.Add(p);
+
+        internal static void Reapply(ExtractionPoint p)
+        {
+            int n = 0;
+            foreach (var f in Floors(p))
+                if (!f.extracted) { f.extracted = true; n++; }
+            if (n > 0) Log.Info($"client: painted {n} map floor(s) of {p.name} as done");
+        }
+
+        /// <summary>The floors the map drew for the point's room.</summary>
+        static List<MapFloor> Floors(ExtractionPoint p)
+        {
+            var list = new List<MapFloor>();
+            var map = Map.Instance;
+            var module = p.GetComponentInParent<Module>();
+            if (map == null || module == null) return list;
+            foreach (var f in map.Floors)
+                if (f != null && f.module == module) list.Add(f);
+            return list;
+        }
+    }
+
     // Host-sent trap states a late joiner missed: clown warning counts and brooms already out of their box.
     internal static class GimmickJoinerFixes
     {
@@ -411,6 +473,18 @@ namespace LateJoin.Client
                     catch (System.Exception ex) { Log.Debug($"client: sending our loading-done failed: {ex.Message}"); }
                 }
             }
+        }
+    }
+    // The loading screen's frame drives the fallback.
+    [HarmonyPatch(typeof(LoadingUI), "Update")]
+    [ClientFix]
+    internal static class LoadingFallbackTick
+    {
+        [HarmonyPostfix]
+        [HarmonyWrapSafe]
+        static void Postfix()
+        {
+            if (!PhotonNetwork.IsMasterClient && ClientState.MaybeLate) LoadingFallback.Tick();
         }
     }
     // Being asked to enter the Steam lobby we are already in clears the current lobby first.

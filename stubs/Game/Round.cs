@@ -58,6 +58,20 @@ public class ExtractionPoint : MonoBehaviourPun
     }
     public State currentState = State.Idle;
     public bool isLocked, isShop;
+    /// <summary>Its room's floors on the map, collected when the point starts.</summary>
+    public List<MapFloor> mapFloors = new List<MapFloor>();
+
+    void Start()
+    {
+        var module = GetComponentInParent<Module>();
+        if (Map.Instance != null && module != null) mapFloors = Map.Instance.Floors.Where(f => f != null && f.module == module).ToList();
+    }
+
+    void Update()
+    {
+        if (currentState == State.Complete) StateComplete();
+        else if (currentState == State.TaxReturn) StateTaxReturn();
+    }
     public int haulGoal, haulCurrent;
     public float stateTimer;
 
@@ -72,13 +86,19 @@ public class ExtractionPoint : MonoBehaviourPun
 
     [PunRPC]
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void StateSetRPC(State state) { currentState = state; stateTimer = 0f; }
+    public void StateSetRPC(State state) { currentState = state; stateTimer = 0f; stateStart = true; }
+
+    /// <summary>Its first frame paints the room's floors on the map as done.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void StateComplete()
+    {
+        if (!stateStart) return;
+        stateStart = false;
+        foreach (var f in mapFloors) if (f != null) f.extracted = true;
+    }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void StateComplete() { }
-
-    [MethodImpl(MethodImplOptions.NoInlining)]
-    public void StateTaxReturn() { }
+    public void StateTaxReturn() { stateStart = false; }
 
     public bool stateStart, haulGoalFetched, taxReturn, tubeHit;
 

@@ -259,6 +259,9 @@ public class NetworkConnect : MonoBehaviourPunCallbacks
     void Start() { }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
+    public override void OnJoinedRoom() { }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public override void OnJoinRoomFailed(short returnCode, string _cause) { }
 
     public string RoomName;
@@ -470,10 +473,19 @@ public class ShopManager : MonoBehaviour
 
 }
 
+/// <summary>The minimap: it draws each room's floor tiles as the level is set up on this machine.</summary>
 public class Map : MonoBehaviour
 {
     public static Map Instance;
+    public List<MapFloor> Floors = new List<MapFloor>();
     void Awake() => Instance = this;
+}
+
+/// <summary>A floor tile of a room on the minimap; an extraction point paints its room's tiles when done.</summary>
+public class MapFloor : MonoBehaviour
+{
+    public Module module;
+    public bool extracted;
 }
 
 public class PlayerCollisionStand : MonoBehaviour
