@@ -176,3 +176,19 @@ internal static class TrackLoadingDone
         JoinTracker.Instance?.OnOwnLoadingDone(_info.Sender);
     }
 }
+
+// The joiner's avatar finished joining: it plays with everyone.
+[HarmonyPatch(typeof(PlayerAvatar), nameof(PlayerAvatar.FinishedJoiningRPC))]
+internal static class TrackJoined
+{
+    [HarmonyPostfix]
+    [HarmonyWrapSafe]
+    private static void Postfix(PlayerAvatar __instance, PhotonMessageInfo _info)
+    {
+        if (!Net.IsHost || _info.Sender == null || __instance == null) return;
+        // Only the owner's call counts.
+        if (__instance.photonView == null || !ReferenceEquals(__instance.photonView.Owner, _info.Sender)) return;
+        LoadTracker.Mark(_info.Sender, LoadTracker.Step.Playing);
+        JoinTracker.Instance?.OnJoined(_info.Sender);
+    }
+}

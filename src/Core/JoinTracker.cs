@@ -805,6 +805,7 @@ namespace LateJoin.Core {
         public void OnCreatedRoom() { }
         public void OnCreateRoomFailed(short returnCode, string message) { }
         public void OnJoinedRoom() {
+            ModChannel.Announce();
             _entries.Clear();
             _lateArrivals.Clear();
             _menuArrivals.Clear();

@@ -53,6 +53,14 @@ internal static class ModChannel
     internal static bool Send(Kind kind, object payload, Player target)
         => Net.RawEvent(EventCode, new object[] { Magic, (byte)kind, payload }, target);
 
+    // A client with its fixes on tells the master that it runs the mod.
+    internal static void Announce()
+    {
+        if (!PhotonNetwork.InRoom || PhotonNetwork.IsMasterClient || !Cfg.ClientFixes.Value) return;
+        var opts = new RaiseEventOptions { Receivers = ReceiverGroup.MasterClient };
+        PhotonNetwork.NetworkingClient.OpRaiseEvent(EventCode, new object[] { Magic, ClientModdedKind, null }, opts, SendOptions.SendReliable);
+    }
+
     private static void OnEvent(EventData ev)
     {
         if (ev == null || ev.Code != EventCode) return;

@@ -69,6 +69,8 @@ public class PlayerAvatar : MonoBehaviour, IPunObservable
     [PunRPC] public void PlayerDeathRPC(int enemyIndex) { isDisabled = true; deadSet = true; }
     [PunRPC] public void ReviveRPC(bool _revivedByTruck) { isDisabled = false; deadSet = false; }
     [PunRPC] public void FinalHealRPC() { }
+    /// <summary>The avatar's owner finished joining the level and plays.</summary>
+    [PunRPC] public void FinishedJoiningRPC(PhotonMessageInfo _info) { }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void VoiceChatFetch() { voiceChatFetched = true; }

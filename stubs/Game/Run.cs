@@ -306,6 +306,7 @@ public class LoadingUI : MonoBehaviour
     void Awake() => instance = this;
 
     public bool levelAnimationStarted;
+    [MethodImpl(MethodImplOptions.NoInlining)] void Update() { }
 
 }
 

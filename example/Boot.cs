@@ -1,0 +1,253 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using BepInEx;
+using BepInEx.Bootstrap;
+using BepInEx.Configuration;
+using BepInEx.Logging;
+using ExitGames.Client.Photon;
+using Photon.Pun;
+using Photon.Realtime;
+using UnityEngine;
+
+namespace LateJoin.Example;
+
+/// <summary>
+/// The host's part around the plug-in: BepInEx lays out its folder and loads the plug-in (a
+/// GameObject, AddComponent), the game shows its connect screen, hosts or joins a room, sets up
+/// a run and a level, and players' games send what a joining game sends.
+/// </summary>
+public static class Boot
+{
+    /// <summary>Every line the plug-in logged, in order.</summary>
+    public static readonly List<string> Log = new List<string>();
+    public static GameObject Manager { get; private set; }
+    static readonly Dictionary<ConfigEntryBase, object> Defaults = new Dictionary<ConfigEntryBase, object>();
+
+    /// <summary>The BepInEx folder, as BepInEx lays it out.</summary>
+    public static void LayOut(string root)
+    {
+        Paths.SetRoot(root);
+        Directory.CreateDirectory(Paths.ConfigPath);
+        ManualLogSource.Logged += (level, source, text) => { if (source == "JustLateJoin") Log.Add(text); };
+        Manager = new GameObject("BepInEx_Manager");
+        UnityEngine.Object.DontDestroyOnLoad(Manager);
+    }
+
+    /// <summary>Loads a plug-in as the chainloader does: registered, then added to the manager object.</summary>
+    public static T Load<T>() where T : BaseUnityPlugin
+    {
+        var meta = (BepInPlugin)Attribute.GetCustomAttribute(typeof(T), typeof(BepInPlugin));
+        var info = new PluginInfo { Metadata = meta };
+        Chainloader.PluginInfos[meta.GUID] = info;
+        var plugin = Manager.AddComponent<T>();
+        info.Instance = plugin;
+        if (plugin is Plugin) foreach (var kv in plugin.Config) Defaults[kv.Value] = kv.Value.BoxedValue;
+        return plugin;
+    }
+
+    /// <summary>Sets one of the plug-in's settings, as editing its config would.</summary>
+    public static void Set(string section, string key, object value)
+        => Plugin.Instance.Config.First(kv => kv.Key.Section == section && kv.Key.Key == key).Value.BoxedValue = value;
+
+    /// <summary>Puts every setting back to its default.</summary>
+    public static void ResetConfig()
+    {
+        foreach (var kv in Defaults) kv.Key.BoxedValue = kv.Value;
+    }
+
+    /// <summary>The game's connect screen (its Start runs on the next frame).</summary>
+    public static void ConnectScreen()
+    {
+        new GameObject("NetworkConnect").AddComponent<NetworkConnect>();
+        Engine.Step();
+    }
+
+    /// <summary>Lines logged since the given count.</summary>
+    public static IEnumerable<string> LogSince(int count) => Log.Skip(count);
+
+    /// <summary>Clears the world of the last game: its objects, the room and the wire log.</summary>
+    public static void Reset()
+    {
+        PhotonNetwork.Reset();
+        Engine.Reset();
+        UnityEngine.AI.NavMesh.Clear();
+        Steamworks.SteamClient.Shutdown();
+        ResetConfig();
+    }
+}
+
+/// <summary>One game: the run, its level and the room, with the local machine as host or joiner.</summary>
+public sealed class Game
+{
+    public Room Room;
+    public RunManager Run;
+    public GameDirector Director;
+    public LevelGenerator Level;
+    public NetworkManager Network;
+    public PunManager Pun;
+    public StatsManager Stats;
+    public RoundDirector Round;
+    public ValuableDirector Valuables;
+    public EnemyDirector Enemies;
+    public LoadingUI Loading;
+    public PlayerAvatar Me;
+    public readonly Dictionary<int, PlayerAvatar> Avatars = new Dictionary<int, PlayerAvatar>();
+    static int _sceneView = 1;
+
+    public Level Lobby, LobbyMenu, MainMenu, Shop, Arena, Tutorial, Recording, Splash;
+    public readonly List<Level> Levels = new List<Level>();
+
+    /// <summary>The run, with this machine hosting a room on the menu.</summary>
+    public static Game Hosting(string roomName = "Room", string nickName = "Host", ulong steamId = 76561190000000001)
+    {
+        var g = new Game();
+        g.SetUpRun();
+        g.Room = PhotonNetwork.HostRoom(roomName, nickName);
+        g.Me = g.Avatar(PhotonNetwork.LocalPlayer, steamId.ToString());
+        return g;
+    }
+
+    /// <summary>The run, with this machine joining a room someone else hosts.</summary>
+    public static Game Joining(string roomName = "Room", string hostName = "Host", string nickName = "Me", params string[] others)
+    {
+        var g = new Game();
+        g.SetUpRun();
+        new GameObject("NetworkConnect").AddComponent<NetworkConnect>();
+        g.Room = PhotonNetwork.JoinRemoteRoom(roomName, hostName, nickName, others);
+        return g;
+    }
+
+    void SetUpRun()
+    {
+        new GameObject("GameManager").AddComponent<GameManager>().gameMode = 1;
+        MainMenu = new Level("Level - Main Menu"); LobbyMenu = new Level("Level - Lobby Menu"); Lobby = new Level("Level - Lobby");
+        Shop = new Level("Level - Shop"); Arena = new Level("Level - Arena"); Tutorial = new Level("Level - Tutorial");
+        Recording = new Level("Level - Recording"); Splash = new Level("Level - Splash Screen");
+        Levels.Add(new Level("Level - Wizard"));
+        Levels.Add(new Level("Level - Manor"));
+        var runObject = Scene<RunManagerPUN>("Run Manager");
+        Run = runObject.gameObject.AddComponent<RunManager>();
+        Run.runManagerPUN = runObject;
+        Run.levelMainMenu = MainMenu; Run.levelLobbyMenu = LobbyMenu; Run.levelLobby = Lobby; Run.levelShop = Shop;
+        Run.levelArena = Arena; Run.levelTutorial = Tutorial; Run.levelRecording = Recording; Run.levelSplashScreen = Splash;
+        Run.levels.AddRange(Levels);
+        Run.levelCurrent = LobbyMenu;
+        Director = new GameObject("Game Director").AddComponent<GameDirector>();
+        Director.currentState = GameDirector.gameState.Start;
+        Stats = new GameObject("Stats Manager").AddComponent<StatsManager>();
+        Pun = Scene<PunManager>("Pun Manager");
+        Network = Scene<NetworkManager>("Network Manager");
+        Loading = new GameObject("Loading UI").AddComponent<LoadingUI>();
+    }
+
+    /// <summary>A scene object with its own room view.</summary>
+    public T Scene<T>(string name) where T : Component
+    {
+        var go = new GameObject(name);
+        var pv = go.AddComponent<PhotonView>();
+        pv.ViewID = _sceneView++;
+        return go.AddComponent<T>();
+    }
+
+    /// <summary>A player's avatar as the host sees it once their game instantiated it.</summary>
+    public PlayerAvatar Avatar(Player owner, string steamId)
+    {
+        int id = owner.ActorNumber * PhotonNetwork.MAX_VIEW_IDS + 1;
+        while (PhotonView.Find(id) != null) id += 10;
+        var go = new GameObject("PlayerAvatar(Clone)");
+        go.SetActive(false);
+        var pv = go.AddComponent<PhotonView>();
+        pv.ViewID = id; pv.OwnerActorNr = owner.ActorNumber; pv.InstantiationId = id; pv.isRuntimeInstantiated = true;
+        pv.Synchronization = ViewSynchronization.UnreliableOnChange;
+        var a = go.AddComponent<PlayerAvatar>();
+        a.steamID = steamId;
+        a.playerName = owner.NickName;
+        pv.ObservedComponents.Add(a);
+        a.playerHealth = go.AddComponent<PlayerHealth>();
+        a.playerDeathHead = Part<PlayerDeathHead>(go, "Death Head", owner, id + 1);
+        a.playerDeathHead.playerAvatar = a;
+        a.tumble = Part<PlayerTumble>(go, "Tumble", owner, id + 2);
+        a.tumble.playerAvatar = a;
+        a.RoomVolumeCheck = go.AddComponent<RoomVolumeCheck>();
+        go.SetActive(true);
+        Avatars[owner.ActorNumber] = a;
+        return a;
+    }
+
+    static T Part<T>(GameObject avatar, string name, Player owner, int viewId) where T : Component
+    {
+        var go = new GameObject(name);
+        go.transform.SetParent(avatar.transform);
+        var pv = go.AddComponent<PhotonView>();
+        pv.ViewID = viewId; pv.OwnerActorNr = owner.ActorNumber; pv.InstantiationId = viewId;
+        return go.AddComponent<T>();
+    }
+
+    /// <summary>The host starts a level and generates it; this machine's avatar finishes loading.</summary>
+    public LevelGenerator StartLevel(Level level = null, bool generate = true)
+    {
+        Run.levelCurrent = level ?? Levels[0];
+        Director.currentState = GameDirector.gameState.Start;
+        Round = Scene<RoundDirector>("Round Director");
+        Valuables = Scene<ValuableDirector>("Valuable Director");
+        Valuables.PhotonView = Valuables.GetComponent<PhotonView>();
+        Enemies = Scene<EnemyDirector>("Enemy Director");
+        Level = Scene<LevelGenerator>("Level Generator");
+        if (generate) Generate();
+        return Level;
+    }
+
+    /// <summary>The level is built and the host plays on it.</summary>
+    public void Generate()
+    {
+        Level.State = LevelGenerator.States.Generate;
+        Level.GenerateDoneApply();
+        Director.currentState = SemiFunc.RunIsShop() ? GameDirector.gameState.Shop : GameDirector.gameState.Main;
+        Loading.levelAnimationCompleted = true;
+        if (Me != null) Me.levelAnimationCompleted = true;
+    }
+
+    /// <summary>A player enters the room.</summary>
+    public Player Enter(string nickName) => Room.AddPlayer(nickName);
+
+    public void Leave(Player p) => Room.RemovePlayer(p);
+
+    /// <summary>An RPC a player's game sent, arriving at this machine.</summary>
+    public void Rpc(Player from, Component on, string method, params object[] args)
+    {
+        var view = on as PhotonView ?? on.GetComponent<PhotonView>();
+        var data = new ExitGames.Client.Photon.Hashtable { { (byte)0, view.ViewID }, { (byte)2, PhotonNetwork.ServerTimestamp }, { (byte)3, method } };
+        if (args.Length > 0) data[(byte)4] = args;
+        PhotonNetwork.ReceiveEvent(200, data, from);
+    }
+
+    // What a joining game sends, in order.
+    public void SceneSpawned(Player p) => Rpc(p, Network, nameof(NetworkManager.PlayerSpawnedRPC));
+    public void ModulesReady(Player p) => Rpc(p, Level, nameof(LevelGenerator.ModulesReadyRPC));
+    public void AvatarSpawned(Player p) => Rpc(p, Level, nameof(LevelGenerator.PlayerSpawnedRPC));
+    public void LoadingDone(Player p) => Rpc(p, Avatars[p.ActorNumber], nameof(PlayerAvatar.LoadingLevelAnimationCompletedRPC));
+    public void FinishedJoining(Player p) => Rpc(p, Avatars[p.ActorNumber], nameof(PlayerAvatar.FinishedJoiningRPC));
+
+    /// <summary>A player joins while the level runs and goes all the way in.</summary>
+    public Player LateJoiner(string nickName, ulong steamId, float secondsBetween = 0.5f)
+    {
+        var p = Enter(nickName);
+        Engine.Run(secondsBetween);
+        SceneSpawned(p);
+        var a = Avatar(p, steamId.ToString());
+        Engine.Run(secondsBetween);
+        ModulesReady(p);
+        Engine.Run(secondsBetween);
+        Rpc(p, a, nameof(PlayerAvatar.SpawnRPC), Level.transform.position, Quaternion.identity);
+        AvatarSpawned(p);
+        Engine.Run(secondsBetween);
+        LoadingDone(p);
+        Engine.Run(secondsBetween);
+        return p;
+    }
+
+    /// <summary>The messages sent so far that reach the given player.</summary>
+    public static List<WireRecord> SentTo(Player p) => Wire.To(p.ActorNumber).ToList();
+}

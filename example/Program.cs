@@ -1,0 +1,43 @@
+// The start: BepInEx loads the plug-in into the game, the game reaches its connect screen, hosts
+// a room and a level, and a player joins late and sends what a joining game sends. The plug-in's
+// log goes to the console as it runs; the messages the joiner was sent are listed at the end.
+//
+//   dotnet run --project example [-- --bepinex DIR] [--plugin GUID]... [--load-only]
+using System;
+using System.IO;
+using System.Linq;
+using BepInEx.Bootstrap;
+using LateJoin;
+using LateJoin.Example;
+using Photon.Pun;
+using UnityEngine;
+
+string root = Path.Combine(Path.GetTempPath(), "latejoin-example", "BepInEx");
+bool loadOnly = false;
+Boot.LayOut(root);
+for (int i = 0; i < args.Length; i++)
+{
+    if (args[i] == "--bepinex" && i + 1 < args.Length) Boot.LayOut(root = args[++i]);
+    else if (args[i] == "--plugin" && i + 1 < args.Length)
+        Chainloader.PluginInfos[args[++i]] = new BepInEx.PluginInfo();
+    else if (args[i] == "--load-only") loadOnly = true;
+}
+
+Boot.Load<Plugin>();
+if (Plugin.Instance == null || loadOnly) return;
+Boot.ConnectScreen();
+// A second visit to the connect screen applies nothing more.
+Boot.ConnectScreen();
+
+var game = Game.Hosting("Example room", "Host");
+game.StartLevel();
+Engine.Run(5f);
+
+var joiner = game.LateJoiner("Joiner", 76561190000000002);
+game.FinishedJoining(joiner);
+Engine.RunUntil(() => !Wire.To(joiner.ActorNumber).Any() || Time.realtimeSinceStartup > 0, 1f);
+Engine.Run(15f);
+
+Console.WriteLine();
+Console.WriteLine($"Messages sent to {joiner.NickName} (actor {joiner.ActorNumber}):");
+foreach (var r in Game.SentTo(joiner)) Console.WriteLine("  " + r);

@@ -1,0 +1,51 @@
+using System;
+using System.IO;
+using System.Linq;
+using LateJoin.Example;
+using UnityEngine;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace LateJoin.Tests;
+
+/// <summary>
+/// Loads the plug-in once per test process, as BepInEx does, beside the other plug-ins it knows
+/// (all Fixes+ fixes off), and passes the connect screen. Each test builds its own game; the
+/// stand-ins are reset after it.
+/// </summary>
+public abstract class GameTest : IDisposable
+{
+    static bool _loaded;
+    protected static string Root;
+    protected readonly int LogStart;
+
+    protected GameTest()
+    {
+        if (!_loaded)
+        {
+            _loaded = true;
+            BepInEx.Logging.ManualLogSource.Echo = false;
+            Root = Path.Combine(Path.GetTempPath(), "latejoin-tests-" + Environment.ProcessId, "BepInEx");
+            Boot.LayOut(Root);
+            Boot.Load<FixesPlus.FixesPlusPlugin>();
+            Boot.Load<SharePermissions.Core.ModConfig>();
+            Boot.Load<SharedUpgradesPlus.SharedUpgradesPlusPlugin>();
+            Boot.Load<RepoAdminMenu.RepoAdminMenuPlugin>();
+            Boot.Load<Plugin>();
+            Boot.ConnectScreen();
+        }
+        LogStart = Boot.Log.Count;
+    }
+
+    /// <summary>What the plug-in logged during this test.</summary>
+    protected static string[] Logged(int since) => Boot.LogSince(since).ToArray();
+    protected string[] Logged() => Logged(LogStart);
+    protected bool LoggedLine(string part) => Logged().Any(l => l.Contains(part));
+
+    public void Dispose()
+    {
+        Boot.Reset();
+        Engine.Step();
+    }
+}
