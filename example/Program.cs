@@ -33,11 +33,21 @@ var game = Game.Hosting("Example room", "Host");
 game.StartLevel();
 Engine.Run(5f);
 
-var joiner = game.LateJoiner("Joiner", 76561190000000002);
-game.FinishedJoining(joiner);
-Engine.RunUntil(() => !Wire.To(joiner.ActorNumber).Any() || Time.realtimeSinceStartup > 0, 1f);
-Engine.Run(15f);
+// Ann joins late, plays, dies and leaves; then she joins again.
+const ulong AnnSteam = 76561190000000002;
+var ann = game.LateJoiner("Ann", AnnSteam);
+game.FinishedJoining(ann);
+Engine.Run(5f);
+game.Rpc(ann, game.Avatars[ann.ActorNumber], nameof(PlayerAvatar.PlayerDeathRPC), 0);
+Engine.Run(1f);
+game.Leave(ann);
+Engine.Run(2f);
+
+int before = Wire.Log.Count;
+var again = game.LateJoiner("Ann", AnnSteam);
+game.FinishedJoining(again);
+Engine.Run(10f);
 
 Console.WriteLine();
-Console.WriteLine($"Messages sent to {joiner.NickName} (actor {joiner.ActorNumber}):");
-foreach (var r in Game.SentTo(joiner)) Console.WriteLine("  " + r);
+Console.WriteLine($"Messages sent to {again.NickName} on her second join (actor {again.ActorNumber}):");
+foreach (var r in Wire.Log.Skip(before).Where(r => r.Reaches(again.ActorNumber))) Console.WriteLine("  " + r);

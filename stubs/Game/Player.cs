@@ -218,8 +218,10 @@ public class PlayerDeathHead : MonoBehaviourPun
     public PlayerAvatar playerAvatar;
     public bool spectated, overrideSpectated;
 
+    void Start() { if (playerAvatar != null) SetupDone(); }
+
     [MethodImpl(MethodImplOptions.NoInlining)]
-    void SetupDone() { }
+    void SetupDone() { setup = true; }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     void UpdateParticleColors() { }
@@ -242,8 +244,10 @@ public class PlayerTumble : MonoBehaviourPun
     public PlayerAvatar playerAvatar;
     public bool isTumbling;
 
+    void Start() { if (playerAvatar != null) SetupDone(); }
+
     [MethodImpl(MethodImplOptions.NoInlining)]
-    void SetupDone() { }
+    void SetupDone() { setup = true; }
 
     public bool tumbleOverride, setup;
 

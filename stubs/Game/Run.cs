@@ -97,7 +97,18 @@ public class RunManagerPUN : MonoBehaviourPun
     public static RunManagerPUN instance;
     void Awake() => instance = this;
 
-    [PunRPC] public void UpdateLevelRPC(string _levelName, int _levelsCompleted, bool _gameOver) { }
+    /// <summary>The master's level: this machine's run moves to it.</summary>
+    [PunRPC]
+    public void UpdateLevelRPC(string _levelName, int _levelsCompleted, bool _gameOver)
+    {
+        var run = RunManager.instance;
+        if (run == null) return;
+        var all = new List<Level>(run.levels) { run.levelMainMenu, run.levelLobbyMenu, run.levelLobby, run.levelShop, run.levelArena, run.levelTutorial, run.levelRecording, run.levelSplashScreen };
+        var level = all.FirstOrDefault(l => l != null && l.name == _levelName);
+        if (level != null) run.levelCurrent = level;
+        run.levelsCompleted = _levelsCompleted;
+        run.gameOver = _gameOver;
+    }
     [PunRPC] public void JoinSteamLobbyRPC(ulong _lobbyID) { }
 
     /// <summary>Invites every other player to this machine's Steam lobby.</summary>

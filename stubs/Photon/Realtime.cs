@@ -136,9 +136,13 @@ namespace Photon.Realtime
 
         public Player AddPlayer(string nickName, string userId = null) => Add(nickName, userId, true);
 
+        /// <summary>The player leaves; the objects their game instantiated go with them.</summary>
         public void RemovePlayer(Player p)
         {
             if (p == null || !Players.Remove(p.ActorNumber)) return;
+            foreach (var v in PhotonNetwork.Views.Values.ToList())
+                if (v != null && v.isRuntimeInstantiated && v.OwnerActorNr == p.ActorNumber && v.ViewID == v.InstantiationId)
+                    UnityEngine.Object.Destroy(v.gameObject);
             PhotonNetwork.Callbacks<IInRoomCallbacks>(t => t.OnPlayerLeftRoom(p));
             if (p.ActorNumber == MasterClientId && Players.Count > 0)
             {

@@ -25,7 +25,7 @@ public abstract class GameTest : IDisposable
         if (!_loaded)
         {
             _loaded = true;
-            BepInEx.Logging.ManualLogSource.Echo = false;
+            BepInEx.Logging.ManualLogSource.Echo = System.Environment.GetEnvironmentVariable("LJ_ECHO") == "1";
             Root = Path.Combine(Path.GetTempPath(), "latejoin-tests-" + Environment.ProcessId, "BepInEx");
             Boot.LayOut(Root);
             Boot.Load<FixesPlus.FixesPlusPlugin>();
