@@ -2,7 +2,7 @@
 // a room and a level, and a player joins late and sends what a joining game sends. The plug-in's
 // log goes to the console as it runs; the messages the joiner was sent are listed at the end.
 //
-//   dotnet run --project example [-- --bepinex DIR] [--plugin GUID]... [--load-only]
+//   dotnet run --project example [-- --bepinex DIR] [--plugin GUID]... [--fixesplus] [--load-only]
 using System;
 using System.IO;
 using System.Linq;
@@ -20,6 +20,7 @@ for (int i = 0; i < args.Length; i++)
     if (args[i] == "--bepinex" && i + 1 < args.Length) Boot.LayOut(root = args[++i]);
     else if (args[i] == "--plugin" && i + 1 < args.Length)
         Chainloader.PluginInfos[args[++i]] = new BepInEx.PluginInfo();
+    else if (args[i] == "--fixesplus") Boot.Load<FixesPlus.FixesPlusPlugin>();
     else if (args[i] == "--load-only") loadOnly = true;
 }
 

@@ -22,7 +22,7 @@ public class StartTests : GameTest
         Assert.DoesNotContain(Logged(), l => l.StartsWith("late patch pass"));
     }
 
-    static string RunExample(string root, params string[] extra)
+    internal static string RunExample(string root, params string[] extra)
     {
         var dll = typeof(Boot).Assembly.Location;
         var psi = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true };
@@ -36,7 +36,7 @@ public class StartTests : GameTest
         return output;
     }
 
-    static string FreshRoot(string config)
+    internal static string FreshRoot(string config)
     {
         var root = Path.Combine(Path.GetTempPath(), "latejoin-fresh-" + System.Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(Path.Combine(root, "config"));
