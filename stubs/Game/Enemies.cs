@@ -105,7 +105,12 @@ public class EnemySpinny : MonoBehaviourPun
 
 public class Enemy : MonoBehaviourPun
 {
-    public void PlayerAdded(int _photonId) { }
+    /// <summary>Adds the player to the enemy's vision and on-screen tracking.</summary>
+    public void PlayerAdded(int _photonId)
+    {
+        GetComponent<EnemyVision>()?.PlayerAdded(_photonId);
+        GetComponent<EnemyOnScreen>()?.PlayerAdded(_photonId);
+    }
 
     public float FreezeTimer;
 

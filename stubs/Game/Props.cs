@@ -124,8 +124,17 @@ public class CosmeticShopMachine : MonoBehaviourPun
 
 public class CosmeticWorldObject : MonoBehaviourPun
 {
+    /// <summary>The master tells every machine the box was extracted and destroys it.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void Extract() { }
+    public void Extract()
+    {
+        photonView.RPC(nameof(ExtractRPC), RpcTarget.All);
+        physGrabObject.DestroyPhysGrabObject();
+    }
+
+    /// <summary>Stand-in: whether this machine was told of the extract.</summary>
+    public bool extracted;
+    [PunRPC] public void ExtractRPC() { extracted = true; }
 
     public PhysGrabObject physGrabObject;
 
