@@ -98,6 +98,20 @@ public class CacheTests : GameTest
     public void Level_change_wipes_the_room_cache_and_keeps_outro_objects_out_of_the_next()
     {
         var g = HostOnLevel();
+        // The recorder keeps a vehicle's instantiate: a wreck is rebuilt from it for a late joiner.
+        PhotonNetwork.Prefabs["Cart"] = () =>
+        {
+            var c = new GameObject("Cart").AddComponent<PhotonView>().gameObject.AddComponent<ItemVehicle>();
+            c.gameObject.AddComponent<ItemBattery>();
+            c.destructionStates = new GameObject[3];
+            return c.gameObject;
+        };
+        var cart = PhotonNetwork.InstantiateRoomObject("Cart", Vector3.zero, Quaternion.identity).GetComponent<ItemVehicle>();
+        cart.SetDestructionStateLocal(2);
+        var ann = g.LateJoiner("Ann", 76561190000000002);
+        var rebuilt = Assert.Single(Wire.To(ann.ActorNumber), r => r.EventCode == 202 && r.TargetActors != null);
+        Assert.Equal(("Cart", cart.photonView.ViewID), (Key(rebuilt, 0), Key(rebuilt, 7)));
+
         g.Run.ChangeLevel(true, false);
         var wipe = Assert.Single(Wire.Events(0));
         Assert.Equal((EventCaching.RemoveFromRoomCache, ReceiverGroup.MasterClient, (object)false), (wipe.Caching, wipe.Receivers, Key(wipe, 9)));
@@ -213,6 +227,41 @@ public class CacheTests : GameTest
         point.isLocked = false;
         Request();
         Assert.True(g.Round.extractionPointActive);
+    }
+
+    [Fact]
+    public void Activation_request_from_a_joiner_during_its_map_tour_is_ignored()
+    {
+        var g = HostOnLevel();
+        // The host stands spawned in the truck; the truck's extraction point is active.
+        g.Level.PlayerSpawn();
+        var pc = new GameObject("Player Controller").AddComponent<PlayerController>();
+        pc.CollisionGrounded = pc.gameObject.AddComponent<PlayerCollisionGrounded>();
+        g.Me.gameObject.layer = LayerMask.NameToLayer("Player");
+        g.Me.playerAvatarCollision = g.Me.gameObject.AddComponent<PlayerAvatarCollision>();
+        g.Me.playerAvatarCollision.Collider = g.Me.gameObject.AddComponent<CapsuleCollider>();
+        var point = g.Scene<ExtractionPoint>("Truck Extraction Point");
+        point.currentState = ExtractionPoint.State.Active;
+        var door = new GameObject("Truck Door").AddComponent<TruckDoor>();
+        door.introActivationDone = true;
+        door.extractionPointNearest = point;
+        // An explored room away from the truck, with a floor and a walkable area.
+        var room = new GameObject("Room Volume") { layer = LayerMask.NameToLayer("RoomVolume") };
+        room.transform.position = new Vector3(20, 1, 0);
+        var volume = room.AddComponent<RoomVolume>();
+        volume.Explored = true;
+        volume.Module = new GameObject("Module").AddComponent<Module>();
+        room.AddComponent<BoxCollider>().size = new Vector3(6, 2, 6);
+        var floor = new GameObject("Floor");
+        floor.transform.position = new Vector3(20, -0.5f, 0);
+        floor.AddComponent<BoxCollider>().size = new Vector3(10, 1, 10);
+        UnityEngine.AI.NavMesh.AddWalkable(new Bounds(new Vector3(20, 0, 0), new Vector3(10, 0.2f, 10)));
+
+        var ann = g.LateJoiner("Ann", 76561190000000002);
+        Assert.True(Engine.RunUntil(() => LoggedLine("fog tour for Ann: 1 explored rooms"), 5f));
+        g.Rpc(ann, g.Round, nameof(RoundDirector.RequestExtractionPointActivationRPC), point.photonView.ViewID);
+        Assert.Contains($"ignored extraction point {point.photonView.ViewID} activation from Ann ({ann.ActorNumber}): sent while the map tour ran on their screen", Logged());
+        Assert.False(g.Round.extractionPointActive);
     }
 
     [Fact]
