@@ -25,14 +25,16 @@ public class PlayerAvatar : MonoBehaviour, IPunObservable
     {
         photonView = GetComponent<PhotonView>();
         RoomVolumeCheck = GetComponent<RoomVolumeCheck>();
+        // Joins the player list unless its owner already has an avatar there.
+        var gd = GameDirector.instance;
+        if (gd != null && !gd.PlayerList.Any(a => a != null && a.photonView != null && photonView != null && a.photonView.Owner == photonView.Owner))
+            gd.PlayerList.Add(this);
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Start()
     {
         if (photonView != null && photonView.IsMine) { instance = this; isLocal = true; }
-        var gd = GameDirector.instance;
-        if (gd != null && !gd.PlayerList.Contains(this)) gd.PlayerList.Add(this);
         AddToStatsManagerForced();
     }
 

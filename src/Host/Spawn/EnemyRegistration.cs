@@ -39,6 +39,8 @@ namespace LateJoin.Host.Spawn
         private static void Postfix(PlayerAvatar __instance)
         {
             if (!EnemyRegistration.Active || __instance == null || __instance.photonView == null) return;
+            // Only avatars already in the game director's player list are registered.
+            if (GameDirector.instance == null || !GameDirector.instance.PlayerList.Contains(__instance)) return;
 
             EnemyDirector director = EnemyDirector.instance;
             if (director == null || director.enemiesSpawned == null || director.enemiesSpawned.Count == 0) return;
