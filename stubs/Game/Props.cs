@@ -41,16 +41,21 @@ public class ChompBookTrap : Trap { }
 
 public class ClownTrap : Trap
 {
+    /// <summary>A nose touch warns everyone: each one takes a warning off.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void TouchNose() { }
+    public void TouchNose()
+    {
+        if (SemiFunc.IsMultiplayer()) photonView.RPC(nameof(TouchNoseRPC), RpcTarget.All);
+        else TouchNoseRPC();
+    }
 
     public bool CountDownActive;
 
-    public int WarningCount;
+    public int WarningCount = 2;
 
     public float ArmRaiseSpeed = 1f, HeadSpinSpeed = 1f;
 
-    [PunRPC] public void TouchNoseRPC() { WarningCount++; }
+    [PunRPC] public void TouchNoseRPC() { if (WarningCount > 0) WarningCount--; }
 
 }
 
