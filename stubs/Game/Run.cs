@@ -77,6 +77,8 @@ public class RunManager : MonoBehaviour
     void Update()
     {
         if (restarting) { RestartScene(); return; }
+        // Outside a restart it does nothing (it is called every frame).
+        RestartScene();
         var gd = GameDirector.instance;
         if (allPlayersDeadCheckDisabled || !runStarted || gd == null || gd.currentState != GameDirector.gameState.Main
             || SemiFunc.RunIsArena() || gd.PlayerList.Count == 0) return;
@@ -182,6 +184,15 @@ public class LevelGenerator : MonoBehaviourPun
     }
 
     public bool generateDonePending, AllPlayersReady, DebugNoEnemy, moduleAmountReceived = true;
+
+    /// <summary>Once the level is built, all players are ready when every avatar in the game has
+    /// finished its level start; that holds for the rest of this level.</summary>
+    void Update()
+    {
+        var gd = GameDirector.instance;
+        if (!AllPlayersReady && Generated && gd != null && gd.PlayerList.Count > 0 && gd.PlayerList.All(a => a == null || a.levelAnimationCompleted))
+            AllPlayersReady = true;
+    }
 
     public int EnemiesSpawned, ModulesSpawnedTarget;
 

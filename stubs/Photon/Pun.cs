@@ -296,6 +296,8 @@ namespace Photon.Pun
             if (NetworkingClient.CurrentRoom != null) LeaveRoom();
             NetworkingClient.State = ClientState.ConnectedToMasterServer;
             NetworkingClient.LocalPlayer = null;
+            NetworkingClient.CurrentServerAddress = NetworkingClient.GameServerAddress = "";
+            NetworkingClient.Server = ServerConnection.MasterServer;
             OfflineMode = false;
             IsMessageQueueRunning = true;
             ServerConfirmsClose = true;

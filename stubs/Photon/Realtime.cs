@@ -130,7 +130,7 @@ namespace Photon.Realtime
             var p = new Player(_nextActor++, nick, userId) { room = this };
             Players[p.ActorNumber] = p;
             if (MasterClientId == 0) MasterClientId = p.ActorNumber;
-            if (callbacks) PhotonNetwork.Callbacks<IInRoomCallbacks>(t => t.OnPlayerEnteredRoom(p));
+            if (callbacks && PhotonNetwork.NetworkingClient.CurrentRoom == this) PhotonNetwork.Callbacks<IInRoomCallbacks>(t => t.OnPlayerEnteredRoom(p));
             return p;
         }
 
@@ -242,6 +242,13 @@ namespace Photon.Realtime
                     else
                         PhotonNetwork.Callbacks<IMatchmakingCallbacks>(t => t.OnCreateRoomFailed(code, msg));
                 }
+            }
+            // The game server's answer to the same create or join: the client is in the room.
+            else if ((operationResponse.OperationCode == 227 || operationResponse.OperationCode == 226) && operationResponse.ReturnCode == 0
+                && state == ClientState.ConnectingToGameServer && enterRoomParamsCache != null)
+            {
+                CurrentRoom = new Room(enterRoomParamsCache.RoomName);
+                state = ClientState.Joined;
             }
             OpResponseReceived?.Invoke(operationResponse);
         }

@@ -7,7 +7,8 @@ namespace Photon.Voice
     /// <summary>The voice connection: a second Realtime client that follows the game room.</summary>
     public class VoiceFollowClient : MonoBehaviour
     {
-        private int voiceMembershipState;
+        private enum MembershipState { Left, Rejoin, Joined }
+        private MembershipState voiceMembershipState;
         private float voiceReconnectTimer;
         public Photon.Realtime.LoadBalancingClient Client { get; } = new Photon.Realtime.LoadBalancingClient();
     }

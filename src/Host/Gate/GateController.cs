@@ -203,7 +203,7 @@ namespace LateJoin.Host.Gate
                 // loading, the gate soft-closes.
                 int cap = Cfg.MaxLoadingJoiners.Value;
                 if (cap > 0 && JoinTracker.LoadingJoinerCount >= cap)
-                { reason = string.Format("{0} joiner(s) still loading (MaxLoadingJoiners)", cap); soft = true; return false; }
+                { reason = string.Format("{0} joiner(s) still loading (MaxLoadingJoiners)", JoinTracker.LoadingJoinerCount); soft = true; return false; }
 
                 reason = "joinable in the " + sceneKind;
                 return true;
@@ -596,11 +596,12 @@ namespace LateJoin.Host.Gate
             // on the close request this call issues.
             PhotonNetwork.SetRoomOpen(false);
             PhotonNetwork.CurrentRoom.IsVisible = false;
-            // Discord is refreshed only when the join secret was being offered.
-            if (_applied == Applied.Open) RefreshDiscord();
+            bool wasOpen = _applied == Applied.Open;
             // Unknown in the lobby menu, matching what Forget leaves there on the next tick.
             _applied = SemiFunc.RunIsLobbyMenu() ? Applied.Unknown : Applied.Closed;
             _lastCloseAt = Time.realtimeSinceStartup;
+            // Discord is refreshed only when the join secret was being offered.
+            if (wasOpen) RefreshDiscord();
         }
     }
 
