@@ -199,7 +199,7 @@ public class Module : MonoBehaviourPun
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void ModuleConnectionSet(bool _top, bool _bottom, bool _right, bool _left, bool _first)
     {
-        ConnectingTop = _top; ConnectingBot = _bottom; ConnectingRight = _right; ConnectingLeft = _left; First = _first;
+        ConnectingTop = _top; ConnectingBottom = _bottom; ConnectingRight = _right; ConnectingLeft = _left; First = _first;
         SetupDone = true;
     }
 
