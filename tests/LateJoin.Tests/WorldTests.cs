@@ -141,4 +141,99 @@ public class WorldTests : GameTest
         }, Sent(g.Round, g.Pun, vase, seen, gone, tool, battery, mine, door, box, screen, stand, walkieBox, w1, w2, tv, floor, cart)
             .Where(s => !s.Contains("ReceiveSyncData") && !s.Contains("ExtractionPoints")));
     }
+
+    [Fact]
+    public void J31_enemy_states_reach_the_joiner_and_the_spawn_target_is_cached_once_per_level()
+    {
+        g.StartLevel(generate: false);
+        g.Level.EnemiesSpawnTarget = 4;
+        g.Generate();
+        g.Level.GenerateDoneApply();
+        Engine.Run(1f);
+        var parent = Obj<EnemyParent>("Parent");
+        g.Enemies.enemiesSpawned.Add(parent);
+        var elsa = Obj<EnemyElsa>("Elsa");
+        var big = Obj<EnemyElsa>("Big Elsa", x => x.isBig = true);
+        var bomber = Obj<EnemyBombThrower>("Bomber", x => x.headGrown = false);
+        var tick = Obj<EnemyTick>("Tick", x => { x.syncedHealth = 30; x.bloatColliderActive = true; });
+        var frozen = Obj<Enemy>("Frozen", x => x.FreezeTimer = 2.5f);
+        var bang = Obj<EnemyBang>("Bang", x =>
+        {
+            x.headObjects = new[] { null, new GameObject("head") };
+            x.anim = x.gameObject.AddComponent<EnemyBangAnim>();
+            x.anim.soundIdleBreaker = new Sound { Pitch = 1.25f };
+        });
+        var boy = Obj<EnemyBirthdayBoy>("Birthday Boy", x =>
+        {
+            var balloon = new GameObject("Balloon").AddComponent<BirthdayBoyBalloon>();
+            balloon.moveTransform = balloon.transform;
+            balloon.transform.position = new Vector3(1, 3, 3);
+            balloon.randomSpeed = 0.5f;
+            x.balloons[new Vector3(1, 2, 3)] = balloon.gameObject;
+        });
+        var eye = Obj<EnemyCeilingEye>("Eye", x => x.transform.position = new Vector3(0, 5, 0));
+        var shadow = Obj<EnemyShadow>("Shadow", x => x.playerTarget = g.Me);
+
+        Join("Ann", entered: () => big.photonView.RPC(nameof(EnemyElsa.TransformSmallToBigRPC), RpcTarget.All));
+
+        Assert.Equal(new[]
+        {
+            "Big Elsa.TransformSmallToBigRPC()",
+            "Elsa.TransformBigToSmallRPC(False) #2", "Bomber.HeadGrownSetRPC(False) #2",
+            "Tick.UpdateSyncedHealthRPC(30) #2", "Tick.UpdateBloatColliderRPC(True) #2", "Frozen.FreezeRPC(2.5) #2",
+            "Bang.SetHeadRPC(1) #2", "Bang.SetVoicePitchRPC(1.25) #2",
+            "Birthday Boy.SpawnBalloonRPC((1.00, 2.00, 3.00),(1.00, 3.00, 3.00),(1.00, 1.00, 1.00),0.5) #2",
+            "Level Generator.EnemySpawnTargetRPC(0) #2",
+            "Eye.UpdatePositionRPC((0.00, 5.00, 0.00),(0.00, 0.00, 0.00, 1.00)) #2",
+            $"Shadow.UpdatePlayerTargetRPC({g.Me.photonView.ViewID},True) #2",
+        }, Sent(g.Level, parent, elsa, big, bomber, tick, frozen, bang, boy, eye, shadow).Where(s => !s.Contains("ModuleAmount")));
+
+        // Generated twice, cached once: PUN's RPC event in the room cache, for later joiners.
+        var cached = Assert.Single(Wire.Events(200));
+        Assert.Equal(EventCaching.AddToRoomCache, cached.Caching);
+        Assert.Equal(new object[] { g.Level.photonView.ViewID, "EnemySpawnTargetRPC", 0 },
+            new[] { ((Hashtable)cached.Content)[(byte)0], ((Hashtable)cached.Content)[(byte)3], ((object[])((Hashtable)cached.Content)[(byte)4])[0] });
+
+        // Off: the next level caches nothing.
+        Boot.Set("Vanilla", "EnemyTargetCache", false);
+        g.StartLevel(g.Levels[1], generate: false);
+        g.Level.EnemiesSpawnTarget = 4;
+        g.Generate();
+        Assert.Single(Wire.Events(200));
+    }
+
+    [Fact]
+    public void J32_valuable_and_item_states_reach_the_joiner_and_a_state_set_live_is_not_replayed()
+    {
+        HostLevel();
+        var ladder = Obj<ItemLadder>("Ladder", x => { x.currentState = ItemLadder.States.Extend; x.extensionIndex = 2; });
+        var pack = Obj<ItemHealthPack>("Pack", x => x.used = true);
+        var spray = Obj<FireExtinguisherValuable>("Extinguisher", x => x.currentState = FireExtinguisherValuable.States.Sprayed);
+        var phone = Obj<PhoneValuable>("Phone", x => x.phoneRinging = true);
+        var cauldron = Obj<Cauldron>("Cauldron", x => x.cauldronActive = true);
+        var hammer = Obj<JackhammerValuable>("Jackhammer", x => x.currentState = JackhammerValuable.States.Active);
+        var seen = Obj<JackhammerValuable>("Seen Jackhammer");
+        var cocktail = Obj<ValuableCocktail>("Cocktail", x => x.isSpilled = true);
+        var dynamite = Obj<ValuableDesertExplosiveTowerDynamite>("Dynamite", x =>
+            (x.enemyBangFuse = x.gameObject.AddComponent<EnemyBangFuse>()).standaloneFuseSpeed = 2f);
+        var grabber = g.Me.gameObject.AddComponent<PhysGrabber>();
+        grabber.playerAvatar = g.Me;
+        var crystal = Obj<ValuableDesertZeroGravCrystal>("Crystal", x => x.gameObject.AddComponent<PhysGrabObject>().playerGrabbing.Add(grabber));
+        var car = Obj<ItemVehicle>("Car", x => x.grabVisualState = 1);
+        var box = Obj<ItemValuableBox>("Box", x => x.activeStickyMessage = ItemValuableBox.Message.Value);
+
+        Join("Ann", entered: () => seen.photonView.RPC(nameof(JackhammerValuable.SetStateRPC), RpcTarget.All, JackhammerValuable.States.Active));
+
+        int me = g.Me.photonView.ViewID;
+        Assert.Equal(new[]
+        {
+            "Seen Jackhammer.SetStateRPC(Active)",
+            "Ladder.StateChangeRPC(Extend) #2", "Pack.UsedRPC() #2",
+            "Extinguisher.SetStateRPC(Sprayed) #2", "Phone.SetRingRPC(True) #2", "Cauldron.CookStartRPC() #2",
+            "Jackhammer.SetStateRPC(Active) #2", "Cocktail.SpillCocktailRPC() #2", "Dynamite.StandaloneSetupRPC(2) #2",
+            "Crystal.CrystalZeroGravityAffectRPC(5) #2", $"Crystal.PlayerZeroGravityAffectRPC({me},5) #2",
+            "Car.SetStateRPC(0) #2", "Car.SetGrabVisualRPC(1) #2", "Box.ScreenMessageRPC(1,0) #2",
+            "Ladder.SetExtensionIndexRPC(0) #2", "Ladder.SetExtensionIndexRPC(1) #2", "Ladder.SetExtensionIndexRPC(2) #2",
+        }, Sent(ladder, pack, spray, phone, cauldron, hammer, seen, cocktail, dynamite, crystal, car, box));
+    }
 }
