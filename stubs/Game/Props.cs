@@ -72,7 +72,7 @@ public class ShopRadio : MonoBehaviourPun
 
     public Sound shopMusic;
 
-    private AudioClip[] shopMusicClips = new AudioClip[0];
+    public AudioClip[] shopMusicClips = new AudioClip[0];
 
     public NotValuableObject notValuableObject;
 
@@ -107,10 +107,9 @@ public class ShopKeeper : MonoBehaviourPun
 public class CosmeticShopMachine : MonoBehaviourPun
 {
     public enum State { Off, Idle, RewardIntro, Reward }
-    public State currentState;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void UpdateState(State _state) { currentState = _state; }
+    public void UpdateState(State _state) { stateCurrent = _state; }
 
     public State stateCurrent;
 
@@ -259,7 +258,7 @@ public class TruckSafetySpawnPoint : MonoBehaviour
 
 public class Sound
 {
-    public List<object> Sounds = new List<object>();
+    public AudioClip[] Sounds = new AudioClip[0];
 
     public float Pitch = 1f;
 

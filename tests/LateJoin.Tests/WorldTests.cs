@@ -236,4 +236,50 @@ public class WorldTests : GameTest
             "Ladder.SetExtensionIndexRPC(0) #2", "Ladder.SetExtensionIndexRPC(1) #2", "Ladder.SetExtensionIndexRPC(2) #2",
         }, Sent(ladder, pack, spray, phone, cauldron, hammer, seen, cocktail, dynamite, crystal, car, box));
     }
+
+    [Fact]
+    public void J38_gimmicks_reach_the_joiner_with_clowns_and_brooms_on_the_mod_channel_and_no_broom_break_when_off()
+    {
+        HostLevel();
+        SemiFunc.HalloweenEvent = true;
+        var bottle = Obj<BottleTrap>("Bottle", x => x.trapTriggered = true);
+        var book = Obj<ChompBookTrap>("Book", x => x.trapTriggered = true);
+        var broom = Obj<WizardBroomValuable>("Broom", x =>
+        {
+            x.trapTriggered = true;
+            x.gameObject.AddComponent<PhysGrabObject>().centerPoint = new Vector3(1, 1, 1);
+            x.gameObject.AddComponent<PhysGrabObjectImpactDetector>();
+        });
+        var clown = Obj<ClownTrap>("Clown", x => x.WarningCount = 1);
+        var song = new AudioClip();
+        var radio = Obj<ShopRadio>("Radio", x => { x.shopMusicClips = new[] { new AudioClip(), song }; x.shopMusic = new Sound { Sounds = new[] { song } }; });
+        var keeper = Obj<ShopKeeper>("Keeper", x => { x.currentState = ShopKeeper.State.Idle; x.onOffSwitchLight = new GameObject("light"); });
+        var scene = Obj<AnimatronicScene>("Animatronic", x => { x.active = true; x.activeIndex = 1; x.clips.AddRange(new[] { new AudioClip(), new AudioClip() }); });
+        var tower = Obj<ExtractionHalloweenTower>("Tower", x => { x.currentState = ExtractionHalloweenTower.State.Staging; x.stateStartedTime = 12.5f; x.pillarLightCount = 3; });
+        var machine = Obj<CosmeticShopMachine>("Machine", x => { x.interactingPlayer = g.Me; x.interactingRarity = SemiFunc.Rarity.Rare; x.interactingReward = 7; });
+
+        var ann = Join("Ann", modded: true, entered: () => machine.UpdateState(CosmeticShopMachine.State.RewardIntro));
+        SemiFunc.HalloweenEvent = false;
+        Engine.Run(4f);
+
+        int me = g.Me.photonView.ViewID, bv = broom.photonView.ViewID, cv = clown.photonView.ViewID;
+        Assert.Equal(new[]
+        {
+            $"Machine.InteractingPlayerSetRPC({me},2) #2", "Machine.RewardFetchMasterRPC(7) #2",
+            $"Machine.InteractingPlayerSetRPC({me},2) #2", "Keeper.UpdateAwakeColliderRPC() #2",
+            "Bottle.TrapStartRPC() #2", "Book.TrapStartRPC() #2", "Broom.BreakRPC(0,(1.00, 1.00, 1.00),2,True) #2",
+            "Clown.TouchNoseRPC() #2",
+            "Radio.RandomClipOnAwakeRPC(1) #2", "Keeper.WakeUpRPC() #2",
+            "Animatronic.ActivateRPC() #2", "Animatronic.NextClipRPC() #2", "Animatronic.NextClipRPC() #2",
+            "Tower.HalloweenStateRPC(1,12.5) #2", "Tower.HalloweenPillarLightsRPC(3) #2",
+            "Book.TrapStopRPC() #2",
+        }, Sent(bottle, book, broom, clown, radio, keeper, scene, tower, machine));
+        var mod = ModMessages(ann);
+        Assert.All(mod, m => Assert.Equal(4, m.Kind));
+        Assert.Equal(new[] { $"[2,{g.Levels[0].name},[{bv}]]", $"[1,{g.Levels[0].name},[{cv}],[1]]" }, mod.Select(m => Show(m.Payload)));
+
+        Boot.Set("Vanilla", "BroomBreak", false);
+        var ben = Join("Ben");
+        Assert.DoesNotContain(Sent(broom), s => s.EndsWith("#" + ben.ActorNumber));
+    }
 }
