@@ -65,6 +65,10 @@ public class WorldTests : GameTest
         .Where(r => r.TargetActors != null && r.TargetActors.SequenceEqual(new[] { p.ActorNumber }))
         .Select(r => (Kind: (byte)((object[])r.Content)[1], Payload: ((object[])r.Content)[2])).ToList();
 
+    // Raw events of this code sent to the actor alone.
+    static List<Hashtable> Raw(byte code, Player p) => Wire.Events(code)
+        .Where(r => r.TargetActors != null && r.TargetActors.SequenceEqual(new[] { p.ActorNumber })).Select(r => (Hashtable)r.Content).ToList();
+
     [Fact]
     public void J24_layout_goes_to_the_joiner_in_order_and_modules_set_live_are_not_replayed()
     {
@@ -281,5 +285,49 @@ public class WorldTests : GameTest
         Boot.Set("Vanilla", "BroomBreak", false);
         var ben = Join("Ben");
         Assert.DoesNotContain(Sent(broom), s => s.EndsWith("#" + ben.ActorNumber));
+    }
+
+    [Fact]
+    public void J39_a_taken_valuable_gets_a_ghost_for_vanilla_joiners_and_modded_ones_get_switches_and_explored_rooms()
+    {
+        HostLevel();
+        g.Valuables.setupComplete = true;
+        var module = Obj<Module>("Module");
+        var sw = new GameObject("Switch").AddComponent<ValuablePropSwitch>();
+        sw.transform.SetParent(module.transform);
+        sw.SetupComplete = true;
+        sw.ValuableParent = new GameObject("valuable"); sw.PropParent = new GameObject("prop");
+        sw.ValuableParent.transform.SetParent(sw.transform); sw.PropParent.transform.SetParent(sw.transform);
+        sw.PropParent.SetActive(false);
+        new GameObject("volume").AddComponent<ValuableVolume>().transform.SetParent(sw.ValuableParent.transform);
+        sw.transform.position = new Vector3(3, 0, 3);
+        var room = new GameObject("Room").AddComponent<RoomVolume>();
+        room.transform.position = new Vector3(4, 0, 2);
+        room.Module = module; room.Explored = true;
+        PhotonNetwork.Prefabs["Vase"] = () => { var go = new GameObject("Vase"); go.AddComponent<PhotonView>(); go.AddComponent<ValuableObject>(); return go; };
+        var vase = PhotonNetwork.InstantiateRoomObject("Vase", new Vector3(3, 0, 3), Quaternion.identity);
+        int id = vase.GetComponent<PhotonView>().ViewID;
+        PhotonNetwork.Destroy(vase);
+
+        // Vanilla: the ghost, removed when their volumes are ready; a second one's ghost expires.
+        var ann = Join("Ann");
+        var ghost = Assert.Single(Raw(202, ann));
+        Assert.Equal(("Vase", new Vector3(3, 0, 3), id), ((string)ghost[(byte)0], (Vector3)ghost[(byte)1], (int)ghost[(byte)7]));
+        Assert.Empty(Raw(204, ann));
+        g.Rpc(ann, g.Valuables, nameof(ValuableDirector.VolumesAndSwitchReadyRPC));
+        Assert.Equal(id, Assert.Single(Raw(204, ann))[(byte)0]);
+        var cal = Join("Cal");
+        Assert.Single(Raw(202, cal));
+        Assert.True(Engine.RunUntil(() => Raw(204, cal).Count == 1, 3f));
+
+        // Modded: no ghost; the switch states and explored rooms on the mod channel.
+        var bea = Join("Bea", modded: true);
+        Assert.Empty(Raw(202, bea));
+        Assert.Equal(new[] { (byte)1, (byte)2 }, ModMessages(bea).Select(m => m.Kind).OrderBy(k => k));
+        Assert.Equal($"[{g.Levels[0].name},[4,0,2]]", Show(ModMessages(bea).First(m => m.Kind == 1).Payload));
+        Assert.Equal($"[{g.Levels[0].name},[{module.photonView.ViewID}],[0],[0],[3,0,3]]", Show(ModMessages(bea).First(m => m.Kind == 2).Payload));
+
+        Boot.Set("Vanilla", "PropSwitchGhost", false);
+        Assert.Empty(Raw(202, Join("Dan")));
     }
 }
