@@ -179,12 +179,11 @@ public class ItemVehicle : MonoBehaviourPun
 {
     public enum State { Closed, Open, Driving }
     public State currentState;
-    public int destructionStateIndex;
     public GameObject[] destructionStates = new GameObject[0];
 
     [PunRPC]
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void ChangeDestructionStateRPC(int _stateIndex) { destructionStateIndex = _stateIndex; }
+    public void ChangeDestructionStateRPC(int _stateIndex) { currentDestructionStateIndex = _stateIndex; }
 
     [PunRPC]
     [MethodImpl(MethodImplOptions.NoInlining)]

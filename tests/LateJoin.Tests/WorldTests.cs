@@ -330,4 +330,38 @@ public class WorldTests : GameTest
         Boot.Set("Vanilla", "PropSwitchGhost", false);
         Assert.Empty(Raw(202, Join("Dan")));
     }
+
+    [Fact]
+    public void J40_a_wreck_is_rebuilt_for_the_joiner_and_only_named_on_the_mod_channel_when_off()
+    {
+        HostLevel();
+        PhotonNetwork.Prefabs["Cart"] = () =>
+        {
+            var go = new GameObject("Cart");
+            go.AddComponent<PhotonView>();
+            go.AddComponent<ItemVehicle>().destructionStates = new GameObject[3];
+            go.AddComponent<ItemBattery>();
+            return go;
+        };
+        var car = PhotonNetwork.InstantiateRoomObject("Cart", Vector3.zero, Quaternion.identity).GetComponent<ItemVehicle>();
+        int id = car.photonView.ViewID;
+        car.photonView.RPC(nameof(ItemVehicle.ChangeDestructionStateRPC), RpcTarget.All, 2);
+        car.transform.position = new Vector3(5, 0, 5);
+        Engine.Step();
+
+        var ann = Join("Ann");
+        Assert.Equal(new[] { "204", "202", "BatteryFullPercentChangeRPC(0,False,0,False)", "ChangeDestructionStateRPC(2)" },
+            Wire.Log.Where(r => r.TargetActors != null && r.TargetActors.SequenceEqual(new[] { ann.ActorNumber }) && (r.EventCode >= 202 || r.ViewID == id))
+                .Take(4).Select(r => r.Kind == WireKind.Event ? r.EventCode.ToString() : $"{r.Method}({string.Join(",", r.Args)})"));
+        Assert.Equal(id, Raw(204, ann)[0][(byte)0]);
+        var rebuilt = Raw(202, ann)[0];
+        Assert.Equal(("Cart", id, new Vector3(5, 0, 5)), ((string)rebuilt[(byte)0], (int)rebuilt[(byte)7], (Vector3)rebuilt[(byte)1]));
+        Assert.DoesNotContain(ModMessages(ann), m => m.Kind == 5);
+
+        Boot.Set("Vanilla", "VehicleRebuild", false);
+        var ben = Join("Ben");
+        Assert.Empty(Raw(204, ben).Concat(Raw(202, ben)));
+        Assert.Contains("Cart.ChangeDestructionStateRPC(1) #3", Sent(car));
+        Assert.Equal($"[{id}]", Show(Assert.Single(ModMessages(ben), m => m.Kind == 5).Payload));
+    }
 }
