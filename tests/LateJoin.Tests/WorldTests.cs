@@ -90,7 +90,7 @@ public class WorldTests : GameTest
             "Mega.ModuleConnectionSetMegaRPC(True,False,False,False,False,False,False,True,False) #2",
             "Valuable Director.VolumesAndSwitchSetupRPC() #2",
             "Level Generator.NavMeshSetupRPC() #2",
-        }, Sent(g.Run, g.Level, a, mega, late, g.Valuables).Where(s => !s.Contains("EnemySpawnTarget")));
+        }, Sent(g.Run, g.Level, a, mega, late, g.Valuables));
     }
 
     [Fact]
@@ -144,6 +144,8 @@ public class WorldTests : GameTest
             "TV.BrokenOrNotRPC(True) #2", "Floor.StateSetRPC(Break) #2", "Floor.StateSetRPC(BreakPhysical) #2", "Cart.MinecartHPRPC(40) #2",
         }, Sent(g.Round, g.Pun, vase, seen, gone, tool, battery, mine, door, box, screen, stand, walkieBox, w1, w2, tv, floor, cart)
             .Where(s => !s.Contains("ReceiveSyncData") && !s.Contains("ExtractionPoints")));
+        // Last, every view sends its full state again: the host's unchanged avatar a second time.
+        Assert.Equal(2, Wire.Events(201).Count(r => ((List<object>)r.Content).Skip(2).Any(o => (int)((List<object>)o)[0] == g.Me.photonView.ViewID)));
     }
 
     [Fact]
