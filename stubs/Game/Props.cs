@@ -77,7 +77,7 @@ public class ShopRadio : MonoBehaviourPun
 
     public Sound shopMusic;
 
-    private AudioClip[] shopMusicClips = new AudioClip[0];
+    public AudioClip[] shopMusicClips = new AudioClip[0];
 
     public NotValuableObject notValuableObject;
 
@@ -112,10 +112,9 @@ public class ShopKeeper : MonoBehaviourPun
 public class CosmeticShopMachine : MonoBehaviourPun
 {
     public enum State { Off, Idle, RewardIntro, Reward }
-    public State currentState;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void UpdateState(State _state) { currentState = _state; }
+    public void UpdateState(State _state) { stateCurrent = _state; }
 
     public State stateCurrent;
 
@@ -273,7 +272,7 @@ public class TruckSafetySpawnPoint : MonoBehaviour
 
 public class Sound
 {
-    public List<object> Sounds = new List<object>();
+    public AudioClip[] Sounds = new AudioClip[0];
 
     public float Pitch = 1f;
 
