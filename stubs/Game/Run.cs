@@ -161,7 +161,8 @@ public class LevelGenerator : MonoBehaviourPun
         => PhotonNetwork.CurrentRoom == null || _players.Count >= PhotonNetwork.CurrentRoom.PlayerCount;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public bool PlayerSpawnReadyCheck() => PlayersReadyCheck(SpawnedReadyPlayerList);
+    public bool PlayerSpawnReadyCheck()
+        => PhotonNetwork.CurrentRoom == null || SpawnedReadyPlayerList.Count >= PhotonNetwork.CurrentRoom.PlayerCount;
 
     /// <summary>Marks the level generated.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -178,7 +179,7 @@ public class LevelGenerator : MonoBehaviourPun
         var gd = GameDirector.instance;
         if (gd == null) return;
         foreach (var a in gd.PlayerList.ToList())
-            if (a != null && a.photonView != null && a.photonView.IsMine) a.Spawn(transform.position, Quaternion.identity, false);
+            if (a != null && a.photonView != null) a.Spawn(transform.position, Quaternion.identity, false);
     }
 
     public bool generateDonePending, AllPlayersReady, DebugNoEnemy, moduleAmountReceived = true;
