@@ -1,0 +1,149 @@
+using System.Collections.Generic;
+using System.Linq;
+using ExitGames.Client.Photon;
+using LateJoin.Example;
+using Photon.Pun;
+using Photon.Realtime;
+using UnityEngine;
+using Xunit;
+
+namespace LateJoin.Tests;
+
+// J25-J29 catch-up of the players, J41 voice repair, J42 rejoin death, J43 spawn, J44 hotbar guard.
+public class PlayerTests : GameTest
+{
+    static Game HostOnLevel()
+    {
+        var g = Game.Hosting();
+        g.StartLevel();
+        Engine.Run(1f);
+        return g;
+    }
+
+    /// <summary>The host on a level with players who were in it from the start (none of them joining).</summary>
+    static (Game, PlayerAvatar[]) HostWith(params string[] names)
+    {
+        var g = Game.Hosting();
+        var avatars = names.Select((n, i) => g.Avatar(g.Enter(n), "7656119000000010" + i)).ToArray();
+        g.StartLevel();
+        Engine.Run(1f);
+        return (g, avatars);
+    }
+
+    static List<WireRecord> To(Player p, string method) => Game.SentTo(p).Where(r => r.Method == method).ToList();
+
+    /// <summary>One of the host's stat dictionaries as the joiner was sent it.</summary>
+    static Hashtable Stat(Player p, string key)
+        => (Hashtable)To(p, "ReceiveSyncData").Select(r => (Hashtable)r.Args[0]).Single(h => h.ContainsKey(key))[key];
+
+    /// <summary>Where in the messages the joiner was sent the first one that reads like call is.</summary>
+    static int At(Player p, string call)
+    {
+        int i = Game.SentTo(p).FindIndex(r => r.ToString().Contains(call));
+        Assert.True(i >= 0, call + " was not sent");
+        return i;
+    }
+
+    [Fact]
+    public void Stats_reach_the_joiner_in_chunks_of_four_and_ChangeLevel_buffers_the_level_start_stats()
+    {
+        var g = HostOnLevel();
+        g.Scene<ChargingStation>("Charging Station").lastSentSegment = 12;
+        g.Stats.runStats["chargingStationChargeTotal"] = 60;
+        g.Stats.itemsPurchased["Item Power Crystal"] = 2;
+        var p = g.LateJoiner("Ann", 76561190000000002);
+        Engine.Run(2f);
+        var chunks = To(p, "ReceiveSyncData");
+        Assert.Equal(new[] { 4, 4, 2 }, chunks.Select(r => ((Hashtable)r.Args[0]).Count));
+        Assert.Equal(new[] { false, false, true }, chunks.Select(r => (bool)r.Args[1]));
+        Assert.Equal((byte)12, Assert.Single(To(p, "ChargingStationSegmentChangedRPC")).Args[0]);
+
+        // Two level changes: only the latest level-start stats stay buffered.
+        g.Run.ChangeLevel(true, false);
+        g.Run.restarting = false;
+        g.Stats.runStats["chargingStationChargeTotal"] = 80;
+        g.Run.ChangeLevel(true, false);
+        var cached = Assert.Single(PhotonNetwork.RpcBuffer, r => r.Method == "ReceiveSyncData");
+        Assert.Equal(RpcTarget.OthersBuffered, cached.Target);
+        var data = (Hashtable)cached.Args[0];
+        Assert.Equal(new[] { "itemsPurchased", "runStats" }, data.Keys.Cast<string>().OrderBy(k => k));
+        Assert.Equal(80, ((Hashtable)data["runStats"])["chargingStationChargeTotal"]);
+        Assert.True(LoggedLine("cached the level-start stats for joiners (charging station 80%, 2 crystals)"));
+    }
+
+    [Fact]
+    public void Grab_upgrades_are_left_out_of_the_joiners_stats_and_added_once_by_command()
+    {
+        const string Ann = "76561190000000002";
+        var g = HostOnLevel();
+        g.Stats.playerUpgradeStrength[Ann] = 2;
+        g.Stats.playerUpgradeThrow["76561190000000001"] = 1;
+        var p = g.LateJoiner("Ann", ulong.Parse(Ann));
+        Engine.Run(5f);
+        Assert.False(Stat(p, "playerUpgradeStrength").ContainsKey(Ann));
+        Assert.Equal(1, Stat(p, "playerUpgradeThrow")["76561190000000001"]);
+        var add = Assert.Single(To(p, "TesterUpgradeCommandRPC"));
+        Assert.Equal(new object[] { Ann, "Strength", 2 }, add.Args);
+
+        // Off: the rows stay in the stats and no command follows.
+        Boot.Set("Vanilla", "GrabUpgrades", false);
+        g.Stats.playerUpgradeStrength["76561190000000003"] = 3;
+        var q = g.LateJoiner("Ben", 76561190000000003);
+        Engine.Run(5f);
+        Assert.Equal(3, Stat(q, "playerUpgradeStrength")["76561190000000003"]);
+        Assert.Empty(To(q, "TesterUpgradeCommandRPC"));
+    }
+
+    [Fact]
+    public void Joiner_is_told_other_players_health_deaths_tumbles_and_wings()
+    {
+        var g = Game.Hosting();
+        new GameObject("Asset Manager").AddComponent<AssetManager>();
+        var b = g.Avatar(g.Enter("Bo"), "76561190000000100");
+        var c = g.Avatar(g.Enter("Cy"), "76561190000000101");
+        var d = g.Avatar(g.Enter("Di"), "76561190000000102");
+        d.playerDeathHead.playerAvatar = null;   // Di's head never gets set up for her avatar
+        g.StartLevel();
+        Engine.Run(1f);
+        g.Rpc(b.photonView.Owner, b.playerHealth, nameof(PlayerHealth.UpdateHealthRPC), 80, 100, false, false);
+        b.tumble.isTumbling = true; b.tumble.tumbleStateRevision = 3;
+        b.upgradeTumbleWingsVisualsActive = true; b.upgradeTumbleWingsVisualsPink = true;
+        g.Rpc(c.photonView.Owner, c, nameof(PlayerAvatar.PlayerDeathRPC), 0);
+        g.Rpc(d.photonView.Owner, d, nameof(PlayerAvatar.PlayerDeathRPC), 0);
+        Engine.Run(1f);
+
+        var p = g.LateJoiner("Ann", 76561190000000002);
+        Engine.Run(3f);
+        int V(Component x) => x.GetComponent<PhotonView>().ViewID;
+        At(p, $"({V(b)}).UpdateHealthRPC(80, 100, False, False)");
+        Assert.True(At(p, $"({V(c)}).SpawnRPC(") < At(p, $"({V(c)}).PlayerDeathRPC(-1)"));
+        // Di's death is not replayed: her voice goes to the dead mixer (modded joiners) and her avatar is parked.
+        Assert.Contains(Wire.Events(197), r => r.TargetActors.SequenceEqual(new[] { p.ActorNumber })
+            && ((object[])r.Content)[2] is int[] v && v.SequenceEqual(new[] { V(d) }));
+        At(p, $"({V(d)}).SpawnRPC((0.00, -3000.00, 0.00)");
+        Assert.DoesNotContain(Game.SentTo(p), r => r.ToString().Contains($"({V(d)}).PlayerDeathRPC"));
+        At(p, $"({V(b.tumble)}).TumbleSetRPC(True, False, 3)");
+        At(p, $"({V(b)}).UpgradeTumbleWingsVisualsActiveRPC(True, True)");
+        // Tumble refresh: every set-up tumble that is not tumbling.
+        At(p, $"({V(c.tumble)}).SetupRPC({V(c)})");
+        Assert.DoesNotContain(Game.SentTo(p), r => r.ToString().Contains($"({V(b.tumble)}).SetupRPC"));
+    }
+
+    [Fact]
+    public void Joiner_gets_their_own_health_with_upgrades_early_and_everyone_gets_it_once_generated()
+    {
+        const string Ann = "76561190000000002";
+        Boot.Set("Vanilla", "TumbleRefresh", false);
+        var (g, others) = HostWith("Bo");
+        g.Stats.playerUpgradeHealth[Ann] = 1;
+        g.Stats.playerHealth[Ann] = 50;
+        var p = g.LateJoiner("Ann", ulong.Parse(Ann));
+        Engine.Run(2f);
+        var health = g.Avatars[p.ActorNumber].playerHealth;
+        var sent = Wire.Rpcs(nameof(PlayerHealth.UpdateHealthRPC)).Where(r => r.ViewID == health.photonView.ViewID).ToList();
+        Assert.Equal(new[] { p, others[0].photonView.Owner, p }, sent.Select(r => r.To));
+        Assert.All(sent, r => Assert.Equal(new object[] { 50, 120, false, false }, r.Args));
+        Assert.Equal((50, 120, true), (health.health, health.maxHealth, health.healthSet));
+        Assert.Empty(Wire.Rpcs("SetupRPC"));
+    }
+}
