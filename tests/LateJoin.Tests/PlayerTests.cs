@@ -36,10 +36,14 @@ public class PlayerTests : GameTest
     static Hashtable Stat(Player p, string key)
         => (Hashtable)To(p, "ReceiveSyncData").Select(r => (Hashtable)r.Args[0]).Single(h => h.ContainsKey(key))[key];
 
-    /// <summary>Where in the messages the joiner was sent the first one that reads like call is.</summary>
+    /// <summary>The messages sent to this player alone, as text.</summary>
+    static List<string> Direct(Player p)
+        => Wire.Log.Where(r => r.TargetActors?.SequenceEqual(new[] { p.ActorNumber }) == true).Select(r => r.ToString()).ToList();
+
+    /// <summary>Where in the messages sent to this player alone the first one that reads like call is.</summary>
     static int At(Player p, string call)
     {
-        int i = Game.SentTo(p).FindIndex(r => r.ToString().Contains(call));
+        int i = Direct(p).FindIndex(r => r.Contains(call));
         Assert.True(i >= 0, call + " was not sent");
         return i;
     }
@@ -121,12 +125,12 @@ public class PlayerTests : GameTest
         Assert.Contains(Wire.Events(197), r => r.TargetActors.SequenceEqual(new[] { p.ActorNumber })
             && ((object[])r.Content)[2] is int[] v && v.SequenceEqual(new[] { V(d) }));
         At(p, $"({V(d)}).SpawnRPC((0.00, -3000.00, 0.00)");
-        Assert.DoesNotContain(Game.SentTo(p), r => r.ToString().Contains($"({V(d)}).PlayerDeathRPC"));
+        Assert.DoesNotContain(Direct(p), r => r.Contains($"({V(d)}).PlayerDeathRPC"));
         At(p, $"({V(b.tumble)}).TumbleSetRPC(True, False, 3)");
         At(p, $"({V(b)}).UpgradeTumbleWingsVisualsActiveRPC(True, True)");
         // Tumble refresh: every set-up tumble that is not tumbling.
         At(p, $"({V(c.tumble)}).SetupRPC({V(c)})");
-        Assert.DoesNotContain(Game.SentTo(p), r => r.ToString().Contains($"({V(b.tumble)}).SetupRPC"));
+        Assert.DoesNotContain(Direct(p), r => r.Contains($"({V(b.tumble)}).SetupRPC"));
     }
 
     [Fact]
@@ -145,5 +149,110 @@ public class PlayerTests : GameTest
         Assert.All(sent, r => Assert.Equal(new object[] { 50, 120, false, false }, r.Args));
         Assert.Equal((50, 120, true), (health.health, health.maxHealth, health.healthSet));
         Assert.Empty(Wire.Rpcs("SetupRPC"));
+    }
+
+    [Fact]
+    public void Head_cosmetics_are_rebuffered_by_the_host_and_replayed_to_a_joiner_as_their_owner()
+    {
+        var (g, others) = HostWith("Bo");
+        var b = others[0];
+        var bo = b.photonView.Owner;
+        b.voiceChatFetched = true;
+        new GameObject("Meta Manager").AddComponent<MetaManager>().colors.AddRange(new Color[3]);
+        var cos = g.Scene<PlayerCosmetics>("Head Cosmetics");
+        cos.photonView.OwnerActorNr = PhotonNetwork.LocalPlayer.ActorNumber;
+        cos.deathHead = b.playerDeathHead;
+        b.playerDeathHead.playerCosmetics = cos;
+        g.Rpc(bo, cos, nameof(PlayerCosmetics.SetupCosmeticsRPC), new[] { 1, 2 }, false);
+        g.Rpc(bo, cos, nameof(PlayerCosmetics.SetupCosmeticsRPC), new[] { 3, 4 }, false);
+        g.Rpc(bo, cos, nameof(PlayerCosmetics.SetupColorsRPC), new[] { 0, 2 });
+        var cached = PhotonNetwork.RpcBuffer.Where(r => r.ViewID == cos.photonView.ViewID).ToList();
+        Assert.Equal(new[] { "SetupCosmeticsRPC", "SetupColorsRPC" }, cached.Select(r => r.Method));
+        Assert.Equal(new[] { 3, 4 }, cached[0].Args[0]);
+
+        var p = g.LateJoiner("Ann", 76561190000000002);
+        Engine.Run(3f);
+        var sent = Direct(p).Skip(At(p, "SetupCosmeticsRPC") - 1).Take(6);
+        int bv = b.photonView.ViewID, cv = cos.photonView.ViewID;
+        Assert.Equal(new[]
+        {
+            $"Ownership view {bv}  {bv}, 1 -> #{p.ActorNumber}",
+            $"RPC Head Cosmetics({cv}).SetupCosmeticsRPC([3,4], False) -> #{p.ActorNumber}",
+            $"Ownership view {bv}  {bv}, {bo.ActorNumber} -> #{p.ActorNumber}",
+            $"Ownership view {bv}  {bv}, 1 -> #{p.ActorNumber}",
+            $"RPC Head Cosmetics({cv}).SetupColorsRPC([0,2]) -> #{p.ActorNumber}",
+            $"Ownership view {bv}  {bv}, {bo.ActorNumber} -> #{p.ActorNumber}",
+        }, sent);
+
+        g.Leave(bo);
+        Assert.DoesNotContain(PhotonNetwork.RpcBuffer, r => r.ViewID == cos.photonView.ViewID);
+    }
+
+    [Fact]
+    public void Joiner_is_told_what_other_players_hold_ride_aim_at_and_show()
+    {
+        var (g, others) = HostWith("Bo", "Cy");
+        var (b, c) = (others[0], others[1]);
+        int bv = b.photonView.ViewID, cv = c.photonView.ViewID;
+        b.voiceChatFetched = c.voiceChatFetched = true;
+        g.Rpc(c.photonView.Owner, c, nameof(PlayerAvatar.PlayerDeathRPC), 0);
+        var item = g.Scene<ItemEquippable>("Gun");
+        (item.currentState, item.inventorySpotIndex, item.ownerPlayerId) = (ItemEquippable.ItemState.Equipped, 1, bv);
+        var grabber = b.gameObject.AddComponent<PhysGrabber>();
+        var box = g.Scene<PhysGrabObject>("Box");
+        (grabber.playerAvatar, grabber.grabbed, grabber.grabbedPhysGrabObject, grabber.grabRevision, grabber.physGrabBeamActive) = (b, true, box, 2, true);
+        box.playerGrabbing.Add(grabber);
+        var area = g.Scene<PhysGrabObjectGrabArea>("Handle");
+        area.photonView = area.GetComponent<PhotonView>();
+        area.listOfAllGrabbers.Add(grabber);
+        var cart = g.Scene<ItemVehicle>("Cart");
+        cart.seats = new[] { new VehicleSeat { seatedPlayer = b } };
+        var revive = g.Scene<ItemReviveItem>("Defibrillator");
+        (revive.hasTarget, revive.playerTarget) = (true, c);
+        b.mapToolController = g.Scene<MapToolController>("Map Tool");
+        b.mapToolController.photonView.OwnerActorNr = b.photonView.OwnerActorNr;
+        b.mapToolController.Active = true;
+        var walkie = g.Scene<ItemWalkieTalkie>("Walkie");
+        (walkie.otherWalkie, walkie.someoneInThisWalkie, walkie.inThisWalkie) = (g.Scene<ItemWalkieTalkie>("Walkie 2"), true, b);
+        b.playerExpression = b.gameObject.AddComponent<PlayerExpression>();
+        b.playerExpression.expressions.Add(new PlayerExpression.Expression());
+        b.playerExpressions[0] = 0.5f;
+        b.finalHeal = g.Round.allExtractionPointsCompleted = true;
+        Engine.Step();
+
+        var p = g.LateJoiner("Ann", 76561190000000002);
+        Engine.Run(3f);
+        At(p, $"Gun({item.photonView.ViewID}).RPC_UpdateItemState(3, 1, {bv})");
+        At(p, $".GrabLinkRPC({bv}, ");
+        At(p, $"Box({box.photonView.ViewID}).GrabPlayerAddRPC({bv})");
+        At(p, $"({bv}).PhysGrabBeamActivateRPC()");
+        At(p, $"Handle({area.photonView.ViewID}).AddToGrabbersList({bv})");
+        Assert.True(At(p, $"SetSeatGrabberRPC(0, {bv})") < At(p, $"FinishSeatMountRPC(0, {bv})"));
+        At(p, $"Defibrillator({revive.photonView.ViewID}).UpdatePlayerTargetRPC({cv})");
+        At(p, "Map Tool(" + b.mapToolController.photonView.ViewID + ").SetActiveRPC(True)");
+        At(p, $"Walkie({walkie.photonView.ViewID}).UpdateInThisWalkiePlayerRPC({bv})");
+        At(p, $"({bv}).PlayerExpressionSetRPC(0, 0.5)");
+        At(p, $"({bv}).FinalHealRPC()");
+    }
+
+    [Fact]
+    public void Rejoiner_has_the_item_their_old_avatar_held_in_a_slot_dropped_beside_them()
+    {
+        var (g, others) = HostWith("Ann");
+        var steam = others[0].steamID;
+        var gun = g.Scene<ItemEquippable>("Gun");
+        gun.gameObject.AddComponent<ItemAttributes>().instanceName = "Item Gun/1";
+        gun.gameObject.AddComponent<PhysGrabObject>();
+        (gun.currentState, gun.ownerPlayerId) = (ItemEquippable.ItemState.Held, others[0].photonView.ViewID);
+        g.Stats.PlayerInventoryUpdate(steam, "Item Gun/1", 1, false);
+        g.Leave(others[0].photonView.Owner);
+        Engine.Step();
+
+        var p = g.LateJoiner("Ann", ulong.Parse(steam));
+        Engine.Run(2f);
+        Assert.Equal(new object[] { 3, -1, g.Me.photonView.ViewID }, Assert.Single(To(p, "RPC_UpdateItemState")).Args);
+        Assert.Equal(-1, g.Stats.playerInventorySpot2[steam]);
+        Assert.True(Vector3.Distance(gun.transform.position, g.Avatars[p.ActorNumber].transform.position + Vector3.up) < 0.3f);
+        Assert.True(LoggedLine("Ann rejoined; dropped their stranded Gun (spot 2) next to them"));
     }
 }
