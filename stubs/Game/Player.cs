@@ -176,8 +176,9 @@ public class PlayerVoiceChat : MonoBehaviourPun
     /// <summary>Stand-in: whether the voice plays through the dead mixer.</summary>
     public bool mixerDead;
 
+    /// <summary>Every voice chat is listed in the run's voice chats.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
-    void Awake() { }
+    void Awake() { RunManager.instance?.voiceChats.Add(this); }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Start() { }

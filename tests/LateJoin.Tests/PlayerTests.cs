@@ -255,4 +255,83 @@ public class PlayerTests : GameTest
         Assert.True(Vector3.Distance(gun.transform.position, g.Avatars[p.ActorNumber].transform.position + Vector3.up) < 0.3f);
         Assert.True(LoggedLine("Ann rejoined; dropped their stranded Gun (spot 2) next to them"));
     }
+
+    /// <summary>A late joiner's game, step by step, announcing the plug-in first when modded.</summary>
+    static Player Join(Game g, string name, ulong steamId, bool modded)
+    {
+        var p = g.Enter(name);
+        if (modded) PhotonNetwork.ReceiveEvent(197, new object[] { "JLJ1", (byte)64, null }, p);
+        g.SceneSpawned(p);
+        var a = g.Avatar(p, steamId.ToString());
+        g.ModulesReady(p);
+        Engine.Run(0.5f);
+        g.Rpc(p, a, nameof(PlayerAvatar.SpawnRPC), Vector3.zero, Quaternion.identity);
+        g.AvatarSpawned(p);
+        Engine.Run(0.5f);
+        g.LoadingDone(p);
+        Engine.Run(3f);
+        return p;
+    }
+
+    [Fact]
+    public void Vanilla_joiner_gets_an_earlier_joiners_voice_revived_under_a_proven_hold_or_once_joined()
+    {
+        var g = HostOnLevel();
+        var bo = g.LateJoiner("Bo", 76561190000000100);
+        g.FinishedJoining(bo);
+        var b = g.Avatars[bo.ActorNumber];
+        b.voiceChat = b.gameObject.AddComponent<PlayerVoiceChat>();
+        b.voiceChatFetched = true;
+        Engine.Run(1f);
+        string revive = $"({b.photonView.ViewID}).ReviveRPC(False)", spawn = $"({b.photonView.ViewID}).SpawnRPC(";
+
+        var ann = Join(g, "Ann", 76561190000000002, false);
+        int released = At(ann, $"({g.Me.photonView.ViewID}).LoadingLevelAnimationCompletedRPC");
+        Assert.True(At(ann, revive) < At(ann, spawn) && At(ann, spawn) < released);
+        Assert.True(LoggedLine("released Ann's loading screen"));
+
+        // No hold: the repair waits for the joined stage.
+        Boot.Set("Vanilla", "HoldLoadingScreen", false);
+        var cy = Join(g, "Cy", 76561190000000003, false);
+        Assert.DoesNotContain(Direct(cy), r => r.Contains(revive));
+        g.FinishedJoining(cy);
+        Engine.Run(1f);
+        Assert.True(At(cy, revive) < At(cy, spawn));
+        // Bo dies right after: his death goes to Cy again.
+        g.Rpc(bo, b, nameof(PlayerAvatar.PlayerDeathRPC), 2);
+        At(cy, $"({b.photonView.ViewID}).PlayerDeathRPC(2)");
+
+        var di = Join(g, "Di", 76561190000000004, true);
+        g.FinishedJoining(di);
+        Engine.Run(3f);
+        Assert.DoesNotContain(Direct(di), r => r.Contains("ReviveRPC"));
+    }
+
+    [Fact]
+    public void Player_who_died_this_level_is_killed_again_for_everyone_on_rejoin_unless_turned_off()
+    {
+        var (g, others) = HostWith("Bo");
+        others[0].voiceChatFetched = true;
+        Player Rejoin(Player old)
+        {
+            if (old != null) g.Leave(old);
+            var p = g.LateJoiner("Ann", 76561190000000002);
+            g.FinishedJoining(p);
+            Engine.Run(4f);
+            return p;
+        }
+        var ann = Rejoin(null);
+        g.Rpc(ann, g.Avatars[ann.ActorNumber], nameof(PlayerAvatar.PlayerDeathRPC), 0);
+        Boot.Set("Spawn", "RejoinKeepsDeath", false);
+        var again = Rejoin(ann);
+        Assert.Empty(Wire.Rpcs(nameof(PlayerAvatar.PlayerDeathRPC)));
+
+        Boot.Set("Spawn", "RejoinKeepsDeath", true);
+        var third = Rejoin(again);
+        var a = g.Avatars[third.ActorNumber];
+        var deaths = Wire.Rpcs(nameof(PlayerAvatar.PlayerDeathRPC)).ToList();
+        Assert.Equal(new[] { others[0].photonView.Owner, third }, deaths.Select(r => r.To));
+        Assert.All(deaths, r => Assert.Equal((a.photonView.ViewID, -1), (r.ViewID, (int)r.Args[0])));
+        Assert.True(a.deadSet);
+    }
 }
