@@ -171,14 +171,14 @@ public class LevelGenerator : MonoBehaviourPun
         State = States.Done;
     }
 
-    /// <summary>Spawns every avatar at the level's spawn point (stand-in: the generator's position).</summary>
+    /// <summary>The master spawns every avatar at the level's spawn point (stand-in: the generator's position).</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void PlayerSpawn()
     {
         var gd = GameDirector.instance;
-        if (gd == null) return;
+        if (gd == null || !SemiFunc.IsMasterClientOrSingleplayer()) return;
         foreach (var a in gd.PlayerList.ToList())
-            if (a != null && a.photonView != null && a.photonView.IsMine) a.Spawn(transform.position, Quaternion.identity, false);
+            if (a != null && a.photonView != null) a.Spawn(transform.position, Quaternion.identity, false);
     }
 
     public bool generateDonePending, AllPlayersReady, DebugNoEnemy, moduleAmountReceived = true;

@@ -334,4 +334,58 @@ public class PlayerTests : GameTest
         Assert.All(deaths, r => Assert.Equal((a.photonView.ViewID, -1), (r.ViewID, (int)r.Args[0])));
         Assert.True(a.deadSet);
     }
+
+    static T Box<T>(string name, Vector3 min, Vector3 max, string layer = "Default") where T : Component
+    {
+        var go = new GameObject(name) { layer = LayerMask.NameToLayer(layer) };
+        go.transform.position = (min + max) / 2f;
+        go.AddComponent<BoxCollider>().size = max - min;
+        return go.GetComponent<T>() ?? go.AddComponent<T>();
+    }
+
+    [Fact]
+    public void Late_joiner_spawns_on_free_walkable_ground_beside_the_host_facing_them()
+    {
+        Boot.Set("Spawn", "SpawnLocation", 1);   // NearHost
+        var g = HostOnLevel();
+        g.Level.transform.position = new Vector3(0, 0, -8);   // the truck
+        g.Level.PlayerSpawn();
+        g.Me.transform.position = g.Me.LastNavmeshPosition = Vector3.zero;
+        // A floor with a plank in it straight ahead of the host, a wall just in front of him, a room around.
+        Box<BoxCollider>("Floor W", new Vector3(-6, -1, -10), new Vector3(-0.4f, 0, 6));
+        Box<BoxCollider>("Floor E", new Vector3(0.4f, -1, -10), new Vector3(6, 0, 6));
+        Box<BoxCollider>("Floor S", new Vector3(-0.4f, -1, -10), new Vector3(0.4f, 0, 1));
+        Box<BoxCollider>("Floor N", new Vector3(-0.4f, -1, 2), new Vector3(0.4f, 0, 6));
+        var plank = Box<BoxCollider>("Plank", new Vector3(-0.4f, -1, 1), new Vector3(0.4f, 0, 2));
+        var wall = Box<BoxCollider>("Wall", new Vector3(-0.3f, 0, 0.7f), new Vector3(0.3f, 3, 0.8f));
+        var room = Box<RoomVolume>("Room", new Vector3(-6, 0, -10), new Vector3(6, 3, 6), "RoomVolume");
+        UnityEngine.AI.NavMesh.AddWalkable(new Bounds(new Vector3(0, 0, -2), new Vector3(12, 0.1f, 16)));
+        int n = 0;
+        PlayerAvatar Arrive(string name)
+        {
+            var p = g.Enter(name);
+            g.SceneSpawned(p);
+            var a = g.Avatar(p, "7656119000000020" + n++);
+            Engine.Step();
+            g.Level.PlayerSpawn();
+            return a;
+        }
+        // The first spot is behind the wall, then over a drop: the next one, 30 degrees to the left, is taken.
+        var beside = new Vector3(-0.75f, 0.05f, 1.299f);
+        var ann = Arrive("Ann");
+        Assert.True(Vector3.Distance(beside, ann.transform.position) < 0.01f);
+        Assert.True(Quaternion.Angle(ann.transform.rotation, Quaternion.LookRotation(new Vector3(0.75f, 0, -1.299f))) < 0.5f);
+        Assert.True(LoggedLine("spawning late joiner Ann next to the host"));
+        Object.Destroy(wall.gameObject);
+        plank.enabled = false;
+        Assert.True(Vector3.Distance(beside, Arrive("Bo").transform.position) < 0.01f);
+
+        // No spot outside the extraction room: the level spawn.
+        room.Extraction = true;
+        Assert.Equal(new Vector3(0, 0, -8), Arrive("Cy").transform.position);
+        Assert.True(LoggedLine("no safe spot next to the host for Cy; using the level spawn point"));
+        room.Extraction = false;
+        Boot.Set("Spawn", "SpawnLocation", 0);   // Truck
+        Assert.Equal(new Vector3(0, 0, -8), Arrive("Di").transform.position);
+    }
 }
