@@ -100,9 +100,14 @@ public class ItemEquippable : MonoBehaviourPun
     public ItemState currentState;
     public int inventorySpotIndex;
 
+    /// <summary>The master answers a player's request to store the item in a slot: it is equipped there for everyone.</summary>
     [PunRPC]
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void RPC_RequestEquip(int spotIndex, int physGrabberPhotonViewID, PhotonMessageInfo _info) { }
+    public void RPC_RequestEquip(int spotIndex, int physGrabberPhotonViewID, PhotonMessageInfo _info)
+    {
+        if (SemiFunc.IsMasterClientOrSingleplayer())
+            photonView.RPC(nameof(RPC_UpdateItemState), RpcTarget.All, (int)ItemState.Equipped, spotIndex, physGrabberPhotonViewID);
+    }
 
     [PunRPC]
     [MethodImpl(MethodImplOptions.NoInlining)]

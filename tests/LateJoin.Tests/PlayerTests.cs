@@ -48,6 +48,14 @@ public class PlayerTests : GameTest
         return i;
     }
 
+    /// <summary>Asserts that these calls reached the player alone in this order; returns where the last one is.</summary>
+    static int InOrder(Player p, params string[] calls)
+    {
+        var at = calls.Select(c => At(p, c)).ToArray();
+        Assert.True(at.SequenceEqual(at.Order()), string.Join(" < ", calls) + ": out of order");
+        return at[^1];
+    }
+
     [Fact]
     public void Stats_reach_the_joiner_in_chunks_of_four_and_ChangeLevel_buffers_the_level_start_stats()
     {
@@ -73,6 +81,25 @@ public class PlayerTests : GameTest
         Assert.Equal(new[] { "itemsPurchased", "runStats" }, data.Keys.Cast<string>().OrderBy(k => k));
         Assert.Equal(80, ((Hashtable)data["runStats"])["chargingStationChargeTotal"]);
         Assert.True(LoggedLine("cached the level-start stats for joiners (charging station 80%, 2 crystals)"));
+    }
+
+    [Fact]
+    public void Joiner_waiting_for_the_host_gets_the_stats_at_once_and_in_full_at_a_scene_switch()
+    {
+        var g = Game.Hosting();
+        g.StartLevel(generate: false);
+        Engine.Run(1f);
+        var p = g.Enter("Ann");
+        g.SceneSpawned(p);
+        Engine.Run(0.5f);
+        Assert.Equal(3, To(p, "ReceiveSyncData").Count);
+        // Once the host is generated, the regular pass only closes what the early one sent.
+        g.Generate();
+        Engine.Run(4f);
+        SemiFunc.OnSceneSwitch(false, false);
+        var sent = To(p, "ReceiveSyncData");
+        Assert.Equal(new[] { false, false, true, true, false, false, true }, sent.Select(r => (bool)r.Args[1]));
+        Assert.Equal(new[] { 4, 4, 2, 0, 4, 4, 2 }, sent.Select(r => ((Hashtable)r.Args[0]).Count));
     }
 
     [Fact]
@@ -114,18 +141,26 @@ public class PlayerTests : GameTest
         b.upgradeTumbleWingsVisualsActive = true; b.upgradeTumbleWingsVisualsPink = true;
         g.Rpc(c.photonView.Owner, c, nameof(PlayerAvatar.PlayerDeathRPC), 0);
         g.Rpc(d.photonView.Owner, d, nameof(PlayerAvatar.PlayerDeathRPC), 0);
+        var head = c.playerDeathHead;
+        head.triggered = head.serverSeen = head.overrideSpectated = head.spectated = c.voiceChatFetched = true;
         Engine.Run(1f);
 
         var p = g.LateJoiner("Ann", 76561190000000002);
         Engine.Run(3f);
         int V(Component x) => x.GetComponent<PhotonView>().ViewID;
         At(p, $"({V(b)}).UpdateHealthRPC(80, 100, False, False)");
-        Assert.True(At(p, $"({V(c)}).SpawnRPC(") < At(p, $"({V(c)}).PlayerDeathRPC(-1)"));
+        // Cy: spawned and killed, then her head seen, its spectate override and spectated as Cy.
+        int spectated = InOrder(p, $"({V(c)}).SpawnRPC(", $"({V(c)}).PlayerDeathRPC(-1)", $"({V(head)}).SeenSetRPC(True)",
+            $"({V(head)}).OverrideSpectatedRPC(True)", $"({V(head)}).SpectatedSetRPC(True)");
+        Assert.Equal($"Ownership view {V(c)}  {V(c)}, 1 -> #{p.ActorNumber}", Direct(p)[spectated - 1]);
         // Di's death is not replayed: her voice goes to the dead mixer (modded joiners) and her avatar is parked.
         Assert.Contains(Wire.Events(197), r => r.TargetActors.SequenceEqual(new[] { p.ActorNumber })
             && ((object[])r.Content)[2] is int[] v && v.SequenceEqual(new[] { V(d) }));
         At(p, $"({V(d)}).SpawnRPC((0.00, -3000.00, 0.00)");
         Assert.DoesNotContain(Direct(p), r => r.Contains($"({V(d)}).PlayerDeathRPC"));
+        // Revived: her avatar is brought back for Ann.
+        d.photonView.RPC(nameof(PlayerAvatar.ReviveRPC), RpcTarget.All, false);
+        Assert.Equal($"RPC PlayerAvatar(Clone)({V(d)}).SpawnRPC((0.00, 0.00, 0.00), (0.00, 0.00, 0.00, 1.00), False) -> #{p.ActorNumber}", Direct(p).Last());
         At(p, $"({V(b.tumble)}).TumbleSetRPC(True, False, 3)");
         At(p, $"({V(b)}).UpgradeTumbleWingsVisualsActiveRPC(True, True)");
         // Tumble refresh: every set-up tumble that is not tumbling.
@@ -227,7 +262,7 @@ public class PlayerTests : GameTest
         At(p, $"Box({box.photonView.ViewID}).GrabPlayerAddRPC({bv})");
         At(p, $"({bv}).PhysGrabBeamActivateRPC()");
         At(p, $"Handle({area.photonView.ViewID}).AddToGrabbersList({bv})");
-        Assert.True(At(p, $"SetSeatGrabberRPC(0, {bv})") < At(p, $"FinishSeatMountRPC(0, {bv})"));
+        InOrder(p, $"SetSeatGrabberRPC(0, {bv})", $"FinishSeatMountRPC(0, {bv})");
         At(p, $"Defibrillator({revive.photonView.ViewID}).UpdatePlayerTargetRPC({cv})");
         At(p, "Map Tool(" + b.mapToolController.photonView.ViewID + ").SetActiveRPC(True)");
         At(p, $"Walkie({walkie.photonView.ViewID}).UpdateInThisWalkiePlayerRPC({bv})");
@@ -286,8 +321,7 @@ public class PlayerTests : GameTest
         string revive = $"({b.photonView.ViewID}).ReviveRPC(False)", spawn = $"({b.photonView.ViewID}).SpawnRPC(";
 
         var ann = Join(g, "Ann", 76561190000000002, false);
-        int released = At(ann, $"({g.Me.photonView.ViewID}).LoadingLevelAnimationCompletedRPC");
-        Assert.True(At(ann, revive) < At(ann, spawn) && At(ann, spawn) < released);
+        InOrder(ann, revive, spawn, $"({g.Me.photonView.ViewID}).LoadingLevelAnimationCompletedRPC");
         Assert.True(LoggedLine("released Ann's loading screen"));
 
         // No hold: the repair waits for the joined stage.
@@ -296,7 +330,7 @@ public class PlayerTests : GameTest
         Assert.DoesNotContain(Direct(cy), r => r.Contains(revive));
         g.FinishedJoining(cy);
         Engine.Run(1f);
-        Assert.True(At(cy, revive) < At(cy, spawn));
+        InOrder(cy, revive, spawn);
         // Bo dies right after: his death goes to Cy again.
         g.Rpc(bo, b, nameof(PlayerAvatar.PlayerDeathRPC), 2);
         At(cy, $"({b.photonView.ViewID}).PlayerDeathRPC(2)");
@@ -387,5 +421,32 @@ public class PlayerTests : GameTest
         room.Extraction = false;
         Boot.Set("Spawn", "SpawnLocation", 0);   // Truck
         Assert.Equal(new Vector3(0, 0, -8), Arrive("Di").transform.position);
+        // Every PlayerSpawn kept those who had spawned in place.
+        Assert.True(g.Me.transform.position == Vector3.zero && Vector3.Distance(beside, ann.transform.position) < 0.01f);
+    }
+
+    [Fact]
+    public void Vanilla_joiner_asking_to_fill_a_full_slot_gets_their_items_back_and_no_answers_until_a_slot_works()
+    {
+        var g = HostOnLevel();
+        var ann = g.LateJoiner("Ann", 76561190000000002);
+        g.FinishedJoining(ann);
+        int grabber = g.Avatars[ann.ActorNumber].gameObject.AddComponent<PhysGrabber>().photonView.ViewID;
+        var items = Enumerable.Range(1, 3).Select(i => g.Scene<ItemEquippable>("Item " + i)).ToArray();
+        bool Answered(int item, int slot)
+        {
+            int before = Wire.Log.Count;
+            g.Rpc(ann, items[item], nameof(ItemEquippable.RPC_RequestEquip), slot, grabber);
+            Engine.Run(2f);
+            return Wire.Log.Skip(before).Any(r => r.Method == nameof(ItemEquippable.RPC_UpdateItemState));
+        }
+        Assert.True(Answered(0, 0));
+        Assert.False(Answered(1, 0));
+        Assert.Equal(new object[] { grabber }, Assert.Single(To(ann, "RPC_StartUnequip")).Args);
+        Assert.True(LoggedLine("hotbar: Ann asked to store an item in slot 1, which already holds one of theirs"));
+        Assert.False(Answered(2, 1));
+
+        g.Rpc(ann, items[0], nameof(ItemEquippable.RPC_StartUnequip), grabber);
+        Assert.True(Answered(2, 1));
     }
 }
