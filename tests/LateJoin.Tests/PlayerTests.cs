@@ -70,7 +70,7 @@ public class PlayerTests : GameTest
         Assert.Equal(new[] { false, false, true }, chunks.Select(r => (bool)r.Args[1]));
         Assert.Equal((byte)12, Assert.Single(To(p, "ChargingStationSegmentChangedRPC")).Args[0]);
 
-        // Two level changes: only the latest level-start stats stay buffered.
+        // Two level changes (the first restart over in between): only the latest level-start stats stay buffered.
         g.Run.ChangeLevel(true, false);
         g.Run.restarting = false;
         g.Stats.runStats["chargingStationChargeTotal"] = 80;
