@@ -304,6 +304,7 @@ namespace Photon.Pun
             Views.Clear();
             _lastViewId.Clear();
             Wire.Log.Clear();
+            _buffer.Clear();
             _targets.RemoveAll(t => t is UnityEngine.Object o && o == null);
         }
 
