@@ -80,7 +80,10 @@ public class PhysGrabObjectImpactDetector : MonoBehaviourPun
 
     [PunRPC]
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void BreakRPC(float valueLost, int breakLevel, bool _loseValue, PhotonMessageInfo _info) { }
+    public void BreakRPC(float valueLost, int breakLevel, bool _loseValue, PhotonMessageInfo _info) { breaks++; }
+
+    /// <summary>Stand-in: how often the object broke.</summary>
+    public int breaks;
 
     [PunRPC]
     [MethodImpl(MethodImplOptions.NoInlining)]

@@ -139,7 +139,11 @@ public class SteamLobbyManager : MonoBehaviour
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void OnLobbyEntered(Steamworks.Data.Lobby _lobby) { currentLobby = _lobby; }
+    public void OnLobbyEntered(Steamworks.Data.Lobby _lobby)
+    {
+        if (currentLobby.Id.IsValid) currentLobby.Leave();
+        currentLobby = _lobby;
+    }
 }
 
 public class PlayerHealth : MonoBehaviourPun
@@ -260,9 +264,21 @@ public class PlayerController : MonoBehaviour
     public static PlayerController instance;
     public PlayerAvatar playerAvatarScript;
     void Awake() => instance = this;
+    void Start() => StartCoroutine(LateStart());
 
+    /// <summary>Applies the stamina, sprint and jump upgrades the stats hold for the avatar.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public IEnumerator LateStart() { yield break; }
+    public IEnumerator LateStart()
+    {
+        var sm = StatsManager.instance;
+        string id = SemiFunc.PlayerGetSteamID(playerAvatarScript);
+        if (sm == null || id == null) yield break;
+        EnergyStart += sm.playerUpgradeStamina.GetValueOrDefault(id) * 10f;
+        EnergyCurrent = EnergyStart;
+        int speed = sm.playerUpgradeSpeed.GetValueOrDefault(id);
+        SprintSpeed += speed; SprintSpeedUpgrades += speed; playerOriginalSprintSpeed += speed;
+        JumpExtra = sm.playerUpgradeExtraJump.GetValueOrDefault(id);
+    }
 
     public float EnergyStart = 40f, EnergyCurrent = 40f, SprintSpeed = 5f, SprintSpeedUpgrades, playerOriginalSprintSpeed = 5f;
 
@@ -275,9 +291,19 @@ public class PlayerController : MonoBehaviour
 public class PhysGrabber : MonoBehaviourPun
 {
     public PlayerAvatar playerAvatar;
+    void Start() => StartCoroutine(LateStart());
 
+    /// <summary>Applies the strength, throw and range upgrades the stats hold for the avatar.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public IEnumerator LateStart() { yield break; }
+    public IEnumerator LateStart()
+    {
+        var sm = StatsManager.instance;
+        string id = SemiFunc.PlayerGetSteamID(playerAvatar);
+        if (sm == null || id == null) yield break;
+        grabStrength += sm.playerUpgradeStrength.GetValueOrDefault(id) * 0.2f;
+        throwStrength += sm.playerUpgradeThrow.GetValueOrDefault(id) * 0.3f;
+        grabRange += sm.playerUpgradeRange.GetValueOrDefault(id) * 1f;
+    }
 
     [PunRPC] public void PhysGrabBeamActivateRPC() { }
 
@@ -300,6 +326,7 @@ public class Inventory : MonoBehaviour
     public static Inventory instance;
     public PlayerAvatar playerAvatar;
     void Awake() => instance = this;
+    void Start() => StartCoroutine(LateStart());
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public IEnumerator LateStart() { yield break; }
@@ -325,6 +352,7 @@ public class Inventory : MonoBehaviour
 public class InventorySpot : MonoBehaviour
 {
     public int inventorySpotIndex;
+    void Start() => StartCoroutine(LateStart());
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public IEnumerator LateStart() { yield break; }
@@ -345,7 +373,12 @@ public class PlayerExpression : MonoBehaviour { [MethodImpl(MethodImplOptions.No
 }
 public class PlayerAvatarTalkAnimation : MonoBehaviour { [MethodImpl(MethodImplOptions.NoInlining)] void Update() { } }
 public class PlayerAvatarLeftArm : MonoBehaviour { [MethodImpl(MethodImplOptions.NoInlining)] void Update() { } }
-public class PlayerEyes : MonoBehaviour { [MethodImpl(MethodImplOptions.NoInlining)] void Update() { } }
+public class PlayerEyes : MonoBehaviour
+{
+    public PlayerAvatar playerAvatar;
+    /// <summary>The eyes follow their avatar.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)] void Update() { transform.position = playerAvatar.transform.position; }
+}
 public class PlayerNameChecker : MonoBehaviour { [MethodImpl(MethodImplOptions.NoInlining)] void Update() { } }
 public class WorldSpaceUIPlayerName : MonoBehaviour { [MethodImpl(MethodImplOptions.NoInlining)] void Update() { }
     public TextMeshProUGUI text;

@@ -85,6 +85,8 @@ namespace Steamworks.Data
         public string GetData(string key) => S != null && S.Data.TryGetValue(key, out var v) ? v : "";
         public bool SetData(string key, string value) { if (S == null) return false; S.Data[key] = value; return true; }
         public bool DeleteData(string key) => S != null && S.Data.Remove(key);
+        /// <summary>This machine leaves the lobby.</summary>
+        public void Leave() => S?.Members.RemoveAll(f => f.Id.Value == SteamClient.SteamId.Value);
         public bool SetJoinable(bool b) { if (S == null) return false; S.Joinable = b; return true; }
         public bool SetPrivate() => SetKind(LobbyKind.Private);
         public bool SetFriendsOnly() => SetKind(LobbyKind.FriendsOnly);
