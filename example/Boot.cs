@@ -100,24 +100,28 @@ public sealed class Game
     public readonly List<Level> Levels = new List<Level>();
 
     /// <summary>The run, with this machine hosting a room on the menu.</summary>
-    public static Game Hosting(string roomName = "Room", string nickName = "Host", ulong steamId = 76561190000000001)
+    public static Game Hosting(string roomName = null, string nickName = "Host", ulong steamId = 76561190000000001)
     {
         var g = new Game();
         g.SetUpRun();
-        g.Room = PhotonNetwork.HostRoom(roomName, nickName);
+        g.Room = PhotonNetwork.HostRoom(roomName ?? NewRoomName(), nickName);
         g.Me = g.Avatar(PhotonNetwork.LocalPlayer, steamId.ToString());
         return g;
     }
 
     /// <summary>The run, with this machine joining a room someone else hosts.</summary>
-    public static Game Joining(string roomName = "Room", string hostName = "Host", string nickName = "Me", params string[] others)
+    public static Game Joining(string roomName = null, string hostName = "Host", string nickName = "Me", params string[] others)
     {
         var g = new Game();
         g.SetUpRun();
         new GameObject("NetworkConnect").AddComponent<NetworkConnect>();
-        g.Room = PhotonNetwork.JoinRemoteRoom(roomName, hostName, nickName, others);
+        g.Room = PhotonNetwork.JoinRemoteRoom(roomName ?? NewRoomName(), hostName, nickName, others);
         return g;
     }
+
+    // Photon names a room that is created without a name.
+    static int _rooms;
+    static string NewRoomName() => "Room " + System.Guid.NewGuid().ToString("N").Substring(0, 8) + "-" + ++_rooms;
 
     void SetUpRun()
     {

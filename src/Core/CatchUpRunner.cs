@@ -80,7 +80,7 @@ namespace LateJoin.Core
             // The stopped Drain would have run the kept InScene entries. A fresh Drain is needed,
             // or they would sit in the queue until the next phase.
             if (queue != null && queue.Count > 0)
-                _running[e.Actor] = StartCoroutine(Drain(e));
+                StartDrain(e);
         }
 
         void OnPhase(JoinEntry e)
@@ -108,7 +108,15 @@ namespace LateJoin.Core
             queue.Enqueue(markers);
             // Only one Drain runs per actor. Later phases only append, so stages always run in
             // arrival order.
-            if (!_running.ContainsKey(e.Actor)) _running[e.Actor] = StartCoroutine(Drain(e));
+            if (!_running.ContainsKey(e.Actor)) StartDrain(e);
+        }
+
+        // Drain runs up to its first yield inside StartCoroutine. One that already ended there has
+        // removed its marks, and keeping its handle would stop every later Drain for this actor.
+        void StartDrain(JoinEntry e)
+        {
+            var co = StartCoroutine(Drain(e));
+            if (_pending.ContainsKey(e.Actor)) _running[e.Actor] = co;
         }
 
         /// <summary>Stops everything still running for this actor: they left or timed out.</summary>

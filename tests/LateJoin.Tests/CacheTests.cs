@@ -143,6 +143,7 @@ public class CacheTests : GameTest
 
         var ann = Joined(g, "Ann", 76561190000000002);
         g.Run.ChangeLevel(false, true);
+        g.Me.spawned = false;
         g.Level.PlayerSpawn();
         Assert.False(g.Me.spawned);
         var stale = g.Avatar(ann, "76561190000000002").photonView;

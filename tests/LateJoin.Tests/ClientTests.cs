@@ -18,7 +18,7 @@ public class ClientTests : GameTest
     /// <summary>Joins the host's room; the host reports the level under way and this machine loads it.</summary>
     static Game LateJoin(bool generate = true, params string[] others)
     {
-        var g = Game.Joining("Room", "Host", "Me", others);
+        var g = Game.Joining(null, "Host", "Me", others);
         UpdateLevel(g, g.Levels[0]);
         g.StartLevel(g.Levels[0], generate);
         return g;
@@ -202,7 +202,7 @@ public class ClientTests : GameTest
     [Fact]
     public void Joiner_stops_waiting_for_silent_players_once_generated_and_fetches_its_own_health()
     {
-        var g = Game.Joining("Room", "Host", "Me", "Ann");
+        var g = Game.Joining(null, "Host", "Me", "Ann");
         new GameObject("Asset Manager").AddComponent<AssetManager>();
         // The scene loads while this machine's run still shows the lobby menu.
         g.StartLevel(g.LobbyMenu, generate: false);

@@ -253,7 +253,7 @@ public class GateTests : GameTest
     {
         g = Game.Hosting();
         var v = new GameObject("Voice").AddComponent<PunVoiceClient>().Client;
-        void Join() { v.State = ClientState.ConnectedToMasterServer; v.Server = ServerConnection.MasterServer; v.OpJoinRoom(new EnterRoomParams { RoomName = "Room_voice_" }); }
+        void Join() { v.State = ClientState.ConnectedToMasterServer; v.Server = ServerConnection.MasterServer; v.OpJoinRoom(new EnterRoomParams { RoomName = g.Room.Name + "_voice_" }); }
         OperationResponse Answer(string address) => new OperationResponse { OperationCode = 226, Parameters = { [230] = address } };
         Join();
         v.OnOperationResponse(Answer("10.7.7.7:5056"));

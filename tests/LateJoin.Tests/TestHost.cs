@@ -4,8 +4,10 @@ using System.Linq;
 using LateJoin.Example;
 using UnityEngine;
 using Xunit;
+using Xunit.Abstractions;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
+[assembly: TestCollectionOrderer("LateJoin.Tests.ClassOrder", "LateJoin.Tests")]
 
 namespace LateJoin.Tests;
 
@@ -36,6 +38,7 @@ public abstract class GameTest : IDisposable
             Boot.ConnectScreen();
         }
         LogStart = Boot.Log.Count;
+        if (BepInEx.Logging.ManualLogSource.Echo) Console.WriteLine("=== " + GetType().Name);
     }
 
     /// <summary>What the plug-in logged during this test.</summary>
@@ -46,6 +49,21 @@ public abstract class GameTest : IDisposable
     public void Dispose()
     {
         Boot.Reset();
-        Engine.Step();
+        Engine.Run(5f);
+    }
+}
+
+/// <summary>Runs the test classes in name order, or shuffled by LJ_ORDER_SEED.</summary>
+public sealed class ClassOrder : ITestCollectionOrderer
+{
+    public System.Collections.Generic.IEnumerable<ITestCollection> OrderTestCollections(System.Collections.Generic.IEnumerable<ITestCollection> collections)
+    {
+        var list = collections.OrderBy(c => c.DisplayName, StringComparer.Ordinal).ToList();
+        if (int.TryParse(Environment.GetEnvironmentVariable("LJ_ORDER_SEED"), out int seed))
+        {
+            var rng = new System.Random(seed);
+            list = list.OrderBy(_ => rng.Next()).ToList();
+        }
+        return list;
     }
 }

@@ -114,7 +114,7 @@ public class TrackingTests : GameTest
     [Fact]
     public void Client_announces_itself_and_each_host_message_reaches_its_handler()
     {
-        var g = Game.Joining("Room", "Host", "Me");
+        var g = Game.Joining();
         var master = PhotonNetwork.MasterClient;
         Assert.Contains(Wire.Events(197), r => r.Receivers == ReceiverGroup.MasterClient && ((object[])r.Content)[1] is byte k && k == 64);
 
