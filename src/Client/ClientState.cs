@@ -7,7 +7,7 @@ namespace LateJoin.Client;
 /// <summary>
 /// This machine's own join into a game someone else hosts. A join session runs from entering
 /// the room as a non-master until leaving it or becoming master. The first level the master
-/// reports in the session tells whether the run was already under way; the next one is a level
+/// reports in the session tells whether the run was already under way; a different one is a level
 /// change with everyone, which ends the join.
 /// </summary>
 internal static class ClientState
@@ -18,7 +18,8 @@ internal static class ClientState
     internal const float StatsWait = 10f;
 
     private static bool _session, _maybeLate, _lateJoin;
-    private static int _levelUpdates;
+    // The first level the master reported in this session, with its completed count.
+    private static string _level;
 
     internal static bool InJoinSession => _session && PhotonNetwork.InRoom && !PhotonNetwork.IsMasterClient;
 
@@ -40,21 +41,25 @@ internal static class ClientState
         _session = !PhotonNetwork.IsMasterClient;
         _maybeLate = _session;
         _lateJoin = false;
-        _levelUpdates = 0;
+        _level = null;
         StatsReceived = false;
     }
 
     internal static void OnLevelUpdate()
     {
         if (!InJoinSession) return;
-        if (_levelUpdates++ == 0)
+        var run = RunManager.instance;
+        string level = run != null && run.levelCurrent != null ? run.levelCurrent.name + ":" + run.levelsCompleted : "";
+        if (_level == null)
         {
+            _level = level;
             _lateJoin = !SemiFunc.MenuLevel();
             _maybeLate = _lateJoin;
             if (_lateJoin) Log.Info("client: joined a run under way; late-join fixes on");
             return;
         }
-        if (!_maybeLate) return;
+        // The same level reported again is no level change.
+        if (!_maybeLate || level == _level) return;
         _maybeLate = _lateJoin = false;
         Log.Info("client: level change with everyone; the late join is over");
     }
