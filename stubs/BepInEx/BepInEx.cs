@@ -98,7 +98,6 @@ namespace BepInEx.Logging
         public void LogMessage(object data) => Log(LogLevel.Message, data);
         public void LogWarning(object data) => Log(LogLevel.Warning, data);
         public void LogError(object data) => Log(LogLevel.Error, data);
-        public void LogDebug(object data) => Log(LogLevel.Debug, data);
     }
 }
 

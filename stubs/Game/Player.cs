@@ -120,7 +120,7 @@ public class PlayerAvatar : MonoBehaviour, IPunObservable
 
 public class RoomVolumeCheck : MonoBehaviour
 {
-    public bool inTruck, inExtractionPoint;
+    public bool inTruck;
     public List<RoomVolume> CurrentRooms = new List<RoomVolume>();
 }
 
@@ -197,12 +197,11 @@ public class PlayerVoiceChat : MonoBehaviourPun
 
 public class PlayerCosmetics : MonoBehaviourPun
 {
-    public int[] cosmeticEquipped = new int[0];
     public int[] colorsEquipped = new int[0];
 
     [PunRPC]
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void SetupCosmeticsRPC(int[] _cosmeticEquipped, bool _forced, PhotonMessageInfo _info) { cosmeticEquipped = _cosmeticEquipped; cosmeticEquippedRaw = new List<int>(_cosmeticEquipped); }
+    public void SetupCosmeticsRPC(int[] _cosmeticEquipped, bool _forced, PhotonMessageInfo _info) { cosmeticEquippedRaw = new List<int>(_cosmeticEquipped); }
 
     [PunRPC]
     [MethodImpl(MethodImplOptions.NoInlining)]

@@ -12,9 +12,9 @@ using UnityEngine;
 public class RoundDirector : MonoBehaviourPun
 {
     public static RoundDirector instance;
-    public bool extractionPointActive, allExtractionPointsCompleted, extractionPointsLocked;
+    public bool extractionPointActive, allExtractionPointsCompleted;
     public ExtractionPoint extractionPointCurrent;
-    public int extractionPointSurplus, haulGoal, totalHaul, extractionPointsCompleted;
+    public int extractionPointSurplus, haulGoal, totalHaul;
     public List<GameObject> extractionPointList = new List<GameObject>();
     public List<GameObject> dollarHaulList = new List<GameObject>();
     public List<ItemValuableBox> valuableBoxHaulList = new List<ItemValuableBox>();
@@ -72,7 +72,7 @@ public class ExtractionPoint : MonoBehaviourPun
         if (currentState == State.Complete) StateComplete();
         else if (currentState == State.TaxReturn) StateTaxReturn();
     }
-    public int haulGoal, haulCurrent;
+    public int haulGoal;
     public float stateTimer;
 
     /// <summary>Changes state on every machine (the master sends StateSetRPC to all).</summary>

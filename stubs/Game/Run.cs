@@ -13,8 +13,7 @@ using UnityEngine;
 /// <summary>A level of the run (the game keeps them as assets).</summary>
 public class Level : Object
 {
-    public Level(string name) { this.name = name; NarrativeName = name; }
-    public string NarrativeName;
+    public Level(string name) { this.name = name; }
     public bool HasEnemies = true;
 }
 
@@ -39,8 +38,6 @@ public class RunManager : MonoBehaviour
     public Level levelCurrent, levelMainMenu, levelLobbyMenu, levelLobby, levelShop, levelArena, levelTutorial,
         levelRecording, levelSplashScreen;
     public List<Level> levels = new List<Level>();
-    /// <summary>Stand-in: the level ChangeLevel moves to; null picks the next of <see cref="levels"/>.</summary>
-    public Level levelNext;
     public int levelsCompleted;
     public bool restarting, restartingDone, gameOver, lobbyJoin, runStarted = true, allPlayersDead,
         allPlayersDeadCheckDisabled, SceneHandoffActive;
@@ -55,8 +52,7 @@ public class RunManager : MonoBehaviour
         if (!SemiFunc.IsMasterClientOrSingleplayer() || restarting) return;
         gameOver = _levelFailed;
         if (_completedLevel) levelsCompleted++;
-        var next = levelNext ?? (levels.Count == 0 ? levelCurrent : levels[(levels.IndexOf(levelCurrent) + 1) % levels.Count]);
-        levelNext = null;
+        var next = levels.Count == 0 ? levelCurrent : levels[(levels.IndexOf(levelCurrent) + 1) % levels.Count];
         levelCurrent = _levelFailed ? levelLobbyMenu ?? next : next;
         restarting = true;
         restartingDone = false;
@@ -156,7 +152,6 @@ public class LevelGenerator : MonoBehaviourPun
     [PunRPC] public void PlayerSpawnedRPC(PhotonMessageInfo _info) { if (!SpawnedReadyPlayerList.Contains(_info.Sender)) SpawnedReadyPlayerList.Add(_info.Sender); }
     [PunRPC] public void EnemySpawnTargetRPC(int _amount, PhotonMessageInfo _info) { EnemiesSpawnTarget += _amount; }
     [PunRPC] public void NavMeshSetupRPC() { }
-    [PunRPC] public void GenerateDone() { }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public bool PlayersReadyCheck(List<Player> _players)
@@ -202,9 +197,7 @@ public class LevelGenerator : MonoBehaviourPun
 public class Module : MonoBehaviourPun
 {
     public enum Type { Normal, Passage, DeadEnd, Extraction, Mega }
-    public bool ConnectingTop, ConnectingRight, ConnectingBot, ConnectingLeft, SetupDone, First, StartRoom, Explored;
-    public int GridX, GridY;
-    public Type ModuleType;
+    public bool ConnectingTop, ConnectingRight, ConnectingLeft, SetupDone, First, StartRoom, Explored;
 
     [PunRPC] public void ModuleConnectionSetRPC(bool _top, bool _bottom, bool _right, bool _left, bool _first) { }
 
@@ -288,12 +281,7 @@ public class NetworkConnect : MonoBehaviourPunCallbacks
     public override void OnJoinRoomFailed(short returnCode, string _cause) { }
 
     public string RoomName;
-
-    /// <summary>Stand-in: how often the connect screen tried to join again.</summary>
-
-    public int joinTries;
-
-    public void TryJoiningRoom() { joinTries++; PhotonNetwork.JoinRoom(RoomName); }
+    public void TryJoiningRoom() => PhotonNetwork.JoinRoom(RoomName);
 
 }
 
@@ -471,7 +459,6 @@ public class MenuManager : MonoBehaviour
 
     public void PagePopUp(string _headerText, Color _headerColor, string _bodyText, string _buttonText, bool _richText) => popUps.Add(_headerText + ": " + _bodyText);
 
-    public MenuPage pagePopUp;
 
 }
 

@@ -13,20 +13,16 @@ namespace Photon.Pun
 {
     public enum RpcTarget { All, Others, MasterClient, AllBuffered, OthersBuffered, AllViaServer, AllBufferedViaServer }
     public enum ViewSynchronization { Off, ReliableDeltaCompressed, Unreliable, UnreliableOnChange }
-    public enum OwnershipOption { Fixed, Takeover, Request }
 
     [AttributeUsage(AttributeTargets.Method)]
     public class PunRPC : Attribute { }
 
     public struct PhotonMessageInfo
     {
-        readonly int _timestamp;
         public readonly Player Sender;
         public readonly PhotonView photonView;
-        public PhotonMessageInfo(Player player, int timestamp, PhotonView view) { Sender = player; _timestamp = timestamp; photonView = view; }
-        public double SentServerTime => (uint)_timestamp / 1000.0;
-        public int SentServerTimestamp => _timestamp;
-        public override string ToString() => $"[PhotonMessageInfo: Sender='{Sender}' Senttime={SentServerTime}]";
+        public PhotonMessageInfo(Player player, int timestamp, PhotonView view) { Sender = player; photonView = view; }
+        public override string ToString() => $"[PhotonMessageInfo: Sender='{Sender}']";
     }
 
     public class PhotonStream
@@ -34,7 +30,6 @@ namespace Photon.Pun
         readonly List<object> _data = new List<object>();
         public PhotonStream(bool write) { IsWriting = write; }
         public bool IsWriting { get; }
-        public bool IsReading => !IsWriting;
         public void SendNext(object obj) => _data.Add(obj);
         internal List<object> Data => _data;
     }
@@ -83,13 +78,11 @@ namespace Photon.Pun
             }
         }
         public int OwnerActorNr { get; set; }
-        public int CreatorActorNr => InstantiationId == 0 ? 0 : InstantiationId / PhotonNetwork.MAX_VIEW_IDS;
         public int InstantiationId { get; set; }
         public bool isRuntimeInstantiated { get; set; }
         public int Prefix { get; set; }
         public byte Group { get; set; }
         public ViewSynchronization Synchronization { get; set; } = ViewSynchronization.Off;
-        public OwnershipOption OwnershipTransfer { get; set; }
         public bool PersistAcrossSceneReset { get; set; }
         public List<Component> ObservedComponents { get; set; } = new List<Component>();
         public object[] lastOnSerializeDataSent;
@@ -98,17 +91,9 @@ namespace Photon.Pun
         public Player Owner => PhotonNetwork.CurrentRoom?.GetPlayer(OwnerActorNr, true);
         public Player Controller => Owner;
         public bool IsMine => PhotonNetwork.OfflineMode || Owner != null && Owner.IsLocal;
-        public bool AmOwner => IsMine;
 
         public static PhotonView Find(int viewID) => PhotonNetwork.GetPhotonView(viewID);
         public static PhotonView Get(Component component) => component == null ? null : component.GetComponent<PhotonView>();
-
-        public void TransferOwnership(Player newOwner) => TransferOwnership(newOwner?.ActorNumber ?? 0);
-        public void TransferOwnership(int newOwnerId)
-        {
-            OwnerActorNr = newOwnerId;
-            Wire.Add(new WireRecord { Kind = WireKind.Ownership, ViewID = ViewID, ViewName = name, Args = new object[] { newOwnerId } });
-        }
 
         public void RPC(string methodName, RpcTarget target, params object[] parameters) => PhotonNetwork.RPC(this, methodName, target, null, parameters);
         public void RPC(string methodName, Player targetPlayer, params object[] parameters) => PhotonNetwork.RPC(this, methodName, RpcTarget.Others, targetPlayer, parameters);
@@ -137,7 +122,6 @@ namespace Photon.Pun
         public bool Buffered;
         public byte EventCode;
         public object Content;
-        public RaiseEventOptions Options;
         public int[] TargetActors;
         public ReceiverGroup Receivers;
         public EventCaching Caching;
@@ -205,7 +189,6 @@ namespace Photon.Pun
         public static bool IsConnectedAndReady => IsConnected && NetworkingClient.State != ClientState.Joining;
         public static bool IsMessageQueueRunning { get; set; } = true;
         public static int SerializationRate { get; set; } = 10;
-        public static int SendRate { get; set; } = 20;
         public static ClientState NetworkClientState => NetworkingClient.State;
         public static string ServerAddress => NetworkingClient.CurrentServerAddress;
         public static string CloudRegion => NetworkingClient.CloudRegion;

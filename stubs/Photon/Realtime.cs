@@ -34,25 +34,14 @@ namespace Photon.Realtime
         public ReceiverGroup Receivers;
     }
 
-    public class RoomOptions
-    {
-        public bool IsVisible = true;
-        public bool IsOpen = true;
-        public int MaxPlayers;
-        public Hashtable CustomRoomProperties;
-        public string[] CustomRoomPropertiesForLobby;
-    }
-
     public class EnterRoomParams
     {
         public string RoomName;
-        public RoomOptions RoomOptions;
     }
 
     public class FriendInfo
     {
         public string UserId;
-        public bool IsOnline;
     }
 
     public class Player
@@ -172,7 +161,6 @@ namespace Photon.Realtime
         public bool InRoom => CurrentRoom != null && state == ClientState.Joined;
 
         public event Action<EventData> EventReceived;
-        public event Action<OperationResponse> OpResponseReceived;
 
         public virtual bool OpRaiseEvent(byte eventCode, object customEventContent, RaiseEventOptions raiseEventOptions, SendOptions sendOptions)
         {
@@ -180,7 +168,7 @@ namespace Photon.Realtime
             var opts = raiseEventOptions ?? RaiseEventOptions.Default;
             Wire.Add(new WireRecord
             {
-                Kind = WireKind.Event, EventCode = eventCode, Content = customEventContent, Options = opts,
+                Kind = WireKind.Event, EventCode = eventCode, Content = customEventContent,
                 Reliable = sendOptions.Reliability, TargetActors = opts.TargetActors, Receivers = opts.Receivers,
                 Caching = opts.CachingOption,
             });
@@ -250,7 +238,6 @@ namespace Photon.Realtime
                 CurrentRoom = new Room(enterRoomParamsCache.RoomName);
                 state = ClientState.Joined;
             }
-            OpResponseReceived?.Invoke(operationResponse);
         }
     }
 
@@ -274,8 +261,4 @@ namespace Photon.Realtime
         void OnLeftRoom();
     }
 
-    public interface ILobbyCallbacks
-    {
-        void OnRoomListUpdate(List<RoomInfo> roomList);
-    }
 }

@@ -26,13 +26,5 @@ namespace Photon.Voice.PUN
 
 namespace Photon.Voice.Unity
 {
-    public class Recorder : MonoBehaviour
-    {
-        public bool TransmitEnabled { get; set; } = true;
-    }
-
-    public class Speaker : MonoBehaviour
-    {
-        public bool IsPlaying { get; set; }
-    }
+    public class Recorder : MonoBehaviour { }
 }

@@ -43,7 +43,7 @@ namespace Steamworks
 
 namespace Steamworks.Data
 {
-    public enum LobbyKind { Private, FriendsOnly, Public, Invisible }
+    public enum LobbyKind { Private, FriendsOnly, Public }
 
     /// <summary>A lobby handle; its state lives in the stand-in's registry under its id.</summary>
     public struct Lobby
@@ -79,19 +79,16 @@ namespace Steamworks.Data
         }
 
         public IEnumerable<Friend> Members => S?.Members.ToArray() ?? Array.Empty<Friend>();
-        public int MemberCount => S?.Members.Count ?? 0;
         public Friend Owner => new Friend(S?.Owner ?? default);
         public bool IsOwnedBy(SteamId k) => S != null && S.Owner.Value == k.Value;
         public string GetData(string key) => S != null && S.Data.TryGetValue(key, out var v) ? v : "";
         public bool SetData(string key, string value) { if (S == null) return false; S.Data[key] = value; return true; }
-        public bool DeleteData(string key) => S != null && S.Data.Remove(key);
         /// <summary>This machine leaves the lobby.</summary>
         public void Leave() => S?.Members.RemoveAll(f => f.Id.Value == SteamClient.SteamId.Value);
         public bool SetJoinable(bool b) { if (S == null) return false; S.Joinable = b; return true; }
         public bool SetPrivate() => SetKind(LobbyKind.Private);
         public bool SetFriendsOnly() => SetKind(LobbyKind.FriendsOnly);
         public bool SetPublic() => SetKind(LobbyKind.Public);
-        public bool SetInvisible() => SetKind(LobbyKind.Invisible);
         bool SetKind(LobbyKind k) { if (S == null) return false; S.Kind = k; return true; }
         /// <summary>Stand-in API: whether the lobby can be joined, and its type.</summary>
         public bool Joinable => S?.Joinable ?? false;

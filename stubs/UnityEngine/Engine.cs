@@ -11,7 +11,6 @@ namespace UnityEngine
 {
     public enum FindObjectsSortMode { None, InstanceID }
     public enum FindObjectsInactive { Exclude, Include }
-    public enum HideFlags { None = 0, DontSave = 52 }
 
     public class Object
     {
@@ -19,7 +18,6 @@ namespace UnityEngine
         readonly int _id = ++_nextId;
         internal bool destroyed;
         public string name { get; set; } = "";
-        public HideFlags hideFlags { get; set; }
 
         public int GetInstanceID() => _id;
         public override string ToString() => name + " (" + GetType().Name + ")";
@@ -32,8 +30,6 @@ namespace UnityEngine
         public static implicit operator bool(Object o) => !Dead(o);
 
         public static void Destroy(Object obj) => Engine.Destroy(obj);
-        public static void Destroy(Object obj, float t) => Engine.DestroyLater(obj, t);
-        public static void DestroyImmediate(Object obj) => Engine.Destroy(obj);
         public static void DontDestroyOnLoad(Object target)
         {
             var go = target as GameObject ?? (target as Component)?.gameObject;
@@ -87,7 +83,6 @@ namespace UnityEngine
         public bool activeSelf => _activeSelf;
         public bool activeInHierarchy => _activeSelf && !destroyed && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
         public SceneManagement.Scene scene => SceneManagement.SceneManager.GetActiveScene();
-        public bool CompareTag(string t) => tag == t;
 
         public T AddComponent<T>() where T : Component => (T)AddComponent(typeof(T));
         public Component AddComponent(Type type)
@@ -121,7 +116,6 @@ namespace UnityEngine
         public GameObject gameObject { get; internal set; }
         public Transform transform => gameObject.transform;
         public string tag { get => gameObject.tag; set => gameObject.tag = value; }
-        public bool CompareTag(string t) => gameObject.tag == t;
 
         public T GetComponent<T>() => (T)(object)GetComponent(typeof(T));
         public Component GetComponent(Type type) => gameObject == null ? null
@@ -185,10 +179,6 @@ namespace UnityEngine
         public Coroutine StartCoroutine(IEnumerator routine) => Engine.StartCoroutine(this, routine);
         public void StopCoroutine(Coroutine routine) => Engine.StopCoroutine(routine);
         public void StopCoroutine(IEnumerator routine) => Engine.StopCoroutine(this, routine);
-        public void StopAllCoroutines() => Engine.StopAll(this);
-        public void Invoke(string methodName, float time) => Engine.InvokeLater(this, methodName, time);
-        public void CancelInvoke() => Engine.CancelInvokes(this);
-        public static void print(object message) => Debug.Log(message);
     }
 
     public class YieldInstruction { }
@@ -254,11 +244,9 @@ namespace UnityEngine
     public static class Time
     {
         public static float realtimeSinceStartup { get; internal set; }
-        public static float unscaledTime => realtimeSinceStartup;
         public static float time { get; internal set; }
         public static float deltaTime { get; internal set; }
         public static float unscaledDeltaTime { get; internal set; }
-        public static float fixedDeltaTime { get; set; } = 0.02f;
         public static int frameCount { get; internal set; }
         public static float timeScale { get; set; } = 1f;
     }
@@ -269,15 +257,12 @@ namespace UnityEngine
     {
         internal static readonly List<GameObject> objects = new List<GameObject>();
         static readonly List<Coroutine> _coroutines = new List<Coroutine>();
-        static readonly List<(float at, Object obj)> _destroyLater = new List<(float, Object)>();
-        static readonly List<(float at, MonoBehaviour mb, string method)> _invokes = new List<(float, MonoBehaviour, string)>();
         static readonly Dictionary<(Type, string), MethodInfo> _messages = new Dictionary<(Type, string), MethodInfo>();
 
         /// <summary>Seconds one frame lasts.</summary>
         public static float FrameSeconds = 0.05f;
         /// <summary>Exceptions thrown by messages and coroutines, which Unity logs and goes on.</summary>
         public static readonly List<Exception> Errors = new List<Exception>();
-        public static event Action FrameStarted;
 
         public static void Step(int frames = 1)
         {
@@ -311,16 +296,11 @@ namespace UnityEngine
             Time.realtimeSinceStartup += FrameSeconds;
             Time.time += Time.deltaTime;
             Input.BeginFrame();
-            FrameStarted?.Invoke();
             foreach (var b in Behaviours())
                 if (!b.started && b.isActiveAndEnabled) { b.started = true; Send(b, "Start"); }
             foreach (var b in Behaviours()) if (b.isActiveAndEnabled) Send(b, "Update");
-            foreach (var (at, mb, method) in _invokes.ToList())
-                if (Time.time >= at) { _invokes.Remove((at, mb, method)); if (mb) Send(mb, method); }
             foreach (var co in _coroutines.ToList()) Resume(co);
             foreach (var b in Behaviours()) if (b.isActiveAndEnabled) Send(b, "LateUpdate");
-            foreach (var d in _destroyLater.ToList())
-                if (Time.time >= d.at) { _destroyLater.Remove(d); Destroy(d.obj); }
             Photon.Pun.PhotonNetwork.Tick();
             Input.EndFrame();
         }
@@ -432,7 +412,6 @@ namespace UnityEngine
             c.destroyed = true;
         }
 
-        internal static void DestroyLater(Object obj, float t) => _destroyLater.Add((Time.time + t, obj));
 
         internal static GameObject Clone(GameObject original, Vector3 position, Quaternion rotation)
         {
@@ -449,7 +428,6 @@ namespace UnityEngine
         {
             foreach (var go in objects.ToList())
                 if (!go.destroyed && go.transform.parent == null && !go.persistent) Destroy(go);
-            _destroyLater.Clear();
             Time.timeScale = 1f;
         }
 
@@ -532,7 +510,5 @@ namespace UnityEngine
             }
         }
 
-        internal static void InvokeLater(MonoBehaviour mb, string method, float t) => _invokes.Add((Time.time + t, mb, method));
-        internal static void CancelInvokes(MonoBehaviour mb) => _invokes.RemoveAll(i => ReferenceEquals(i.mb, mb));
     }
 }

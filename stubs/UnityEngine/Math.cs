@@ -33,7 +33,6 @@ namespace UnityEngine
         public static Vector3 Cross(Vector3 a, Vector3 b) => new Vector3(a.y * b.z - a.z * b.y, a.z * b.x - a.x * b.z, a.x * b.y - a.y * b.x);
         public static Vector3 Scale(Vector3 a, Vector3 b) => new Vector3(a.x * b.x, a.y * b.y, a.z * b.z);
         public static Vector3 Lerp(Vector3 a, Vector3 b, float t) => a + (b - a) * Mathf.Clamp01(t);
-        public static Vector3 ProjectOnPlane(Vector3 v, Vector3 n) => v - n * (Dot(v, n) / Math.Max(1e-6f, n.sqrMagnitude));
         public static Vector3 operator +(Vector3 a, Vector3 b) => new Vector3(a.x + b.x, a.y + b.y, a.z + b.z);
         public static Vector3 operator -(Vector3 a, Vector3 b) => new Vector3(a.x - b.x, a.y - b.y, a.z - b.z);
         public static Vector3 operator -(Vector3 a) => new Vector3(-a.x, -a.y, -a.z);
@@ -117,7 +116,6 @@ namespace UnityEngine
         public Color(float r, float g, float b, float a = 1f) { this.r = r; this.g = g; this.b = b; this.a = a; }
         public static Color white => new Color(1, 1, 1);
         public static Color yellow => new Color(1, 0.92f, 0.016f);
-        public static Color red => new Color(1, 0, 0);
     }
 
     public static class Mathf
@@ -133,7 +131,6 @@ namespace UnityEngine
         public static float Clamp01(float v) => Clamp(v, 0f, 1f);
         public static int RoundToInt(float f) => (int)Math.Round(f, MidpointRounding.ToEven);
         public static int FloorToInt(float f) => (int)Math.Floor(f);
-        public static int CeilToInt(float f) => (int)Math.Ceiling(f);
         public static float Sqrt(float f) => (float)Math.Sqrt(f);
     }
 
@@ -170,11 +167,6 @@ namespace UnityEngine
             set { var d = value - _position; _position = value; foreach (var c in children) c.position += d; }
         }
         public Quaternion rotation { get => _rotation; set => _rotation = value; }
-        public Vector3 localPosition
-        {
-            get => _parent == null ? _position : _position - _parent.position;
-            set => position = _parent == null ? value : _parent.position + value;
-        }
         public Vector3 localScale { get; set; } = Vector3.one;
         public Vector3 lossyScale => localScale;
         public Vector3 eulerAngles { get => _rotation.eulerAngles; set => _rotation = Quaternion.Euler(value); }
@@ -183,8 +175,6 @@ namespace UnityEngine
         public Vector3 up => _rotation * Vector3.up;
         public Transform parent { get => _parent; set => SetParent(value); }
         public Transform root { get { var t = this; while (t._parent != null) t = t._parent; return t; } }
-        public int childCount => children.Count;
-        public Transform GetChild(int index) => children[index];
 
         public void SetParent(Transform p) => SetParent(p, true);
         public void SetParent(Transform p, bool worldPositionStays)
@@ -204,13 +194,6 @@ namespace UnityEngine
         }
 
         public Vector3 TransformPoint(Vector3 local) => _position + _rotation * Vector3.Scale(local, localScale);
-        public Vector3 InverseTransformPoint(Vector3 world)
-        {
-            var inv = new Quaternion(-_rotation.x, -_rotation.y, -_rotation.z, _rotation.w);
-            var v = inv * (world - _position);
-            return new Vector3(v.x / localScale.x, v.y / localScale.y, v.z / localScale.z);
-        }
-        public Vector3 TransformDirection(Vector3 d) => _rotation * d;
 
         public Transform Find(string n)
         {

@@ -55,7 +55,6 @@ namespace UnityEngine
         public static implicit operator int(LayerMask m) => m.value;
         public static implicit operator LayerMask(int v) => new LayerMask { value = v };
         public static int NameToLayer(string name) => Names.IndexOf(name);
-        public static string LayerToName(int layer) => layer >= 0 && layer < Names.Count ? Names[layer] : "";
         public static int GetMask(params string[] names)
         {
             int mask = 0;
@@ -160,8 +159,6 @@ namespace UnityEngine
 
     public class Rigidbody : Component
     {
-        public Vector3 velocity { get; set; }
-        public Vector3 angularVelocity { get; set; }
         public bool isKinematic { get; set; }
         public Vector3 position { get => transform.position; set => transform.position = value; }
         public Quaternion rotation { get => transform.rotation; set => transform.rotation = value; }
@@ -272,21 +269,20 @@ namespace UnityEngine.SceneManagement
     public struct Scene
     {
         public string name { get; internal set; }
-        public int buildIndex { get; internal set; }
         public bool IsValid() => name != null;
     }
 
     /// <summary>Stand-in API: LoadScene unloads what is not DontDestroyOnLoad and switches the active scene.</summary>
     public static class SceneManager
     {
-        static Scene _active = new Scene { name = "Main", buildIndex = 0 };
+        static Scene _active = new Scene { name = "Main" };
         public static event Action<Scene, Scene> activeSceneChanged;
         public static Scene GetActiveScene() => _active;
         public static void LoadScene(string name)
         {
             var old = _active;
             Engine.Reset();
-            _active = new Scene { name = name, buildIndex = old.buildIndex + 1 };
+            _active = new Scene { name = name };
             activeSceneChanged?.Invoke(old, _active);
         }
     }
@@ -300,10 +296,7 @@ namespace UnityEngine.Events
     {
         readonly List<(Action call, UnityEventCallState state)> _persistent = new List<(Action, UnityEventCallState)>();
         readonly List<Action> _listeners = new List<Action>();
-        public void AddListener(Action call) => _listeners.Add(call);
-        public void RemoveListener(Action call) => _listeners.Remove(call);
         /// <summary>Stand-in API: a listener set up in the editor, with its call state.</summary>
-        public void AddPersistentListener(Action call, UnityEventCallState state = UnityEventCallState.RuntimeOnly) => _persistent.Add((call, state));
         public int GetPersistentEventCount() => _persistent.Count;
         public UnityEventCallState GetPersistentListenerState(int index) => _persistent[index].state;
         public Object GetPersistentTarget(int index) => _persistent[index].call.Target as Object;
