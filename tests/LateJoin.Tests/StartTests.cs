@@ -13,9 +13,11 @@ public class StartTests : GameTest
     public void Load_applies_every_patch_class_and_the_late_pass_once()
     {
         var all = Boot.Log.ToArray();
+        int Count(string line) => int.Parse(System.Text.RegularExpressions.Regex.Match(all.Single(l => l.StartsWith(line)), @"(\d+) patch classes").Groups[1].Value);
         Assert.Contains(all, l => l.StartsWith("JustLateJoin 1.2.1 loaded (") && l.Contains("compat: Fixes+, SharePermissions, SharedUpgradesPlus, RepoAdminMenu"));
         Assert.DoesNotContain(all, l => l.Contains("failed, that fix is off"));
-        Assert.Single(all, l => l.StartsWith("late patch pass: "));
+        var classes = typeof(Plugin).Assembly.GetTypes().Count(t => t.IsDefined(typeof(HarmonyLib.HarmonyPatch), false));
+        Assert.Equal(classes, Count("JustLateJoin 1.2.1 loaded (") + Count("late patch pass: "));
         Assert.True(File.Exists(Path.Combine(BepInEx.Paths.ConfigPath, "veltafen.justlatejoin.cfg")));
 
         Boot.ConnectScreen();
