@@ -22,7 +22,6 @@ public class StatsManager : MonoBehaviour
     public Dictionary<string, int> playerUpgradeStamina = new Dictionary<string, int>();
     public Dictionary<string, int> playerUpgradeSpeed = new Dictionary<string, int>();
     public Dictionary<string, int> playerUpgradeExtraJump = new Dictionary<string, int>();
-    public Dictionary<string, string> playerNames = new Dictionary<string, string>();
 
     void Awake()
     {
@@ -41,7 +40,6 @@ public class StatsManager : MonoBehaviour
 
     public void PlayerAdd(string _steamID, string _playerName)
     {
-        playerNames[_steamID] = _playerName;
         foreach (var d in dictionaryOfDictionaries)
             if (d.Key.StartsWith("player") && !d.Value.ContainsKey(_steamID)) d.Value[_steamID] = d.Key == "playerHealth" ? 100 : 0;
     }
