@@ -244,7 +244,7 @@ public sealed class Game
         Engine.Run(secondsBetween);
         ModulesReady(p);
         Engine.Run(secondsBetween);
-        Rpc(p, a, nameof(PlayerAvatar.SpawnRPC), Level.transform.position, Quaternion.identity);
+        Rpc(p, a, nameof(PlayerAvatar.SpawnRPC), Level.transform.position, Quaternion.identity, false);
         AvatarSpawned(p);
         Engine.Run(secondsBetween);
         LoadingDone(p);

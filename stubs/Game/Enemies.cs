@@ -32,7 +32,7 @@ public class EnemyOnScreen : MonoBehaviour { [MethodImpl(MethodImplOptions.NoInl
 
 public class EnemyBang : MonoBehaviourPun
 {
-    [PunRPC] [MethodImpl(MethodImplOptions.NoInlining)] public void SetHeadRPC() { }
+    [PunRPC] [MethodImpl(MethodImplOptions.NoInlining)] public void SetHeadRPC(int _index) { }
 
     public GameObject[] headObjects = new GameObject[0];
 
@@ -60,7 +60,7 @@ public class EnemyElsa : MonoBehaviourPun
 
 public class EnemyBirthdayBoy : MonoBehaviourPun
 {
-    [PunRPC] [MethodImpl(MethodImplOptions.NoInlining)] public void SpawnBalloonRPC(Vector3 _keyPos) { }
+    [PunRPC] [MethodImpl(MethodImplOptions.NoInlining)] public void SpawnBalloonRPC(Vector3 _keyPos, Vector3 _position, Vector3 _scale, float _speed) { }
 
     public EnemyBirthdayBoyAnim anim;
 

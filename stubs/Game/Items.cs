@@ -80,7 +80,7 @@ public class PhysGrabObjectImpactDetector : MonoBehaviourPun
 
     [PunRPC]
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void BreakRPC(float valueLost, int breakLevel, bool _loseValue, PhotonMessageInfo _info) { breaks++; }
+    public void BreakRPC(float valueLost, Vector3 _contactPoint, int breakLevel, bool _loseValue, PhotonMessageInfo _info) { breaks++; }
 
     /// <summary>Stand-in: how often the object broke.</summary>
     public int breaks;
@@ -273,7 +273,7 @@ public class ItemValuableBox : MonoBehaviourPun
 
     [PunRPC]
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void ScreenMessageRPC(int message) { }
+    public void ScreenMessageRPC(int message, int _value) { }
 
     public float CurrentValue;
 

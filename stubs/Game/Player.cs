@@ -57,10 +57,10 @@ public class PlayerAvatar : MonoBehaviour, IPunObservable
         transform.position = position;
         transform.rotation = rotation;
         spawned = true;
-        if (SemiFunc.IsMultiplayer()) photonView.RPC(nameof(SpawnRPC), RpcTarget.All, position, rotation);
+        if (SemiFunc.IsMultiplayer()) photonView.RPC(nameof(SpawnRPC), RpcTarget.All, position, rotation, _debug);
     }
 
-    [PunRPC] public void SpawnRPC(Vector3 position, Quaternion rotation, PhotonMessageInfo _info)
+    [PunRPC] public void SpawnRPC(Vector3 position, Quaternion rotation, bool _debug, PhotonMessageInfo _info)
     {
         transform.position = position;
         transform.rotation = rotation;

@@ -107,7 +107,7 @@ public class RunManagerPUN : MonoBehaviourPun
         run.levelsCompleted = _levelsCompleted;
         run.gameOver = _gameOver;
     }
-    [PunRPC] public void JoinSteamLobbyRPC(ulong _lobbyID) { }
+    [PunRPC] public void JoinSteamLobbyRPC(string _lobbyID) { }
 
     /// <summary>Invites every other player to this machine's Steam lobby.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -115,7 +115,7 @@ public class RunManagerPUN : MonoBehaviourPun
     {
         var slm = SteamLobbyManager.instance;
         if (slm == null || !slm.currentLobby.Id.IsValid) return;
-        photonView.RPC(nameof(JoinSteamLobbyRPC), RpcTarget.Others, (ulong)slm.currentLobby.Id);
+        photonView.RPC(nameof(JoinSteamLobbyRPC), RpcTarget.Others, slm.currentLobby.Id.ToString());
     }
 }
 

@@ -146,11 +146,11 @@ public class ValuableDesertZeroGravCrystal : MonoBehaviourPun
 {
     [PunRPC]
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void CrystalZeroGravityAffectRPC() { }
+    public void CrystalZeroGravityAffectRPC(float _time) { }
 
     [PunRPC]
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void PlayerZeroGravityAffectRPC(int _playerViewID) { }
+    public void PlayerZeroGravityAffectRPC(int _playerViewID, float _time) { }
 
     public float lingerTime = 10f;
 

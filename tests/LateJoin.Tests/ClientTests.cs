@@ -177,7 +177,7 @@ public class ClientTests : GameTest
         Assert.Equal((false, true), (broom.box.activeSelf, broom.broom.activeSelf));
 
         // The host replays the break that took the broom out: dropped once, later breaks run.
-        for (int i = 0; i < 2; i++) g.Rpc(Master, impact, nameof(PhysGrabObjectImpactDetector.BreakRPC), 0f, impact.breakLevelHeavy, true);
+        for (int i = 0; i < 2; i++) g.Rpc(Master, impact, nameof(PhysGrabObjectImpactDetector.BreakRPC), 0f, Vector3.zero, impact.breakLevelHeavy, true);
         Assert.Equal(1, impact.breaks);
     }
 

@@ -37,7 +37,7 @@ public class HeldCatchUpTests : GameTest
         G.ModulesReady(p);
         loading?.Invoke(p);
         Engine.Run(0.5f);
-        G.Rpc(p, a, nameof(PlayerAvatar.SpawnRPC), Vector3.zero, Quaternion.identity);
+        G.Rpc(p, a, nameof(PlayerAvatar.SpawnRPC), Vector3.zero, Quaternion.identity, false);
         G.AvatarSpawned(p);
         Engine.Run(0.5f);
         G.LoadingDone(p);

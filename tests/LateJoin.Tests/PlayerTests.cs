@@ -300,7 +300,7 @@ public class PlayerTests : GameTest
         var a = g.Avatar(p, steamId.ToString());
         g.ModulesReady(p);
         Engine.Run(0.5f);
-        g.Rpc(p, a, nameof(PlayerAvatar.SpawnRPC), Vector3.zero, Quaternion.identity);
+        g.Rpc(p, a, nameof(PlayerAvatar.SpawnRPC), Vector3.zero, Quaternion.identity, false);
         g.AvatarSpawned(p);
         Engine.Run(0.5f);
         g.LoadingDone(p);

@@ -41,7 +41,7 @@ public class WorldTests : GameTest
         Engine.Run(0.5f);
         g.ModulesReady(p);
         Engine.Run(0.5f);
-        g.Rpc(p, a, nameof(PlayerAvatar.SpawnRPC), g.Level.transform.position, Quaternion.identity);
+        g.Rpc(p, a, nameof(PlayerAvatar.SpawnRPC), g.Level.transform.position, Quaternion.identity, false);
         g.AvatarSpawned(p);
         Engine.Run(0.5f);
         g.LoadingDone(p);
