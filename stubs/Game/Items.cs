@@ -99,7 +99,7 @@ public class PhysGrabObjectImpactDetector : MonoBehaviourPun
 
 public class ItemEquippable : MonoBehaviourPun
 {
-    public enum ItemState { Idle, Held, Equipping, Equipped, Unequipping }
+    public enum ItemState { Idle, Equipping, Equipped, Unequipping, Held }
     public ItemState currentState;
     public int inventorySpotIndex;
 

@@ -257,7 +257,7 @@ public class PlayerTests : GameTest
 
         var p = g.LateJoiner("Ann", 76561190000000002);
         Engine.Run(3f);
-        At(p, $"Gun({item.photonView.ViewID}).RPC_UpdateItemState(3, 1, {bv})");
+        At(p, $"Gun({item.photonView.ViewID}).RPC_UpdateItemState({(int)ItemEquippable.ItemState.Equipped}, 1, {bv})");
         At(p, $".GrabLinkRPC({bv}, ");
         At(p, $"Box({box.photonView.ViewID}).GrabPlayerAddRPC({bv})");
         At(p, $"({bv}).PhysGrabBeamActivateRPC()");
