@@ -234,15 +234,19 @@ public sealed class Game
     public void LoadingDone(Player p) => Rpc(p, Avatars[p.ActorNumber], nameof(PlayerAvatar.LoadingLevelAnimationCompletedRPC));
     public void FinishedJoining(Player p) => Rpc(p, Avatars[p.ActorNumber], nameof(PlayerAvatar.FinishedJoiningRPC));
 
-    /// <summary>A player joins while the level runs and goes all the way in.</summary>
-    public Player LateJoiner(string nickName, ulong steamId, float secondsBetween = 0.5f)
+    /// <summary>A player joins while the level runs and goes all the way in; entered runs right
+    /// after they enter, modulesReady once they reported their modules.</summary>
+    public Player LateJoiner(string nickName, ulong steamId, float secondsBetween = 0.5f,
+        Action<Player> entered = null, Action<Player> modulesReady = null)
     {
         var p = Enter(nickName);
+        entered?.Invoke(p);
         Engine.Run(secondsBetween);
         SceneSpawned(p);
         var a = Avatar(p, steamId.ToString());
         Engine.Run(secondsBetween);
         ModulesReady(p);
+        modulesReady?.Invoke(p);
         Engine.Run(secondsBetween);
         Rpc(p, a, nameof(PlayerAvatar.SpawnRPC), Level.transform.position, Quaternion.identity, false);
         AvatarSpawned(p);

@@ -11,14 +11,6 @@ namespace LateJoin.Tests;
 // J45-J52: room cache and cleanup on the host.
 public class CacheTests : GameTest
 {
-    static Game HostOnLevel()
-    {
-        var g = Game.Hosting();
-        g.StartLevel();
-        Engine.Run(1f);
-        return g;
-    }
-
     static Player Joined(Game g, string name, ulong steamId)
     {
         var p = g.LateJoiner(name, steamId);

@@ -17,14 +17,6 @@ namespace LateJoin.Tests;
 // J64 join diagnostics, J65 drop streak, J66 load tracker, J67 speech synth guard, J68 other plug-ins.
 public class DiagnosticsTests : GameTest
 {
-    static Game HostOnLevel()
-    {
-        var g = Game.Hosting();
-        g.StartLevel();
-        Engine.Run(1f);
-        return g;
-    }
-
     static GameObject Box(bool persistent)
     {
         var go = new GameObject("Box");

@@ -29,19 +29,8 @@ public class HeldCatchUpTests : GameTest
     Player Join(string name, Action<Player> loading = null, float after = 12f)
     {
         Engine.Step();
-        var p = G.Enter(name);
-        Engine.Run(0.5f);
-        G.SceneSpawned(p);
-        var a = G.Avatar(p, "7656119000000010" + p.ActorNumber);
-        Engine.Run(0.5f);
-        G.ModulesReady(p);
-        loading?.Invoke(p);
-        Engine.Run(0.5f);
-        G.Rpc(p, a, nameof(PlayerAvatar.SpawnRPC), Vector3.zero, Quaternion.identity, false);
-        G.AvatarSpawned(p);
-        Engine.Run(0.5f);
-        G.LoadingDone(p);
-        Engine.Run(after);
+        var p = G.LateJoiner(name, 76561190000000100 + (ulong)PhotonNetwork.CurrentRoom.PlayerCount + 1, modulesReady: loading);
+        Engine.Run(after - 0.5f);
         return p;
     }
 
@@ -197,7 +186,7 @@ public class HeldCatchUpTests : GameTest
     public void Fog_tour_shows_nothing_to_a_modded_joiner_or_when_off()
     {
         TourWorld();
-        var ann = Join("Ann", p => PhotonNetwork.ReceiveEvent(197, new object[] { "JLJ1", (byte)64, null }, p));
+        var ann = Join("Ann", Announce);
         Boot.Set("Vanilla", "FogTour", false);
         var cal = Join("Cal");
         Assert.DoesNotContain(Wire.Rpcs("SpawnRPC"), r => r.To == ann || r.To == cal);

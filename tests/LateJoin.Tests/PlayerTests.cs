@@ -12,14 +12,6 @@ namespace LateJoin.Tests;
 // J25-J29 catch-up of the players, J41 voice repair, J42 rejoin death, J43 spawn, J44 hotbar guard.
 public class PlayerTests : GameTest
 {
-    static Game HostOnLevel()
-    {
-        var g = Game.Hosting();
-        g.StartLevel();
-        Engine.Run(1f);
-        return g;
-    }
-
     /// <summary>The host on a level with players who were in it from the start (none of them joining).</summary>
     static (Game, PlayerAvatar[]) HostWith(params string[] names)
     {
@@ -294,17 +286,8 @@ public class PlayerTests : GameTest
     /// <summary>A late joiner's game, step by step, announcing the plug-in first when modded.</summary>
     static Player Join(Game g, string name, ulong steamId, bool modded)
     {
-        var p = g.Enter(name);
-        if (modded) PhotonNetwork.ReceiveEvent(197, new object[] { "JLJ1", (byte)64, null }, p);
-        g.SceneSpawned(p);
-        var a = g.Avatar(p, steamId.ToString());
-        g.ModulesReady(p);
-        Engine.Run(0.5f);
-        g.Rpc(p, a, nameof(PlayerAvatar.SpawnRPC), Vector3.zero, Quaternion.identity, false);
-        g.AvatarSpawned(p);
-        Engine.Run(0.5f);
-        g.LoadingDone(p);
-        Engine.Run(3f);
+        var p = g.LateJoiner(name, steamId, entered: modded ? Announce : null);
+        Engine.Run(2.5f);
         return p;
     }
 

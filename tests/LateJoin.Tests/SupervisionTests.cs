@@ -10,14 +10,6 @@ namespace LateJoin.Tests;
 // J16-J23: joiner supervision on the host.
 public class SupervisionTests : GameTest
 {
-    static Game HostOnLevel()
-    {
-        var g = Game.Hosting();
-        g.StartLevel();
-        Engine.Run(1f);
-        return g;
-    }
-
     static bool Kicked(Game g, Player p) => g.Network.kicked.Contains(p);
 
     [Fact]

@@ -41,6 +41,18 @@ public abstract class GameTest : IDisposable
         if (BepInEx.Logging.ManualLogSource.Echo) Console.WriteLine("=== " + GetType().Name);
     }
 
+    /// <summary>The host on a generated level, a second in.</summary>
+    protected static Game HostOnLevel()
+    {
+        var g = Game.Hosting();
+        g.StartLevel();
+        Engine.Run(1f);
+        return g;
+    }
+
+    /// <summary>A joiner's game that runs the plug-in announces it.</summary>
+    protected static void Announce(Photon.Realtime.Player p) => Photon.Pun.PhotonNetwork.ReceiveEvent(197, new object[] { "JLJ1", (byte)64, null }, p);
+
     /// <summary>What the plug-in logged during this test.</summary>
     protected static string[] Logged(int since) => Boot.LogSince(since).ToArray();
     protected string[] Logged() => Logged(LogStart);

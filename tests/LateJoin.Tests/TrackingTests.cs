@@ -11,14 +11,6 @@ namespace LateJoin.Tests;
 // J03 tracking, J04 catch-up runner, J05 mod channel.
 public class TrackingTests : GameTest
 {
-    static Game HostOnLevel()
-    {
-        var g = Game.Hosting();
-        g.StartLevel();
-        Engine.Run(1f);
-        return g;
-    }
-
     [Fact]
     public void Joiner_goes_through_every_phase_and_its_entry_is_removed()
     {
@@ -103,7 +95,7 @@ public class TrackingTests : GameTest
     {
         var g = HostOnLevel();
         var p = g.Enter("Eve");
-        PhotonNetwork.ReceiveEvent(197, new object[] { "JLJ1", (byte)64, null }, p);
+        Announce(p);
         Assert.Contains(Logged(), l => l == "Eve runs JustLateJoin (client fixes on their side)");
         // A wrong magic is not an announcement.
         var q = g.Enter("Fay");

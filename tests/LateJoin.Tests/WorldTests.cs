@@ -32,20 +32,8 @@ public class WorldTests : GameTest
     // then goes through every stage as a joining game does.
     Player Join(string name, bool modded = false, Action entered = null)
     {
-        var p = g.Enter(name);
-        if (modded) PhotonNetwork.ReceiveEvent(197, new object[] { "JLJ1", (byte)64, null }, p);
-        entered?.Invoke();
-        Engine.Run(0.5f);
-        g.SceneSpawned(p);
-        var a = g.Avatar(p, "7656119000000000" + p.ActorNumber);
-        Engine.Run(0.5f);
-        g.ModulesReady(p);
-        Engine.Run(0.5f);
-        g.Rpc(p, a, nameof(PlayerAvatar.SpawnRPC), g.Level.transform.position, Quaternion.identity, false);
-        g.AvatarSpawned(p);
-        Engine.Run(0.5f);
-        g.LoadingDone(p);
-        Engine.Run(3f);
+        var p = g.LateJoiner(name, 76561190000000000 + (ulong)g.Room.PlayerCount + 1, entered: q => { if (modded) Announce(q); entered?.Invoke(); });
+        Engine.Run(2.5f);
         return p;
     }
 
