@@ -495,9 +495,9 @@ namespace LateJoin.Core {
             // Every other player missing from the ready list must be a pending joiner that
             // has reported in; otherwise someone else holds the setup too.
             foreach (Player p in room.Players.Values) {
-                if (p == null || ready.Contains(p)) continue;
+                if (p == null || p == e.Player || ready.Contains(p)) continue;
                 JoinEntry o = Get(p);
-                if (o == null || o.ModulesReadyLevel == LevelSerial) return false;
+                if (o == null || o.ModulesReadyLevel != LevelSerial) return false;
             }
             return true;
         }

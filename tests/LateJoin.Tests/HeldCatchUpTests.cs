@@ -92,10 +92,18 @@ public class HeldCatchUpTests : GameTest
     {
         Host();
         var f = G.Scene<BreakableFloor>("Floor");
-        var ann = Join("Ann", _ => f.StateSet(BreakableFloor.State.Break));
+        var attic = G.Scene<BreakableFloor>("Attic Boards");
+        var ann = Join("Ann", _ =>
+        {
+            f.StateSet(BreakableFloor.State.Break);
+            attic.StateSet(BreakableFloor.State.Break);
+            attic.StateSet(BreakableFloor.State.Fell);
+        });
         Assert.Equal(BreakableFloor.State.Break, f.stateCurrent);
-        Assert.Single(Wire.Rpcs("StateSetRPC"), r => r.To == Bob);
-        Assert.Equal(new[] { "Floor.StateSetRPC(Break)", "Floor.StateSetRPC(BreakPhysical)" }, To(ann, "StateSetRPC"));
+        Assert.Equal(3, Wire.Rpcs("StateSetRPC").Count(r => r.To == Bob));
+        // The floor that fell meanwhile goes as the timeout flush sends it.
+        Assert.Equal(new[] { "Floor.StateSetRPC(Break)", "Floor.StateSetRPC(BreakPhysical)", "Attic Boards.StateSetRPC(Break)", "Attic Boards.StateSetRPC(Fell)" },
+            To(ann, "StateSetRPC"));
     }
 
     [Fact]

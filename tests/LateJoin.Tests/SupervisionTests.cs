@@ -59,9 +59,10 @@ public class SupervisionTests : GameTest
     }
 
     [Theory]
-    [InlineData(true)]
-    [InlineData(false)]
-    public void Joiner_who_alone_holds_the_level_setup_is_kicked_after_the_clamped_grace(bool kick)
+    [InlineData(true, true)]
+    [InlineData(false, true)]
+    [InlineData(true, false)]
+    public void Joiner_who_alone_holds_the_level_setup_is_kicked_after_the_clamped_grace(bool kick, bool alone)
     {
         Boot.Set("Join", "KickBlockingJoiner", kick);
         Boot.Set("Join", "BlockingGraceSeconds", 100f);
@@ -70,6 +71,8 @@ public class SupervisionTests : GameTest
         Engine.Step();
         g.StartLevel(generate: false);
         var ann = g.Enter("Ann");
+        // Unless Ann is alone, Cal, as slow as she is, holds the setup too: neither is kicked.
+        var cal = alone ? null : g.Enter("Cal");
         g.Generate();
         Engine.Run(30f);
         // The host and Bob report their modules 30 s into the level and wait for Ann from then on.
@@ -78,8 +81,9 @@ public class SupervisionTests : GameTest
         Engine.Run(11.5f);
         Assert.False(Kicked(g, ann));
         Engine.Run(1f);
-        Assert.Equal(kick, Kicked(g, ann));
-        Assert.Equal(kick, LoggedLine("held 1 other player(s)' level setup for 12s"));
+        Assert.Equal(kick && alone, Kicked(g, ann));
+        Assert.Equal(kick && alone, LoggedLine("held 1 other player(s)' level setup for 12s"));
+        Assert.False(cal != null && Kicked(g, cal));
     }
 
     [Fact]

@@ -137,6 +137,26 @@ public class WorldTests : GameTest
     }
 
     [Fact]
+    public void J30_a_floor_break_seen_live_after_the_joiners_generation_is_not_replayed()
+    {
+        HostLevel();
+        var early = Obj<BreakableFloor>("Early Floor", x => x.StateSet(BreakableFloor.State.Break));
+        var late = Obj<BreakableFloor>("Late Floor");
+        Engine.Step();
+        var lu = g.Enter("Lu");
+        g.SceneSpawned(lu);
+        g.Avatar(lu, "76561190000000009");
+        g.ModulesReady(lu);
+        g.AvatarSpawned(lu);
+        // Lu's level is built: the late floor breaks in front of him before his catch-up reaches the floors.
+        Engine.Step();
+        late.StateSet(BreakableFloor.State.Break);
+        Engine.Run(5f);
+        Assert.Equal(new[] { "Early Floor.StateSetRPC(Break) #2", "Early Floor.StateSetRPC(BreakPhysical) #2" },
+            Sent(early, late).Where(s => s.EndsWith(" #2")));
+    }
+
+    [Fact]
     public void J31_enemy_states_reach_the_joiner_and_the_spawn_target_is_cached_once_per_level()
     {
         g.StartLevel(generate: false);

@@ -72,22 +72,25 @@ internal sealed class WorldGimmickStep : ICatchUpStep
         // A broken floor is replayed as Break then BreakPhysical. Before the host's
         // generation for this join has ended, only a break the joiner could not have
         // seen live is replayed; after it, only a break from before that moment. A
-        // floor withheld from this joiner is always replayed and then released.
+        // floor withheld from this joiner is always replayed and then released; one that
+        // fell meanwhile as Break then Fell, the order of the timeout flush.
         float generatedAt = JoinGeneratedClock.At(e);
         var broken = WorldSync.All<BreakableFloor>();
         foreach (var f in broken)
         {
-            if (f == null || (f.stateCurrent != BreakableFloor.State.Break && f.stateCurrent != BreakableFloor.State.BreakPhysical)) continue;
+            if (f == null) continue;
             // A floor without a view has id 0 and is never treated as withheld.
             int fview; bool held;
             { var pv0 = f.GetComponent<PhotonView>(); fview = pv0 != null ? pv0.ViewID : 0; held = fview != 0 && FloorWithhold.Contains(e, fview); }
+            var last = held && f.stateCurrent == BreakableFloor.State.Fell ? BreakableFloor.State.Fell : BreakableFloor.State.BreakPhysical;
+            if (last != BreakableFloor.State.Fell && f.stateCurrent != BreakableFloor.State.Break && f.stateCurrent != BreakableFloor.State.BreakPhysical) continue;
             float broke = WorldClock.At(f, "break");
             // With generation ended at 40.0, a break at 38.5 is replayed and one at 41.0 is
             // skipped, unless the floor is withheld.
             if (!held && (generatedAt < 0 ? WorldSync.SeenLive(e, broke) : broke >= generatedAt)) continue;
             var fl = f;
-            // Break goes before BreakPhysical, and the floor is released only after both are sent.
-            yield return () => { Net.Rpc(fl, "StateSetRPC", e.Player, BreakableFloor.State.Break); Net.Rpc(fl, "StateSetRPC", e.Player, BreakableFloor.State.BreakPhysical); if (held) FloorWithhold.Replayed(e, fview); };
+            // Break goes before BreakPhysical (or Fell), and the floor is released only after both are sent.
+            yield return () => { Net.Rpc(fl, "StateSetRPC", e.Player, BreakableFloor.State.Break); Net.Rpc(fl, "StateSetRPC", e.Player, last); if (held) FloorWithhold.Replayed(e, fview); };
         }
 
         foreach (var mc in WorldSync.All<MineCart>())

@@ -115,8 +115,8 @@ namespace LateJoin.Host.Steps
         [HarmonyLib.HarmonyWrapSafe]
         private static void Postfix(BreakableFloor __instance, BreakableFloor.State _state)
         {
-            // Only the Broken state counts; other floor states leave the clock untouched.
-            if (_state == BreakableFloor.State.Broken) WorldClock.Mark(__instance, "break");
+            // Only the Break state counts; other floor states leave the clock untouched.
+            if (_state == BreakableFloor.State.Break) WorldClock.Mark(__instance, "break");
         }
     }
 
