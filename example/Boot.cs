@@ -71,6 +71,7 @@ public static class Boot
     public static void Reset()
     {
         PhotonNetwork.Reset();
+        Game.End();
         Engine.Reset();
         UnityEngine.AI.NavMesh.Clear();
         Steamworks.SteamClient.Shutdown();
@@ -93,8 +94,15 @@ public sealed class Game
     public EnemyDirector Enemies;
     public LoadingUI Loading;
     public PlayerAvatar Me;
+    public ulong SteamId;
     public readonly Dictionary<int, PlayerAvatar> Avatars = new Dictionary<int, PlayerAvatar>();
     static int _sceneView = 1;
+    /// <summary>The game running now: it builds each scene its run loads.</summary>
+    static Game _current;
+    /// <summary>What the run keeps across scene loads, until the game ends.</summary>
+    static readonly List<GameObject> Kept = new List<GameObject>();
+
+    static Game() => UnityEngine.SceneManagement.SceneManager.activeSceneChanged += (_, scene) => _current?.SceneLoaded(scene.name);
 
     public Level Lobby, LobbyMenu, MainMenu, Shop, Arena, Tutorial, Recording, Splash;
     public readonly List<Level> Levels = new List<Level>();
@@ -102,9 +110,12 @@ public sealed class Game
     /// <summary>The run, with this machine hosting a room on the menu.</summary>
     public static Game Hosting(string roomName = null, string nickName = "Host", ulong steamId = 76561190000000001)
     {
-        var g = new Game();
+        var g = new Game { SteamId = steamId };
         g.SetUpRun();
         g.Room = PhotonNetwork.HostRoom(roomName ?? NewRoomName(), nickName);
+        Steamworks.SteamClient.Start(steamId);
+        g.Keep<SteamLobbyManager>("Steam Lobby").currentLobby = Steamworks.Data.Lobby.Create(steamId);
+        g.Keep<DiscordManager>("Discord");
         g.Me = g.Avatar(PhotonNetwork.LocalPlayer, steamId.ToString());
         return g;
     }
@@ -112,10 +123,15 @@ public sealed class Game
     /// <summary>The run, with this machine joining a room someone else hosts.</summary>
     public static Game Joining(string roomName = null, string hostName = "Host", string nickName = "Me", params string[] others)
     {
-        var g = new Game();
+        var g = new Game { SteamId = 76561190000000005 };
         g.SetUpRun();
         new GameObject("NetworkConnect").AddComponent<NetworkConnect>();
         g.Room = PhotonNetwork.JoinRemoteRoom(roomName ?? NewRoomName(), hostName, nickName, others);
+        // This machine is in the host's Steam lobby too.
+        Steamworks.SteamClient.Start(g.SteamId);
+        var lobby = Steamworks.Data.Lobby.Create(76561190000000001);
+        lobby.AddMember(g.SteamId);
+        g.Keep<SteamLobbyManager>("Steam Lobby").currentLobby = lobby;
         return g;
     }
 
@@ -125,13 +141,15 @@ public sealed class Game
 
     void SetUpRun()
     {
-        new GameObject("GameManager").AddComponent<GameManager>().gameMode = 1;
+        End();
+        _current = this;
+        Keep<GameManager>("GameManager").gameMode = 1;
         MainMenu = new Level("Level - Main Menu"); LobbyMenu = new Level("Level - Lobby Menu"); Lobby = new Level("Level - Lobby");
         Shop = new Level("Level - Shop"); Arena = new Level("Level - Arena"); Tutorial = new Level("Level - Tutorial");
         Recording = new Level("Level - Recording"); Splash = new Level("Level - Splash Screen");
         Levels.Add(new Level("Level - Wizard"));
         Levels.Add(new Level("Level - Manor"));
-        var runObject = Scene<RunManagerPUN>("Run Manager");
+        var runObject = Keep(Scene<RunManagerPUN>("Run Manager"));
         Run = runObject.gameObject.AddComponent<RunManager>();
         Run.runManagerPUN = runObject;
         Run.levelMainMenu = MainMenu; Run.levelLobbyMenu = LobbyMenu; Run.levelLobby = Lobby; Run.levelShop = Shop;
@@ -140,10 +158,44 @@ public sealed class Game
         Run.levelCurrent = LobbyMenu;
         Director = new GameObject("Game Director").AddComponent<GameDirector>();
         Director.currentState = GameDirector.gameState.Start;
-        Stats = new GameObject("Stats Manager").AddComponent<StatsManager>();
-        Pun = Scene<PunManager>("Pun Manager");
-        Network = Scene<NetworkManager>("Network Manager");
-        Loading = new GameObject("Loading UI").AddComponent<LoadingUI>();
+        Stats = Keep<StatsManager>("Stats Manager");
+        Pun = Keep(Scene<PunManager>("Pun Manager"));
+        Network = Keep(Scene<NetworkManager>("Network Manager"));
+        Loading = Keep<LoadingUI>("Loading UI");
+        Keep<AssetManager>("Asset Manager");
+        Keep<MetaManager>("Meta Manager").colors.AddRange(new[] { Color.white, Color.yellow, new Color(1, 0, 0), new Color(0, 0, 1) });
+    }
+
+    /// <summary>An object the run keeps across scene loads (DontDestroyOnLoad).</summary>
+    T Keep<T>(T c) where T : Component
+    {
+        UnityEngine.Object.DontDestroyOnLoad(c);
+        Kept.Add(c.gameObject);
+        return c;
+    }
+
+    T Keep<T>(string name) where T : Component => Keep(new GameObject(name).AddComponent<T>());
+
+    /// <summary>The game ends: what its run kept goes too.</summary>
+    public static void End()
+    {
+        foreach (var go in Kept) UnityEngine.Object.Destroy(go);
+        Kept.Clear();
+        _current = null;
+    }
+
+    /// <summary>The run loaded a scene: the reload scene, or the next level's, which the host's game
+    /// builds with its own avatar and generates.</summary>
+    void SceneLoaded(string name)
+    {
+        if (name == "Reload")
+        {
+            Scene<ReloadScene>("Reload Scene");
+            return;
+        }
+        Director = new GameObject("Game Director").AddComponent<GameDirector>();
+        Me = Avatar(PhotonNetwork.LocalPlayer, SteamId.ToString());
+        StartLevel(Run.levelCurrent);
     }
 
     /// <summary>A scene object with its own room view.</summary>
@@ -151,6 +203,7 @@ public sealed class Game
     {
         var go = new GameObject(name);
         var pv = go.AddComponent<PhotonView>();
+        while (PhotonView.Find(_sceneView) != null) _sceneView++;
         pv.ViewID = _sceneView++;
         return go.AddComponent<T>();
     }
@@ -172,11 +225,16 @@ public sealed class Game
         a.playerHealth = go.AddComponent<PlayerHealth>();
         a.playerDeathHead = Part<PlayerDeathHead>(go, "Death Head", owner, id + 1);
         a.playerDeathHead.playerAvatar = a;
+        // The head's cosmetics are the host's to keep for everyone.
+        a.playerDeathHead.playerCosmetics = Scene<PlayerCosmetics>("Head Cosmetics");
+        a.playerDeathHead.playerCosmetics.transform.SetParent(a.playerDeathHead.transform);
+        a.playerDeathHead.playerCosmetics.deathHead = a.playerDeathHead;
         a.tumble = Part<PlayerTumble>(go, "Tumble", owner, id + 2);
         a.tumble.playerAvatar = a;
         a.RoomVolumeCheck = go.AddComponent<RoomVolumeCheck>();
         go.SetActive(true);
         Avatars[owner.ActorNumber] = a;
+        if (owner.IsLocal) Me = a;
         return a;
     }
 
@@ -203,14 +261,17 @@ public sealed class Game
         return Level;
     }
 
-    /// <summary>The level is built and the host plays on it.</summary>
+    /// <summary>This machine built the level: it reports its modules, the master spawns the players,
+    /// and its own loading animation ends. A machine that joins a level under way plays at once;
+    /// the host's level starts once every player has loaded.</summary>
     public void Generate()
     {
+        Level.photonView.RPC(nameof(LevelGenerator.ModulesReadyRPC), RpcTarget.MasterClient);
         Level.State = LevelGenerator.States.Generate;
         Level.GenerateDoneApply();
-        Director.currentState = SemiFunc.RunIsShop() ? GameDirector.gameState.Shop : GameDirector.gameState.Main;
-        Loading.levelAnimationCompleted = true;
-        if (Me != null) Me.levelAnimationCompleted = true;
+        Level.PlayerSpawn();
+        if (!PhotonNetwork.IsMasterClient) Director.currentState = SemiFunc.RunIsShop() ? GameDirector.gameState.Shop : GameDirector.gameState.Main;
+        if (Me != null) Me.LoadingLevelAnimationCompleted();
     }
 
     /// <summary>A player enters the room.</summary>
@@ -226,6 +287,9 @@ public sealed class Game
         if (args.Length > 0) data[(byte)4] = args;
         PhotonNetwork.ReceiveEvent(200, data, from);
     }
+
+    /// <summary>A player's game reached the reload scene of a level change.</summary>
+    public void ReloadReady(Player p) => Rpc(p, ReloadScene.instance, nameof(ReloadScene.PlayerReady));
 
     // What a joining game sends, in order.
     public void SceneSpawned(Player p) => Rpc(p, Network, nameof(NetworkManager.PlayerSpawnedRPC));

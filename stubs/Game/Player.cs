@@ -112,7 +112,12 @@ public class PlayerAvatar : MonoBehaviour, IPunObservable
 
     public PlayerVisionTarget PlayerVisionTarget;
 
-    public void LoadingLevelAnimationCompleted() { levelAnimationCompleted = true; }
+    /// <summary>This machine's loading animation ended: it tells the others.</summary>
+    public void LoadingLevelAnimationCompleted()
+    {
+        levelAnimationCompleted = true;
+        if (SemiFunc.IsMultiplayer()) photonView.RPC(nameof(LoadingLevelAnimationCompletedRPC), RpcTarget.Others);
+    }
 
     [PunRPC] public void PlayerExpressionSetRPC(int _index, float _percent) { playerExpressions[_index] = _percent; }
 

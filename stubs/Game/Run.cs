@@ -58,16 +58,24 @@ public class RunManager : MonoBehaviour
         restartingDone = false;
     }
 
-    /// <summary>Reloads the scene for the current level once a restart is under way.</summary>
+    /// <summary>Once a restart is under way, leaves the level for the reload scene; there, loads the
+    /// current level's scene once every player is ready.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void RestartScene()
     {
-        if (!restarting || restartingDone) return;
-        restartingDone = true;
-        UnityEngine.SceneManagement.SceneManager.LoadScene(levelCurrent != null ? levelCurrent.name : "Level");
+        if (!restarting) return;
+        if (!restartingDone)
+        {
+            restartingDone = true;
+            SemiFunc.OnSceneSwitch(gameOver, false);
+            UnityEngine.SceneManagement.SceneManager.LoadScene("Reload");
+            return;
+        }
+        if (ReloadScene.instance == null || !ReloadScene.instance.AllPlayersReady()) return;
         restarting = false;
         restartingDone = false;
         gameOver = false;
+        UnityEngine.SceneManagement.SceneManager.LoadScene(levelCurrent != null ? levelCurrent.name : "Level");
     }
 
     void Update()
@@ -126,6 +134,17 @@ public class GameDirector : MonoBehaviour
     public gameState currentState = gameState.Main;
     public List<PlayerAvatar> PlayerList = new List<PlayerAvatar>();
     void Awake() => instance = this;
+
+    /// <summary>The level starts once it is built and every player has loaded it.</summary>
+    void Update()
+    {
+        var lg = LevelGenerator.Instance;
+        if (currentState == gameState.Start && lg != null && lg.Generated && AllLoaded())
+            currentState = SemiFunc.RunIsShop() ? gameState.Shop : gameState.Main;
+    }
+
+    /// <summary>Whether every avatar's loading animation has ended.</summary>
+    internal bool AllLoaded() => PlayerList.Count > 0 && PlayerList.All(a => a == null || a.levelAnimationCompleted);
 }
 
 public class LevelGenerator : MonoBehaviourPun
@@ -146,6 +165,9 @@ public class LevelGenerator : MonoBehaviourPun
         Instance = this;
         PhotonView = GetComponent<PhotonView>();
         Level = RunManager.instance != null ? RunManager.instance.levelCurrent : null;
+        // The level's loading screen comes up.
+        var ui = LoadingUI.instance;
+        if (ui != null) { ui.levelAnimationStarted = true; ui.levelAnimationCompleted = false; }
     }
 
     [PunRPC] public void ModulesReadyRPC(PhotonMessageInfo _info) { if (!ModulesReadyPlayerList.Contains(_info.Sender)) ModulesReadyPlayerList.Add(_info.Sender); }
@@ -186,7 +208,7 @@ public class LevelGenerator : MonoBehaviourPun
     void Update()
     {
         var gd = GameDirector.instance;
-        if (!AllPlayersReady && Generated && gd != null && gd.PlayerList.Count > 0 && gd.PlayerList.All(a => a == null || a.levelAnimationCompleted))
+        if (!AllPlayersReady && Generated && gd != null && gd.AllLoaded())
             AllPlayersReady = true;
     }
 
@@ -267,6 +289,13 @@ public class NetworkManager : MonoBehaviourPunCallbacks
 
     public bool leavePhotonRoom;
 
+    /// <summary>Counts how long the level's loading screen has been up.</summary>
+    void Update()
+    {
+        var ui = LoadingUI.instance;
+        loadingScreenTimer = ui != null && ui.levelAnimationStarted && !ui.levelAnimationCompleted ? loadingScreenTimer + Time.deltaTime : 0f;
+    }
+
 }
 
 public class NetworkConnect : MonoBehaviourPunCallbacks
@@ -290,6 +319,8 @@ public class ReloadScene : MonoBehaviourPun
     public static ReloadScene instance;
     public List<Player> PlayersReadyList = new List<Player>();
     void Awake() => instance = this;
+    /// <summary>This machine tells the master it reached the reload scene.</summary>
+    void Start() => photonView.RPC(nameof(PlayerReady), RpcTarget.MasterClient);
 
     [PunRPC] public void PlayerReady(PhotonMessageInfo _info) { if (!PlayersReadyList.Contains(_info.Sender)) PlayersReadyList.Add(_info.Sender); }
 
@@ -317,7 +348,14 @@ public class LoadingUI : MonoBehaviour
     void Awake() => instance = this;
 
     public bool levelAnimationStarted;
-    [MethodImpl(MethodImplOptions.NoInlining)] void Update() { }
+
+    /// <summary>The loading screen ends once every player has loaded the level.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    void Update()
+    {
+        var gd = GameDirector.instance;
+        if (levelAnimationStarted && !levelAnimationCompleted && gd != null && gd.AllLoaded()) levelAnimationCompleted = true;
+    }
 
 }
 

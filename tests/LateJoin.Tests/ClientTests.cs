@@ -203,7 +203,6 @@ public class ClientTests : GameTest
     public void Joiner_stops_waiting_for_silent_players_once_generated_and_fetches_its_own_health()
     {
         var g = Game.Joining(null, "Host", "Me", "Ann");
-        new GameObject("Asset Manager").AddComponent<AssetManager>();
         // The scene loads while this machine's run still shows the lobby menu.
         g.StartLevel(g.LobbyMenu, generate: false);
         var me = g.Avatar(PhotonNetwork.LocalPlayer, MyId);
@@ -219,8 +218,10 @@ public class ClientTests : GameTest
         Assert.Equal(1, me.playerHealth.fetched);
     }
 
-    [Fact]
-    public void Stuck_loading_screen_is_released_and_the_result_screen_keeps_the_joiner()
+    [Theory]
+    [InlineData(true, 10f)]
+    [InlineData(false, 23f)]
+    public void Stuck_loading_screen_is_released_and_the_result_screen_keeps_the_joiner(bool ownDone, float after)
     {
         var g = Game.Joining();
         var result = new GameObject("Result Screen").AddComponent<ResultScreenUI>();
@@ -228,14 +229,17 @@ public class ClientTests : GameTest
         UpdateLevel(g, g.Levels[0]);
         Assert.False(result.skip);
 
-        g.StartLevel(g.Levels[0]);
-        g.Avatar(PhotonNetwork.LocalPlayer, MyId).levelAnimationCompleted = true;
-        g.Loading.levelAnimationStarted = true;
-        g.Loading.levelAnimationCompleted = false;
-        Engine.Run(9f);
+        // The host's loading-done never arrives; our own loading animation ends, or never does.
+        g.StartLevel(g.Levels[0], generate: false);
+        g.Avatar(Master, "76561190000000001");
+        var me = ownDone ? g.Avatar(PhotonNetwork.LocalPlayer, MyId) : null;
+        g.Generate();
+        me ??= g.Avatar(PhotonNetwork.LocalPlayer, MyId);
+        Engine.Run(after - 1f);
         Assert.False(g.Loading.levelAnimationCompleted);
         Engine.Run(2f);
         Assert.True(g.Loading.levelAnimationCompleted);
+        Assert.Single(Wire.Rpcs(nameof(PlayerAvatar.LoadingLevelAnimationCompletedRPC)), r => r.ViewID == me.photonView.ViewID);
 
         // The level ends before the cosmetic tokens' cooldown: they are skipped, not processed.
         g.Round.cosmeticWorldObjectsExtracted.Add(SemiFunc.Rarity.Rare);

@@ -110,36 +110,25 @@ public class DiagnosticsTests : GameTest
     {
         var g = Game.Hosting();
         var bob = g.Enter("Bob");
-        // These outlive the level scene, as in the game.
-        var kept = new Component[] { GameManager.instance, g.Run, g.Network };
-        foreach (var c in kept) UnityEngine.Object.DontDestroyOnLoad(c);
-        try
-        {
-            g.Run.ChangeLevel(true, false);
-            Engine.Step();
-            var reload = g.Scene<ReloadScene>("Reload Scene");
-            g.StartLevel(g.Run.levelCurrent);
-            g.Rpc(bob, reload, nameof(ReloadScene.PlayerReady));
-            g.SceneSpawned(bob);
-            g.ModulesReady(bob);
-            g.Avatar(bob, "76561190000000005");
-            g.AvatarSpawned(bob);
-            Engine.Run(31f);
-            string[] Status() => Logged().Where(l => l.StartsWith("load status: Level - Wizard (load #")).ToArray();
-            Assert.Collection(Status(),
-                l => Assert.Contains(" 20s since the level change, host built at 0.1s; 0 playing, 1 not yet: Bob at spawned (since 20s), next playing", l),
-                l => Assert.Contains(" 30s since the level change", l));
+        g.Run.ChangeLevel(true, false);
+        Engine.Step();
+        g.ReloadReady(bob);
+        Engine.Step();
+        g.SceneSpawned(bob);
+        g.ModulesReady(bob);
+        g.Avatar(bob, "76561190000000005");
+        g.AvatarSpawned(bob);
+        Engine.Run(31f);
+        string[] Status() => Logged().Where(l => l.StartsWith("load status: Level - Wizard (load #")).ToArray();
+        Assert.Collection(Status(),
+            l => Assert.Matches(@" 20s since the level change, host built at 0\.[12]s; 0 playing, 1 not yet: Bob at spawned \(since 20s\), next playing", l),
+            l => Assert.Contains(" 30s since the level change", l));
 
-            g.FinishedJoining(bob);
-            Engine.Run(11f);
-            Assert.Single(Logged(), l => Regex.IsMatch(l, @"^load summary: Level - Wizard \(load #\d+, everyone is playing\), host built at [\d.]+s; "
-                + @"Bob 31\.\ds \[reload [\d.]+, scene [\d.]+, modules [\d.]+, spawned [\d.]+, playing 31\.\d\]$"));
-            Assert.Equal(2, Status().Length);
-        }
-        finally
-        {
-            foreach (var c in kept) UnityEngine.Object.Destroy(c.gameObject);
-        }
+        g.FinishedJoining(bob);
+        Engine.Run(11f);
+        Assert.Single(Logged(), l => Regex.IsMatch(l, @"^load summary: Level - Wizard \(load #\d+, everyone is playing\), host built at [\d.]+s; "
+            + @"Bob 31\.\ds \[reload [\d.]+, scene [\d.]+, modules [\d.]+, spawned [\d.]+, playing 31\.\d\]$"));
+        Assert.Equal(2, Status().Length);
     }
 
     [Fact]

@@ -133,9 +133,9 @@ public class GateTests : GameTest
         Assert.Contains("join gate: CLOSED (level change)", Logged());
         Assert.True(RoomShut);
         Engine.Step(); // the restart waits for the server to confirm the close
-        Assert.False(g.Run == null);
-        Engine.Step(2);
-        Assert.True(g.Run == null); // scene reloaded
+        Assert.True(g.Run.restarting && !g.Run.restartingDone);
+        Engine.Step(3);
+        Assert.Equal(g.LobbyMenu.name, UnityEngine.SceneManagement.SceneManager.GetActiveScene().name); // through the reload to the lobby menu
 
         // A game-over restart that starts while the gate is open: the room is closed through
         // SetRoomOpen, Discord withdraws the join secret, and a server that never confirms is
@@ -151,8 +151,7 @@ public class GateTests : GameTest
         float t = Now;
         Expect("the server did not confirm the room close in time; restarting anyway (voice objects will be re-created)");
         Assert.InRange(Now - t, 3f, 3.5f);
-        Engine.Step();
-        Assert.True(g.Run == null);
+        Assert.Equal("Reload", UnityEngine.SceneManagement.SceneManager.GetActiveScene().name);
     }
 
     [Fact]

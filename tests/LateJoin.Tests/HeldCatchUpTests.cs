@@ -22,6 +22,7 @@ public class HeldCatchUpTests : GameTest
         Bob = G.Enter("Bob");
         G.Avatar(Bob, "76561190000000005").voiceChatFetched = true;
         G.StartLevel();
+        G.LoadingDone(Bob);
         Engine.Run(1f);
     }
 

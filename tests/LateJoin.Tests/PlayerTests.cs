@@ -18,6 +18,7 @@ public class PlayerTests : GameTest
         var g = Game.Hosting();
         var avatars = names.Select((n, i) => g.Avatar(g.Enter(n), "7656119000000010" + i)).ToArray();
         g.StartLevel();
+        foreach (var a in avatars) g.LoadingDone(a.photonView.Owner);
         Engine.Run(1f);
         return (g, avatars);
     }
@@ -121,12 +122,12 @@ public class PlayerTests : GameTest
     public void Joiner_is_told_other_players_health_deaths_tumbles_and_wings()
     {
         var g = Game.Hosting();
-        new GameObject("Asset Manager").AddComponent<AssetManager>();
         var b = g.Avatar(g.Enter("Bo"), "76561190000000100");
         var c = g.Avatar(g.Enter("Cy"), "76561190000000101");
         var d = g.Avatar(g.Enter("Di"), "76561190000000102");
         d.playerDeathHead.playerAvatar = null;   // Di's head never gets set up for her avatar
         g.StartLevel();
+        foreach (var x in new[] { b, c, d }) g.LoadingDone(x.photonView.Owner);
         Engine.Run(1f);
         g.Rpc(b.photonView.Owner, b.playerHealth, nameof(PlayerHealth.UpdateHealthRPC), 80, 100, false, false);
         b.tumble.isTumbling = true; b.tumble.tumbleStateRevision = 3;
@@ -185,11 +186,7 @@ public class PlayerTests : GameTest
         var b = others[0];
         var bo = b.photonView.Owner;
         b.voiceChatFetched = true;
-        new GameObject("Meta Manager").AddComponent<MetaManager>().colors.AddRange(new Color[3]);
-        var cos = g.Scene<PlayerCosmetics>("Head Cosmetics");
-        cos.photonView.OwnerActorNr = PhotonNetwork.LocalPlayer.ActorNumber;
-        cos.deathHead = b.playerDeathHead;
-        b.playerDeathHead.playerCosmetics = cos;
+        var cos = b.playerDeathHead.playerCosmetics;
         g.Rpc(bo, cos, nameof(PlayerCosmetics.SetupCosmeticsRPC), new[] { 1, 2 }, false);
         g.Rpc(bo, cos, nameof(PlayerCosmetics.SetupCosmeticsRPC), new[] { 3, 4 }, false);
         g.Rpc(bo, cos, nameof(PlayerCosmetics.SetupColorsRPC), new[] { 0, 2 });

@@ -123,7 +123,7 @@ public class SupervisionTests : GameTest
         g.Avatar(bob, "76561190000000003").voiceChatFetched = true;
         Engine.Step();
         g.StartLevel();
-        g.Avatars[bob.ActorNumber].levelAnimationCompleted = true;
+        g.LoadingDone(bob);
         Engine.Run(1f);
         var ann = g.LateJoiner("Ann", 76561190000000002);
         int Sent() => Wire.To(ann.ActorNumber).Count(r => r.Method == "LoadingLevelAnimationCompletedRPC");
@@ -154,7 +154,8 @@ public class SupervisionTests : GameTest
         var dead = g.Avatar(bob, "76561190000000003");
         Engine.Step();
         g.StartLevel();
-        dead.levelAnimationCompleted = dead.deadSet = dead.isDisabled = dead.voiceChatFetched = true;
+        g.LoadingDone(bob);
+        dead.deadSet = dead.isDisabled = dead.voiceChatFetched = true;
         Engine.Run(1f);
         var ann = g.LateJoiner("Ann", 76561190000000002);
         Engine.Run(3f);
@@ -217,6 +218,8 @@ public class SupervisionTests : GameTest
         var bob = g.Avatar(g.Enter("Bob"), "76561190000000003");
         Engine.Step();
         g.StartLevel();
+        g.LoadingDone(bob.photonView.Owner);
+        Engine.Step();
         g.Avatar(g.Enter("Ann"), "76561190000000002");
         Engine.Step();
         g.Me.isDisabled = bob.isDisabled = true;
