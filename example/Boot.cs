@@ -235,6 +235,14 @@ public sealed class Game
         go.SetActive(true);
         Avatars[owner.ActorNumber] = a;
         if (owner.IsLocal) Me = a;
+        // The player's game instantiates its voice once a run; the avatar links it as it starts.
+        if (!Run.voiceChats.Any(v => v != null && v.photonView.OwnerActorNr == owner.ActorNumber))
+        {
+            var voice = new GameObject("PlayerVoiceChat(Clone)");
+            var vv = voice.AddComponent<PhotonView>();
+            vv.ViewID = vv.InstantiationId = id + 3; vv.OwnerActorNr = owner.ActorNumber; vv.isRuntimeInstantiated = true;
+            Keep(voice.AddComponent<PlayerVoiceChat>());
+        }
         return a;
     }
 

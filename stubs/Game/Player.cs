@@ -36,6 +36,7 @@ public class PlayerAvatar : MonoBehaviour, IPunObservable
     {
         if (photonView != null && photonView.IsMine) { instance = this; isLocal = true; }
         AddToStatsManagerForced();
+        VoiceChatFetch();
     }
 
     void OnDestroy()
@@ -74,8 +75,16 @@ public class PlayerAvatar : MonoBehaviour, IPunObservable
     /// <summary>The avatar's owner finished joining the level and plays.</summary>
     [PunRPC] public void FinishedJoiningRPC(PhotonMessageInfo _info) { }
 
+    /// <summary>Links the owner's voice chat, once the run lists it.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void VoiceChatFetch() { voiceChatFetched = true; }
+    public void VoiceChatFetch()
+    {
+        var voice = RunManager.instance?.voiceChats.FirstOrDefault(v => v != null && v.photonView.Owner == photonView.Owner);
+        if (voice == null) return;
+        voiceChat = voice;
+        voice.playerAvatar = this;
+        voiceChatFetched = true;
+    }
 
     public void OnPhotonSerializeView(PhotonStream stream, PhotonMessageInfo info)
     {
@@ -191,8 +200,13 @@ public class PlayerVoiceChat : MonoBehaviourPun
     [MethodImpl(MethodImplOptions.NoInlining)]
     void Awake() { RunManager.instance?.voiceChats.Add(this); }
 
+    /// <summary>A voice that starts after its avatar has its avatar link it.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void Start() { }
+    public void Start()
+    {
+        var a = SemiFunc.PlayerAvatarGetFromPhotonPlayer(photonView.Owner);
+        if (a != null && !a.voiceChatFetched) a.VoiceChatFetch();
+    }
 
     public void ToggleMixer(bool _dead, bool _lobby) { mixerDead = _dead; inLobbyMixer = _lobby; }
 

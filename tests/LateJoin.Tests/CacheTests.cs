@@ -134,6 +134,7 @@ public class CacheTests : GameTest
         Assert.Contains(Logged(), l => l.StartsWith($"kicking Bob ({bob.ActorNumber}): their avatar from the previous level arrived after the level change"));
 
         var ann = Joined(g, "Ann", 76561190000000002);
+        var cal = Joined(g, "Cal", 76561190000000004);
         g.Run.ChangeLevel(false, true);
         g.Me.spawned = false;
         g.Level.PlayerSpawn();
@@ -144,6 +145,16 @@ public class CacheTests : GameTest
         Assert.Equal(2, Uncached(202, 7).Count(v => v == stale.InstantiationId));
         Assert.Equal(2, Uncached(200, 0).Count(v => v == stale.ViewID));
         Assert.DoesNotContain(ann, g.Network.kicked);
+
+        // The restart goes on to the reload scene, which waits for Ann and Cal; Cal's old avatar arrives there,
+        // and is cleaned again once the next level is up.
+        Engine.Run(1.5f);
+        var late = g.Avatar(cal, "76561190000000004").photonView;
+        Assert.Contains("Cal's avatar arrived in a scene the host is leaving; removing it from the room cache", Logged());
+        foreach (var p in new[] { ann, cal }) g.ReloadReady(p);
+        Engine.Run(2.1f);
+        Assert.False(LevelGenerator.Instance == null);
+        Assert.Equal(2, Uncached(202, 7).Count(v => v == late.InstantiationId));
     }
 
     [Fact]

@@ -99,24 +99,20 @@ public class ClientTests : GameTest
     {
         var g = LateJoin(others: new[] { "Ann", "Bob" });
         var ann = Other(g, 1);
-        var voice = ann.gameObject.AddComponent<PlayerVoiceChat>();
-        voice.playerAvatar = ann;
-        ann.voiceChat = voice;
         Send(3, new[] { ann.photonView.ViewID });
-        Assert.False(voice.mixerDead);
-        ann.VoiceChatFetch();
+        Assert.False(ann.voiceChatFetched);
+        Engine.Step();
+        var voice = ann.voiceChat;
         Assert.True(voice.mixerDead);
         g.Rpc(Master, ann, nameof(PlayerAvatar.ReviveRPC), false);
         Assert.False(voice.mixerDead);
 
         // A living player's voice linked before it started in the lobby mixer goes back to the living.
         var bob = Other(g, 2);
-        var bobVoice = bob.gameObject.AddComponent<PlayerVoiceChat>();
-        bobVoice.playerAvatar = bob;
+        var bobVoice = g.Run.voiceChats.Last();
         bobVoice.inLobbyMixer = true;
-        bob.voiceChat = bobVoice;
-        bob.voiceChatFetched = true;
         Engine.Step();
+        Assert.Same(bobVoice, bob.voiceChat);
         Assert.False(bobVoice.inLobbyMixer);
     }
 
@@ -292,11 +288,9 @@ public class ClientTests : GameTest
     [Fact]
     public void Entering_the_steam_lobby_already_in_stays_in_it()
     {
-        Steamworks.SteamClient.Start(76561190000000005);
-        var lobby = Steamworks.Data.Lobby.Create(76561190000000001);
-        lobby.AddMember(76561190000000005);
-        var slm = new GameObject("Steam Lobby").AddComponent<SteamLobbyManager>();
-        slm.currentLobby = lobby;
+        Game.Joining();
+        var slm = SteamLobbyManager.instance;
+        var lobby = slm.currentLobby;
         slm.OnLobbyEntered(lobby);
         Assert.Contains(lobby.Members, f => f.Id.Value == 76561190000000005);
         Assert.Equal(lobby.Id, slm.currentLobby.Id);

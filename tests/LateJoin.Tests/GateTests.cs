@@ -18,7 +18,7 @@ namespace LateJoin.Tests;
 // J06-J15: the join gate, the Steam lobby, Discord, the server list and server choice.
 public class GateTests : GameTest
 {
-    const ulong HostId = 76561190000000001, CatId = 76561190000000003;
+    const ulong CatId = 76561190000000003;
     const string Open = "join gate: OPEN (joinable in the level)";
     Game g;
     Lobby lobby;
@@ -28,9 +28,7 @@ public class GateTests : GameTest
     {
         g = Game.Hosting();
         GameManager.instance.connectRandom = true;
-        SteamClient.Start(HostId);
-        new GameObject("Steam Lobby").AddComponent<SteamLobbyManager>().currentLobby = lobby = Lobby.Create(HostId);
-        new GameObject("Discord").AddComponent<DiscordManager>();
+        lobby = SteamLobbyManager.instance.currentLobby;
         return g;
     }
 

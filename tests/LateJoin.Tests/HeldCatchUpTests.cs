@@ -20,7 +20,7 @@ public class HeldCatchUpTests : GameTest
     {
         G = Game.Hosting();
         Bob = G.Enter("Bob");
-        G.Avatar(Bob, "76561190000000005").voiceChatFetched = true;
+        G.Avatar(Bob, "76561190000000005");
         G.StartLevel();
         G.LoadingDone(Bob);
         Engine.Run(1f);
@@ -198,7 +198,7 @@ public class HeldCatchUpTests : GameTest
         var ann = Join("Ann", Announce);
         Boot.Set("Vanilla", "FogTour", false);
         var cal = Join("Cal");
-        Assert.DoesNotContain(Wire.Rpcs("SpawnRPC"), r => r.To == ann || r.To == cal);
+        Assert.DoesNotContain(Wire.Rpcs("SpawnRPC"), r => r.ViewID == G.Me.photonView.ViewID && (r.To == ann || r.To == cal));
     }
 
     BlenderValuable Blender(float x, BlenderValuable.States state)

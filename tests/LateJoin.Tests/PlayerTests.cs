@@ -65,7 +65,7 @@ public class PlayerTests : GameTest
 
         // Two level changes (the first restart over in between): only the latest level-start stats stay buffered.
         g.Run.ChangeLevel(true, false);
-        g.Run.restarting = false;
+        Engine.Run(1f);
         g.Stats.runStats["chargingStationChargeTotal"] = 80;
         g.Run.ChangeLevel(true, false);
         var cached = Assert.Single(PhotonNetwork.RpcBuffer, r => r.Method == "ReceiveSyncData");
@@ -135,7 +135,7 @@ public class PlayerTests : GameTest
         g.Rpc(c.photonView.Owner, c, nameof(PlayerAvatar.PlayerDeathRPC), 0);
         g.Rpc(d.photonView.Owner, d, nameof(PlayerAvatar.PlayerDeathRPC), 0);
         var head = c.playerDeathHead;
-        head.triggered = head.serverSeen = head.overrideSpectated = head.spectated = c.voiceChatFetched = true;
+        head.triggered = head.serverSeen = head.overrideSpectated = head.spectated = true;
         Engine.Run(1f);
 
         var p = g.LateJoiner("Ann", 76561190000000002);
@@ -185,7 +185,6 @@ public class PlayerTests : GameTest
         var (g, others) = HostWith("Bo");
         var b = others[0];
         var bo = b.photonView.Owner;
-        b.voiceChatFetched = true;
         var cos = b.playerDeathHead.playerCosmetics;
         g.Rpc(bo, cos, nameof(PlayerCosmetics.SetupCosmeticsRPC), new[] { 1, 2 }, false);
         g.Rpc(bo, cos, nameof(PlayerCosmetics.SetupCosmeticsRPC), new[] { 3, 4 }, false);
@@ -218,7 +217,6 @@ public class PlayerTests : GameTest
         var (g, others) = HostWith("Bo", "Cy");
         var (b, c) = (others[0], others[1]);
         int bv = b.photonView.ViewID, cv = c.photonView.ViewID;
-        b.voiceChatFetched = c.voiceChatFetched = true;
         g.Rpc(c.photonView.Owner, c, nameof(PlayerAvatar.PlayerDeathRPC), 0);
         var item = g.Scene<ItemEquippable>("Gun");
         (item.currentState, item.inventorySpotIndex, item.ownerPlayerId) = (ItemEquippable.ItemState.Equipped, 1, bv);
@@ -295,8 +293,6 @@ public class PlayerTests : GameTest
         var bo = g.LateJoiner("Bo", 76561190000000100);
         g.FinishedJoining(bo);
         var b = g.Avatars[bo.ActorNumber];
-        b.voiceChat = b.gameObject.AddComponent<PlayerVoiceChat>();
-        b.voiceChatFetched = true;
         Engine.Run(1f);
         string revive = $"({b.photonView.ViewID}).ReviveRPC(False)", spawn = $"({b.photonView.ViewID}).SpawnRPC(";
 
@@ -325,7 +321,6 @@ public class PlayerTests : GameTest
     public void Player_who_died_this_level_is_killed_again_for_everyone_on_rejoin_unless_turned_off()
     {
         var (g, others) = HostWith("Bo");
-        others[0].voiceChatFetched = true;
         Player Rejoin(Player old)
         {
             if (old != null) g.Leave(old);

@@ -75,8 +75,7 @@ public class SupervisionTests : GameTest
         var cal = alone ? null : g.Enter("Cal");
         g.Generate();
         Engine.Run(30f);
-        // The host and Bob report their modules 30 s into the level and wait for Ann from then on.
-        g.ModulesReady(PhotonNetwork.LocalPlayer);
+        // Bob reports his modules 30 s into the level and waits for Ann from then on, as the host does.
         g.ModulesReady(bob);
         Engine.Run(11.5f);
         Assert.False(Kicked(g, ann));
@@ -120,7 +119,7 @@ public class SupervisionTests : GameTest
     {
         var g = Game.Hosting();
         var bob = g.Enter("Bob");
-        g.Avatar(bob, "76561190000000003").voiceChatFetched = true;
+        g.Avatar(bob, "76561190000000003");
         Engine.Step();
         g.StartLevel();
         g.LoadingDone(bob);
@@ -155,7 +154,7 @@ public class SupervisionTests : GameTest
         Engine.Step();
         g.StartLevel();
         g.LoadingDone(bob);
-        dead.deadSet = dead.isDisabled = dead.voiceChatFetched = true;
+        dead.deadSet = dead.isDisabled = true;
         Engine.Run(1f);
         var ann = g.LateJoiner("Ann", 76561190000000002);
         Engine.Run(3f);

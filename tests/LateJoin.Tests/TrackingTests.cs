@@ -119,8 +119,6 @@ public class TrackingTests : GameTest
 
         var other = g.Room.AddPlayer("Dead");
         var dead = g.Avatar(other, "76561190000000009");
-        dead.voiceChatFetched = true;
-        dead.voiceChat = dead.gameObject.AddComponent<PlayerVoiceChat>();
         var room = g.Scene<RoomVolume>("Room Volume");
         room.transform.position = new Vector3(4, 0, 2);
         var sw = g.Scene<ValuablePropSwitch>("Switch");
