@@ -14,7 +14,11 @@ public class PhysGrabObject : MonoBehaviourPun
 
     [PunRPC]
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void GrabPlayerAddRPC(int photonViewID) { }
+    public void GrabPlayerAddRPC(int photonViewID)
+    {
+        var grabber = PhotonView.Find(photonViewID)?.GetComponent<PhysGrabber>();
+        if (grabber != null && !playerGrabbing.Contains(grabber)) playerGrabbing.Add(grabber);
+    }
 
     /// <summary>The master destroys the object everywhere.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]

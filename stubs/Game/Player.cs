@@ -70,7 +70,7 @@ public class PlayerAvatar : MonoBehaviour, IPunObservable
     [PunRPC] public void LoadingLevelAnimationCompletedRPC(PhotonMessageInfo _info) { levelAnimationCompleted = true; }
     [PunRPC] public void PlayerDeathRPC(int enemyIndex) { isDisabled = true; deadSet = true; }
     [PunRPC] public void ReviveRPC(bool _revivedByTruck) { isDisabled = false; deadSet = false; }
-    [PunRPC] public void FinalHealRPC() { }
+    [PunRPC] public void FinalHealRPC() { finalHeal = true; }
     /// <summary>The avatar's owner finished joining the level and plays.</summary>
     [PunRPC] public void FinishedJoiningRPC(PhotonMessageInfo _info) { }
 

@@ -228,7 +228,7 @@ public class PlayerTests : GameTest
         var grabber = b.gameObject.AddComponent<PhysGrabber>();
         var box = g.Scene<PhysGrabObject>("Box");
         (grabber.playerAvatar, grabber.grabbed, grabber.grabbedPhysGrabObject, grabber.grabRevision, grabber.physGrabBeamActive) = (b, true, box, 2, true);
-        box.playerGrabbing.Add(grabber);
+        g.Rpc(b.photonView.Owner, box, nameof(PhysGrabObject.GrabPlayerAddRPC), bv);
         var area = g.Scene<PhysGrabObjectGrabArea>("Handle");
         area.photonView = area.GetComponent<PhotonView>();
         area.listOfAllGrabbers.Add(grabber);
@@ -244,10 +244,12 @@ public class PlayerTests : GameTest
         b.playerExpression = b.gameObject.AddComponent<PlayerExpression>();
         b.playerExpression.expressions.Add(new PlayerExpression.Expression());
         b.playerExpressions[0] = 0.5f;
-        b.finalHeal = g.Round.allExtractionPointsCompleted = true;
+        g.Round.allExtractionPointsCompleted = true;
+        g.Rpc(b.photonView.Owner, b, nameof(PlayerAvatar.FinalHealRPC));
         Engine.Step();
 
-        var p = g.LateJoiner("Ann", 76561190000000002);
+        // The host's own final heal goes off while Ann is in the room: not replayed.
+        var p = g.LateJoiner("Ann", 76561190000000002, entered: _ => g.Me.photonView.RPC(nameof(PlayerAvatar.FinalHealRPC), RpcTarget.All));
         Engine.Run(3f);
         At(p, $"Gun({item.photonView.ViewID}).RPC_UpdateItemState({(int)ItemEquippable.ItemState.Equipped}, 1, {bv})");
         At(p, $".GrabLinkRPC({bv}, ");
@@ -260,6 +262,7 @@ public class PlayerTests : GameTest
         At(p, $"Walkie({walkie.photonView.ViewID}).UpdateInThisWalkiePlayerRPC({bv})");
         At(p, $"({bv}).PlayerExpressionSetRPC(0, 0.5)");
         At(p, $"({bv}).FinalHealRPC()");
+        Assert.DoesNotContain(Direct(p), r => r.Contains($"({g.Me.photonView.ViewID}).FinalHealRPC()"));
     }
 
     [Fact]
