@@ -156,10 +156,21 @@ public class ValuableDesertZeroGravCrystal : MonoBehaviourPun
 
 }
 
-public class GumballValuable : MonoBehaviourPun
+public class GumballValuable : MonoBehaviourPunCallbacks
 {
+    public override void OnPlayerLeftRoom(Player otherPlayer) => CheckForLeftPlayers();
+
+    /// <summary>Drops the eye line and sight flags of each player who is gone.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void CheckForLeftPlayers() { }
+    public void CheckForLeftPlayers()
+    {
+        for (int i = hypnosisLines.Count - 1; i >= 0; i--)
+        {
+            if (hypnosisLines[i].GetComponent<EyeLines>().target != null) continue;
+            Destroy(hypnosisLines[i]);
+            hypnosisLines.RemoveAt(i); playerInSight.RemoveAt(i); previouslySeenList.RemoveAt(i);
+        }
+    }
 
     public List<bool> playerInSight = new List<bool>();
 

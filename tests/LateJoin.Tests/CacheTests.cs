@@ -273,20 +273,19 @@ public class CacheTests : GameTest
         var crate = g.Scene<PhysGrabObject>("Crate");
         crate.gameObject.AddComponent<PhysGrabObjectGrabArea>().physGrabObject = crate;
         var lever = g.Scene<StaticGrabObject>("Lever");
-        crate.playerGrabbing.AddRange(new[] { mine, hers });
+        foreach (var a in new[] { g.Me, g.Avatars[ann.ActorNumber] }) g.Rpc(a.photonView.Owner, crate, nameof(PhysGrabObject.GrabPlayerAddRPC), a.photonView.ViewID);
         lever.playerGrabbing.AddRange(new[] { hers, mine });
 
         var gumball = g.Scene<GumballValuable>("Gumball");
         gumball.hypnosisLine = new GameObject("Eye Line").AddComponent<EyeLines>().gameObject;
         gumball.HypnosisLinesParenTransform = gumball.transform;
-        gumball.CheckForLeftPlayers();
-        Assert.Equal(2, gumball.playerInSight.Count);
-        Assert.Equal(2, gumball.previouslySeenList.Count);
-        Assert.Equal(new[] { g.Me, g.Avatars[ann.ActorNumber] }, gumball.hypnosisLines.Select(l => l.GetComponent<EyeLines>().target));
-        Assert.All(gumball.hypnosisLines, l => Assert.False(l.activeSelf));
 
         g.Leave(ann);
         Engine.Step();
+        Assert.Single(gumball.playerInSight);
+        Assert.Single(gumball.previouslySeenList);
+        Assert.Equal(new[] { g.Me }, gumball.hypnosisLines.Select(l => l.GetComponent<EyeLines>().target));
+        Assert.All(gumball.hypnosisLines, l => Assert.False(l.activeSelf));
         Assert.Equal(new[] { mine }, crate.playerGrabbing);
         Assert.Equal(new[] { mine }, lever.playerGrabbing);
         Assert.Contains("removed a departed player's grab from Crate", Logged());
