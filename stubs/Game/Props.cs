@@ -189,8 +189,13 @@ public class RockSlideRock : MonoBehaviourPun
 
 public class SlowProjectile : MonoBehaviourPun
 {
+    float lifetime = 5f;
+
+    /// <summary>Each machine's projectile ends by itself once its lifetime is up.</summary>
+    void Update() { if (!destroyed && (lifetime -= Time.deltaTime) <= 0f) DestroyLogic(); }
+
     [MethodImpl(MethodImplOptions.NoInlining)]
-    void DestroyLogic() { }
+    void DestroyLogic() { destroyed = true; Destroy(gameObject); }
 
     public bool destroyed;
 

@@ -187,7 +187,7 @@ public class GumballValuable : MonoBehaviourPunCallbacks
 public class WizardBroomValuable : MonoBehaviourPun
 {
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void TrapActivate() { }
+    public void TrapActivate() { trapTriggered = true; }
 
     public bool trapTriggered;
 

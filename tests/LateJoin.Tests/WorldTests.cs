@@ -238,12 +238,13 @@ public class WorldTests : GameTest
         SemiFunc.HalloweenEvent = true;
         var bottle = Obj<BottleTrap>("Bottle", x => x.trapTriggered = true);
         var book = Obj<ChompBookTrap>("Book", x => x.trapTriggered = true);
-        var broom = Obj<WizardBroomValuable>("Broom", x =>
+        WizardBroomValuable Broom(string name) => Obj<WizardBroomValuable>(name, x =>
         {
-            x.trapTriggered = true;
             x.gameObject.AddComponent<PhysGrabObject>().centerPoint = new Vector3(1, 1, 1);
             x.gameObject.AddComponent<PhysGrabObjectImpactDetector>();
         });
+        var (broom, seen) = (Broom("Broom"), Broom("Seen Broom"));
+        broom.TrapActivate();
         var clown = Obj<ClownTrap>("Clown", x => x.WarningCount = 1);
         var song = new AudioClip();
         var radio = Obj<ShopRadio>("Radio", x => { x.shopMusicClips = new[] { new AudioClip(), song }; x.shopMusic = new Sound { Sounds = new[] { song } }; });
@@ -251,8 +252,13 @@ public class WorldTests : GameTest
         var scene = Obj<AnimatronicScene>("Animatronic", x => { x.active = true; x.activeIndex = 1; x.clips.AddRange(new[] { new AudioClip(), new AudioClip() }); });
         var tower = Obj<ExtractionHalloweenTower>("Tower", x => { x.currentState = ExtractionHalloweenTower.State.Staging; x.stateStartedTime = 12.5f; x.pillarLightCount = 3; });
         var machine = Obj<CosmeticShopMachine>("Machine", x => { x.interactingPlayer = g.Me; x.interactingRarity = SemiFunc.Rarity.Rare; x.interactingReward = 7; });
+        PhotonNetwork.Prefabs["Projectile"] = () => new GameObject("Projectile").AddComponent<PhotonView>().gameObject.AddComponent<SlowProjectile>().gameObject;
+        int shot = PhotonNetwork.Instantiate("Projectile", Vector3.zero, Quaternion.identity).GetComponent<PhotonView>().ViewID;
 
-        var ann = Join("Ann", modded: true, entered: () => machine.UpdateState(CosmeticShopMachine.State.RewardIntro));
+        // The seen broom goes off once Ann's level is built, before her catch-up: no break for it.
+        var ann = g.LateJoiner("Ann", 76561190000000002, 0.3f, q => { Announce(q); machine.UpdateState(CosmeticShopMachine.State.RewardIntro); });
+        seen.TrapActivate();
+        Engine.Run(2.5f);
         SemiFunc.HalloweenEvent = false;
         Engine.Run(4f);
 
@@ -267,14 +273,16 @@ public class WorldTests : GameTest
             "Animatronic.ActivateRPC() #2", "Animatronic.NextClipRPC() #2", "Animatronic.NextClipRPC() #2",
             "Tower.HalloweenStateRPC(1,12.5) #2", "Tower.HalloweenPillarLightsRPC(3) #2",
             "Book.TrapStopRPC() #2",
-        }, Sent(bottle, book, broom, clown, radio, keeper, scene, tower, machine));
+        }, Sent(bottle, book, broom, seen, clown, radio, keeper, scene, tower, machine));
         var mod = ModMessages(ann);
         Assert.All(mod, m => Assert.Equal(4, m.Kind));
-        Assert.Equal(new[] { $"[2,{g.Levels[0].name},[{bv}]]", $"[1,{g.Levels[0].name},[{cv}],[1]]" }, mod.Select(m => Show(m.Payload)));
+        Assert.Equal(new[] { $"[2,{g.Levels[0].name},[{bv},{seen.photonView.ViewID}]]", $"[1,{g.Levels[0].name},[{cv}],[1]]" }, mod.Select(m => Show(m.Payload)));
 
         Boot.Set("Vanilla", "BroomBreak", false);
         var ben = Join("Ben");
         Assert.DoesNotContain(Sent(broom), s => s.EndsWith("#" + ben.ActorNumber));
+        // The projectile ended by itself: its instantiation left the room cache.
+        Assert.Contains(Wire.Events(202), r => r.Caching == EventCaching.RemoveFromRoomCache && (int)((Hashtable)r.Content)[(byte)7] == shot);
     }
 
     [Fact]
