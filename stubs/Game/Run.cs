@@ -188,6 +188,11 @@ public class LevelGenerator : MonoBehaviourPun
         var gd = GameDirector.instance;
         if (!AllPlayersReady && Generated && gd != null && gd.PlayerList.Count > 0 && gd.PlayerList.All(a => a == null || a.levelAnimationCompleted))
             AllPlayersReady = true;
+        // A client that reported its modules generates on once every player reported theirs, then says it spawned.
+        var me = PhotonNetwork.LocalPlayer;
+        if (!PhotonNetwork.IsMasterClient && ModulesReadyPlayerList.Contains(me) && !SpawnedReadyPlayerList.Contains(me)
+            && PlayersReadyCheck(ModulesReadyPlayerList))
+            PhotonView.RPC(nameof(PlayerSpawnedRPC), RpcTarget.All);
     }
 
     public int EnemiesSpawned, ModulesSpawnedTarget;

@@ -210,10 +210,12 @@ public class ClientTests : GameTest
         UpdateLevel(g, g.Levels[0]);
         g.Rpc(Master, g.Level, nameof(LevelGenerator.ModulesReadyRPC));
         g.Rpc(PhotonNetwork.LocalPlayer, g.Level, nameof(LevelGenerator.ModulesReadyRPC));
-        Assert.False(g.Level.PlayersReadyCheck(g.Level.ModulesReadyPlayerList));
+        Engine.Step();
+        Assert.Empty(g.Level.SpawnedReadyPlayerList);
 
         g.Generate();
-        Assert.True(g.Level.PlayersReadyCheck(g.Level.ModulesReadyPlayerList));
+        Engine.Step();
+        Assert.Equal(new[] { PhotonNetwork.LocalPlayer }, g.Level.SpawnedReadyPlayerList);
         Assert.False(g.Level.PlayerSpawnReadyCheck());
         Engine.Run(6f);
         Assert.Equal(1, me.playerHealth.fetched);
