@@ -62,6 +62,7 @@ public class PlayerAvatar : MonoBehaviour, IPunObservable
 
     [PunRPC] public void SpawnRPC(Vector3 position, Quaternion rotation, bool _debug, PhotonMessageInfo _info)
     {
+        if (!SemiFunc.MasterOnlyRPC(_info)) return;
         transform.position = position;
         transform.rotation = rotation;
         spawned = true;

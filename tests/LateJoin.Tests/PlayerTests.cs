@@ -409,6 +409,9 @@ public class PlayerTests : GameTest
         Assert.Equal(new Vector3(0, 0, -8), Arrive("Di").transform.position);
         // Every PlayerSpawn kept those who had spawned in place.
         Assert.True(g.Me.transform.position == Vector3.zero && Vector3.Distance(beside, ann.transform.position) < 0.01f);
+        // Ann's game tries to move her itself: the spawn watch notes that only the host may.
+        g.Rpc(ann.photonView.Owner, ann, nameof(PlayerAvatar.SpawnRPC), new Vector3(0, 0, 20), Quaternion.identity, false);
+        Assert.True(LoggedLine($"spawn watch: Ann ({ann.photonView.OwnerActorNr}) sent a SpawnRPC to move Ann 18.7 m; the game ignores it"));
     }
 
     [Fact]
