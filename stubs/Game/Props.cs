@@ -177,7 +177,8 @@ public class MineCart : MonoBehaviourPun
 
 public class RockSlideRock : MonoBehaviourPun
 {
-    [PunRPC] [MethodImpl(MethodImplOptions.NoInlining)] public void LaunchRPC() { }
+    [PunRPC] [MethodImpl(MethodImplOptions.NoInlining)]
+    public void LaunchRPC(Vector3 _direction, float _size) { (travelDirection, sizeMultiplier, launched) = (_direction, _size, true); }
 
     public float sizeMultiplier = 1f;
 

@@ -97,7 +97,7 @@ public class ValuableMusicInstrument : MonoBehaviourPun
 
     [PunRPC]
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void SetStateRPC(State state) { currentState = state; }
+    public void SetStateRPC(State state, int _playerViewID) { currentState = state; attachedPlayer = PhotonView.Find(_playerViewID)?.GetComponent<PlayerAvatar>(); }
 
     public PlayerAvatar attachedPlayer;
 

@@ -215,20 +215,28 @@ public class WorldTests : GameTest
         var crystal = Obj<ValuableDesertZeroGravCrystal>("Crystal", x => x.gameObject.AddComponent<PhysGrabObject>().playerGrabbing.Add(grabber));
         var car = Obj<ItemVehicle>("Car", x => x.grabVisualState = 1);
         var box = Obj<ItemValuableBox>("Box", x => x.activeStickyMessage = ItemValuableBox.Message.Value);
-
-        Join("Ann", entered: () => seen.photonView.RPC(nameof(JackhammerValuable.SetStateRPC), RpcTarget.All, JackhammerValuable.States.Active));
-
+        var rock = Obj<RockSlideRock>("Rock", x => x.gameObject.AddComponent<PhysGrabObject>());
+        var horn = Obj<ValuableMusicInstrument>("Horn");
         int me = g.Me.photonView.ViewID;
+        rock.photonView.RPC(nameof(RockSlideRock.LaunchRPC), RpcTarget.All, Vector3.forward, 2f);
+        Engine.Step();
+
+        Join("Ann", entered: () =>
+        {
+            seen.photonView.RPC(nameof(JackhammerValuable.SetStateRPC), RpcTarget.All, JackhammerValuable.States.Active);
+            horn.photonView.RPC(nameof(ValuableMusicInstrument.SetStateRPC), RpcTarget.All, ValuableMusicInstrument.State.Attached, me);
+        });
+
         Assert.Equal(new[]
         {
-            "Seen Jackhammer.SetStateRPC(Active)",
+            "Rock.LaunchRPC((0.00, 0.00, 1.00),2)", "Seen Jackhammer.SetStateRPC(Active)", $"Horn.SetStateRPC(Attached,{me})",
             "Ladder.StateChangeRPC(Extend) #2", "Pack.UsedRPC() #2",
             "Extinguisher.SetStateRPC(Sprayed) #2", "Phone.SetRingRPC(True) #2", "Cauldron.CookStartRPC() #2",
-            "Jackhammer.SetStateRPC(Active) #2", "Cocktail.SpillCocktailRPC() #2", "Dynamite.StandaloneSetupRPC(2) #2",
+            "Jackhammer.SetStateRPC(Active) #2", "Cocktail.SpillCocktailRPC() #2", "Dynamite.StandaloneSetupRPC(2) #2", "Rock.LaunchRPC((0.00, 0.00, 1.00),2) #2",
             "Crystal.CrystalZeroGravityAffectRPC(5) #2", $"Crystal.PlayerZeroGravityAffectRPC({me},5) #2",
             "Car.SetStateRPC(0) #2", "Car.SetGrabVisualRPC(1) #2", "Box.ScreenMessageRPC(1,0) #2",
             "Ladder.SetExtensionIndexRPC(0) #2", "Ladder.SetExtensionIndexRPC(1) #2", "Ladder.SetExtensionIndexRPC(2) #2",
-        }, Sent(ladder, pack, spray, phone, cauldron, hammer, seen, cocktail, dynamite, crystal, car, box));
+        }, Sent(ladder, pack, spray, phone, cauldron, hammer, seen, cocktail, dynamite, crystal, car, box, rock, horn));
     }
 
     [Fact]
