@@ -177,7 +177,8 @@ public class MineCart : MonoBehaviourPun
 
 public class RockSlideRock : MonoBehaviourPun
 {
-    [PunRPC] [MethodImpl(MethodImplOptions.NoInlining)] public void LaunchRPC() { }
+    [PunRPC] [MethodImpl(MethodImplOptions.NoInlining)]
+    public void LaunchRPC(Vector3 _direction, float _size) { (travelDirection, sizeMultiplier, launched) = (_direction, _size, true); }
 
     public float sizeMultiplier = 1f;
 
@@ -189,8 +190,13 @@ public class RockSlideRock : MonoBehaviourPun
 
 public class SlowProjectile : MonoBehaviourPun
 {
+    float lifetime = 5f;
+
+    /// <summary>Each machine's projectile ends by itself once its lifetime is up.</summary>
+    void Update() { if (!destroyed && (lifetime -= Time.deltaTime) <= 0f) DestroyLogic(); }
+
     [MethodImpl(MethodImplOptions.NoInlining)]
-    void DestroyLogic() { }
+    void DestroyLogic() { destroyed = true; Destroy(gameObject); }
 
     public bool destroyed;
 

@@ -97,7 +97,7 @@ public class ValuableMusicInstrument : MonoBehaviourPun
 
     [PunRPC]
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void SetStateRPC(State state) { currentState = state; }
+    public void SetStateRPC(State state, int _playerViewID) { currentState = state; attachedPlayer = PhotonView.Find(_playerViewID)?.GetComponent<PlayerAvatar>(); }
 
     public PlayerAvatar attachedPlayer;
 
@@ -156,10 +156,21 @@ public class ValuableDesertZeroGravCrystal : MonoBehaviourPun
 
 }
 
-public class GumballValuable : MonoBehaviourPun
+public class GumballValuable : MonoBehaviourPunCallbacks
 {
+    public override void OnPlayerLeftRoom(Player otherPlayer) => CheckForLeftPlayers();
+
+    /// <summary>Drops the eye line and sight flags of each player who is gone.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void CheckForLeftPlayers() { }
+    public void CheckForLeftPlayers()
+    {
+        for (int i = hypnosisLines.Count - 1; i >= 0; i--)
+        {
+            if (hypnosisLines[i].GetComponent<EyeLines>().target != null) continue;
+            Destroy(hypnosisLines[i]);
+            hypnosisLines.RemoveAt(i); playerInSight.RemoveAt(i); previouslySeenList.RemoveAt(i);
+        }
+    }
 
     public List<bool> playerInSight = new List<bool>();
 
@@ -176,7 +187,7 @@ public class GumballValuable : MonoBehaviourPun
 public class WizardBroomValuable : MonoBehaviourPun
 {
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void TrapActivate() { }
+    public void TrapActivate() { trapTriggered = true; }
 
     public bool trapTriggered;
 

@@ -223,7 +223,7 @@ public class PlayerTests : GameTest
         var grabber = b.gameObject.AddComponent<PhysGrabber>();
         var box = g.Scene<PhysGrabObject>("Box");
         (grabber.playerAvatar, grabber.grabbed, grabber.grabbedPhysGrabObject, grabber.grabRevision, grabber.physGrabBeamActive) = (b, true, box, 2, true);
-        box.playerGrabbing.Add(grabber);
+        g.Rpc(b.photonView.Owner, box, nameof(PhysGrabObject.GrabPlayerAddRPC), bv);
         var area = g.Scene<PhysGrabObjectGrabArea>("Handle");
         area.photonView = area.GetComponent<PhotonView>();
         area.listOfAllGrabbers.Add(grabber);
@@ -239,10 +239,12 @@ public class PlayerTests : GameTest
         b.playerExpression = b.gameObject.AddComponent<PlayerExpression>();
         b.playerExpression.expressions.Add(new PlayerExpression.Expression());
         b.playerExpressions[0] = 0.5f;
-        b.finalHeal = g.Round.allExtractionPointsCompleted = true;
+        g.Round.allExtractionPointsCompleted = true;
+        g.Rpc(b.photonView.Owner, b, nameof(PlayerAvatar.FinalHealRPC));
         Engine.Step();
 
-        var p = g.LateJoiner("Ann", 76561190000000002);
+        // The host's own final heal goes off while Ann is in the room: not replayed.
+        var p = g.LateJoiner("Ann", 76561190000000002, entered: _ => g.Me.photonView.RPC(nameof(PlayerAvatar.FinalHealRPC), RpcTarget.All));
         Engine.Run(3f);
         At(p, $"Gun({item.photonView.ViewID}).RPC_UpdateItemState({(int)ItemEquippable.ItemState.Equipped}, 1, {bv})");
         At(p, $".GrabLinkRPC({bv}, ");
@@ -255,6 +257,7 @@ public class PlayerTests : GameTest
         At(p, $"Walkie({walkie.photonView.ViewID}).UpdateInThisWalkiePlayerRPC({bv})");
         At(p, $"({bv}).PlayerExpressionSetRPC(0, 0.5)");
         At(p, $"({bv}).FinalHealRPC()");
+        Assert.DoesNotContain(Direct(p), r => r.Contains($"({g.Me.photonView.ViewID}).FinalHealRPC()"));
     }
 
     [Fact]
@@ -398,6 +401,9 @@ public class PlayerTests : GameTest
         Assert.Equal(new Vector3(0, 0, -8), Arrive("Di").transform.position);
         // Every PlayerSpawn kept those who had spawned in place.
         Assert.True(g.Me.transform.position == Vector3.zero && Vector3.Distance(beside, ann.transform.position) < 0.01f);
+        // Ann's game tries to move her itself: the spawn watch notes that only the host may.
+        g.Rpc(ann.photonView.Owner, ann, nameof(PlayerAvatar.SpawnRPC), new Vector3(0, 0, 20), Quaternion.identity, false);
+        Assert.True(LoggedLine($"spawn watch: Ann ({ann.photonView.OwnerActorNr}) sent a SpawnRPC to move Ann 18.7 m; the game ignores it"));
     }
 
     [Fact]
