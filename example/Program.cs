@@ -1,6 +1,7 @@
 // The start: BepInEx loads the plug-in into the game, the game reaches its connect screen, hosts
-// a room and a level, and a player joins late and sends what a joining game sends. The plug-in's
-// log goes to the console as it runs; the messages the joiner was sent are listed at the end.
+// a room and a level, and a player joins late and sends what a joining game sends; on the next
+// level another does. The plug-in's log goes to the console as it runs; the messages the joiners
+// were sent are listed at the end.
 //
 //   dotnet run --project example [-- --bepinex DIR] [--plugin GUID]... [--fixesplus] [--load-only]
 using System;
@@ -48,7 +49,19 @@ int before = Wire.Log.Count;
 var again = game.LateJoiner("Ann", AnnSteam);
 game.FinishedJoining(again);
 Engine.Run(10f);
+var toAnn = Wire.Log.Skip(before).Where(r => r.Reaches(again.ActorNumber)).ToList();
+
+// Ann leaves; the host moves on to the next level, where Bob joins late.
+game.Leave(again);
+game.Run.ChangeLevel(true, false);
+Engine.Run(2f);
+before = Wire.Log.Count;
+var bob = game.LateJoiner("Bob", 76561190000000003);
+game.FinishedJoining(bob);
+Engine.Run(10f);
 
 Console.WriteLine();
 Console.WriteLine($"Messages sent to {again.NickName} on her second join (actor {again.ActorNumber}):");
-foreach (var r in Wire.Log.Skip(before).Where(r => r.Reaches(again.ActorNumber))) Console.WriteLine("  " + r);
+foreach (var r in toAnn) Console.WriteLine("  " + r);
+Console.WriteLine($"Messages sent to {bob.NickName} on {game.Run.levelCurrent.name} (actor {bob.ActorNumber}):");
+foreach (var r in Wire.Log.Skip(before).Where(r => r.Reaches(bob.ActorNumber))) Console.WriteLine("  " + r);

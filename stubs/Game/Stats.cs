@@ -38,10 +38,12 @@ public class StatsManager : MonoBehaviour
         dictionaryOfDictionaries["playerUpgradeExtraJump"] = playerUpgradeExtraJump;
     }
 
+    /// <summary>Gives the player their rows; the master syncs the stats to everyone.</summary>
     public void PlayerAdd(string _steamID, string _playerName)
     {
         foreach (var d in dictionaryOfDictionaries)
             if (d.Key.StartsWith("player") && !d.Value.ContainsKey(_steamID)) d.Value[_steamID] = d.Key == "playerHealth" ? 100 : 0;
+        if (SemiFunc.IsMasterClient()) PunManager.instance?.SyncAllDictionaries();
     }
 
     public int GetPlayerHealth(string _steamID) => playerHealth.TryGetValue(_steamID, out var v) ? v : 100;
@@ -88,13 +90,16 @@ public class PunManager : MonoBehaviourPun
         }
     }
 
-    /// <summary>Sends every dictionary to the other players, four to a chunk, the last one flagged.</summary>
+    /// <summary>Sends the dictionaries that changed since their last sync to the other players, four
+    /// to a chunk, the last one flagged, and keeps a copy of each as sent.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void SyncAllDictionaries(bool _excludeSelf = false)
     {
         var sm = StatsManager.instance;
         if (sm == null || !SemiFunc.IsMasterClient()) return;
-        var all = sm.dictionaryOfDictionaries.ToList();
+        var all = sm.dictionaryOfDictionaries.Where(kv => !sm.networkSyncShadow.TryGetValue(kv.Key, out var shadow)
+            || shadow.Count != kv.Value.Count || kv.Value.Any(v => !shadow.TryGetValue(v.Key, out var s) || s != v.Value)).ToList();
+        foreach (var kv in all) sm.networkSyncShadow[kv.Key] = new Dictionary<string, int>(kv.Value);
         for (int i = 0; i < all.Count; i += 4)
         {
             var chunk = new ExitGames.Client.Photon.Hashtable();

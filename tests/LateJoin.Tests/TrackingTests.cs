@@ -14,13 +14,17 @@ public class TrackingTests : GameTest
     [Fact]
     public void Joiner_goes_through_every_phase_and_its_entry_is_removed()
     {
+        // On the run's second level, in the same room.
         var g = HostOnLevel();
+        g.Run.ChangeLevel(true, false);
+        Engine.Run(1f);
         var p = g.LateJoiner("Ann", 76561190000000002);
         g.FinishedJoining(p);
         Engine.Step();
         var phases = Logged().Where(l => l.StartsWith("Ann: ")).Select(l => l.Substring(5)).ToArray();
         Assert.Equal(new[] { "InScene", "ModulesReady", "Generated", "Joined" }, phases.Where(x => !x.Contains(' ')));
         Assert.Contains(Logged(), l => l.StartsWith("Ann finished joining ("));
+        Assert.Contains(Wire.Rpcs("UpdateLevelRPC"), r => r.To == p && r.Args[0].Equals(g.Levels[1].name));
 
         // Finished: a later leave drops nothing.
         g.Leave(p);
