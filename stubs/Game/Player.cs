@@ -201,7 +201,7 @@ public class PlayerVoiceChat : MonoBehaviourPun
     [MethodImpl(MethodImplOptions.NoInlining)]
     void Awake() { RunManager.instance?.voiceChats.Add(this); }
 
-    /// <summary>A voice that starts after its avatar has its avatar link it.</summary>
+    /// <summary>A voice that starts after its avatar did is linked by the avatar now.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Start()
     {
