@@ -435,7 +435,6 @@ namespace Photon.Pun
             go.transform.position = position;
             go.transform.rotation = rotation;
             var views = go.GetComponentsInChildren<PhotonView>(true);
-            int creator = owner != 0 ? owner : LocalPlayer?.ActorNumber ?? 0;
             int[] ids = views.Select(_ => AllocateViewID(owner)).ToArray();
             for (int i = 0; i < views.Length; i++)
             {
@@ -456,7 +455,7 @@ namespace Photon.Pun
             if (data != null) ev[(byte)5] = data;
             if (currentLevelPrefix > 0) ev[(byte)8] = (short)currentLevelPrefix;
             if (ids.Length > 0 && views[0].PersistAcrossSceneReset) ev[(byte)9] = true;
-            SendInstantiate(ev, creator);
+            SendInstantiate(ev, owner);
             return go;
         }
 

@@ -35,7 +35,7 @@ public class DiagnosticsTests : GameTest
 
         var ann = g.Enter("Ann");
         Assert.Contains(Logged(), l => l.StartsWith("join record enter: Ann (2, ") && l.Contains("room 2/6")
-            && l.Contains("cache level 0, persistent 1 [202x1], unkeyed 1, global 0, removes 1"));
+            && l.Contains("cache level 0, persistent 0, unkeyed 0, global 2, removes 1"));
         Engine.Run(6f);
         Assert.Single(Logged(), l => l.StartsWith("Ann (2) has sent nothing 3."));
         g.Leave(ann);
