@@ -174,7 +174,8 @@ namespace Photon.Realtime
             });
             bool toLocal = opts.TargetActors != null ? opts.TargetActors.Contains(LocalPlayer.ActorNumber)
                 : opts.Receivers == ReceiverGroup.All || opts.Receivers == ReceiverGroup.MasterClient && LocalPlayer.IsMasterClient;
-            if (toLocal) Deliver(eventCode, customEventContent, LocalPlayer.ActorNumber);
+            // What reaches this machine arrives as any event does: an RPC event runs its RPC.
+            if (toLocal) PhotonNetwork.ReceiveEvent(eventCode, customEventContent, LocalPlayer);
             return true;
         }
 

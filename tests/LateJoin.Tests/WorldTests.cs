@@ -139,6 +139,7 @@ public class WorldTests : GameTest
     [Fact]
     public void J31_enemy_states_reach_the_joiner_and_the_spawn_target_is_cached_once_per_level()
     {
+        Boot.Set("Debug", "VerboseLogging", true);
         g.StartLevel(generate: false);
         g.Level.EnemiesSpawnTarget = 4;
         g.Generate();
@@ -182,8 +183,10 @@ public class WorldTests : GameTest
             $"Shadow.UpdatePlayerTargetRPC({g.Me.photonView.ViewID},True) #2",
         }, Sent(g.Level, parent, elsa, big, bomber, tick, frozen, bang, boy, eye, shadow).Where(s => !s.Contains("ModuleAmount")));
 
-        // Generated twice, cached once: PUN's RPC event in the room cache, for later joiners.
+        // Generated twice, cached once: PUN's RPC event in the room cache, for later joiners; its
+        // echo on the host itself is dropped.
         var cached = Assert.Single(Wire.Events(200));
+        Assert.Single(Logged(), l => l.EndsWith("[14a] ignored the host's own cached enemy target echo"));
         Assert.Equal(EventCaching.AddToRoomCache, cached.Caching);
         Assert.Equal(new object[] { g.Level.photonView.ViewID, "EnemySpawnTargetRPC", 0 },
             new[] { ((Hashtable)cached.Content)[(byte)0], ((Hashtable)cached.Content)[(byte)3], ((object[])((Hashtable)cached.Content)[(byte)4])[0] });
