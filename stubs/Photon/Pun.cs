@@ -126,10 +126,16 @@ namespace Photon.Pun
         public ReceiverGroup Receivers;
         public EventCaching Caching;
         public bool Reliable;
+        /// <summary>The players in the room when it was sent, and those who entered later and got
+        /// it from the room's cache.</summary>
+        internal readonly int[] Present = PhotonNetwork.PlayerList.Select(p => p.ActorNumber).ToArray();
+        internal readonly List<int> FromCache = new List<int>();
 
         /// <summary>Whether this send reaches the given remote actor.</summary>
         public bool Reaches(int actor)
         {
+            if (FromCache.Contains(actor)) return true;
+            if (!Present.Contains(actor)) return false;
             var room = PhotonNetwork.CurrentRoom;
             int local = PhotonNetwork.LocalPlayer?.ActorNumber ?? -1;
             switch (Kind)
@@ -266,6 +272,7 @@ namespace Photon.Pun
             NetworkingClient.CurrentRoom = null;
             NetworkingClient.State = ClientState.ConnectedToMasterServer;
             NetworkingClient.Server = ServerConnection.MasterServer;
+            _buffer.Clear();
             Callbacks<IMatchmakingCallbacks>(t => t.OnLeftRoom());
             return true;
         }

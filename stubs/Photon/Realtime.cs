@@ -93,6 +93,8 @@ namespace Photon.Realtime
         public int MasterClientId { get; internal set; }
         public override int PlayerCount { get => Players.Count; set { } }
         public string[] PropertiesListedInLobby { get; private set; } = Array.Empty<string>();
+        /// <summary>The cached events this machine raised, handed to every player who enters.</summary>
+        internal readonly List<WireRecord> Cache = new List<WireRecord>();
         int _nextActor = 1;
 
         public bool SetCustomProperties(Hashtable propertiesToSet)
@@ -119,6 +121,7 @@ namespace Photon.Realtime
             var p = new Player(_nextActor++, nick, userId) { room = this };
             Players[p.ActorNumber] = p;
             if (MasterClientId == 0) MasterClientId = p.ActorNumber;
+            if (PhotonNetwork.NetworkingClient.CurrentRoom == this) foreach (var r in Cache.Concat(PhotonNetwork.RpcBuffer)) r.FromCache.Add(p.ActorNumber);
             if (callbacks && PhotonNetwork.NetworkingClient.CurrentRoom == this) PhotonNetwork.Callbacks<IInRoomCallbacks>(t => t.OnPlayerEnteredRoom(p));
             return p;
         }
@@ -166,12 +169,19 @@ namespace Photon.Realtime
         {
             if (!InRoom) return false;
             var opts = raiseEventOptions ?? RaiseEventOptions.Default;
-            Wire.Add(new WireRecord
+            var rec = new WireRecord
             {
                 Kind = WireKind.Event, EventCode = eventCode, Content = customEventContent,
                 Reliable = sendOptions.Reliability, TargetActors = opts.TargetActors, Receivers = opts.Receivers,
                 Caching = opts.CachingOption,
-            });
+            };
+            Wire.Add(rec);
+            // The room keeps cached events; a removal drops those of its code (0: any) whose content
+            // holds every key and value of the given one.
+            if (opts.CachingOption == EventCaching.AddToRoomCache || opts.CachingOption == EventCaching.AddToRoomCacheGlobal) CurrentRoom.Cache.Add(rec);
+            if (opts.CachingOption == EventCaching.RemoveFromRoomCache)
+                CurrentRoom.Cache.RemoveAll(r => (eventCode == 0 || r.EventCode == eventCode)
+                    && (!(customEventContent is Hashtable filter) || r.Content is Hashtable c && filter.All(kv => Equals(c[kv.Key], kv.Value))));
             bool toLocal = opts.TargetActors != null ? opts.TargetActors.Contains(LocalPlayer.ActorNumber)
                 : opts.Receivers == ReceiverGroup.All || opts.Receivers == ReceiverGroup.MasterClient && LocalPlayer.IsMasterClient;
             // What reaches this machine arrives as any event does: an RPC event runs its RPC.
