@@ -116,9 +116,10 @@ namespace Photon.Realtime
             return Players.TryGetValue(id, out var p) ? p : null;
         }
 
-        internal Player Add(string nick, string userId, bool callbacks)
+        internal Player Add(string nick, string userId, bool callbacks, int actor = 0)
         {
-            var p = new Player(_nextActor++, nick, userId) { room = this };
+            var p = new Player(actor > 0 ? actor : _nextActor, nick, userId) { room = this };
+            _nextActor = Math.Max(_nextActor, p.ActorNumber + 1);
             Players[p.ActorNumber] = p;
             if (MasterClientId == 0) MasterClientId = p.ActorNumber;
             if (PhotonNetwork.NetworkingClient.CurrentRoom == this) foreach (var r in Cache.Concat(PhotonNetwork.RpcBuffer)) r.FromCache.Add(p.ActorNumber);
@@ -218,7 +219,8 @@ namespace Photon.Realtime
         }
 
         /// <summary>An answer from the server. A create or join answered with an address moves the
-        /// client on to that game server.</summary>
+        /// client on to that game server; the game server's answer lists the actors in the room
+        /// (252), this client's (254) and their properties (249, nick name 255).</summary>
         public virtual void OnOperationResponse(OperationResponse operationResponse)
         {
             if (operationResponse == null) return;
@@ -246,8 +248,18 @@ namespace Photon.Realtime
             else if ((operationResponse.OperationCode == 227 || operationResponse.OperationCode == 226) && operationResponse.ReturnCode == 0
                 && state == ClientState.ConnectingToGameServer && enterRoomParamsCache != null)
             {
-                CurrentRoom = new Room(enterRoomParamsCache.RoomName);
+                var room = new Room(enterRoomParamsCache.RoomName);
+                var props = operationResponse[249] as Hashtable;
+                foreach (var actor in operationResponse[252] as int[] ?? Array.Empty<int>())
+                {
+                    var p = room.Add((props?[actor] as Hashtable)?[(byte)255] as string, null, false, actor);
+                    if (operationResponse[254] is int me && me == actor) LocalPlayer = p;
+                }
+                CurrentRoom = room;
                 state = ClientState.Joined;
+                if (this != PhotonNetwork.NetworkingClient) return;
+                if (operationResponse.OperationCode == 227) PhotonNetwork.Callbacks<IMatchmakingCallbacks>(t => t.OnCreatedRoom());
+                PhotonNetwork.Callbacks<IMatchmakingCallbacks>(t => t.OnJoinedRoom());
             }
         }
     }

@@ -281,7 +281,8 @@ public class ClientTests : GameTest
         PhotonNetwork.JoinRoom("Tagged");
         Refused();
         Engine.Run(4.1f);
-        Game.Joining("Tagged");
+        PhotonNetwork.NetworkingClient.OnOperationResponse(new OperationResponse { OperationCode = 226, Parameters = { [230] = "10.0.0.5:5056" } });
+        PhotonNetwork.NetworkingClient.OnOperationResponse(new OperationResponse { OperationCode = 226, Parameters = { [252] = new[] { 1, 2 }, [254] = 2 } });
         Assert.Contains("client: joined after 1 retry", Logged());
     }
 
