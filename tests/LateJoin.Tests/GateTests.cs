@@ -253,13 +253,13 @@ public class GateTests : GameTest
     {
         g = Game.Hosting();
         var v = new GameObject("Voice").AddComponent<PunVoiceClient>().Client;
-        void Join() { v.State = ClientState.ConnectedToMasterServer; v.Server = ServerConnection.MasterServer; v.OpJoinRoom(new EnterRoomParams { RoomName = g.Room.Name + "_voice_" }); }
+        void Asked() => Assert.True(Engine.RunUntil(() => v.State == ClientState.Joining, 9f));
         OperationResponse Answer(string address) => new OperationResponse { OperationCode = 226, Parameters = { [230] = address } };
-        Join();
+        Asked();
         v.OnOperationResponse(Answer("10.7.7.7:5056"));
-        v.OnOperationResponse(new OperationResponse { OperationCode = 226 }); // the game server lets it in
+        v.OnOperationResponse(new OperationResponse { OperationCode = 226, Parameters = { [252] = new[] { 1 }, [254] = 1 } }); // the game server lets it in
         Engine.Step();
-        Assert.Contains("voice server: 10.7.7.7:5056 (0 in the voice room)", Logged());
+        Assert.Contains("voice server: 10.7.7.7:5056 (1 in the voice room)", Logged());
 
         var players = new[] { "Ann", "Ben", "Cal", "Dan" }.Select(g.Enter).ToList();
         v.CurrentRoom.AddPlayer("Ann").SetCustomProperties(new Hashtable { ["punActorNumber"] = players[0].ActorNumber });
@@ -267,9 +267,10 @@ public class GateTests : GameTest
         Assert.DoesNotContain(Logged(), l => l.StartsWith("voice: Ann"));
         Assert.Contains(File.ReadAllLines(Saved("voice-servers.txt")), l => l.StartsWith("10.7.7 4 3 "));
 
+        // The host, alone again, opens a new room: the voice client follows it.
         players.ForEach(g.Leave);
-        Join();
-        for (int i = 0; i < 4; i++) v.OnOperationResponse(Answer("10.7.7.9:5056"));
+        PhotonNetwork.HostRoom("Again");
+        for (int i = 0; i < 4; i++) { Asked(); v.OnOperationResponse(Answer("10.7.7.9:5056")); }
         const string why = "(3 of 4 players never got into the voice chat on 10.7.7.x before)";
         Assert.Contains($"voice server: Photon offered 10.7.7.9:5056 {why}; asking again in 8s (3/3)", Logged());
         Assert.Contains($"voice server: Photon offered 10.7.7.9:5056 again after 3 tries {why}; joining the voice chat there", Logged());
