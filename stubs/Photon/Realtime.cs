@@ -218,13 +218,13 @@ namespace Photon.Realtime
             return true;
         }
 
-        /// <summary>An answer from the server. A create or join answered with an address moves the
-        /// client on to that game server; the game server's answer lists the actors in the room
-        /// (252), this client's (254) and their properties (249, nick name 255).</summary>
+        /// <summary>An answer from the server to the create or join this client sent. Answered with an
+        /// address, the client moves on to that game server; the game server's answer lists the
+        /// actors in the room (252), this client's (254) and their properties (249, nick name 255).</summary>
         public virtual void OnOperationResponse(OperationResponse operationResponse)
         {
             if (operationResponse == null) return;
-            if ((operationResponse.OperationCode == 227 || operationResponse.OperationCode == 226) && Server == ServerConnection.MasterServer)
+            if ((operationResponse.OperationCode == 227 || operationResponse.OperationCode == 226) && Server == ServerConnection.MasterServer && state == ClientState.Joining)
             {
                 if (operationResponse.ReturnCode == 0 && operationResponse[230] is string address)
                 {
