@@ -126,10 +126,16 @@ namespace Photon.Pun
         public ReceiverGroup Receivers;
         public EventCaching Caching;
         public bool Reliable;
+        /// <summary>The players in the room when it was sent, and those who entered later and got
+        /// it from the room's cache.</summary>
+        internal readonly int[] Present = PhotonNetwork.PlayerList.Select(p => p.ActorNumber).ToArray();
+        internal readonly List<int> FromCache = new List<int>();
 
         /// <summary>Whether this send reaches the given remote actor.</summary>
         public bool Reaches(int actor)
         {
+            if (FromCache.Contains(actor)) return true;
+            if (!Present.Contains(actor)) return false;
             var room = PhotonNetwork.CurrentRoom;
             int local = PhotonNetwork.LocalPlayer?.ActorNumber ?? -1;
             switch (Kind)
@@ -266,6 +272,7 @@ namespace Photon.Pun
             NetworkingClient.CurrentRoom = null;
             NetworkingClient.State = ClientState.ConnectedToMasterServer;
             NetworkingClient.Server = ServerConnection.MasterServer;
+            _buffer.Clear();
             Callbacks<IMatchmakingCallbacks>(t => t.OnLeftRoom());
             return true;
         }
@@ -435,7 +442,6 @@ namespace Photon.Pun
             go.transform.position = position;
             go.transform.rotation = rotation;
             var views = go.GetComponentsInChildren<PhotonView>(true);
-            int creator = owner != 0 ? owner : LocalPlayer?.ActorNumber ?? 0;
             int[] ids = views.Select(_ => AllocateViewID(owner)).ToArray();
             for (int i = 0; i < views.Length; i++)
             {
@@ -456,7 +462,7 @@ namespace Photon.Pun
             if (data != null) ev[(byte)5] = data;
             if (currentLevelPrefix > 0) ev[(byte)8] = (short)currentLevelPrefix;
             if (ids.Length > 0 && views[0].PersistAcrossSceneReset) ev[(byte)9] = true;
-            SendInstantiate(ev, creator);
+            SendInstantiate(ev, owner);
             return go;
         }
 

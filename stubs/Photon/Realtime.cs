@@ -93,6 +93,8 @@ namespace Photon.Realtime
         public int MasterClientId { get; internal set; }
         public override int PlayerCount { get => Players.Count; set { } }
         public string[] PropertiesListedInLobby { get; private set; } = Array.Empty<string>();
+        /// <summary>The cached events this machine raised, handed to every player who enters.</summary>
+        internal readonly List<WireRecord> Cache = new List<WireRecord>();
         int _nextActor = 1;
 
         public bool SetCustomProperties(Hashtable propertiesToSet)
@@ -114,11 +116,13 @@ namespace Photon.Realtime
             return Players.TryGetValue(id, out var p) ? p : null;
         }
 
-        internal Player Add(string nick, string userId, bool callbacks)
+        internal Player Add(string nick, string userId, bool callbacks, int actor = 0)
         {
-            var p = new Player(_nextActor++, nick, userId) { room = this };
+            var p = new Player(actor > 0 ? actor : _nextActor, nick, userId) { room = this };
+            _nextActor = Math.Max(_nextActor, p.ActorNumber + 1);
             Players[p.ActorNumber] = p;
             if (MasterClientId == 0) MasterClientId = p.ActorNumber;
+            if (PhotonNetwork.NetworkingClient.CurrentRoom == this) foreach (var r in Cache.Concat(PhotonNetwork.RpcBuffer)) r.FromCache.Add(p.ActorNumber);
             if (callbacks && PhotonNetwork.NetworkingClient.CurrentRoom == this) PhotonNetwork.Callbacks<IInRoomCallbacks>(t => t.OnPlayerEnteredRoom(p));
             return p;
         }
@@ -166,15 +170,23 @@ namespace Photon.Realtime
         {
             if (!InRoom) return false;
             var opts = raiseEventOptions ?? RaiseEventOptions.Default;
-            Wire.Add(new WireRecord
+            var rec = new WireRecord
             {
                 Kind = WireKind.Event, EventCode = eventCode, Content = customEventContent,
                 Reliable = sendOptions.Reliability, TargetActors = opts.TargetActors, Receivers = opts.Receivers,
                 Caching = opts.CachingOption,
-            });
+            };
+            Wire.Add(rec);
+            // The room keeps cached events; a removal drops those of its code (0: any) whose content
+            // holds every key and value of the given one.
+            if (opts.CachingOption == EventCaching.AddToRoomCache || opts.CachingOption == EventCaching.AddToRoomCacheGlobal) CurrentRoom.Cache.Add(rec);
+            if (opts.CachingOption == EventCaching.RemoveFromRoomCache)
+                CurrentRoom.Cache.RemoveAll(r => (eventCode == 0 || r.EventCode == eventCode)
+                    && (!(customEventContent is Hashtable filter) || r.Content is Hashtable c && filter.All(kv => Equals(c[kv.Key], kv.Value))));
             bool toLocal = opts.TargetActors != null ? opts.TargetActors.Contains(LocalPlayer.ActorNumber)
                 : opts.Receivers == ReceiverGroup.All || opts.Receivers == ReceiverGroup.MasterClient && LocalPlayer.IsMasterClient;
-            if (toLocal) Deliver(eventCode, customEventContent, LocalPlayer.ActorNumber);
+            // What reaches this machine arrives as any event does: an RPC event runs its RPC.
+            if (toLocal) PhotonNetwork.ReceiveEvent(eventCode, customEventContent, LocalPlayer);
             return true;
         }
 
@@ -206,12 +218,13 @@ namespace Photon.Realtime
             return true;
         }
 
-        /// <summary>An answer from the server. A create or join answered with an address moves the
-        /// client on to that game server.</summary>
+        /// <summary>An answer from the server to the create or join this client sent. Answered with an
+        /// address, the client moves on to that game server; the game server's answer lists the
+        /// actors in the room (252), this client's (254) and their properties (249, nick name 255).</summary>
         public virtual void OnOperationResponse(OperationResponse operationResponse)
         {
             if (operationResponse == null) return;
-            if ((operationResponse.OperationCode == 227 || operationResponse.OperationCode == 226) && Server == ServerConnection.MasterServer)
+            if ((operationResponse.OperationCode == 227 || operationResponse.OperationCode == 226) && Server == ServerConnection.MasterServer && state == ClientState.Joining)
             {
                 if (operationResponse.ReturnCode == 0 && operationResponse[230] is string address)
                 {
@@ -235,8 +248,18 @@ namespace Photon.Realtime
             else if ((operationResponse.OperationCode == 227 || operationResponse.OperationCode == 226) && operationResponse.ReturnCode == 0
                 && state == ClientState.ConnectingToGameServer && enterRoomParamsCache != null)
             {
-                CurrentRoom = new Room(enterRoomParamsCache.RoomName);
+                var room = new Room(enterRoomParamsCache.RoomName);
+                var props = operationResponse[249] as Hashtable;
+                foreach (var actor in operationResponse[252] as int[] ?? Array.Empty<int>())
+                {
+                    var p = room.Add((props?[actor] as Hashtable)?[(byte)255] as string, null, false, actor);
+                    if (operationResponse[254] is int me && me == actor) LocalPlayer = p;
+                }
+                CurrentRoom = room;
                 state = ClientState.Joined;
+                if (this != PhotonNetwork.NetworkingClient) return;
+                if (operationResponse.OperationCode == 227) PhotonNetwork.Callbacks<IMatchmakingCallbacks>(t => t.OnCreatedRoom());
+                PhotonNetwork.Callbacks<IMatchmakingCallbacks>(t => t.OnJoinedRoom());
             }
         }
     }
