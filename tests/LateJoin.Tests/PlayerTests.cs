@@ -25,9 +25,12 @@ public class PlayerTests : GameTest
 
     static List<WireRecord> To(Player p, string method) => Game.SentTo(p).Where(r => r.Method == method).ToList();
 
+    /// <summary>The host's stats chunks sent to the joiner alone.</summary>
+    static List<WireRecord> Chunks(Player p) => To(p, "ReceiveSyncData").Where(r => r.To == p).ToList();
+
     /// <summary>One of the host's stat dictionaries as the joiner was sent it.</summary>
     static Hashtable Stat(Player p, string key)
-        => (Hashtable)To(p, "ReceiveSyncData").Select(r => (Hashtable)r.Args[0]).Single(h => h.ContainsKey(key))[key];
+        => (Hashtable)Chunks(p).Select(r => (Hashtable)r.Args[0]).Single(h => h.ContainsKey(key))[key];
 
     /// <summary>The messages sent to this player alone, as text.</summary>
     static List<string> Direct(Player p)
@@ -58,7 +61,7 @@ public class PlayerTests : GameTest
         g.Stats.itemsPurchased["Item Power Crystal"] = 2;
         var p = g.LateJoiner("Ann", 76561190000000002);
         Engine.Run(2f);
-        var chunks = To(p, "ReceiveSyncData");
+        var chunks = Chunks(p);
         Assert.Equal(new[] { 4, 4, 2 }, chunks.Select(r => ((Hashtable)r.Args[0]).Count));
         Assert.Equal(new[] { false, false, true }, chunks.Select(r => (bool)r.Args[1]));
         Assert.Equal((byte)12, Assert.Single(To(p, "ChargingStationSegmentChangedRPC")).Args[0]);
@@ -98,16 +101,26 @@ public class PlayerTests : GameTest
     [Fact]
     public void Grab_upgrades_are_left_out_of_the_joiners_stats_and_added_once_by_command()
     {
-        const string Ann = "76561190000000002";
-        var g = HostOnLevel();
-        g.Stats.playerUpgradeStrength[Ann] = 2;
+        const string Ann = "76561190000000002", Cy = "76561190000000004";
+        var g = Game.Hosting();
+        // Upgrades from the run's earlier levels.
+        g.Stats.playerUpgradeStrength[Ann] = g.Stats.playerUpgradeStrength["76561190000000001"] = 2;
+        g.Stats.playerUpgradeStrength[Cy] = 1;
         g.Stats.playerUpgradeThrow["76561190000000001"] = 1;
+        g.StartLevel();
+        Engine.Run(1f);
         var p = g.LateJoiner("Ann", ulong.Parse(Ann));
         Engine.Run(5f);
         Assert.False(Stat(p, "playerUpgradeStrength").ContainsKey(Ann));
         Assert.Equal(1, Stat(p, "playerUpgradeThrow")["76561190000000001"]);
         var add = Assert.Single(To(p, "TesterUpgradeCommandRPC"));
         Assert.Equal(new object[] { Ann, "Strength", 2 }, add.Args);
+
+        // Dan arrives while Cy loads: the host syncs the stats, which carry Cy's row, so no command follows.
+        var cy = g.LateJoiner("Cy", ulong.Parse(Cy), modulesReady: _ => g.Avatar(g.Enter("Dan"), "76561190000000005"));
+        Engine.Run(5f);
+        Assert.Contains("Cy: a stats sync carried their playerUpgradeStrength; not adding the withheld levels", Logged());
+        Assert.Empty(To(cy, "TesterUpgradeCommandRPC"));
 
         // Off: the rows stay in the stats and no command follows.
         Boot.Set("Vanilla", "GrabUpgrades", false);
