@@ -88,12 +88,13 @@ public class PlayerTests : GameTest
         var p = g.Enter("Ann");
         g.SceneSpawned(p);
         Engine.Run(0.5f);
-        Assert.Equal(3, To(p, "ReceiveSyncData").Count);
+        Assert.Equal(3, Chunks(p).Count);
         // Once the host is generated, the regular pass only closes what the early one sent.
         g.Generate();
         Engine.Run(4f);
-        SemiFunc.OnSceneSwitch(false, false);
-        var sent = To(p, "ReceiveSyncData");
+        g.Run.ChangeLevel(true, false);
+        Engine.Step();
+        var sent = Chunks(p);
         Assert.Equal(new[] { false, false, true, true, false, false, true }, sent.Select(r => (bool)r.Args[1]));
         Assert.Equal(new[] { 4, 4, 2, 0, 4, 4, 2 }, sent.Select(r => ((Hashtable)r.Args[0]).Count));
     }

@@ -95,16 +95,18 @@ public class SupervisionTests : GameTest
         g.StartLevel(generate: false);
         var ann = g.Enter("Ann");
         var annAvatar = g.Avatar(ann, "76561190000000002");
-        g.Level.GenerateDoneApply();
-        g.Me.levelAnimationCompleted = true;
+        g.Generate();
         // Bob, who is not joining late, still loads too: nobody is released.
         Engine.Run(7f);
         Assert.False(annAvatar.levelAnimationCompleted);
         g.LoadingDone(bob);
         Engine.Run(5.5f);
         Assert.False(annAvatar.levelAnimationCompleted);
+        Assert.Equal(GameDirector.gameState.Start, g.Director.currentState);
         Engine.Run(1f);
         Assert.True(annAvatar.levelAnimationCompleted);
+        // Everyone has loaded: the level starts.
+        Assert.Equal((GameDirector.gameState.Main, true), (g.Director.currentState, g.Loading.levelAnimationCompleted));
         int view = annAvatar.photonView.ViewID;
         Assert.Equal(new[]
         {
@@ -191,11 +193,12 @@ public class SupervisionTests : GameTest
         g.StartLevel();
         var reload = g.Scene<ReloadScene>("Reload Scene");
         g.Enter("Ann");
+        Engine.Step();
+        g.ReloadReady(bob);
+        g.ModulesReady(bob);
         foreach (var p in new[] { PhotonNetwork.LocalPlayer, bob })
         {
-            g.Rpc(p, reload, nameof(ReloadScene.PlayerReady));
             g.SceneSpawned(p);
-            g.ModulesReady(p);
             g.AvatarSpawned(p);
         }
         Assert.True(reload.AllPlayersReady());
