@@ -30,12 +30,12 @@ public class DiagnosticsTests : GameTest
         var g = HostOnLevel();
         PhotonNetwork.Prefabs["Crate"] = () => Box(true);
         PhotonNetwork.Prefabs["Box"] = () => Box(false);
-        PhotonNetwork.InstantiateRoomObject("Crate", Vector3.zero, Quaternion.identity);
+        PhotonNetwork.Instantiate("Crate", Vector3.zero, Quaternion.identity);
         PhotonNetwork.Destroy(PhotonNetwork.InstantiateRoomObject("Box", Vector3.zero, Quaternion.identity));
 
         var ann = g.Enter("Ann");
         Assert.Contains(Logged(), l => l.StartsWith("join record enter: Ann (2, ") && l.Contains("room 2/6")
-            && l.Contains("cache level 0, persistent 0, unkeyed 0, global 2, removes 1"));
+            && l.Contains("cache level 0, persistent 1 [202x1], unkeyed 0, global 1, removes 1"));
         Engine.Run(6f);
         Assert.Single(Logged(), l => l.StartsWith("Ann (2) has sent nothing 3."));
         g.Leave(ann);
