@@ -237,19 +237,14 @@ public sealed class Game
         if (owner.IsLocal) Me = a;
         // The player's game instantiates its voice once a run; the avatar links it as it starts.
         if (!Run.voiceChats.Any(v => v != null && v.photonView.OwnerActorNr == owner.ActorNumber))
-        {
-            var voice = new GameObject("PlayerVoiceChat(Clone)");
-            var vv = voice.AddComponent<PhotonView>();
-            vv.ViewID = vv.InstantiationId = id + 3; vv.OwnerActorNr = owner.ActorNumber; vv.isRuntimeInstantiated = true;
-            Keep(voice.AddComponent<PlayerVoiceChat>());
-        }
+            Keep(Part<PlayerVoiceChat>(null, "PlayerVoiceChat(Clone)", owner, id + 3));
         return a;
     }
 
     static T Part<T>(GameObject avatar, string name, Player owner, int viewId) where T : Component
     {
         var go = new GameObject(name);
-        go.transform.SetParent(avatar.transform);
+        if (avatar != null) go.transform.SetParent(avatar.transform);
         var pv = go.AddComponent<PhotonView>();
         pv.ViewID = viewId; pv.OwnerActorNr = owner.ActorNumber; pv.InstantiationId = viewId;
         return go.AddComponent<T>();
