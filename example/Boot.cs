@@ -264,12 +264,13 @@ public sealed class Game
         return Level;
     }
 
-    /// <summary>This machine built the level: it reports its modules, the master spawns the players,
-    /// and its own loading animation ends. A machine that joins a level under way plays at once;
-    /// the host's level starts once every player has loaded.</summary>
+    /// <summary>This machine built the level: it reports its scene spawn and its modules, the master
+    /// spawns the players, and its own loading animation ends. A machine that joins a level under
+    /// way plays at once; the host's level starts once every player has loaded.</summary>
     public void Generate()
     {
-        Level.photonView.RPC(nameof(LevelGenerator.ModulesReadyRPC), RpcTarget.MasterClient);
+        Network.photonView.RPC(nameof(NetworkManager.PlayerSpawnedRPC), RpcTarget.MasterClient);
+        Level.photonView.RPC(nameof(LevelGenerator.ModulesReadyRPC), RpcTarget.All);
         Level.State = LevelGenerator.States.Generate;
         Level.GenerateDoneApply();
         Level.PlayerSpawn();

@@ -54,7 +54,8 @@ var toAnn = Wire.Log.Skip(before).Where(r => r.Reaches(again.ActorNumber)).ToLis
 // Ann leaves; the host moves on to the next level, where Bob joins late.
 game.Leave(again);
 game.Run.ChangeLevel(true, false);
-Engine.Run(2f);
+// A server refuses a join to a closed room: Bob enters once the gate has opened it again.
+Engine.RunUntil(() => game.Room.IsOpen);
 before = Wire.Log.Count;
 var bob = game.LateJoiner("Bob", 76561190000000003);
 game.FinishedJoining(bob);

@@ -210,9 +210,9 @@ public class LevelGenerator : MonoBehaviourPun
         var gd = GameDirector.instance;
         if (!AllPlayersReady && Generated && gd != null && gd.AllLoaded())
             AllPlayersReady = true;
-        // A client that reported its modules generates on once every player reported theirs, then says it spawned.
+        // A machine that reported its modules generates on once every player reported theirs, then says it spawned.
         var me = PhotonNetwork.LocalPlayer;
-        if (!PhotonNetwork.IsMasterClient && ModulesReadyPlayerList.Contains(me) && !SpawnedReadyPlayerList.Contains(me)
+        if (ModulesReadyPlayerList.Contains(me) && !SpawnedReadyPlayerList.Contains(me)
             && PlayersReadyCheck(ModulesReadyPlayerList))
             PhotonView.RPC(nameof(PlayerSpawnedRPC), RpcTarget.All);
     }

@@ -263,8 +263,7 @@ public class ValuablePlane : MonoBehaviourPun
 public class ValuableDesertBirdCage : MonoBehaviourPun
 {
     public enum State { Caged, Free }
-    public State currentState;
-    [PunRPC] public void StateSetRPC(int _state) { currentState = (State)_state; }
+    [PunRPC] public void StateSetRPC(State _state) { stateCurrent = _state; }
 
     public State stateCurrent;
 

@@ -461,7 +461,7 @@ namespace Photon.Pun
             if (ids.Length > 1) ev[(byte)4] = ids;
             if (data != null) ev[(byte)5] = data;
             if (currentLevelPrefix > 0) ev[(byte)8] = (short)currentLevelPrefix;
-            if (ids.Length > 0 && views[0].PersistAcrossSceneReset) ev[(byte)9] = true;
+            ev[(byte)9] = ids.Length > 0 && views[0].PersistAcrossSceneReset;
             SendInstantiate(ev, owner);
             return go;
         }

@@ -100,9 +100,15 @@ public class CacheTests : GameTest
         };
         var cart = PhotonNetwork.InstantiateRoomObject("Cart", Vector3.zero, Quaternion.identity).GetComponent<ItemVehicle>();
         cart.SetDestructionStateLocal(2);
+        PhotonView Make(string name, bool persist)
+        {
+            PhotonNetwork.Prefabs[name] = () => { var v = new GameObject(name).AddComponent<PhotonView>(); v.PersistAcrossSceneReset = persist; return v.gameObject; };
+            return PhotonNetwork.InstantiateRoomObject(name, Vector3.zero, Quaternion.identity).GetComponent<PhotonView>();
+        }
+        int kept = Make("Kept Item", true).ViewID, cartId = cart.photonView.ViewID;
         var ann = g.LateJoiner("Ann", 76561190000000002);
         var rebuilt = Assert.Single(Wire.To(ann.ActorNumber), r => r.EventCode == 202 && r.TargetActors != null);
-        Assert.Equal(("Cart", cart.photonView.ViewID), (Key(rebuilt, 0), Key(rebuilt, 7)));
+        Assert.Equal(("Cart", cartId), (Key(rebuilt, 0), Key(rebuilt, 7)));
 
         g.Run.ChangeLevel(true, false);
         var wipe = Assert.Single(Wire.Events(0));
@@ -111,15 +117,19 @@ public class CacheTests : GameTest
         // The level-start stats are buffered after the wipe, so it does not take them.
         Assert.True(Wire.Log.IndexOf(wipe) < Wire.Log.FindIndex(r => r.Method == "ReceiveSyncData" && r.Buffered));
 
-        PhotonView Make(string name, bool persist)
-        {
-            PhotonNetwork.Prefabs[name] = () => { var v = new GameObject(name).AddComponent<PhotonView>(); v.PersistAcrossSceneReset = persist; return v.gameObject; };
-            return PhotonNetwork.InstantiateRoomObject(name, Vector3.zero, Quaternion.identity).GetComponent<PhotonView>();
-        }
         int outro = Make("Outro Item", false).ViewID;
-        Make("Kept Item", true);
+        Make("Kept Outro Item", true);
         Assert.Equal(new[] { outro }, Uncached(202, 7));
         Assert.Contains($"level change: an object created during the outro (view {outro}) was kept out of the next level's room cache", Logged());
+
+        // On the next level, a player who joins gets the persistent object from the room cache, not the old level's cart.
+        Engine.Step();
+        g.ReloadReady(ann);
+        Engine.Run(1f);
+        var bob = g.Enter("Bob");
+        var sent = Wire.To(bob.ActorNumber).Where(r => r.EventCode == 202).Select(r => (int)Key(r, 7)).ToArray();
+        Assert.Contains(kept, sent);
+        Assert.DoesNotContain(cartId, sent);
     }
 
     [Fact]

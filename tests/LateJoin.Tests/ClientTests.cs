@@ -204,14 +204,10 @@ public class ClientTests : GameTest
         var me = g.Avatar(PhotonNetwork.LocalPlayer, MyId);
         UpdateLevel(g, g.Levels[0]);
         g.Rpc(Master, g.Level, nameof(LevelGenerator.ModulesReadyRPC));
-        g.Rpc(PhotonNetwork.LocalPlayer, g.Level, nameof(LevelGenerator.ModulesReadyRPC));
-        Engine.Step();
-        Assert.Empty(g.Level.SpawnedReadyPlayerList);
-
         g.Generate();
         Engine.Step();
-        Assert.Equal(new[] { PhotonNetwork.LocalPlayer }, g.Level.SpawnedReadyPlayerList);
-        Assert.False(g.Level.PlayerSpawnReadyCheck());
+        Assert.True(LoggedLine("client: the host finished generating; not waiting for players that never reported their modules"));
+        Assert.Single(Wire.Rpcs(nameof(LevelGenerator.PlayerSpawnedRPC)), r => r.ViewID == g.Level.photonView.ViewID && r.Target == RpcTarget.All);
         Engine.Run(6f);
         Assert.Equal(1, me.playerHealth.fetched);
     }

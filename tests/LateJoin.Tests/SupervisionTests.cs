@@ -195,16 +195,15 @@ public class SupervisionTests : GameTest
         g.Enter("Ann");
         Engine.Step();
         g.ReloadReady(bob);
+        g.SceneSpawned(bob);
         g.ModulesReady(bob);
-        foreach (var p in new[] { PhotonNetwork.LocalPlayer, bob })
-        {
-            g.SceneSpawned(p);
-            g.AvatarSpawned(p);
-        }
+        g.AvatarSpawned(bob);
+        Engine.Step();
         Assert.True(reload.AllPlayersReady());
         Assert.True(g.Network.PlayerAvatarsReady());
         Assert.True(g.Level.PlayersReadyCheck(g.Level.ModulesReadyPlayerList));
         Assert.True(g.Level.PlayerSpawnReadyCheck());
+        Assert.True(LoggedLine("Avatar spawn check: not waiting") && LoggedLine("Player spawn ready check: not waiting"));
         Assert.False(g.Valuables.SetupPlayersReady(g.Valuables.volumesAndSwitchReadyPlayers));
         g.Rpc(bob, g.Valuables, nameof(ValuableDirector.VolumesAndSwitchReadyRPC));
         Assert.True(g.Valuables.SetupPlayersReady(g.Valuables.volumesAndSwitchReadyPlayers));

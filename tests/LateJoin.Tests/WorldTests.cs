@@ -72,6 +72,7 @@ public class WorldTests : GameTest
 
         Assert.Equal(new[]
         {
+            "Level Generator.ModulesReadyRPC()", "Level Generator.PlayerSpawnedRPC()",
             $"Run Manager.UpdateLevelRPC({g.Levels[0].name},2,False) #2",
             "Level Generator.ModuleAmountRPC(3) #2",
             "A.ModuleConnectionSetRPC(True,False,True,False,True) #2",
@@ -193,7 +194,7 @@ public class WorldTests : GameTest
 
         Assert.Equal(new[]
         {
-            "Big Elsa.TransformSmallToBigRPC()",
+            "Level Generator.ModulesReadyRPC()", "Level Generator.PlayerSpawnedRPC()", "Big Elsa.TransformSmallToBigRPC()",
             "Elsa.TransformBigToSmallRPC(False) #2", "Bomber.HeadGrownSetRPC(False) #2",
             "Tick.UpdateSyncedHealthRPC(30) #2", "Tick.UpdateBloatColliderRPC(True) #2", "Frozen.FreezeRPC(2.5) #2",
             "Bang.SetHeadRPC(1) #2", "Bang.SetVoicePitchRPC(1.25) #2",
@@ -240,8 +241,10 @@ public class WorldTests : GameTest
         var box = Obj<ItemValuableBox>("Box", x => x.activeStickyMessage = ItemValuableBox.Message.Value);
         var rock = Obj<RockSlideRock>("Rock", x => x.gameObject.AddComponent<PhysGrabObject>());
         var horn = Obj<ValuableMusicInstrument>("Horn");
+        var cage = Obj<ValuableDesertBirdCage>("Cage");
         int me = g.Me.photonView.ViewID;
         rock.photonView.RPC(nameof(RockSlideRock.LaunchRPC), RpcTarget.All, Vector3.forward, 2f);
+        cage.photonView.RPC(nameof(ValuableDesertBirdCage.StateSetRPC), RpcTarget.All, ValuableDesertBirdCage.State.Free);
         Engine.Step();
 
         Join("Ann", entered: () =>
@@ -252,14 +255,14 @@ public class WorldTests : GameTest
 
         Assert.Equal(new[]
         {
-            "Rock.LaunchRPC((0.00, 0.00, 1.00),2)", "Seen Jackhammer.SetStateRPC(Active)", $"Horn.SetStateRPC(Attached,{me})",
+            "Rock.LaunchRPC((0.00, 0.00, 1.00),2)", "Cage.StateSetRPC(Free)", "Seen Jackhammer.SetStateRPC(Active)", $"Horn.SetStateRPC(Attached,{me})",
             "Ladder.StateChangeRPC(Extend) #2", "Pack.UsedRPC() #2",
-            "Extinguisher.SetStateRPC(Sprayed) #2", "Phone.SetRingRPC(True) #2", "Cauldron.CookStartRPC() #2",
+            "Extinguisher.SetStateRPC(Sprayed) #2", "Cage.StateSetRPC(Free) #2", "Phone.SetRingRPC(True) #2", "Cauldron.CookStartRPC() #2",
             "Jackhammer.SetStateRPC(Active) #2", "Cocktail.SpillCocktailRPC() #2", "Dynamite.StandaloneSetupRPC(2) #2", "Rock.LaunchRPC((0.00, 0.00, 1.00),2) #2",
             "Crystal.CrystalZeroGravityAffectRPC(5) #2", $"Crystal.PlayerZeroGravityAffectRPC({me},5) #2",
             "Car.SetStateRPC(0) #2", "Car.SetGrabVisualRPC(1) #2", "Box.ScreenMessageRPC(1,0) #2",
             "Ladder.SetExtensionIndexRPC(0) #2", "Ladder.SetExtensionIndexRPC(1) #2", "Ladder.SetExtensionIndexRPC(2) #2",
-        }, Sent(ladder, pack, spray, phone, cauldron, hammer, seen, cocktail, dynamite, crystal, car, box, rock, horn));
+        }, Sent(ladder, pack, spray, phone, cauldron, hammer, seen, cocktail, dynamite, crystal, car, box, rock, horn, cage));
     }
 
     [Fact]
