@@ -44,7 +44,7 @@ internal static class PropSwitchSync
             if (lg == null || LevelGenerator.Instance != lg) yield break;
             ValuableDirector d = ValuableDirector.instance;
             if (d != null && d.volumeSetupState == ValuableDirector.VolumeSetupState.Done) break;
-            if ((d != null && d.volumeSetupState == ValuableDirector.VolumeSetupState.Running) || Time.realtimeSinceStartup > until)
+            if (Time.realtimeSinceStartup > until)
             {
                 Log.Debug("client: prop switch states not applied, our volume setup did not finish");
                 yield break;

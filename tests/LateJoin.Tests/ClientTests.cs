@@ -149,6 +149,8 @@ public class ClientTests : GameTest
         Send(2, new object[] { g.Levels[0].name, new[] { module.photonView.ViewID }, new[] { 0 }, new byte[] { 1 }, new[] { 1f, 0f, 1f } });
         Engine.Run(2f);
         Assert.False(sw.PropParent.activeSelf);
+        g.Valuables.volumeSetupState = ValuableDirector.VolumeSetupState.Running;
+        Engine.Run(1f);
 
         g.Valuables.volumeSetupState = ValuableDirector.VolumeSetupState.Done;
         Engine.Run(1f);
