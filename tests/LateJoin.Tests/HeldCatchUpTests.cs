@@ -121,7 +121,7 @@ public class HeldCatchUpTests : GameTest
         Assert.Empty(To(ann, "StateSetRPC"));
         // Ann never reports her level built: excluded, she is sent the break she missed.
         Engine.Run(4f);
-        Assert.Equal(new[] { "Floor.StateSetRPC(Break)", "Floor.StateSetRPC(Fell)" }, To(ann, "StateSetRPC"));
+        Assert.Equal(new[] { "Floor.StateSetRPC(Break)" }, To(ann, "StateSetRPC"));
 
         Boot.Set("Vanilla", "FloorWithhold", false);
         var cal = G.Enter("Cal");

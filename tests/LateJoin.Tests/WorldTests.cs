@@ -170,7 +170,7 @@ public class WorldTests : GameTest
         g.Enemies.enemiesSpawned.Add(parent);
         var elsa = Obj<EnemyElsa>("Elsa");
         var big = Obj<EnemyElsa>("Big Elsa", x => x.isBig = true);
-        var bomber = Obj<EnemyBombThrower>("Bomber", x => x.headGrown = false);
+        var bomber = Obj<EnemyBombThrower>("Bomber", x => x.headGrown = true);
         var tick = Obj<EnemyTick>("Tick", x => { x.syncedHealth = 30; x.bloatColliderActive = true; });
         var frozen = Obj<Enemy>("Frozen", x => x.FreezeTimer = 2.5f);
         var bang = Obj<EnemyBang>("Bang", x =>
@@ -195,7 +195,7 @@ public class WorldTests : GameTest
         Assert.Equal(new[]
         {
             "Level Generator.ModulesReadyRPC()", "Level Generator.PlayerSpawnedRPC()", "Big Elsa.TransformSmallToBigRPC()",
-            "Elsa.TransformBigToSmallRPC(False) #2", "Bomber.HeadGrownSetRPC(False) #2",
+            "Elsa.TransformBigToSmallRPC(False) #2", "Bomber.HeadGrownSetRPC(True) #2",
             "Tick.UpdateSyncedHealthRPC(30) #2", "Tick.UpdateBloatColliderRPC(True) #2", "Frozen.FreezeRPC(2.5) #2",
             "Bang.SetHeadRPC(1) #2", "Bang.SetVoicePitchRPC(1.25) #2",
             "Birthday Boy.SpawnBalloonRPC((1.00, 2.00, 3.00),(1.00, 3.00, 3.00),(1.00, 1.00, 1.00),0.5) #2",

@@ -30,7 +30,7 @@ namespace LateJoin.Host.Steps {
             }
             foreach (EnemyBombThrower bt in StickyUtil.All<EnemyBombThrower>()) {
                 EnemyBombThrower x = bt;
-                if (StickyUtil.EnemyLive(x) && !x.headGrown) { yield return () => { if (StickyUtil.EnemyLive(x) && !x.headGrown) { Net.Rpc(x, "HeadGrownSetRPC", e.Player, false); } }; }
+                if (StickyUtil.EnemyLive(x) && x.headGrown) { yield return () => { if (StickyUtil.EnemyLive(x) && x.headGrown) { Net.Rpc(x, "HeadGrownSetRPC", e.Player, true); } }; }
             }
             foreach (EnemyHeadGrabber hg in StickyUtil.All<EnemyHeadGrabber>()) {
                 EnemyHeadGrabber x = hg;

@@ -130,10 +130,10 @@ namespace LateJoin.Host.Steps
                     }
                     if (f.stateCurrent == BreakableFloor.State.Break || f.stateCurrent == BreakableFloor.State.Fell)
                     {
-                        // Break goes first, then Fell, the order the live sequence reaches them.
-                        // Only a successful Fell is counted.
-                        Net.Rpc(f, "StateSetRPC", e.Player, BreakableFloor.State.Break);
-                        if (Net.Rpc(f, "StateSetRPC", e.Player, BreakableFloor.State.Fell))
+                        // A floor that fell gets Break first, then Fell, the order the live sequence
+                        // reaches them. Only a successful send of the floor's own state is counted.
+                        if (f.stateCurrent == BreakableFloor.State.Fell) Net.Rpc(f, "StateSetRPC", e.Player, BreakableFloor.State.Break);
+                        if (Net.Rpc(f, "StateSetRPC", e.Player, f.stateCurrent))
                         {
                             sent++;
                         }

@@ -57,7 +57,7 @@ internal sealed class WorldShopStep : ICatchUpStep
             // Machines that are off, or whose player has no view, are skipped.
             if (pv == null || machine.stateCurrent == CosmeticShopMachine.State.Off) continue;
             yield return () => Net.Rpc(machine, "InteractingPlayerSetRPC", e.Player,
-                machine.interactingPlayer.photonView.ViewID, (int)machine.interactingRarity);
+                pv.ViewID, (int)machine.interactingRarity);
         }
     }
 }
