@@ -434,7 +434,7 @@ internal static class JoinDiagnostics
         // Iterates a copy of the entries.
         foreach (var e in JoinTracker.Entries.ToList())
         {
-            if (e == null || e.Phase >= JoinPhase.LoadingDone) continue;
+            if (e == null || e.Phase >= JoinPhase.Generated) continue;
             if (!Records.TryGetValue(e.Actor, out var r) || r.Lobby) continue;   // lobby menus: many wait here for a while
             var inRoom = now - r.EnteredAt;
             if (inRoom < StatusAfter) continue;
@@ -465,7 +465,7 @@ internal static class JoinDiagnostics
     {
         try
         {
-            if (e.Phase < JoinPhase.SceneLoaded) return "scene not up yet";
+            if (e.Phase < JoinPhase.InScene) return "scene not up yet";
             if (e.ModulesReadyLevel != JoinTracker.LevelSerial) return "still building the level";
             var run = GameDirector.instance;
             var generator = LevelGenerator.Instance;
@@ -487,7 +487,7 @@ internal static class JoinDiagnostics
                     continue;
                 }
                 // Keyed by level serial and avatar view, so every new level needs each flag again.
-                if (!e.Spent($"P6:{JoinTracker.LevelSerial}:{v.ViewID}"))
+                if (!e.Spent($"loading-done:{JoinTracker.LevelSerial}:{v.ViewID}"))
                 {
                     var other = JoinTracker.Get(v.Owner);
                     waiting.Add(other != null ? $"{who} (also loading: {other.Phase})"
@@ -660,7 +660,7 @@ internal static class JoinDiagnostics
     {
         var parts = new List<string>();
         // Phases before SceneLoaded are never printed.
-        for (var i = (int)JoinPhase.SceneLoaded; i < r.PhaseAt.Length; i++)
+        for (var i = (int)JoinPhase.InScene; i < r.PhaseAt.Length; i++)
             if (r.PhaseAt[i] >= 0f) parts.Add($"{(JoinPhase)i} at {r.PhaseAt[i]:0.0}s");
         return string.Join(", ", parts);
     }

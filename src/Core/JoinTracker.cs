@@ -672,8 +672,8 @@ namespace LateJoin.Core {
                 JoinEntry o = Get(p);
                 // && binds tighter than ||, so players with no entry always get the message, while
                 // a pending joiner gets it only once they are InScene or later, and then only once
-                // per level and avatar view under the "P6:" key.
-                if (o == null || o.Phase >= JoinPhase.InScene && o.Once("P6:" + LevelSerial + ":" + view.ViewID)) {
+                // per level and avatar view under the "loading-done:" key.
+                if (o == null || o.Phase >= JoinPhase.InScene && o.Once("loading-done:" + LevelSerial + ":" + view.ViewID)) {
                     if (Net.RpcAsOwner(view, nameof(PlayerAvatar.LoadingLevelAnimationCompletedRPC), p)) n++;
                 }
             }

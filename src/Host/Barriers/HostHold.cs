@@ -264,7 +264,7 @@ namespace LateJoin.Host.Barriers
             internal float SettleUntil;
             internal bool StageEnded;
             // Identifies this hold's release: the level and the host view it was taken with.
-            internal string Key => $"P6:{Level}:{ViewId}";
+            internal string Key => $"loading-done:{Level}:{ViewId}";
             internal readonly List<string> Work = new List<string>();
         }
 

@@ -115,7 +115,7 @@ namespace LateJoin.Host.Barriers
             if (entry == null) return false;
             // Before the Loading phase, or before the level animation has finished, the avatar
             // cannot play.
-            if (entry.Phase < JoinPhase.Loading || !a.levelAnimationCompleted) return true;
+            if (entry.Phase < JoinPhase.ModulesReady || !a.levelAnimationCompleted) return true;
             // After that, it stays unplayable only while its own load has not finished and it is
             // excluded or its loading is lent.
             return entry.OwnLoadDoneAt < 0f && (entry.Excluded || entry.LoadingLent);

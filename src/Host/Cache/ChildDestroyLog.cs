@@ -129,7 +129,7 @@ internal static class ChildDestroyLog
         // The break reaches every other player except those still loading.
         var loading = new HashSet<int>();
         foreach (var je in JoinTracker.Entries)
-            if (je.Phase < JoinPhase.Done) loading.Add(je.Actor);
+            if (je.Phase < JoinPhase.InScene) loading.Add(je.Actor);
         var recipients = new List<int>();
         foreach (var p in PhotonNetwork.PlayerListOthers)
             if (p != null && !loading.Contains(p.ActorNumber)) recipients.Add(p.ActorNumber);
@@ -287,7 +287,7 @@ static class WithholdBreakDestroy
             foreach (var p in PhotonNetwork.PlayerListOthers)
             {
                 if (p == null) continue;
-                if (entries.TryGetValue(p.ActorNumber, out var je) && je.Phase < JoinPhase.Done) loading++;
+                if (entries.TryGetValue(p.ActorNumber, out var je) && je.Phase < JoinPhase.InScene) loading++;
                 else if (ChildDestroyLog.BreakReached(pv.ViewID, p.ActorNumber)) reached.Add(p);
                 else missed.Add(p);
             }

@@ -83,7 +83,7 @@ namespace LateJoin.Host.Spawn
                     // level serial and view id, so each joiner gets this RPC once per avatar per
                     // level.
                     if (entry.Actor == ownerActor || (int)entry.Phase < 1) continue;
-                    if (entry.LevelSerial != serial || !entry.Once("P6:" + serial + ":" + pv.ViewID)) continue;
+                    if (entry.LevelSerial != serial || !entry.Once("loading-done:" + serial + ":" + pv.ViewID)) continue;
                     Net.RpcAsOwner(pv, "LoadingLevelAnimationCompletedRPC", entry.Player);
                 }
                 yield break;

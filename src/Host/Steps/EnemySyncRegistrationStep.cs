@@ -33,9 +33,9 @@ internal sealed class EnemySyncRegistrationStep : ICatchUpStep
         {
             if (!sent || EnemyDirector.instance == null) return;
             // The entries are copied first, so tracker changes during the sends do not break the
-            // loop. Other joiners count only from Loading on and only on the current level.
+            // loop. Other joiners count only from ModulesReady on and only on the current level.
             foreach (var j in JoinTracker.Entries.ToList())
-                if (j != e && j.Player != null && (int)j.Phase >= (int)JoinPhase.Loading
+                if (j != e && j.Player != null && j.Phase >= JoinPhase.ModulesReady
                     && j.LevelSerial == JoinTracker.LevelSerial && LevelGenerator.Instance != null)
                     Net.Rpc(LevelGenerator.Instance.PhotonView, "EnemySpawnTargetRPC", j.Player, 0);
             int resend = 0;

@@ -52,7 +52,7 @@ namespace LateJoin.Host.Steps
                     if (WaitForHostFlag(avatar, e)) return;
                     // The host's own mark may be left to HostHold.
                     if (pv.Owner.ActorNumber == hostActor && LateJoin.Host.Barriers.HostHold.TryTake(e)) return;
-                    if (!e.Once("P6:" + serial + ":" + pv.ViewID)) return;
+                    if (!e.Once("loading-done:" + serial + ":" + pv.ViewID)) return;
                     if (pv.Owner.ActorNumber == hostActor)
                         Net.Rpc(pv, "LoadingLevelAnimationCompletedRPC", e.Player);
                     else

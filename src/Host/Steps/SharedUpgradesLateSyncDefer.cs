@@ -169,7 +169,7 @@ namespace LateJoin.Host.Steps
 
         private static bool Built(JoinEntry e)
         {
-            return e.Phase >= JoinPhase.Generating && e.ModulesReadyLevel == JoinTracker.LevelSerial;
+            return e.Phase >= JoinPhase.ModulesReady && e.ModulesReadyLevel == JoinTracker.LevelSerial;
         }
 
         private static void Requeue(int actor)

@@ -53,7 +53,7 @@ internal sealed class VehicleWreckRebuildStep : ICatchUpStep
         // Only a vehicle with a battery is rebuilt.
         if ((UnityEngine.Object)((UnityEngine.Component)v).GetComponent<ItemBattery>() == (UnityEngine.Object)null) return false;
         // The joiner must have loaded the current level's scene.
-        if ((int)e.Phase < (int)JoinPhase.SceneLoaded || e.AwaitingHostGenerated
+        if (e.Phase < JoinPhase.InScene || e.AwaitingHostGenerated
             || e.SceneLevel != JoinTracker.LevelSerial || e.LevelSerial != JoinTracker.LevelSerial)
             return false;
         // The host's own generation must have finished too.

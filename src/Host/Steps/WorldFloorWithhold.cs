@@ -49,7 +49,7 @@ namespace LateJoin.Host.Steps
         internal static bool Holds(Player p)
         {
             JoinEntry e = JoinTracker.Get(p);
-            return e != null && e.Phase < JoinPhase.MediaCheckRewrite && !e.Excluded;
+            return e != null && e.Phase < JoinPhase.Generated && !e.Excluded;
         }
 
         /// <summary>
@@ -60,7 +60,7 @@ namespace LateJoin.Host.Steps
         {
             foreach (JoinEntry e in JoinTracker.Entries)
             {
-                if (e != null && e.Phase < JoinPhase.MediaCheckRewrite && !e.Excluded
+                if (e != null && e.Phase < JoinPhase.Generated && !e.Excluded
                     && Net.InRoom(e.Player))
                 {
                     return true;
@@ -169,7 +169,7 @@ namespace LateJoin.Host.Steps
                         yield break;
                     }
                     JoinEntry e = JoinTracker.Get(actor);
-                    if (e == null || e.Phase >= JoinPhase.MediaCheckRewrite)
+                    if (e == null || e.Phase >= JoinPhase.Generated)
                     {
                         yield break;
                     }
