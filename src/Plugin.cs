@@ -112,10 +112,10 @@ namespace LateJoin
     }
 
     /// <summary>Patch classes that are applied in the late patch pass instead of on load.</summary>
-    [System.AttributeUsage(System.AttributeTargets.Class)]
-    internal sealed class LatePatchAttribute : System.Attribute { }
+    [AttributeUsage(AttributeTargets.Class)]
+    internal sealed class LatePatchAttribute : Attribute { }
 
     /// <summary>Patch classes that are only applied when client fixes are enabled in the config.</summary>
-    [System.AttributeUsage(System.AttributeTargets.Class)]
-    internal sealed class ClientFixAttribute : System.Attribute { }
+    [AttributeUsage(AttributeTargets.Class)]
+    internal sealed class ClientFixAttribute : Attribute { }
 }
