@@ -72,7 +72,7 @@ namespace LateJoin.Client
     /// Only records the first TaxReturn frame of a non-shop point. It never skips the original.
     /// </summary>
     [HarmonyPatch(typeof(ExtractionPoint), "StateTaxReturn")]
-    [ClientFixAttribute]
+    [ClientFix]
     internal static class ExtractionTaxReturnSeen
     {
         [HarmonyPrefix]
@@ -219,7 +219,7 @@ namespace LateJoin.Client
         /// trap is missing, counting down, out of range, stale, set or failed. Triggered traps are
         /// checked again on the next pass.
         /// </summary>
-        static System.Collections.IEnumerator ApplyClowns(int[] views, int[] counts, LevelGenerator lg)
+        static IEnumerator ApplyClowns(int[] views, int[] counts, LevelGenerator lg)
         {
             float until = Time.realtimeSinceStartup + BroomReplayWindow;
             var done = new bool[views.Length];
@@ -394,7 +394,7 @@ namespace LateJoin.Client
             __instance.StartCoroutine(FetchLate(__instance, LevelGenerator.Instance));
         }
 
-        static System.Collections.IEnumerator FetchLate(PlayerHealth h, LevelGenerator lg)
+        static IEnumerator FetchLate(PlayerHealth h, LevelGenerator lg)
         {
             // Wait for the level to finish generating, then for the stats message.
             while (lg != null && !lg.Generated) yield return new WaitForSeconds(0.1f);
@@ -518,15 +518,15 @@ namespace LateJoin.Client
     [ClientFix]
     internal static class ServerListLateJoinRooms
     {
-        static readonly System.Collections.Generic.HashSet<string> Tagged =
-            new System.Collections.Generic.HashSet<string>();
+        static readonly HashSet<string> Tagged =
+            new HashSet<string>();
 
         internal static bool IsLateJoinHost(string roomName) =>
             !string.IsNullOrEmpty(roomName) && Tagged.Contains(roomName);
 
         [HarmonyPostfix]
         [HarmonyWrapSafe]
-        static void Postfix(System.Collections.Generic.List<Photon.Realtime.RoomInfo> _roomList)
+        static void Postfix(List<Photon.Realtime.RoomInfo> _roomList)
         {
             // The set is rebuilt from each update, so a null list leaves it empty.
             Tagged.Clear();

@@ -87,7 +87,7 @@ internal static class PropSwitchSync
                 return list[index];
         }
         // The whole-level scan includes inactive objects and runs at most once per message.
-        if (loose == null) loose = UnityEngine.Object.FindObjectsByType<ValuablePropSwitch>(FindObjectsInactive.Include, FindObjectsSortMode.None);
+        if (loose == null) loose = Object.FindObjectsByType<ValuablePropSwitch>(FindObjectsInactive.Include, FindObjectsSortMode.None);
         ValuablePropSwitch best = null;
         foreach (ValuablePropSwitch c in loose)
         {

@@ -58,7 +58,7 @@ internal static class ResultScreenNoKick
             // States are compared by order. Once the screen is past Fetched the tokens are not
             // touched.
             if (__instance.stateCurrent > ResultScreenUI.State.Fetched) return;
-            System.Collections.Generic.List<SemiFunc.Rarity> cosmetics = rd.cosmeticWorldObjectsExtracted;
+            List<SemiFunc.Rarity> cosmetics = rd.cosmeticWorldObjectsExtracted;
             if (cosmetics == null || cosmetics.Count == 0) return;
             // With no cooldown left, the tokens are processed normally.
             if (rm.cosmeticWorldObjectCooldown <= 0f) return;
