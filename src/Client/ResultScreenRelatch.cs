@@ -132,11 +132,10 @@ internal static class ControllerUpgradeRead
         float sprintGap = desiredSprint - pc.SprintSpeedUpgrades;
         // Jumps are an absolute count, so any difference is corrected, but only when the wait
         // happened.
-        bool jumpMismatch = waited && pc.JumpExtra != desiredJump;
+        bool jump = waited && pc.JumpExtra != desiredJump;
 
         bool energy = UpgradeSteps.Whole(energyGap, 10f);
         bool sprint = UpgradeSteps.Whole(sprintGap, 1f);
-        bool jump = jumpMismatch;
 
         if (!energy && !sprint && !jump)
         {
