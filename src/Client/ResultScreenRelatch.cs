@@ -58,7 +58,7 @@ internal static class ResultScreenNoKick
             // States are compared by order. Once the screen is past Fetched the tokens are not
             // touched.
             if (__instance.stateCurrent > ResultScreenUI.State.Fetched) return;
-            System.Collections.Generic.List<SemiFunc.Rarity> cosmetics = rd.cosmeticWorldObjectsExtracted;
+            List<SemiFunc.Rarity> cosmetics = rd.cosmeticWorldObjectsExtracted;
             if (cosmetics == null || cosmetics.Count == 0) return;
             // With no cooldown left, the tokens are processed normally.
             if (rm.cosmeticWorldObjectCooldown <= 0f) return;
@@ -132,11 +132,10 @@ internal static class ControllerUpgradeRead
         float sprintGap = desiredSprint - pc.SprintSpeedUpgrades;
         // Jumps are an absolute count, so any difference is corrected, but only when the wait
         // happened.
-        bool jumpMismatch = waited && pc.JumpExtra != desiredJump;
+        bool jump = waited && pc.JumpExtra != desiredJump;
 
         bool energy = UpgradeSteps.Whole(energyGap, 10f);
         bool sprint = UpgradeSteps.Whole(sprintGap, 1f);
-        bool jump = jumpMismatch;
 
         if (!energy && !sprint && !jump)
         {
