@@ -207,7 +207,7 @@ public class WorldTests : GameTest
         // Generated twice, cached once: PUN's RPC event in the room cache, for later joiners; its
         // echo on the host itself is dropped.
         var cached = Assert.Single(Wire.Events(200));
-        Assert.Single(Logged(), l => l.EndsWith("[14a] ignored the host's own cached enemy target echo"));
+        Assert.Single(Logged(), l => l.EndsWith("ignored the host's own cached enemy target echo"));
         Assert.Equal(EventCaching.AddToRoomCache, cached.Caching);
         Assert.Equal(new object[] { g.Level.photonView.ViewID, "EnemySpawnTargetRPC", 0 },
             new[] { ((Hashtable)cached.Content)[(byte)0], ((Hashtable)cached.Content)[(byte)3], ((object[])((Hashtable)cached.Content)[(byte)4])[0] });

@@ -111,7 +111,7 @@ internal static class ClownFanout
 		if (Pending.Count > 0 || JoinTracker.AnyPending)
 		{
 			_poisoned = true;
-			Log.Info("[0] a clown touch went to everyone while a joiner was held back; no more clown replays in this level");
+			Log.Info("a clown touch went to everyone while a joiner was held back; no more clown replays in this level");
 		}
 	}
 
@@ -180,7 +180,7 @@ internal static class ClownFanout
 		}
 		catch (Exception x)
 		{
-			Log.Debug("[0] clown scan: " + x.GetBaseException().Message);
+			Log.Debug("clown scan: " + x.GetBaseException().Message);
 		}
 
 		var handedOver = false;
@@ -202,7 +202,7 @@ internal static class ClownFanout
 				if (!Tick(e, clowns, now)) break;
 				if (now > until)
 				{
-					Log.Debug($"[0] clown replays for {e.Name} gave up after {MaxWait:0}s");
+					Log.Debug($"clown replays for {e.Name} gave up after {MaxWait:0}s");
 					break;
 				}
 				yield return new WaitForSecondsRealtime(0.1f);
@@ -264,20 +264,20 @@ internal static class ClownFanout
 						// again on the next tick.
 						m.Count--;
 						m.LastSent = now;
-						Log.Debug($"[0] clown warning replay to {e.Name} ({c.gameObject.name}): {m.Count + 1} -> {m.Count}, host {built}");
+						Log.Debug($"clown warning replay to {e.Name} ({c.gameObject.name}): {m.Count + 1} -> {m.Count}, host {built}");
 					}
 				}
 				else
 				{
 					Done.Add((e.Actor, view));
-					if (m.LastSent >= 0f) Log.Debug($"[0] clown {c.gameObject.name} caught up for {e.Name} at {m.Count}");
+					if (m.LastSent >= 0f) Log.Debug($"clown {c.gameObject.name} caught up for {e.Name} at {m.Count}");
 				}
 			}
 			return any;
 		}
 		catch (Exception x)
 		{
-			Log.Debug("[0] clown replay: " + x.GetBaseException().Message);
+			Log.Debug("clown replay: " + x.GetBaseException().Message);
 			return false;
 		}
 	}
@@ -298,7 +298,7 @@ internal static class ClownFanout
 		}
 		catch (Exception x)
 		{
-			Log.Debug("[0] clown settle: " + x.GetBaseException().Message);
+			Log.Debug("clown settle: " + x.GetBaseException().Message);
 		}
 		// An exception counts as settled, so the counts still go out.
 		return true;
@@ -334,11 +334,11 @@ internal static class ClownFanout
 				    views.ToArray(),
 				    counts.ToArray()
 			    }, e.Player))
-				Log.Debug($"[0] sent {views.Count} clown warning counts to {e.Name}");
+				Log.Debug($"sent {views.Count} clown warning counts to {e.Name}");
 		}
 		catch (Exception x)
 		{
-			Log.Debug("[0] clown counts: " + x.GetBaseException().Message);
+			Log.Debug("clown counts: " + x.GetBaseException().Message);
 		}
 	}
 }

@@ -33,7 +33,7 @@ internal static class ClownTouchFanout
             if (Net.TargetedFanout(view, "TouchNoseRPC", p => ClownFanout.Withhold(p, trapView, hostIgnores)))
             { ClownFanout.OnTouchSent(viewId); return false; }
         }
-        catch (Exception e) { Log.Warn("[0] clown touch fan-out failed, using the original send: " + e.GetBaseException().Message); }
+        catch (Exception e) { Log.Warn("clown touch fan-out failed, using the original send: " + e.GetBaseException().Message); }
         // viewId stays 0 until a real view was found. A failure to record must not stop the
         // original broadcast.
         try { if (viewId != 0) ClownFanout.OnOriginalSent(viewId); } catch { }

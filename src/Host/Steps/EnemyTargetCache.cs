@@ -46,9 +46,9 @@ internal static class EnemyTargetCache
         {
             // A false return is only logged, not retried.
             bool ok = PhotonNetwork.NetworkingClient.OpRaiseEvent(200, data, options, SendOptions.SendReliable); // 200: PUN's RPC event
-            Log.Info("[14a] cached enemy registration for later joiners (target 0 after " + __instance.EnemiesSpawnTarget + ")" + (ok ? "" : ": send failed"));
+            Log.Info("cached enemy registration for later joiners (target 0 after " + __instance.EnemiesSpawnTarget + ")" + (ok ? "" : ": send failed"));
         }
-        catch (System.Exception e) { Log.Warn("[14a] caching the enemy target failed: " + e.GetBaseException().Message); }
+        catch (System.Exception e) { Log.Warn("caching the enemy target failed: " + e.GetBaseException().Message); }
     }
 }
 
@@ -68,8 +68,8 @@ internal static class EnemyTargetCacheEchoGuard
             // Only the echo of this generator's own cache entry is dropped; the same RPC from any
             // other sender still runs.
             if (EnemyTargetCache.SentFor != __instance || _info.Sender == null || !_info.Sender.IsLocal) return true;
-            Log.Debug("[14a] ignored the host's own cached enemy target echo");
+            Log.Debug("ignored the host's own cached enemy target echo");
             return false;
-        } catch (System.Exception e) { Log.Debug("[14a] echo guard failed: " + e.Message); return true; }
+        } catch (System.Exception e) { Log.Debug("enemy target echo guard failed: " + e.Message); return true; }
     }
 }

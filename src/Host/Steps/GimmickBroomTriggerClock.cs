@@ -14,7 +14,7 @@ internal static class GimmickBroomTriggerClock
         // Defaults to false, so a failed check never leads to a mark.
         __state = false;
         try { __state = __instance != null && Net.IsHost && !__instance.trapTriggered; }
-        catch (Exception e) { Log.Debug("[10] broom trigger check failed: " + e.Message); }
+        catch (Exception e) { Log.Debug("broom trigger check failed: " + e.Message); }
     }
 
     [HarmonyPostfix, HarmonyWrapSafe]

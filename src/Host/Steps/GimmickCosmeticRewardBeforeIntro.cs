@@ -30,8 +30,8 @@ internal static class GimmickCosmeticRewardBeforeIntro
                 if (actorView != 0) Net.Rpc(__instance, "InteractingPlayerSetRPC", e.Player, actorView, (int)__instance.interactingRarity);
                 if (Net.Rpc(__instance, "RewardFetchMasterRPC", e.Player, __instance.interactingReward)) sent++;
             }
-            if (sent > 0) Log.Debug("[42] cosmetic reward " + __instance.interactingReward + " sent to " + sent + " pending joiner(s) before the intro");
+            if (sent > 0) Log.Debug("cosmetic reward " + __instance.interactingReward + " sent to " + sent + " pending joiner(s) before the intro");
         }
-        catch (Exception e) { Log.Warn("[42] cosmetic reward send failed: " + e.GetBaseException().Message); }
+        catch (Exception e) { Log.Warn("cosmetic reward send failed: " + e.GetBaseException().Message); }
     }
 }

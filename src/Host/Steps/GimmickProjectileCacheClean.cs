@@ -38,8 +38,8 @@ internal static class GimmickProjectileCacheClean
             foreach (var child in __instance.GetComponentsInChildren<PhotonView>(true))
                 if (child != null && child.ViewID != 0 && child.InstantiationId == instantiationId)
                     PhotonNetwork.OpCleanRpcBuffer(child);
-            Log.Debug("[15] removed cache of ended projectile " + instantiationId + " (" + view.name + ")");
+            Log.Debug("removed cache of ended projectile " + instantiationId + " (" + view.name + ")");
         }
-        catch (Exception e) { Log.Warn("[15] projectile cache clean failed: " + e.GetBaseException().Message); }
+        catch (Exception e) { Log.Warn("projectile cache clean failed: " + e.GetBaseException().Message); }
     }
 }

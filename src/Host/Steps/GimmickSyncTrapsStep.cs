@@ -75,7 +75,7 @@ namespace LateJoin.Host.Steps
                 if (ids.Count == 0 || !e.Once(string.Format("GimmickBrooms:{0}:{1}", level, attempt))) return;
                 // Payload is the byte tag 2, the level name and the broom view ids.
                 if (ModChannel.Send(ModChannel.Kind.Gimmicks, new object[] { (byte)2, GimmickSync.LevelName(), ids.ToArray() }, e.Player))
-                    Log.Debug(string.Format("[10] sent {0} triggered brooms to {1}", ids.Count, e.Name));
+                    Log.Debug(string.Format("sent {0} triggered brooms to {1}", ids.Count, e.Name));
             };
 
             // Break replay is opt-in. It is checked again in SendBroomBreak because the setting
@@ -100,7 +100,7 @@ namespace LateJoin.Host.Steps
             // attempt.
             if (!e.Once(string.Format("BroomBreak:{0}:{1}:{2}", level, attempt, pv.ViewID))) return;
             if (Net.Rpc(det, "BreakRPC", e.Player, 0f, pg.centerPoint, det.breakLevelHeavy, true))
-                Log.Debug("[10] broom " + w.name + " opened for " + e.Name);
+                Log.Debug("broom " + w.name + " opened for " + e.Name);
         }
 
         private static bool Live(JoinEntry e, Trap t) { return GimmickSync.ReachedGenerated(e, WorldClock.At(t, "trapStart")); }
@@ -124,9 +124,9 @@ namespace LateJoin.Host.Steps
                 // A book that is active again on the host is left open.
                 if (!StickyUtil.Live(c) || !c.trapTriggered || c.trapActive) return;
                 if (Net.Rpc(c, "TrapStopRPC", e.Player))
-                    Log.Debug("[10] chomp book stop to " + e.Name + " (" + c.name + ")");
+                    Log.Debug("chomp book stop to " + e.Name + " (" + c.name + ")");
             }
-            catch (Exception ex) { Log.Debug("[10] chomp book stop: " + ex.GetBaseException().Message); }
+            catch (Exception ex) { Log.Debug("chomp book stop: " + ex.GetBaseException().Message); }
         }
     }
 }
