@@ -55,7 +55,7 @@ namespace LateJoin.Host.Steps
                 {
                     return;
                 }
-                if (!e.Once($"W1amount:{level}"))
+                if (!e.Once($"module-amount:{level}"))
                 {
                     return;
                 }
@@ -94,7 +94,7 @@ namespace LateJoin.Host.Steps
                     {
                         return;
                     }
-                    if (!e.Once($"W1:{level}:{viewId}"))
+                    if (!e.Once($"module:{level}:{viewId}"))
                     {
                         return;
                     }
@@ -197,8 +197,8 @@ namespace LateJoin.Host.Steps
             yield return () =>
             {
                 // Does nothing if a newer attempt started, the joiner is on another level, or it
-                // has not reached phase 3 with a generated time set.
-                if (e.Attempt != attempt || e.SceneLevel != level || (int)e.Phase < 3 || e.GeneratedAt < 0f)
+                // has not reached Generated with a generated time set.
+                if (e.Attempt != attempt || e.SceneLevel != level || e.Phase < JoinPhase.Generated || e.GeneratedAt < 0f)
                 {
                     return;
                 }
@@ -214,7 +214,7 @@ namespace LateJoin.Host.Steps
                     return;
                 }
                 // The attempt is part of the key, so a new attempt can request the nav mesh again.
-                if (!e.Once($"W2:{level}:{attempt}"))
+                if (!e.Once($"navmesh:{level}:{attempt}"))
                 {
                     return;
                 }
