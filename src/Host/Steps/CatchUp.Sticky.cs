@@ -93,7 +93,7 @@ internal sealed class StickyItemsStep : ICatchUpStep
 
     public IEnumerable<Action> Build(JoinEntry e)
     {
-        if (!LateJoin.Core.Net.IsHost) yield break;
+        if (!Net.IsHost) yield break;
 
         foreach (var l in StickyUtil.All<ItemLadder>())
         {
@@ -103,7 +103,7 @@ internal sealed class StickyItemsStep : ICatchUpStep
             // The state is captured at build. The send happens later and is skipped if the object
             // died or the state changed.
             yield return () => { if (StickyUtil.Live(l) && l.currentState == s)
-                LateJoin.Core.Net.Rpc(l, nameof(ItemLadder.StateChangeRPC), e.Player, new object[] { s }); };
+                Net.Rpc(l, nameof(ItemLadder.StateChangeRPC), e.Player, new object[] { s }); };
         }
 
         foreach (var d in StickyUtil.All<ItemDrone>())
@@ -112,13 +112,13 @@ internal sealed class StickyItemsStep : ICatchUpStep
             var s = d.currentState;
             if (s != ItemDrone.State.Inactive && s != ItemDrone.State.Idle && s != ItemDrone.State.Recharging) continue;
             yield return () => { if (StickyUtil.Live(d) && d.currentState == s)
-                LateJoin.Core.Net.Rpc(d, nameof(ItemDrone.StateSetRPC), e.Player, new object[] { (int)s }); };
+                Net.Rpc(d, nameof(ItemDrone.StateSetRPC), e.Player, new object[] { (int)s }); };
             // Inactive drones get no magnet or target replay.
             if (s == ItemDrone.State.Inactive) continue;
             // The magnet toggle comes before the hit point. DroneTarget re-checks magnetActive, so
             // if the magnet went off in between, neither is sent.
             yield return () => { if (StickyUtil.Live(d) && d.magnetActive)
-                LateJoin.Core.Net.Rpc(d, nameof(ItemDrone.MagnetActiveToggleRPC), e.Player, new object[] { true }); };
+                Net.Rpc(d, nameof(ItemDrone.MagnetActiveToggleRPC), e.Player, new object[] { true }); };
             yield return () => DroneTarget(d, e);
         }
 
@@ -126,14 +126,14 @@ internal sealed class StickyItemsStep : ICatchUpStep
         {
             if (c == null || c.stateCurrent == ItemCartCannonMain.state.Idle) continue;
             yield return () => { if (StickyUtil.Live(c) && c.stateCurrent != ItemCartCannonMain.state.Idle)
-                LateJoin.Core.Net.Rpc(c, nameof(ItemCartCannonMain.StateSetRPC), e.Player, new object[] { 1 }); };
+                Net.Rpc(c, nameof(ItemCartCannonMain.StateSetRPC), e.Player, new object[] { 1 }); };
         }
 
         foreach (var t in StickyUtil.All<ItemToggle>())
         {
             if (t == null || !t.disabled) continue;
             yield return () => { if (StickyUtil.Live(t) && t.disabled)
-                LateJoin.Core.Net.Rpc(t, nameof(ItemToggle.ToggleDisableRPC), e.Player, new object[] { true }); };
+                Net.Rpc(t, nameof(ItemToggle.ToggleDisableRPC), e.Player, new object[] { true }); };
         }
 
         foreach (var h in StickyUtil.All<ItemHealthPack>())
@@ -142,7 +142,7 @@ internal sealed class StickyItemsStep : ICatchUpStep
             // SeenLive is checked again at send time because the host may broadcast UsedRPC after
             // build.
             yield return () => { if (StickyUtil.Live(h) && h.used && !StickyUtil.SeenLive(e, h, "used"))
-                LateJoin.Core.Net.Rpc(h, nameof(ItemHealthPack.UsedRPC), e.Player); };
+                Net.Rpc(h, nameof(ItemHealthPack.UsedRPC), e.Player); };
         }
 
         foreach (var cart in StickyUtil.All<PhysGrabCart>())
@@ -150,14 +150,14 @@ internal sealed class StickyItemsStep : ICatchUpStep
             if (cart == null) continue;
             // Every live cart is sent, using its state read at send time rather than at build.
             yield return () => { if (StickyUtil.Live(cart))
-                LateJoin.Core.Net.Rpc(cart, nameof(PhysGrabCart.StateSwitchRPC), e.Player, new object[] { cart.currentState }); };
+                Net.Rpc(cart, nameof(PhysGrabCart.StateSwitchRPC), e.Player, new object[] { cart.currentState }); };
         }
 
         foreach (var d in StickyUtil.All<PhysGrabObjectImpactDetector>())
         {
             if (d == null || !d.inCart) continue;
             yield return () => { if (StickyUtil.Live(d) && d.inCart)
-                LateJoin.Core.Net.Rpc(d, nameof(PhysGrabObjectImpactDetector.InCartRPC), e.Player, new object[] { true }); };
+                Net.Rpc(d, nameof(PhysGrabObjectImpactDetector.InCartRPC), e.Player, new object[] { true }); };
         }
 
         foreach (var g in StickyUtil.All<ItemGrenade>())
@@ -165,7 +165,7 @@ internal sealed class StickyItemsStep : ICatchUpStep
             if (g == null || !g.isActive) continue;
             // A grenade equipped by send time is not sent a tick start.
             yield return () => { if (StickyUtil.Live(g) && g.isActive && g.itemEquippable != null && !g.itemEquippable.isEquipped)
-                LateJoin.Core.Net.Rpc(g, nameof(ItemGrenade.TickStartRPC), e.Player); };
+                Net.Rpc(g, nameof(ItemGrenade.TickStartRPC), e.Player); };
         }
 
         foreach (var m in StickyUtil.All<ItemMelee>())
@@ -176,9 +176,9 @@ internal sealed class StickyItemsStep : ICatchUpStep
             // Break uses its own RPC. The other branch skips a melee item that reached Break after
             // build.
             if (s == ItemMelee.State.Break) yield return () => { if (StickyUtil.Live(m) && m.currentState == ItemMelee.State.Break)
-                LateJoin.Core.Net.Rpc(m, nameof(ItemMelee.MeleeBreakRPC), e.Player); };
+                Net.Rpc(m, nameof(ItemMelee.MeleeBreakRPC), e.Player); };
             else yield return () => { if (StickyUtil.Live(m) && m.currentState != ItemMelee.State.Ready && m.currentState != ItemMelee.State.Break)
-                LateJoin.Core.Net.Rpc(m, nameof(ItemMelee.StateSetRPC), e.Player, new object[] { 1 }); };
+                Net.Rpc(m, nameof(ItemMelee.StateSetRPC), e.Player, new object[] { 1 }); };
         }
     }
 
@@ -195,7 +195,7 @@ internal sealed class StickyItemsStep : ICatchUpStep
             var a = d.playerAvatarTarget;
             if (a == null || a.photonView == null) return;
             // Player targets carry -1 as the collider id.
-            LateJoin.Core.Net.Rpc(d, nameof(ItemDrone.NewRayHitPointRPC), e.Player, new object[] { p, a.photonView.ViewID, -1 });
+            Net.Rpc(d, nameof(ItemDrone.NewRayHitPointRPC), e.Player, new object[] { p, a.photonView.ViewID, -1 });
         }
         else
         {
@@ -203,7 +203,7 @@ internal sealed class StickyItemsStep : ICatchUpStep
             var col = d.magnetTarget.GetComponent<PhysGrabObjectCollider>();
             if (grab == null || grab.photonView == null || col == null) return;
             if (grab.FindColliderFromID(col.colliderID) != d.magnetTarget) return;   // collider id no longer resolves to the target
-            LateJoin.Core.Net.Rpc(d, nameof(ItemDrone.NewRayHitPointRPC), e.Player, new object[] { p, grab.photonView.ViewID, col.colliderID });
+            Net.Rpc(d, nameof(ItemDrone.NewRayHitPointRPC), e.Player, new object[] { p, grab.photonView.ViewID, col.colliderID });
         }
     }
 }
@@ -217,20 +217,20 @@ internal sealed class StickyValuablesStep : ICatchUpStep
 
     public IEnumerable<Action> Build(JoinEntry e)
     {
-        if (!LateJoin.Core.Net.IsHost) yield break;
+        if (!Net.IsHost) yield break;
 
         foreach (var v in StickyUtil.All<FireExtinguisherValuable>())
         {
             if (v == null || v.currentState != FireExtinguisherValuable.States.Sprayed) continue;
             yield return () => { if (StickyUtil.Live(v) && v.currentState == FireExtinguisherValuable.States.Sprayed)
-                LateJoin.Core.Net.Rpc(v, nameof(FireExtinguisherValuable.SetStateRPC), e.Player, new object[] { FireExtinguisherValuable.States.Sprayed }); };
+                Net.Rpc(v, nameof(FireExtinguisherValuable.SetStateRPC), e.Player, new object[] { FireExtinguisherValuable.States.Sprayed }); };
         }
 
         foreach (var v in StickyUtil.All<FlamethrowerValuable>())
         {
             if (v == null || v.currentState != FlamethrowerValuable.States.Sprayed) continue;
             yield return () => { if (StickyUtil.Live(v) && v.currentState == FlamethrowerValuable.States.Sprayed)
-                LateJoin.Core.Net.Rpc(v, nameof(FlamethrowerValuable.SetStateRPC), e.Player, new object[] { FlamethrowerValuable.States.Sprayed }); };
+                Net.Rpc(v, nameof(FlamethrowerValuable.SetStateRPC), e.Player, new object[] { FlamethrowerValuable.States.Sprayed }); };
         }
 
         foreach (var egg in StickyUtil.All<ValuableEgg>())
@@ -239,28 +239,28 @@ internal sealed class StickyValuablesStep : ICatchUpStep
             var s = egg.currentState;
             if (s != ValuableEgg.EggState.SitRustle && s != ValuableEgg.EggState.Crack && s != ValuableEgg.EggState.UnCrack) continue;
             yield return () => { if (StickyUtil.Live(egg) && egg.currentState == s)
-                LateJoin.Core.Net.Rpc(egg, nameof(ValuableEgg.SetStateRPC), e.Player, new object[] { s }); };
+                Net.Rpc(egg, nameof(ValuableEgg.SetStateRPC), e.Player, new object[] { s }); };
         }
 
         foreach (var cage in StickyUtil.All<ValuableDesertBirdCage>())
         {
             if (cage == null || cage.stateCurrent != ValuableDesertBirdCage.State.Free) continue;
             yield return () => { if (StickyUtil.Live(cage) && cage.stateCurrent == ValuableDesertBirdCage.State.Free)
-                LateJoin.Core.Net.Rpc(cage, nameof(ValuableDesertBirdCage.StateSetRPC), e.Player, new object[] { ValuableDesertBirdCage.State.Free }); };
+                Net.Rpc(cage, nameof(ValuableDesertBirdCage.StateSetRPC), e.Player, new object[] { ValuableDesertBirdCage.State.Free }); };
         }
 
         foreach (var cart in StickyUtil.All<ValuableDesertGolfcart>())
         {
             if (cart == null || cart.currentState != ValuableDesertGolfcart.State.Drive) continue;
             yield return () => { if (StickyUtil.Live(cart) && cart.currentState == ValuableDesertGolfcart.State.Drive)
-                LateJoin.Core.Net.Rpc(cart, nameof(ValuableDesertGolfcart.SetStateRPC), e.Player, new object[] { (int)ValuableDesertGolfcart.State.Drive }); };
+                Net.Rpc(cart, nameof(ValuableDesertGolfcart.SetStateRPC), e.Player, new object[] { (int)ValuableDesertGolfcart.State.Drive }); };
         }
 
         foreach (var bike in StickyUtil.All<ValuableArcticSnowBike>())
         {
             if (bike == null || bike.currentState != ValuableArcticSnowBike.State.Drive) continue;
             yield return () => { if (StickyUtil.Live(bike) && bike.currentState == ValuableArcticSnowBike.State.Drive)
-                LateJoin.Core.Net.Rpc(bike, nameof(ValuableArcticSnowBike.SetStateRPC), e.Player, new object[] { (int)ValuableArcticSnowBike.State.Drive }); };
+                Net.Rpc(bike, nameof(ValuableArcticSnowBike.SetStateRPC), e.Player, new object[] { (int)ValuableArcticSnowBike.State.Drive }); };
         }
 
         foreach (var v in StickyUtil.All<ValuableCar>())
@@ -268,28 +268,28 @@ internal sealed class StickyValuablesStep : ICatchUpStep
             if (v == null || v.currentState == ValuableCar.State.Idle) continue;
             // The state is read at send time, so the joiner gets the current non-Idle state.
             yield return () => { if (StickyUtil.Live(v) && v.currentState != ValuableCar.State.Idle)
-                LateJoin.Core.Net.Rpc(v, nameof(ValuableCar.UpdateStateRPC), e.Player, new object[] { v.currentState }); };
+                Net.Rpc(v, nameof(ValuableCar.UpdateStateRPC), e.Player, new object[] { v.currentState }); };
         }
 
         foreach (var v in StickyUtil.All<ValuableHorseOnWheels>())
         {
             if (v == null || v.currentState == ValuableHorseOnWheels.State.Idle) continue;
             yield return () => { if (StickyUtil.Live(v) && v.currentState != ValuableHorseOnWheels.State.Idle)
-                LateJoin.Core.Net.Rpc(v, nameof(ValuableHorseOnWheels.UpdateStateRPC), e.Player, new object[] { v.currentState }); };
+                Net.Rpc(v, nameof(ValuableHorseOnWheels.UpdateStateRPC), e.Player, new object[] { v.currentState }); };
         }
 
         foreach (var p in StickyUtil.All<ValuablePlane>())
         {
             if (p == null || p.currentState == ValuablePlane.State.Idle) continue;
             yield return () => { if (StickyUtil.Live(p) && p.currentState != ValuablePlane.State.Idle)
-                LateJoin.Core.Net.Rpc(p, nameof(ValuablePlane.UpdateStateRPC), e.Player, new object[] { (int)p.currentState }); };
+                Net.Rpc(p, nameof(ValuablePlane.UpdateStateRPC), e.Player, new object[] { (int)p.currentState }); };
         }
 
         foreach (var phone in StickyUtil.All<PhoneValuable>())
         {
             if (phone == null || !phone.phoneRinging) continue;
             yield return () => { if (StickyUtil.Live(phone) && phone.phoneRinging)
-                LateJoin.Core.Net.Rpc(phone, nameof(PhoneValuable.SetRingRPC), e.Player, new object[] { true }); };
+                Net.Rpc(phone, nameof(PhoneValuable.SetRingRPC), e.Player, new object[] { true }); };
         }
     }
 }
@@ -303,7 +303,7 @@ internal sealed class StickyGimmicksStep : ICatchUpStep
 
     public IEnumerable<Action> Build(JoinEntry e)
     {
-        if (!LateJoin.Core.Net.IsHost) yield break;
+        if (!Net.IsHost) yield break;
 
         foreach (var l in StickyUtil.All<MuseumLaserLogic>())
         {
@@ -311,7 +311,7 @@ internal sealed class StickyGimmicksStep : ICatchUpStep
             var s = l.currentState;
             if (s != MuseumLaserLogic.MuseumLaserState.Flickering && s != MuseumLaserLogic.MuseumLaserState.On) continue;
             yield return () => { if (StickyUtil.Live(l) && l.currentState == s)
-                LateJoin.Core.Net.Rpc(l, nameof(MuseumLaserLogic.StateSetRPC), e.Player, new object[] { (int)s }); };
+                Net.Rpc(l, nameof(MuseumLaserLogic.StateSetRPC), e.Player, new object[] { (int)s }); };
         }
 
         foreach (var mc in StickyUtil.All<MineCart>())
@@ -320,7 +320,7 @@ internal sealed class StickyGimmicksStep : ICatchUpStep
             // Added for every cart. MineCartDrive decides at send time whether anything goes out.
             yield return () => MineCartDrive(mc, e);
             if (mc.onTrackSynced) yield return () => { if (StickyUtil.Live(mc) && mc.onTrackSynced)
-                LateJoin.Core.Net.Rpc(mc, nameof(MineCart.SetOnTrackRPC), e.Player, new object[] { true }); };
+                Net.Rpc(mc, nameof(MineCart.SetOnTrackRPC), e.Player, new object[] { true }); };
         }
 
         foreach (var c in StickyUtil.All<Cauldron>())
@@ -328,14 +328,14 @@ internal sealed class StickyGimmicksStep : ICatchUpStep
             if (c == null || !c.cauldronActive) continue;
             // Cook start is sent only while explosionTimer is not running above 0.
             yield return () => { if (StickyUtil.Live(c) && c.cauldronActive && c.explosionTimer <= 0f)
-                LateJoin.Core.Net.Rpc(c, nameof(Cauldron.CookStartRPC), e.Player); };
+                Net.Rpc(c, nameof(Cauldron.CookStartRPC), e.Player); };
         }
 
         foreach (var cw in StickyUtil.All<CosmeticWorldObject>())
         {
             if (cw == null || !cw.exploding) continue;
             yield return () => { if (StickyUtil.Live(cw) && cw.exploding)
-                LateJoin.Core.Net.Rpc(cw, nameof(CosmeticWorldObject.ExplodingSetRPC), e.Player, new object[] { true }); };
+                Net.Rpc(cw, nameof(CosmeticWorldObject.ExplodingSetRPC), e.Player, new object[] { true }); };
         }
 
         foreach (var sk in StickyUtil.All<ShopKeeper>())
@@ -344,10 +344,10 @@ internal sealed class StickyGimmicksStep : ICatchUpStep
             // Exactly one of the two collider RPCs is sent, matching sleepColliderActive at send
             // time.
             yield return () => { if (StickyUtil.Live(sk))
-                LateJoin.Core.Net.Rpc(sk, sk.sleepColliderActive ? nameof(ShopKeeper.UpdateSleepColliderRPC) : nameof(ShopKeeper.UpdateAwakeColliderRPC), e.Player); };
+                Net.Rpc(sk, sk.sleepColliderActive ? nameof(ShopKeeper.UpdateSleepColliderRPC) : nameof(ShopKeeper.UpdateAwakeColliderRPC), e.Player); };
             // The skull RPC has no arguments, so it is sent only while the skull object is active.
             if (sk.skeletonSkull != null && sk.skeletonSkull.activeSelf) yield return () => { if (StickyUtil.Live(sk) && sk.skeletonSkull != null && sk.skeletonSkull.activeSelf)
-                LateJoin.Core.Net.Rpc(sk, nameof(ShopKeeper.SetSkullActiveRPC), e.Player); };
+                Net.Rpc(sk, nameof(ShopKeeper.SetSkullActiveRPC), e.Player); };
         }
     }
 
@@ -359,9 +359,9 @@ internal sealed class StickyGimmicksStep : ICatchUpStep
         // Always-left and always-right carts send their drive mode and current state in one RPC.
         // Other carts send only a non-Idle state.
         if (d == MineCart.DefaultDriveState.DriveAlwaysLeft || d == MineCart.DefaultDriveState.DriveAlwaysRight)
-            LateJoin.Core.Net.Rpc(mc, nameof(MineCart.DefaultDriveStateRPC), e.Player, new object[] { (int)d, s });
+            Net.Rpc(mc, nameof(MineCart.DefaultDriveStateRPC), e.Player, new object[] { (int)d, s });
         else if (mc.currentState != MineCart.State.Idle)
-            LateJoin.Core.Net.Rpc(mc, nameof(MineCart.SetStateRPC), e.Player, new object[] { s, false });
+            Net.Rpc(mc, nameof(MineCart.SetStateRPC), e.Player, new object[] { s, false });
     }
 }
 
@@ -381,7 +381,7 @@ internal sealed class StickySequencesStep : ICatchUpStep
 
     public IEnumerable<Action> Build(JoinEntry e)
     {
-        if (!LateJoin.Core.Net.IsHost) yield break;
+        if (!Net.IsHost) yield break;
         var seqs = new List<IEnumerator<Action>>();
         foreach (var l in StickyUtil.All<ItemLadder>())
             if (l != null && l.extensionIndex > 0) seqs.Add(Ladder(l, e).GetEnumerator());
@@ -430,7 +430,7 @@ internal sealed class StickySequencesStep : ICatchUpStep
             if (i > target) yield break;
             // Copies the counter so the lambda captures this round's value, not the later one.
             var idx = i++;
-            yield return () => LateJoin.Core.Net.Rpc(l, nameof(ItemLadder.SetExtensionIndexRPC), e.Player, new object[] { idx });
+            yield return () => Net.Rpc(l, nameof(ItemLadder.SetExtensionIndexRPC), e.Player, new object[] { idx });
         }
     }
 
@@ -446,7 +446,7 @@ internal sealed class StickySequencesStep : ICatchUpStep
             var top = Mathf.Min(t.dropped, t.trayThings.Count - 1);
             if (i > top) yield break;
             var idx = i++;
-            yield return () => LateJoin.Core.Net.Rpc(t, nameof(ValuableTray.UpdateDropAmountRPC), e.Player, new object[] { idx });
+            yield return () => Net.Rpc(t, nameof(ValuableTray.UpdateDropAmountRPC), e.Player, new object[] { idx });
         }
     }
 }
@@ -461,7 +461,7 @@ internal sealed class ChargingBarStep : ICatchUpStep
     public IEnumerable<Action> Build(JoinEntry e)
     {
         // Skipped unless the StatsCache setting exists and is on.
-        if (!LateJoin.Core.Net.IsHost || LateJoin.Core.Cfg.StatsCache == null || !LateJoin.Core.Cfg.StatsCache.Value) yield break;
+        if (!Net.IsHost || Cfg.StatsCache == null || !Cfg.StatsCache.Value) yield break;
         var run = RunManager.instance;
         // Shops get no charging bar replay.
         if (ChargingStation.instance == null || run == null || run.levelIsShop || SemiFunc.RunIsShop())
@@ -478,7 +478,7 @@ internal sealed class ChargingBarStep : ICatchUpStep
             // The key holds the level serial read at build time plus the attempt, so a retried
             // join sends again. Invariant formatting keeps the key independent of culture.
             if (!e.Once(FormattableString.Invariant($"chargebar:{level}:{e.Attempt}"))) return;
-            LateJoin.Core.Net.Rpc(cs, nameof(ChargingStation.ChargingStationSegmentChangedRPC), e.Player, new object[] { (byte)seg });
+            Net.Rpc(cs, nameof(ChargingStation.ChargingStationSegmentChangedRPC), e.Player, new object[] { (byte)seg });
         };
     }
 }

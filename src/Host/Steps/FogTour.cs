@@ -28,7 +28,7 @@ namespace LateJoin.Host.Steps;
     private const float MineDistance = 4f;
 
     // Running tours, keyed by the joiner's actor number.
-    private static readonly System.Collections.Generic.Dictionary<int, Tour> Tours = new();
+    private static readonly Dictionary<int, Tour> Tours = new();
 
     // Offsets around the centre of a room volume's box, as fractions of its size; the centre first.
     private static readonly Vector2[] Offsets =

@@ -18,8 +18,8 @@ namespace LateJoin.Host.Steps
         private static readonly Dictionary<int, int> _modulesReplayed = new Dictionary<int, int>();
 
         // View id -> (level serial, when its state was first sent this level).
-        private static readonly Dictionary<int, System.ValueTuple<int, float>> _moduleSentAt
-            = new Dictionary<int, System.ValueTuple<int, float>>();
+        private static readonly Dictionary<int, ValueTuple<int, float>> _moduleSentAt
+            = new Dictionary<int, ValueTuple<int, float>>();
 
         static LevelStepState()
         {
@@ -37,18 +37,18 @@ namespace LateJoin.Host.Steps
         internal static void RecordModuleSent(int viewId)
         {
             var level = JoinTracker.LevelSerial;
-            System.ValueTuple<int, float> prev;
+            ValueTuple<int, float> prev;
             // Only the first send of a level is recorded.
             if (_moduleSentAt.TryGetValue(viewId, out prev) && prev.Item1 == level) return;
             // The level serial is stored with the time, so a record that survives from an earlier
             // level is overwritten on its next send.
-            _moduleSentAt[viewId] = System.ValueTuple.Create(level, Time.realtimeSinceStartup);
+            _moduleSentAt[viewId] = ValueTuple.Create(level, Time.realtimeSinceStartup);
         }
 
         // True when the view was sent in this level since the joiner entered.
         internal static bool ModuleSentLive(int viewId, int level, JoinEntry e)
         {
-            System.ValueTuple<int, float> at;
+            ValueTuple<int, float> at;
             // A send before the joiner entered does not count.
             return e != null && _moduleSentAt.TryGetValue(viewId, out at) && at.Item1 == level && at.Item2 >= e.EnteredAt;
         }

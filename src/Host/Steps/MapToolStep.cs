@@ -12,7 +12,7 @@ internal sealed class MapToolStep : ICatchUpStep
     public int Order => 190;
     public string Name => "Players.MapTool";
 
-    public System.Collections.Generic.IEnumerable<Action> Build(JoinEntry e)
+    public IEnumerable<Action> Build(JoinEntry e)
     {
         // A missing config entry counts as off.
         if (!Net.IsHost || Cfg.MapToolSync == null) yield break;
