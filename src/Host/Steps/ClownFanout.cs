@@ -329,7 +329,7 @@ internal static class ClownFanout
 
 			if (ModChannel.Send(ModChannel.Kind.Gimmicks, new object[]
 			    {
-				    (byte)1,
+				    GimmickSync.SubClownCounts,
 				    GimmickSync.LevelName(),
 				    views.ToArray(),
 				    counts.ToArray()

@@ -11,7 +11,7 @@ namespace LateJoin.Host.Steps
         {
             // Registering the "fog" interest and hooking FogTour happen when the step is
             // constructed, not on each join.
-            Host.Barriers.HostHold.Interest("fog", FogTour.MayHaveWork);
+            Host.Barriers.HostHold.Interest(FogTour.What, FogTour.MayHaveWork);
             FogTour.Hook();
         }
         public CatchUpStage Stage { get { return CatchUpStage.Generated; } }
