@@ -86,12 +86,12 @@ internal sealed class BlenderPopStep : ICatchUpStep
 				settle = Settle;
 
 				foreach (var step in Wait(Gap)) yield return step;
-				float emptySentAt = 0f;
+				float explodingSentAt = 0f;
 				yield return () =>
 				{
 					if (b == null) return;
 					// The send time of Exploding is recorded for the comparison before Empty.
-					emptySentAt = Time.realtimeSinceStartup;
+					explodingSentAt = Time.realtimeSinceStartup;
 					Net.Rpc(b, "SetStateRPC", e.Player, BlenderValuable.States.Exploding);
 				};
 				// Only a blender that is already empty on the host needs the final Empty.
@@ -103,7 +103,7 @@ internal sealed class BlenderPopStep : ICatchUpStep
 					if (b == null || b.currentState != BlenderValuable.States.Empty) return;
 					// Skips the Empty when ValuableItemSync reports a set at or after the
 					// Exploding send.
-					if (ValuableItemSync.BlenderSetAt(b) >= emptySentAt) return;
+					if (ValuableItemSync.BlenderSetAt(b) >= explodingSentAt) return;
 					Net.Rpc(b, "SetStateRPC", e.Player, BlenderValuable.States.Empty);
 				};
 			}

@@ -28,15 +28,15 @@ internal sealed class EquippedItemsStep : ICatchUpStep
     {
         if (item == null || item.currentState != ItemEquippable.ItemState.Equipped) return;
 
-        int tappedId = item.ownerPlayerId;
+        int ownerId = item.ownerPlayerId;
         // An owner id of zero or less means there is no owner to replay.
-        if (tappedId <= 0) return;
+        if (ownerId <= 0) return;
 
-        var owner = SemiFunc.PlayerAvatarGetFromPhotonID(tappedId);
+        var owner = SemiFunc.PlayerAvatarGetFromPhotonID(ownerId);
         // Items equipped by the joiner's own avatar are skipped.
         if (owner == null || PlayerLinks.OwnedBy(owner, e.Player)) return;
 
         Net.Rpc(item.photonView, nameof(ItemEquippable.RPC_UpdateItemState), e.Player,
-            (int)ItemEquippable.ItemState.Equipped, item.inventorySpotIndex, tappedId);
+            (int)ItemEquippable.ItemState.Equipped, item.inventorySpotIndex, ownerId);
     }
 }

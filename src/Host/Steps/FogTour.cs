@@ -323,18 +323,18 @@ namespace LateJoin.Host.Steps;
         var stand = PlayerCollisionStand.instance;
         if (stand != null) bodyMask |= (int)stand.LayerMask;
         // A module that already holds a player is skipped.
-        var puppeted = new HashSet<Module>();
+        var occupied = new HashSet<Module>();
         foreach (var p in SemiFunc.PlayerGetList())
             if (p != null && p.RoomVolumeCheck != null && p.RoomVolumeCheck.CurrentRooms != null)
                 foreach (var rv in p.RoomVolumeCheck.CurrentRooms)
-                    if (rv != null && rv.Module != null) puppeted.Add(rv.Module);
+                    if (rv != null && rv.Module != null) occupied.Add(rv.Module);
         var mines = UnityEngine.Object.FindObjectsByType<ItemMine>(FindObjectsSortMode.None)
             .Where(m => m != null && m.state != ItemMine.States.Inactive).Select(m => m.transform.position).ToList();
         var toured = UnityEngine.Object.FindObjectsByType<RoomVolume>(FindObjectsSortMode.None).Where(Toured).ToArray();
         foreach (var rvs in toured.GroupBy(r => r.Module))
         {
             // One player is enough to skip the whole module.
-            if (puppeted.Contains(rvs.Key)) continue;
+            if (occupied.Contains(rvs.Key)) continue;
             if (!TryModule(rvs.Key, rvs, host, col, off, roomMask, floorMask, bodyMask, mines, out Vector3 pos)) continue;
             list.Add(new Point(pos, rvs.Key.name));
         }
@@ -373,11 +373,11 @@ namespace LateJoin.Host.Steps;
                     Mathf.Abs(tr.lossyScale.x),
                     Mathf.Abs(tr.lossyScale.y),
                     Mathf.Abs(tr.lossyScale.z)));
-                foreach (var off2 in Offsets)
+                foreach (var frac in Offsets)
                 {
                     // The ray starts at the box centre's height, moved by a quarter of its width
                     // or depth for the off-centre points.
-                    Vector3 top = tr.TransformPoint(box.center + new Vector3(box.size.x * off2.x, 0, box.size.z * off2.y));
+                    Vector3 top = tr.TransformPoint(box.center + new Vector3(box.size.x * frac.x, 0, box.size.z * frac.y));
                     // A length of half the height plus 1 m reaches the floor up to 1 m below the
                     // box's bottom.
                     if (!Physics.Raycast(top, Vector3.down, out var hit, e.y + 1f, floorMask, QueryTriggerInteraction.Ignore)) continue;
@@ -414,8 +414,8 @@ namespace LateJoin.Host.Steps;
         if (at.Length == 0 || !OneModule(at, m)) return false;
         // The capsule is widened by 0.5 m, so a spot within reach of another module, the truck or
         // an extraction point fails.
-        var rising = Physics.OverlapCapsule(a, b, capR + 0.5f, roomMask, QueryTriggerInteraction.Collide);
-        if (!OneModule(rising, m)) return false;
+        var wider = Physics.OverlapCapsule(a, b, capR + 0.5f, roomMask, QueryTriggerInteraction.Collide);
+        if (!OneModule(wider, m)) return false;
         var stand = PlayerCollisionStand.instance;
         float foot = 0.4f, head = 1.8f;
         if (stand != null && stand.Collider != null) { foot = stand.Collider.radius; head = stand.Collider.height; }
