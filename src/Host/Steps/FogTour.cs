@@ -14,7 +14,8 @@ namespace LateJoin.Host.Steps;
 // at a safe spot in each explored room in turn. The host's own stream is withheld from the
 // joiner meanwhile, so the joiner sees only these poses. When the tour ends, the host's pose
 // is sent back to the joiner, the stream is released and the hold is handed on.
- internal static class FogTour {
+internal static class FogTour
+{
     internal const string What = "fog";
 
     private const float Dwell = 0.3f;            // steady camera while one room is shown

@@ -104,9 +104,9 @@ namespace LateJoin.Host.Steps
                         return true;
                 return false;
             }
-            catch (Exception e2)
+            catch (Exception ex)
             {
-                Log.Debug("grab upgrade wait check failed: " + e2.GetBaseException().Message);
+                Log.Debug("grab upgrade wait check failed: " + ex.GetBaseException().Message);
                 // A failed check never holds the joiner back.
                 return false;
             }
