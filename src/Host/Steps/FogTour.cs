@@ -14,7 +14,8 @@ namespace LateJoin.Host.Steps;
 // at a safe spot in each explored room in turn. The host's own stream is withheld from the
 // joiner meanwhile, so the joiner sees only these poses. When the tour ends, the host's pose
 // is sent back to the joiner, the stream is released and the hold is handed on.
- internal static class FogTour {
+internal static class FogTour
+{
     internal const string What = "fog";
 
     private const float Dwell = 0.3f;            // steady camera while one room is shown
@@ -28,7 +29,7 @@ namespace LateJoin.Host.Steps;
     private const float MineDistance = 4f;
 
     // Running tours, keyed by the joiner's actor number.
-    private static readonly System.Collections.Generic.Dictionary<int, Tour> Tours = new();
+    private static readonly Dictionary<int, Tour> Tours = new();
 
     // Offsets around the centre of a room volume's box, as fractions of its size; the centre first.
     private static readonly Vector2[] Offsets =
@@ -323,18 +324,18 @@ namespace LateJoin.Host.Steps;
         var stand = PlayerCollisionStand.instance;
         if (stand != null) bodyMask |= (int)stand.LayerMask;
         // A module that already holds a player is skipped.
-        var puppeted = new HashSet<Module>();
+        var occupied = new HashSet<Module>();
         foreach (var p in SemiFunc.PlayerGetList())
             if (p != null && p.RoomVolumeCheck != null && p.RoomVolumeCheck.CurrentRooms != null)
                 foreach (var rv in p.RoomVolumeCheck.CurrentRooms)
-                    if (rv != null && rv.Module != null) puppeted.Add(rv.Module);
+                    if (rv != null && rv.Module != null) occupied.Add(rv.Module);
         var mines = UnityEngine.Object.FindObjectsByType<ItemMine>(FindObjectsSortMode.None)
             .Where(m => m != null && m.state != ItemMine.States.Inactive).Select(m => m.transform.position).ToList();
         var toured = UnityEngine.Object.FindObjectsByType<RoomVolume>(FindObjectsSortMode.None).Where(Toured).ToArray();
         foreach (var rvs in toured.GroupBy(r => r.Module))
         {
             // One player is enough to skip the whole module.
-            if (puppeted.Contains(rvs.Key)) continue;
+            if (occupied.Contains(rvs.Key)) continue;
             if (!TryModule(rvs.Key, rvs, host, col, off, roomMask, floorMask, bodyMask, mines, out Vector3 pos)) continue;
             list.Add(new Point(pos, rvs.Key.name));
         }
@@ -373,11 +374,11 @@ namespace LateJoin.Host.Steps;
                     Mathf.Abs(tr.lossyScale.x),
                     Mathf.Abs(tr.lossyScale.y),
                     Mathf.Abs(tr.lossyScale.z)));
-                foreach (var off2 in Offsets)
+                foreach (var frac in Offsets)
                 {
                     // The ray starts at the box centre's height, moved by a quarter of its width
                     // or depth for the off-centre points.
-                    Vector3 top = tr.TransformPoint(box.center + new Vector3(box.size.x * off2.x, 0, box.size.z * off2.y));
+                    Vector3 top = tr.TransformPoint(box.center + new Vector3(box.size.x * frac.x, 0, box.size.z * frac.y));
                     // A length of half the height plus 1 m reaches the floor up to 1 m below the
                     // box's bottom.
                     if (!Physics.Raycast(top, Vector3.down, out var hit, e.y + 1f, floorMask, QueryTriggerInteraction.Ignore)) continue;
@@ -414,8 +415,8 @@ namespace LateJoin.Host.Steps;
         if (at.Length == 0 || !OneModule(at, m)) return false;
         // The capsule is widened by 0.5 m, so a spot within reach of another module, the truck or
         // an extraction point fails.
-        var rising = Physics.OverlapCapsule(a, b, capR + 0.5f, roomMask, QueryTriggerInteraction.Collide);
-        if (!OneModule(rising, m)) return false;
+        var wider = Physics.OverlapCapsule(a, b, capR + 0.5f, roomMask, QueryTriggerInteraction.Collide);
+        if (!OneModule(wider, m)) return false;
         var stand = PlayerCollisionStand.instance;
         float foot = 0.4f, head = 1.8f;
         if (stand != null && stand.Collider != null) { foot = stand.Collider.radius; head = stand.Collider.height; }
