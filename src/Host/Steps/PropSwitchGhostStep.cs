@@ -319,9 +319,9 @@ namespace LateJoin.Host.Steps
             // resumed here.
             yield return () =>
             {
-                // Skipped once the W3 key for this level is spent; the 18 key limits sending to
-                // once per level.
-                if (e.Spent($"W3:{level}") || !e.Once($"18:{level}"))
+                // Skipped once the volumes key for this level is spent; the ghosts key limits
+                // sending to once per level.
+                if (e.Spent($"volumes:{level}") || !e.Once($"ghosts:{level}"))
                 {
                     return;
                 }

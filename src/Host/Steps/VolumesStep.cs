@@ -26,7 +26,7 @@ namespace LateJoin.Host.Steps
                 // Returning before Once leaves the key unused, so a later pass can still send
                 // after the setup completes.
                 if (vd == null || !vd.setupComplete || vd.PhotonView == null) return;
-                if (!e.Once(string.Format("W3:{0}", level))) return;
+                if (!e.Once(string.Format("volumes:{0}", level))) return;
                 Net.Rpc(vd.PhotonView, "VolumesAndSwitchSetupRPC", e.Player);
             };
         }
