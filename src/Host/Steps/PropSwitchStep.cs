@@ -37,7 +37,7 @@ internal sealed class PropSwitchStep : ICatchUpStep
             // Returns before Once, so an early return here does not use up the key.
             if (director == null || !director.setupComplete) return;
             // At most one send per level and join attempt. A new attempt gets a new key.
-            if (!e.Once("W3C:" + level + ":" + attempt)) return;
+            if (!e.Once("prop-switches:" + level + ":" + attempt)) return;
 
             // Inactive switches are included, matching the Include in Key so both count the same
             // set.
@@ -68,7 +68,7 @@ internal sealed class PropSwitchStep : ICatchUpStep
             // describe the same switch.
             if (ModChannel.Send(ModChannel.Kind.PropSwitches,
                     new object[] { lvl, views.ToArray(), indices.ToArray(), states.ToArray(), pos.ToArray() }, e.Player))
-                Log.Debug($"W3C: sent {views.Count} prop switch states to {e.Name}");
+                Log.Debug($"sent {views.Count} prop switch states to {e.Name}");
         };
     }
 
