@@ -74,12 +74,12 @@ namespace LateJoin.Host.Steps
                     if (p == null || s == null || p.photonView == null) return;
                     // Keying on level and chunk sends each chunk at most once per join and level,
                     // across the early pass and the regular pass together.
-                    if (!e.Once(string.Format("E1:{0}:{1}", level, chunkIndex)))
+                    if (!e.Once(string.Format("stats:{0}:{1}", level, chunkIndex)))
                     {
                         // Already sent - still deliver one final message per
                         // join and level on a repeat pass.
                         if (final && !early
-                            && e.Once(string.Format("E1fin:{0}", level))
+                            && e.Once(string.Format("stats-final:{0}", level))
                             && Net.Rpc(p.photonView, "ReceiveSyncData", e.Player, new Hashtable(), true))
                             GrabUpgrades.FinalSent(e);
                         return;

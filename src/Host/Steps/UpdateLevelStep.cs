@@ -24,7 +24,7 @@ namespace LateJoin.Host.Steps
                     || rm.runManagerPUN.photonView == null) return;
                 // The Once key is taken only after the null checks, so a pass that finds no level
                 // yet can still send on a later pass.
-                if (!e.Once(string.Format("S0c:{0}", level))) return;
+                if (!e.Once(string.Format("update-level:{0}", level))) return;
                 // The level name, completed count and game-over flag are read from the host when
                 // the action runs.
                 Net.Rpc(rm.runManagerPUN.photonView, "UpdateLevelRPC", e.Player,
