@@ -135,7 +135,7 @@ namespace LateJoin.Host.Steps
                     // An occupied volume skips the whole switch, not only this volume.
                     if (v.OverlapBoxCheck(layers).Length > 0)
                     {
-                        Log.Debug($"[18] switch at {sw.transform.position}: spot taken, no ghost");
+                        Log.Debug($"switch at {sw.transform.position}: spot taken, no ghost");
                         break;
                     }
                     (int viewId, ExitGames.Client.Photon.Hashtable ghost) = snap[at];
@@ -156,13 +156,13 @@ namespace LateJoin.Host.Steps
                         SentAt = Time.realtimeSinceStartup,
                     });
                     count++;
-                    Log.Debug($"[18] ghost {ghost[(byte)0]} ({viewId}) for {e.Name} at {v.transform.position}");
+                    Log.Debug($"ghost {ghost[(byte)0]} ({viewId}) for {e.Name} at {v.transform.position}");
                     break;
                 }
             }
             if (count > 0)
             {
-                Log.Info($"[18] {count} prop-switch ghost(s) for {e.Name}");
+                Log.Info($"{count} prop-switch ghost(s) for {e.Name}");
             }
             return count;
         }
@@ -189,7 +189,7 @@ namespace LateJoin.Host.Steps
             }
             if (n > 0)
             {
-                Log.Debug($"[18] removed {n} ghost(s) from actor {actor} ({why})");
+                Log.Debug($"removed {n} ghost(s) from actor {actor} ({why})");
             }
         }
 
@@ -208,7 +208,7 @@ namespace LateJoin.Host.Steps
                 }
                 Live.RemoveAt(i);
                 Kill(g);
-                Log.Info($"[18] ghost {g.Prefab} ({g.Id}) removed early from actor {g.Actor}: " +
+                Log.Info($"ghost {g.Prefab} ({g.Id}) removed early from actor {g.Actor}: " +
                            $"the host reused its view id {viewId}");
             }
         }
@@ -228,7 +228,7 @@ namespace LateJoin.Host.Steps
                 }
                 Live.RemoveAt(i);
                 Kill(g);
-                Log.Debug($"[18] ghost {g.Prefab} ({g.Id}) expired on actor {g.Actor}");
+                Log.Debug($"ghost {g.Prefab} ({g.Id}) expired on actor {g.Actor}");
             }
         }
 
@@ -383,7 +383,7 @@ namespace LateJoin.Host.Steps
             }
             catch (Exception ex)
             {
-                Log.Warn("[18] ghost removal failed: " + ex.GetBaseException().Message);
+                Log.Warn("ghost removal failed: " + ex.GetBaseException().Message);
             }
         }
     }
@@ -408,7 +408,7 @@ namespace LateJoin.Host.Steps
             }
             catch (Exception ex)
             {
-                Log.Warn("[18] id guard failed: " + ex.GetBaseException().Message);
+                Log.Warn("ghost id guard failed: " + ex.GetBaseException().Message);
             }
         }
     }

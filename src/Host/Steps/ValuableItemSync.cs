@@ -109,7 +109,7 @@ namespace LateJoin.Host.Steps
                 return;
             // The view is looked up from the parent upward, so dynamite without its own PhotonView
             // still resolves.
-            ValuableItemSync.ForgetDestroyed(__instance.GetComponentInParent<PhotonView>(), "[8] exploded dynamite");
+            ValuableItemSync.ForgetDestroyed(__instance.GetComponentInParent<PhotonView>(), "exploded dynamite");
         }
     }
 
@@ -121,7 +121,7 @@ namespace LateJoin.Host.Steps
         {
             if (!Net.IsHost || __instance == null)
                 return;
-            ValuableItemSync.ForgetDestroyed(__instance.GetComponent<PhotonView>(), "[16] exploded egg");
+            ValuableItemSync.ForgetDestroyed(__instance.GetComponent<PhotonView>(), "exploded egg");
         }
     }
 
@@ -141,10 +141,10 @@ namespace LateJoin.Host.Steps
                 // the sender joined late. Every other request passes through.
                 if (!Net.IsHost || !ValuableItemSync.Wrecked(__instance) || !LateSender(_info.Sender))
                     return true;
-                Log.Debug(string.Format("[7] refused a seat request for the wrecked {0} (seat {1})", __instance.name, _seatIndex));
+                Log.Debug(string.Format("refused a seat request for the wrecked {0} (seat {1})", __instance.name, _seatIndex));
                 return false;
             }
-            catch (Exception e) { Log.Debug("[7] wreck seat guard failed: " + e.Message); return true; }
+            catch (Exception e) { Log.Debug("wreck seat guard failed: " + e.Message); return true; }
         }
 
         private static bool LateSender(Player p)

@@ -92,7 +92,7 @@ internal sealed class VehicleWreckRebuildStep : ICatchUpStep
         if (!Net.RawEvent((byte)204, new ExitGames.Client.Photon.Hashtable { { (byte)0, viewId } }, e.Player, Photon.Realtime.EventCaching.DoNotCache)) return;
         // A failed instantiate leaves the vehicle unmarked, so a later Build may try again.
         if (!Net.RawEvent(202, cached, e.Player, Photon.Realtime.EventCaching.DoNotCache))
-        { Log.Warn($"[12] rebuilding {v.name} ({viewId}) on {e.Name}: the instantiate failed after the destroy; they will not see it"); return; }
+        { Log.Warn($"rebuilding {v.name} ({viewId}) on {e.Name}: the instantiate failed after the destroy; they will not see it"); return; }
         // Marked only after both events were sent, so Handled blocks a second rebuild for this
         // joiner.
         Mark(e, viewId);
@@ -101,7 +101,7 @@ internal sealed class VehicleWreckRebuildStep : ICatchUpStep
         Net.Rpc(pv, "BatteryFullPercentChangeRPC", e.Player, 0, false, 0f, false);
         // The last destruction state: with 4 states, index 3.
         Net.Rpc(pv, "ChangeDestructionStateRPC", e.Player, v.destructionStates.Length - 1);
-        Log.Info($"[12] rebuilt the wrecked {v.name} ({viewId}) for {e.Name}");
+        Log.Info($"rebuilt the wrecked {v.name} ({viewId}) for {e.Name}");
     }
 
     private static void Mark(JoinEntry e, int viewId)

@@ -142,13 +142,13 @@ namespace LateJoin.Host.Steps
                 set.Clear();
                 if (sent > 0)
                 {
-                    Log.Info("[1] " + e.Name + " timed out while loading; sent the " + sent
+                    Log.Info(e.Name + " timed out while loading; sent the " + sent
                         + " floor break(s) held back from them");
                 }
             }
             catch (Exception ex)
             {
-                Log.Debug("[1] floor flush: " + ex.GetBaseException().Message);
+                Log.Debug("floor flush: " + ex.GetBaseException().Message);
             }
         }
 
@@ -243,7 +243,7 @@ namespace LateJoin.Host.Steps
             }
             catch (Exception ex)
             {
-                Log.Warn("[1] floor state split failed, using the original send: "
+                Log.Warn("floor state split failed, using the original send: "
                     + ex.GetBaseException().Message);
                 return true;
             }
@@ -260,13 +260,13 @@ namespace LateJoin.Host.Steps
                 }
                 if (holdsFor.Count > 0)
                 {
-                    Log.Debug("[1] " + __instance.name + " " + _state + " held back from " + holdsFor.Count
+                    Log.Debug(__instance.name + " " + _state + " held back from " + holdsFor.Count
                         + " loading joiner(s)");
                 }
             }
             catch (Exception ex)
             {
-                Log.Debug("[1] floor withhold record: " + ex.GetBaseException().Message);
+                Log.Debug("floor withhold record: " + ex.GetBaseException().Message);
             }
             return false;
         }
