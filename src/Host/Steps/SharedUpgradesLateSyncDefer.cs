@@ -160,7 +160,7 @@ namespace LateJoin.Host.Steps
         private static bool Ready(Photon.Realtime.Player owner)
         {
             JoinEntry entry = JoinTracker.Get(owner);
-            // A tracked joiner is ready once its phase has reached Generating and its modules are
+            // A tracked joiner is ready once its phase has reached ModulesReady and its modules are
             // ready for the current level. Any other player falls back to the host's generator.
             if (entry != null) return Built(entry);
             LevelGenerator lg = LevelGenerator.Instance;

@@ -43,7 +43,7 @@ namespace LateJoin.Host.Steps
         }
 
         /// <summary>
-        /// A joiner is held while their phase is before MediaCheckRewrite and they are not
+        /// A joiner is held while their phase is before Generated and they are not
         /// excluded.
         /// </summary>
         internal static bool Holds(Player p)
@@ -154,7 +154,7 @@ namespace LateJoin.Host.Steps
 
         /// <summary>
         /// Polls every 0.5 s of real time. It stops without sending when hosting ends, the level
-        /// changes, the player leaves, or the entry is gone or past MediaCheckRewrite, because the
+        /// changes, the player leaves, or the entry is gone or past Generated, because the
         /// catch-up covers that case. It flushes only once the entry is excluded.
         /// </summary>
         static IEnumerator Watch(int actor, int level)
