@@ -241,7 +241,7 @@ namespace LateJoin.Host.Steps
                 return false;
             }
             Photon.Realtime.Player target = Net.PlayerByActor(g.Actor);
-            return target != null && Net.RawEvent((byte)204,
+            return target != null && Net.RawEvent(204,
                 new ExitGames.Client.Photon.Hashtable { { (byte)0, g.Id } }, target,
                 Photon.Realtime.EventCaching.DoNotCache);
         }

@@ -26,7 +26,7 @@ internal sealed class VehicleWreckRebuildStep : ICatchUpStep
 
     internal static bool Handled(JoinEntry e, ItemVehicle v)
     {
-        if (e == null || (UnityEngine.Object)v == (UnityEngine.Object)null || (UnityEngine.Object)v.photonView == (UnityEngine.Object)null) return false;
+        if (e == null || v == null || v.photonView == null) return false;
         HashSet<int> h;
         // The key includes the current level serial, so a rebuild recorded on another level does
         // not count.
@@ -51,7 +51,7 @@ internal sealed class VehicleWreckRebuildStep : ICatchUpStep
         if (!Net.IsHost || !Cfg.VehicleRebuild.Value || ArenaRace.instance != null) return false;
         if (!StickyUtil.Live(v) || !ValuableItemSync.Wrecked(v) || Handled(e, v)) return false;
         // Only a vehicle with a battery is rebuilt.
-        if ((UnityEngine.Object)((UnityEngine.Component)v).GetComponent<ItemBattery>() == (UnityEngine.Object)null) return false;
+        if (v.GetComponent<ItemBattery>() == null) return false;
         // The joiner must have loaded the current level's scene.
         if (e.Phase < JoinPhase.InScene || e.AwaitingHostGenerated
             || e.SceneLevel != JoinTracker.LevelSerial || e.LevelSerial != JoinTracker.LevelSerial)
@@ -72,7 +72,7 @@ internal sealed class VehicleWreckRebuildStep : ICatchUpStep
             if (c != null && c.InstantiationId != pv.ViewID) return false;
         // Only an empty, ungrabbed vehicle is rebuilt.
         if (v.seats != null) foreach (var seat in v.seats) if (seat != null && seat.seatedPlayer != null) return false;
-        var pgo = ((UnityEngine.Component)v).GetComponent<PhysGrabObject>();
+        var pgo = v.GetComponent<PhysGrabObject>();
         if (pgo != null && pgo.playerGrabbing != null && pgo.playerGrabbing.Count > 0) return false;
         return true;
     }
@@ -83,13 +83,13 @@ internal sealed class VehicleWreckRebuildStep : ICatchUpStep
         int viewId = pv.ViewID;
         if (!LateJoin.Host.Cache.InstantiateRecorder.TryGet(viewId, out var cached)) return;
         // The recorded payload holds the spawn-time transform; send the vehicle where it is now.
-        var t = ((UnityEngine.Component)v).transform;
+        var t = v.transform;
         cached[(byte)1] = t.position;
         cached[(byte)2] = t.rotation;
         // Key 6 is set to the current server timestamp.
         cached[(byte)6] = PhotonNetwork.ServerTimestamp;
         // Destroy the joiner's copy, then replay the instantiate under the same id.
-        if (!Net.RawEvent((byte)204, new ExitGames.Client.Photon.Hashtable { { (byte)0, viewId } }, e.Player, Photon.Realtime.EventCaching.DoNotCache)) return;
+        if (!Net.RawEvent(204, new ExitGames.Client.Photon.Hashtable { { (byte)0, viewId } }, e.Player, Photon.Realtime.EventCaching.DoNotCache)) return;
         // A failed instantiate leaves the vehicle unmarked, so a later Build may try again.
         if (!Net.RawEvent(202, cached, e.Player, Photon.Realtime.EventCaching.DoNotCache))
         { Log.Warn($"rebuilding {v.name} ({viewId}) on {e.Name}: the instantiate failed after the destroy; they will not see it"); return; }
