@@ -53,7 +53,7 @@ internal sealed class ValuableItemBoxMessageStep : ICatchUpStep
         if (msg != ItemValuableBox.Message.NewRecord && msg != ItemValuableBox.Message.Value) return false;
         // An overwritten box is sent even if the joiner saw its message live; otherwise it is sent
         // only if unseen.
-        return Overwritten(box) || !StickyUtil.SeenLive(e, box, "box:message");
+        return Overwritten(box) || !StickyUtil.SeenLive(e, box, ValuableItemSync.BoxMessage);
     }
 
     // The box has a value again, or is busted or inactive in a surprise.

@@ -45,12 +45,12 @@ internal sealed class ValuableItemStatesStep : ICatchUpStep
             // The state is captured here, and the action sends only if the blender is still in
             // that exact state, so a blender that has moved on is not set back.
             if (s != BlenderValuable.States.Full && s != BlenderValuable.States.Running) continue;
-            if (StickyUtil.SeenLive(e, b, "blender:state") || BlenderPopStep.Handled(e, b)) continue;
+            if (StickyUtil.SeenLive(e, b, ValuableItemSync.BlenderState) || BlenderPopStep.Handled(e, b)) continue;
             yield return () =>
             {
                 if (StickyUtil.Live(b)
                     && b.currentState == s
-                    && !StickyUtil.SeenLive(e, b, "blender:state")
+                    && !StickyUtil.SeenLive(e, b, ValuableItemSync.BlenderState)
                     && !BlenderPopStep.Handled(e, b))
                     Net.Rpc(b, nameof(BlenderValuable.SetStateRPC), e.Player, s);
             };
@@ -60,10 +60,10 @@ internal sealed class ValuableItemStatesStep : ICatchUpStep
         foreach (JackhammerValuable jh in StickyUtil.All<JackhammerValuable>())
         {
             if (jh == null || jh.currentState != JackhammerValuable.States.Active) continue;
-            if (StickyUtil.SeenLive(e, jh, "jackhammer:active")) continue;
+            if (StickyUtil.SeenLive(e, jh, ValuableItemSync.JackhammerActive)) continue;
             yield return () =>
             {
-                if (StickyUtil.Live(jh) && jh.currentState == JackhammerValuable.States.Active && !StickyUtil.SeenLive(e, jh, "jackhammer:active"))
+                if (StickyUtil.Live(jh) && jh.currentState == JackhammerValuable.States.Active && !StickyUtil.SeenLive(e, jh, ValuableItemSync.JackhammerActive))
                     Net.Rpc(jh, nameof(JackhammerValuable.SetStateRPC), e.Player, JackhammerValuable.States.Active);
             };
         }
@@ -72,10 +72,10 @@ internal sealed class ValuableItemStatesStep : ICatchUpStep
         foreach (ValuableMusicInstrument inst in StickyUtil.All<ValuableMusicInstrument>())
         {
             if (!InstrumentAttached(inst, e)) continue;
-            if (StickyUtil.SeenLive(e, inst, "instrument:attach")) continue;
+            if (StickyUtil.SeenLive(e, inst, ValuableItemSync.InstrumentAttach)) continue;
             yield return () =>
             {
-                if (StickyUtil.Live(inst) && InstrumentAttached(inst, e) && !StickyUtil.SeenLive(e, inst, "instrument:attach"))
+                if (StickyUtil.Live(inst) && InstrumentAttached(inst, e) && !StickyUtil.SeenLive(e, inst, ValuableItemSync.InstrumentAttach))
                     Net.Rpc(inst, nameof(ValuableMusicInstrument.SetStateRPC), e.Player, ValuableMusicInstrument.State.Attached, inst.attachedPlayer.photonView.ViewID);
             };
         }
@@ -111,10 +111,10 @@ internal sealed class ValuableItemStatesStep : ICatchUpStep
             else if (st == ValuableScale.State.Weighed || st == ValuableScale.State.Dead || st == ValuableScale.State.Healthy)
             {
                 // A settled scale the joiner already saw live gets nothing at all.
-                if (StickyUtil.SeenLive(e, scale, "scale:state")) continue;
+                if (StickyUtil.SeenLive(e, scale, ValuableItemSync.ScaleState)) continue;
                 yield return () =>
                 {
-                    if (StickyUtil.Live(scale) && scale.currentState == st && !StickyUtil.SeenLive(e, scale, "scale:state"))
+                    if (StickyUtil.Live(scale) && scale.currentState == st && !StickyUtil.SeenLive(e, scale, ValuableItemSync.ScaleState))
                         Net.Rpc(scale.photonView, nameof(ValuableScale.UpdateStateRPC), e.Player, st);
                 };
             }
@@ -137,10 +137,10 @@ internal sealed class ValuableItemStatesStep : ICatchUpStep
         foreach (RockSlideRock rock in StickyUtil.All<RockSlideRock>())
         {
             if (!RockLive(rock)) continue;
-            if (StickyUtil.SeenLive(e, rock, "rock:launch")) continue;
+            if (StickyUtil.SeenLive(e, rock, ValuableItemSync.RockLaunch)) continue;
             yield return () =>
             {
-                if (RockLive(rock) && !StickyUtil.SeenLive(e, rock, "rock:launch"))
+                if (RockLive(rock) && !StickyUtil.SeenLive(e, rock, ValuableItemSync.RockLaunch))
                     Net.Rpc(rock, nameof(RockSlideRock.LaunchRPC), e.Player, rock.travelDirection, rock.sizeMultiplier);
             };
         }

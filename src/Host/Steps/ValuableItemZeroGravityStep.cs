@@ -26,10 +26,10 @@ internal sealed class ValuableItemZeroGravityStep : ICatchUpStep
             var pgo = c.GetComponent<PhysGrabObject>();
             // An unheld crystal is skipped whole, including the per-holder effects below.
             if (pgo == null || pgo.playerGrabbing.Count == 0) continue;
-            if (!StickyUtil.SeenLive(e, c, "zerograv:crystal"))
+            if (!StickyUtil.SeenLive(e, c, ValuableItemSync.CrystalAffect))
                 yield return () =>
                 {
-                    if (StickyUtil.Live(c) && pgo != null && pgo.playerGrabbing.Count > 0 && !StickyUtil.SeenLive(e, c, "zerograv:crystal"))
+                    if (StickyUtil.Live(c) && pgo != null && pgo.playerGrabbing.Count > 0 && !StickyUtil.SeenLive(e, c, ValuableItemSync.CrystalAffect))
                         Net.Rpc(c, nameof(ValuableDesertZeroGravCrystal.CrystalZeroGravityAffectRPC), e.Player, c.lingerTime * 0.5f);
                 };
             // The holder list is copied because the iterator pauses at each yield, and the live

@@ -59,7 +59,7 @@ internal sealed class VehicleWreckRebuildStep : ICatchUpStep
         // The host's own generation must have finished too.
         if (!JoinTracker.HostGenerated()) return false;
         // A wreck the joiner saw live already exists on their side.
-        if (StickyUtil.SeenLive(e, v, "vehicle:wreck")) return false;
+        if (StickyUtil.SeenLive(e, v, VehicleWreckRecord.Key)) return false;
         var pv = v.photonView;
         // Only a room view that the host itself owns qualifies.
         if (pv == null || pv.ViewID == 0 || !pv.IsRoomView || !pv.IsMine
