@@ -149,10 +149,9 @@ namespace LateJoin.Host.Steps
 
         private static bool LateSender(Player p)
         {
-            float my;
             // A sender counts as late if JoinTracker tracks them or holds a late-arrival time for
             // their actor number. The local player never counts.
-            return p != null && !p.IsLocal && (JoinTracker.Get(p) != null || JoinTracker.LateArrivalTime(p.ActorNumber, out my));
+            return p != null && !p.IsLocal && (JoinTracker.Get(p) != null || JoinTracker.LateArrivalTime(p.ActorNumber, out _));
         }
     }
 
@@ -260,8 +259,8 @@ namespace LateJoin.Host.Steps
         {
             if (!Net.IsHost)
                 return;
-            // Only messages 0 and 1 are recorded; any other value is ignored.
-            if (message == 0 || message == 1)
+            // Only the NewRecord and Value messages are recorded; any other value is ignored.
+            if (message == (int)ItemValuableBox.Message.NewRecord || message == (int)ItemValuableBox.Message.Value)
                 StickyUtil.MarkBroadcast(__instance, ValuableItemSync.BoxMessage);
         }
     }
