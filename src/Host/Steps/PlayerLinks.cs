@@ -89,7 +89,7 @@ internal static class PlayerLinks
     internal const float LendWait = 5f;
 
     /// <summary>Waits until the avatar's view may be lent, its owner is still joining, or the time runs out.</summary>
-    internal static System.Collections.Generic.IEnumerable<Action> AwaitLendable(PlayerAvatar a, float until)
+    internal static IEnumerable<Action> AwaitLendable(PlayerAvatar a, float until)
     {
         while (a != null && a.photonView != null && !Net.LendSafe(a.photonView) && !JoinTracker.IsPending(a.photonView.Owner) && Time.realtimeSinceStartup < until) yield return null;
     }

@@ -21,7 +21,7 @@ internal sealed class PlayerStateStep : ICatchUpStep
     public PlayerStateStep()
         => HostHold.Interest("dead players", e => Cfg.HeadSetupRepair.Value && PlayerLinks.Others(e).Any(a => a.deadSet));
 
-    public System.Collections.Generic.IEnumerable<Action> Build(JoinEntry e)
+    public IEnumerable<Action> Build(JoinEntry e)
     {
         if (!Net.IsHost) yield break;
 

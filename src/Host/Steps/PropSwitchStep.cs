@@ -89,7 +89,7 @@ internal sealed class PropSwitchStep : ICatchUpStep
             cache[module] = all = module.GetComponentsInChildren<ValuablePropSwitch>(true);
         // The index is the switch's position among all of its module's switches, inactive ones
         // included.
-        index = System.Array.IndexOf(all, sw);
+        index = Array.IndexOf(all, sw);
         if (index < 0) return;
         // Set last, so a nonzero view always comes with an index of 0 or more.
         view = pv.ViewID;

@@ -20,7 +20,7 @@ internal sealed class RejoinerItemsStep : ICatchUpStep
     /// </summary>
     private const float SpawnWait = 10f;
 
-    public System.Collections.Generic.IEnumerable<Action> Build(JoinEntry e)
+    public IEnumerable<Action> Build(JoinEntry e)
     {
         if (!Net.IsHost || StatsManager.instance == null) yield break;
 

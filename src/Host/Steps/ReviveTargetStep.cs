@@ -11,7 +11,7 @@ internal sealed class ReviveTargetStep : ICatchUpStep
     public int Order => 175;
     public string Name => "Players.ReviveTarget";
 
-    public System.Collections.Generic.IEnumerable<System.Action> Build(JoinEntry e)
+    public IEnumerable<System.Action> Build(JoinEntry e)
     {
         // Nothing is sent during a shop run.
         if (!Net.IsHost || SemiFunc.RunIsShop()) yield break;

@@ -14,7 +14,7 @@ internal sealed class SeatsStep : ICatchUpStep
     public int Order => 130;
     public string Name => "Players.Seats";
 
-    public System.Collections.Generic.IEnumerable<Action> Build(JoinEntry e)
+    public IEnumerable<Action> Build(JoinEntry e)
     {
         if (!Net.IsHost) yield break;
 

@@ -65,7 +65,7 @@ namespace LateJoin.Host.Steps
             try
             {
                 if (__result == null || avatar == null || !Net.IsHost) return;
-                Photon.Realtime.Player owner = avatar.photonView != null ? avatar.photonView.Owner : null;
+                Player owner = avatar.photonView != null ? avatar.photonView.Owner : null;
                 if (owner == null || owner.IsLocal) return;
                 // Remove both tests the mark and clears it, so a re-queue defers only one later
                 // sync.
@@ -81,7 +81,7 @@ namespace LateJoin.Host.Steps
         }
 
         private static IEnumerator Defer(IEnumerator original, PlayerAvatar avatar,
-            Photon.Realtime.Player owner, bool tracked, string steamID,
+            Player owner, bool tracked, string steamID,
             Dictionary<string, int> teamSnapshot)
         {
             float start = Time.realtimeSinceStartup;
@@ -137,7 +137,7 @@ namespace LateJoin.Host.Steps
 
         /// <summary>Replace the team maxima with a capture taken when this release
         /// commits, keeping the dictionary identity and changing only its contents.</summary>
-        private static void RefreshTeamSnapshot(string steamID, Dictionary<string, int> teamSnapshot, Photon.Realtime.Player owner)
+        private static void RefreshTeamSnapshot(string steamID, Dictionary<string, int> teamSnapshot, Player owner)
         {
             if (teamSnapshot == null || string.IsNullOrEmpty(steamID)) return;
             try
@@ -157,7 +157,7 @@ namespace LateJoin.Host.Steps
 
         private static bool Alive(PlayerAvatar avatar) { return avatar != null && avatar.photonView != null; }
 
-        private static bool Ready(Photon.Realtime.Player owner)
+        private static bool Ready(Player owner)
         {
             JoinEntry entry = JoinTracker.Get(owner);
             // A tracked joiner is ready once its phase has reached ModulesReady and its modules are

@@ -19,7 +19,7 @@ namespace LateJoin.Host.Steps {
             HostHold.Interest(What, VoiceMixerRepair.MayHaveWork);
         }
 
-        public System.Collections.Generic.IEnumerable<Action> Build(JoinEntry e) {
+        public IEnumerable<Action> Build(JoinEntry e) {
             if (e.Modded) { yield break; }                         // vanilla joiners only
             if (!VoiceMixerRepair.On) { yield break; }             // the setting
             object token = HostHold.Acquire(e, What);
@@ -48,7 +48,7 @@ namespace LateJoin.Host.Steps {
         private const int Tries = 6;
         private const float RetrySeconds = 0.5f;
 
-        public System.Collections.Generic.IEnumerable<Action> Build(JoinEntry e) {
+        public IEnumerable<Action> Build(JoinEntry e) {
             if (!e.Modded) {                                       // vanilla joiners only
                 if (!VoiceMixerRepair.On) { yield break; }
                 // The last try passes settled false, so it sends even tumbling or riding avatars;

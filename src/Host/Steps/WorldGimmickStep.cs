@@ -181,7 +181,7 @@ internal sealed class WorldSerializeResetStep : ICatchUpStep
         yield return () =>
         {
             // At most one reset per second, however many joins arrive together.
-            float now = UnityEngine.Time.realtimeSinceStartup;
+            float now = Time.realtimeSinceStartup;
             if (now - _lastReset < 1.0f) return;
             _lastReset = now;
             PhotonNetwork.ResetPhotonViewsOnSerialize();
