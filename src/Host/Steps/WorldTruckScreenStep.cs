@@ -61,15 +61,15 @@ internal sealed class WorldTruckScreenStep : ICatchUpStep
             if (t.isTyping && t.pages != null && t.currentPageIndex >= 0
                 && t.currentPageIndex < t.pages.Count)
             {
-                var line = t.pages[t.currentPageIndex].textLines;
-                if (line != null && t.currentLineIndex >= 0 && t.currentLineIndex < line.Count)
+                var lines = t.pages[t.currentPageIndex].textLines;
+                if (lines != null && t.currentLineIndex >= 0 && t.currentLineIndex < lines.Count)
                 {
-                    var action = line[t.currentLineIndex].text;
+                    var text = lines[t.currentLineIndex].text;
                     // At index 0 none of this line is typed yet, and at the end nothing remains;
                     // in both cases no rest is appended.
-                    if (action != null && t.currentCharIndex > 0 && t.currentCharIndex < action.Length)
+                    if (text != null && t.currentCharIndex > 0 && t.currentCharIndex < text.Length)
                     {
-                        var rest = action.Substring(t.currentCharIndex);
+                        var rest = text.Substring(t.currentCharIndex);
                         // A [param] still to be typed comes back too late and in the wrong place;
                         // the line in progress is typically only a few characters of one anyway.
                         if (rest.IndexOf('[') < 0) result += rest;
