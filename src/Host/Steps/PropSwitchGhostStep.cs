@@ -286,13 +286,13 @@ namespace LateJoin.Host.Steps
         // An id is not free while it is still in use in the scene, logged as destroyed,
         // or held by another ghost.
         private static bool IdsFree(
-            int id, ExitGames.Client.Photon.Hashtable ev, HashSet<int> replayed)
+            int id, ExitGames.Client.Photon.Hashtable ev, HashSet<int> destroyed)
         {
             foreach (int newId in AllIds(id, ev))
             {
                 // Id 0 is never free.
                 if (newId == 0 || PhotonView.Find(newId) != null ||
-                    replayed.Contains(newId) || Live.Exists(g => Array.IndexOf(g.Ids, newId) >= 0))
+                    destroyed.Contains(newId) || Live.Exists(g => Array.IndexOf(g.Ids, newId) >= 0))
                 {
                     return false;
                 }

@@ -75,13 +75,13 @@ internal sealed class WorldGimmickStep : ICatchUpStep
         // floor withheld from this joiner is always replayed and then released; one that
         // fell meanwhile as Break then Fell, the order of the timeout flush.
         float generatedAt = JoinGeneratedClock.At(e);
-        var broken = WorldSync.All<BreakableFloor>();
-        foreach (var f in broken)
+        var floors = WorldSync.All<BreakableFloor>();
+        foreach (var f in floors)
         {
             if (f == null) continue;
             // A floor without a view has id 0 and is never treated as withheld.
             int fview; bool held;
-            { var pv0 = f.GetComponent<PhotonView>(); fview = pv0 != null ? pv0.ViewID : 0; held = fview != 0 && FloorWithhold.Contains(e, fview); }
+            { var pv = f.GetComponent<PhotonView>(); fview = pv != null ? pv.ViewID : 0; held = fview != 0 && FloorWithhold.Contains(e, fview); }
             var last = held && f.stateCurrent == BreakableFloor.State.Fell ? BreakableFloor.State.Fell : BreakableFloor.State.BreakPhysical;
             if (last != BreakableFloor.State.Fell && f.stateCurrent != BreakableFloor.State.Break && f.stateCurrent != BreakableFloor.State.BreakPhysical) continue;
             float broke = WorldClock.At(f, "break");
