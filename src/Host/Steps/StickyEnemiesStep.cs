@@ -16,8 +16,7 @@ namespace LateJoin.Host.Steps {
 
         public IEnumerable<Action> Build(JoinEntry e) {
             if (!Net.IsHost) { yield break; }
-            foreach (EnemyElsa el in StickyUtil.All<EnemyElsa>()) {
-                EnemyElsa x = el;
+            foreach (EnemyElsa x in StickyUtil.All<EnemyElsa>()) {
                 if (StickyUtil.EnemyLive(x)) {
                     yield return () => {
                         if (!StickyUtil.EnemyLive(x)) { return; }
@@ -28,12 +27,10 @@ namespace LateJoin.Host.Steps {
                     };
                 }
             }
-            foreach (EnemyBombThrower bt in StickyUtil.All<EnemyBombThrower>()) {
-                EnemyBombThrower x = bt;
+            foreach (EnemyBombThrower x in StickyUtil.All<EnemyBombThrower>()) {
                 if (StickyUtil.EnemyLive(x) && x.headGrown) { yield return () => { if (StickyUtil.EnemyLive(x) && x.headGrown) { Net.Rpc(x, "HeadGrownSetRPC", e.Player, true); } }; }
             }
-            foreach (EnemyHeadGrabber hg in StickyUtil.All<EnemyHeadGrabber>()) {
-                EnemyHeadGrabber x = hg;
+            foreach (EnemyHeadGrabber x in StickyUtil.All<EnemyHeadGrabber>()) {
                 if (!StickyUtil.EnemyLive(x) || !x.headTargetActive) { continue; }
                 // Shared by the two actions below: the second sends the active flag only if the
                 // first one's target RPC went out, so they must run in order.
@@ -50,20 +47,17 @@ namespace LateJoin.Host.Steps {
                 // Only once the target went through.
                 yield return () => { if (sent && StickyUtil.EnemyLive(x) && x.headTargetActive && x.headTarget != null) { Net.Rpc(x, "UpdateHeadTargetActiveRPC", e.Player, true); } };
             }
-            foreach (EnemyRigidbody rb in StickyUtil.All<EnemyRigidbody>()) {
-                EnemyRigidbody x = rb;
+            foreach (EnemyRigidbody x in StickyUtil.All<EnemyRigidbody>()) {
                 if (StickyUtil.EnemyLive(x) && x.grabbed) { yield return () => { if (StickyUtil.EnemyLive(x) && x.grabbed) { Net.Rpc(x, "GrabbedSetRPC", e.Player, true); } }; }
             }
-            foreach (EnemyTick tk in StickyUtil.All<EnemyTick>()) {
-                EnemyTick x = tk;
+            foreach (EnemyTick x in StickyUtil.All<EnemyTick>()) {
                 if (!StickyUtil.EnemyLive(x)) { continue; }
                 // Values are read when each action runs, so the joiner gets the current health and
                 // bloat state.
                 yield return () => { if (StickyUtil.EnemyLive(x)) { Net.Rpc(x, "UpdateSyncedHealthRPC", e.Player, x.syncedHealth); } };
                 yield return () => { if (StickyUtil.EnemyLive(x)) { Net.Rpc(x, "UpdateBloatColliderRPC", e.Player, x.bloatColliderActive); } };
             }
-            foreach (EnemySlowMouth sm in StickyUtil.All<EnemySlowMouth>()) {
-                EnemySlowMouth x = sm;
+            foreach (EnemySlowMouth x in StickyUtil.All<EnemySlowMouth>()) {
                 if (!StickyUtil.EnemyLive(x)) { continue; }
                 EnemySlowMouth.State st = x.currentState;
                 // The state at Build picks the action; a mouth in any other state gets nothing.
@@ -73,15 +67,13 @@ namespace LateJoin.Host.Steps {
                     yield return () => { if (StickyUtil.EnemyLive(x) && SlowMouthChaseState(x.currentState)) { SlowMouthTarget(x, e); } };
                 }
             }
-            foreach (Enemy en in StickyUtil.All<Enemy>()) {
-                Enemy x = en;
+            foreach (Enemy x in StickyUtil.All<Enemy>()) {
                 // FreezeTimer is read again when the action runs, so the joiner gets the time
                 // still remaining.
                 if (StickyUtil.EnemyLive(x) && x.FreezeTimer > 0f) { yield return () => { if (StickyUtil.EnemyLive(x) && x.FreezeTimer > 0f) { Net.Rpc(x, "FreezeRPC", e.Player, x.FreezeTimer); } }; }
             }
             // Bang's head choice and voice pitch; inactive ones included.
-            foreach (EnemyBang en in StickyUtil.AllIncludingInactive<EnemyBang>()) {
-                EnemyBang x = en;
+            foreach (EnemyBang x in StickyUtil.AllIncludingInactive<EnemyBang>()) {
                 if (x != null) {
                     yield return () => BangHead(x, e);
                     yield return () => {

@@ -139,8 +139,7 @@ namespace LateJoin.Host.Steps {
 
         // One pass per recipient: one action per avatar that still needs the repair.
         internal static IEnumerable<Action> Pass(JoinEntry e, bool settled, List<PlayerAvatar> retry) {
-            foreach (PlayerAvatar x in PlayerLinks.Others(e)) {
-                PlayerAvatar a = x;
+            foreach (PlayerAvatar a in PlayerLinks.Others(e)) {
                 // Checked again for every avatar as the pass is enumerated; the whole pass stops
                 // once the scene no longer qualifies or the joiner has left.
                 if (!SceneOk() || !Net.InRoom(e.Player)) { break; }
@@ -156,8 +155,7 @@ namespace LateJoin.Host.Steps {
                 if (settled) {
                     if (a.isTumbling || a.clientPhysRiding) { retry?.Add(a); continue; }   // the next pass answers
                 }
-                PlayerAvatar target = a;
-                yield return () => Send(e, target);
+                yield return () => Send(e, a);
             }
         }
     }

@@ -13,7 +13,7 @@ namespace LateJoin.Host.Steps {
         public IEnumerable<Action> Build(JoinEntry e) {
             if (!Net.IsHost) { yield break; }
             // One action per walkie found now; its occupant is read only when the action runs.
-            foreach (ItemWalkieTalkie w in WorldSync.All<ItemWalkieTalkie>()) { ItemWalkieTalkie wt = w; yield return () => Send(wt, e); }
+            foreach (ItemWalkieTalkie w in WorldSync.All<ItemWalkieTalkie>()) { yield return () => Send(w, e); }
         }
 
         private static void Send(ItemWalkieTalkie w, JoinEntry e) {

@@ -88,9 +88,8 @@ internal sealed class WorldGimmickStep : ICatchUpStep
             // With generation ended at 40.0, a break at 38.5 is replayed and one at 41.0 is
             // skipped, unless the floor is withheld.
             if (!held && (generatedAt < 0 ? WorldSync.SeenLive(e, broke) : broke >= generatedAt)) continue;
-            var fl = f;
             // Break goes before BreakPhysical (or Fell), and the floor is released only after both are sent.
-            yield return () => { Net.Rpc(fl, "StateSetRPC", e.Player, BreakableFloor.State.Break); Net.Rpc(fl, "StateSetRPC", e.Player, last); if (held) FloorWithhold.Replayed(e, fview); };
+            yield return () => { Net.Rpc(f, "StateSetRPC", e.Player, BreakableFloor.State.Break); Net.Rpc(f, "StateSetRPC", e.Player, last); if (held) FloorWithhold.Replayed(e, fview); };
         }
 
         foreach (var mc in WorldSync.All<MineCart>())
@@ -125,23 +124,23 @@ internal sealed class WorldVanillaSnapshotStep : ICatchUpStep
 
         foreach (var es in WorldSync.All<EnemySnatcher>())
         {
-            var x = es; if (x == null) continue;
-            yield return () => Call(x, e);
+            if (es == null) continue;
+            yield return () => Call(es, e);
         }
         foreach (var l in WorldSync.All<Larva>())
         {
-            var x = l; if (x == null) continue;
-            yield return () => Call(x, e);
+            if (l == null) continue;
+            yield return () => Call(l, e);
         }
         foreach (var sp in WorldSync.All<LarvaPimpleSpawner>())
         {
-            var x = sp; if (x == null) continue;
-            yield return () => Call(x, e);
+            if (sp == null) continue;
+            yield return () => Call(sp, e);
         }
         foreach (var t in WorldSync.All<SemiWorldTextSequence>())
         {
-            var x = t; if (x == null) continue;
-            yield return () => Call(x, e);
+            if (t == null) continue;
+            yield return () => Call(t, e);
         }
     }
 
