@@ -89,8 +89,8 @@ internal sealed class RejoinerItemsStep : ICatchUpStep
         // player and to the host itself.
         int newOwner = me.photonView.ViewID;
         foreach (Photon.Realtime.Player p in PhotonNetwork.PlayerListOthers)
-            Net.Rpc(view, "RPC_UpdateItemState", p, 3, -1, newOwner);
-        view.RPC("RPC_UpdateItemState", PhotonNetwork.LocalPlayer, 3, -1, newOwner);
+            Net.Rpc(view, "RPC_UpdateItemState", p, (int)ItemEquippable.ItemState.Unequipping, -1, newOwner);
+        view.RPC("RPC_UpdateItemState", PhotonNetwork.LocalPlayer, (int)ItemEquippable.ItemState.Unequipping, -1, newOwner);
         Log.Info($"{e.Name} rejoined; dropped their stranded {item.name} (spot {spot + 1}) next to them");
     }
 }
