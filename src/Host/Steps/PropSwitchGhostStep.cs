@@ -135,7 +135,7 @@ namespace LateJoin.Host.Steps
                     // An occupied volume skips the whole switch, not only this volume.
                     if (v.OverlapBoxCheck(layers).Length > 0)
                     {
-                        Log.Debug($"[18] switch at {sw.transform.position}: spot taken, no ghost");
+                        Log.Debug($"switch at {sw.transform.position}: spot taken, no ghost");
                         break;
                     }
                     (int viewId, ExitGames.Client.Photon.Hashtable ghost) = snap[at];
@@ -156,13 +156,13 @@ namespace LateJoin.Host.Steps
                         SentAt = Time.realtimeSinceStartup,
                     });
                     count++;
-                    Log.Debug($"[18] ghost {ghost[(byte)0]} ({viewId}) for {e.Name} at {v.transform.position}");
+                    Log.Debug($"ghost {ghost[(byte)0]} ({viewId}) for {e.Name} at {v.transform.position}");
                     break;
                 }
             }
             if (count > 0)
             {
-                Log.Info($"[18] {count} prop-switch ghost(s) for {e.Name}");
+                Log.Info($"{count} prop-switch ghost(s) for {e.Name}");
             }
             return count;
         }
@@ -189,7 +189,7 @@ namespace LateJoin.Host.Steps
             }
             if (n > 0)
             {
-                Log.Debug($"[18] removed {n} ghost(s) from actor {actor} ({why})");
+                Log.Debug($"removed {n} ghost(s) from actor {actor} ({why})");
             }
         }
 
@@ -208,7 +208,7 @@ namespace LateJoin.Host.Steps
                 }
                 Live.RemoveAt(i);
                 Kill(g);
-                Log.Info($"[18] ghost {g.Prefab} ({g.Id}) removed early from actor {g.Actor}: " +
+                Log.Info($"ghost {g.Prefab} ({g.Id}) removed early from actor {g.Actor}: " +
                            $"the host reused its view id {viewId}");
             }
         }
@@ -228,7 +228,7 @@ namespace LateJoin.Host.Steps
                 }
                 Live.RemoveAt(i);
                 Kill(g);
-                Log.Debug($"[18] ghost {g.Prefab} ({g.Id}) expired on actor {g.Actor}");
+                Log.Debug($"ghost {g.Prefab} ({g.Id}) expired on actor {g.Actor}");
             }
         }
 
@@ -241,7 +241,7 @@ namespace LateJoin.Host.Steps
                 return false;
             }
             Photon.Realtime.Player target = Net.PlayerByActor(g.Actor);
-            return target != null && Net.RawEvent((byte)204,
+            return target != null && Net.RawEvent(204,
                 new ExitGames.Client.Photon.Hashtable { { (byte)0, g.Id } }, target,
                 Photon.Realtime.EventCaching.DoNotCache);
         }
@@ -286,13 +286,13 @@ namespace LateJoin.Host.Steps
         // An id is not free while it is still in use in the scene, logged as destroyed,
         // or held by another ghost.
         private static bool IdsFree(
-            int id, ExitGames.Client.Photon.Hashtable ev, HashSet<int> replayed)
+            int id, ExitGames.Client.Photon.Hashtable ev, HashSet<int> destroyed)
         {
             foreach (int newId in AllIds(id, ev))
             {
                 // Id 0 is never free.
                 if (newId == 0 || PhotonView.Find(newId) != null ||
-                    replayed.Contains(newId) || Live.Exists(g => Array.IndexOf(g.Ids, newId) >= 0))
+                    destroyed.Contains(newId) || Live.Exists(g => Array.IndexOf(g.Ids, newId) >= 0))
                 {
                     return false;
                 }
@@ -319,9 +319,9 @@ namespace LateJoin.Host.Steps
             // resumed here.
             yield return () =>
             {
-                // Skipped once the W3 key for this level is spent; the 18 key limits sending to
-                // once per level.
-                if (e.Spent($"W3:{level}") || !e.Once($"18:{level}"))
+                // Skipped once the volumes key for this level is spent; the ghosts key limits
+                // sending to once per level.
+                if (e.Spent($"volumes:{level}") || !e.Once($"ghosts:{level}"))
                 {
                     return;
                 }
@@ -383,7 +383,7 @@ namespace LateJoin.Host.Steps
             }
             catch (Exception ex)
             {
-                Log.Warn("[18] ghost removal failed: " + ex.GetBaseException().Message);
+                Log.Warn("ghost removal failed: " + ex.GetBaseException().Message);
             }
         }
     }
@@ -408,7 +408,7 @@ namespace LateJoin.Host.Steps
             }
             catch (Exception ex)
             {
-                Log.Warn("[18] id guard failed: " + ex.GetBaseException().Message);
+                Log.Warn("ghost id guard failed: " + ex.GetBaseException().Message);
             }
         }
     }

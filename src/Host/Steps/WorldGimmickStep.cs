@@ -75,22 +75,21 @@ internal sealed class WorldGimmickStep : ICatchUpStep
         // floor withheld from this joiner is always replayed and then released; one that
         // fell meanwhile as Break then Fell, the order of the timeout flush.
         float generatedAt = JoinGeneratedClock.At(e);
-        var broken = WorldSync.All<BreakableFloor>();
-        foreach (var f in broken)
+        var floors = WorldSync.All<BreakableFloor>();
+        foreach (var f in floors)
         {
             if (f == null) continue;
             // A floor without a view has id 0 and is never treated as withheld.
             int fview; bool held;
-            { var pv0 = f.GetComponent<PhotonView>(); fview = pv0 != null ? pv0.ViewID : 0; held = fview != 0 && FloorWithhold.Contains(e, fview); }
+            { var pv = f.GetComponent<PhotonView>(); fview = pv != null ? pv.ViewID : 0; held = fview != 0 && FloorWithhold.Contains(e, fview); }
             var last = held && f.stateCurrent == BreakableFloor.State.Fell ? BreakableFloor.State.Fell : BreakableFloor.State.BreakPhysical;
             if (last != BreakableFloor.State.Fell && f.stateCurrent != BreakableFloor.State.Break && f.stateCurrent != BreakableFloor.State.BreakPhysical) continue;
             float broke = WorldClock.At(f, "break");
             // With generation ended at 40.0, a break at 38.5 is replayed and one at 41.0 is
             // skipped, unless the floor is withheld.
             if (!held && (generatedAt < 0 ? WorldSync.SeenLive(e, broke) : broke >= generatedAt)) continue;
-            var fl = f;
             // Break goes before BreakPhysical (or Fell), and the floor is released only after both are sent.
-            yield return () => { Net.Rpc(fl, "StateSetRPC", e.Player, BreakableFloor.State.Break); Net.Rpc(fl, "StateSetRPC", e.Player, last); if (held) FloorWithhold.Replayed(e, fview); };
+            yield return () => { Net.Rpc(f, "StateSetRPC", e.Player, BreakableFloor.State.Break); Net.Rpc(f, "StateSetRPC", e.Player, last); if (held) FloorWithhold.Replayed(e, fview); };
         }
 
         foreach (var mc in WorldSync.All<MineCart>())
@@ -125,23 +124,23 @@ internal sealed class WorldVanillaSnapshotStep : ICatchUpStep
 
         foreach (var es in WorldSync.All<EnemySnatcher>())
         {
-            var x = es; if (x == null) continue;
-            yield return () => Call(x, e);
+            if (es == null) continue;
+            yield return () => Call(es, e);
         }
         foreach (var l in WorldSync.All<Larva>())
         {
-            var x = l; if (x == null) continue;
-            yield return () => Call(x, e);
+            if (l == null) continue;
+            yield return () => Call(l, e);
         }
         foreach (var sp in WorldSync.All<LarvaPimpleSpawner>())
         {
-            var x = sp; if (x == null) continue;
-            yield return () => Call(x, e);
+            if (sp == null) continue;
+            yield return () => Call(sp, e);
         }
         foreach (var t in WorldSync.All<SemiWorldTextSequence>())
         {
-            var x = t; if (x == null) continue;
-            yield return () => Call(x, e);
+            if (t == null) continue;
+            yield return () => Call(t, e);
         }
     }
 
@@ -181,7 +180,7 @@ internal sealed class WorldSerializeResetStep : ICatchUpStep
         yield return () =>
         {
             // At most one reset per second, however many joins arrive together.
-            float now = UnityEngine.Time.realtimeSinceStartup;
+            float now = Time.realtimeSinceStartup;
             if (now - _lastReset < 1.0f) return;
             _lastReset = now;
             PhotonNetwork.ResetPhotonViewsOnSerialize();
