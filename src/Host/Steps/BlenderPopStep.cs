@@ -130,7 +130,7 @@ internal sealed class BlenderPopStep : ICatchUpStep
 		if (b.cap == null || b.explosionCenter == null) return false;
 		var s = b.currentState;
 		if (s != BlenderValuable.States.Exploding && s != BlenderValuable.States.Empty) return false;
-		return !StickyUtil.SeenLive(e, b, "blender:state") && !Handled(e, b);
+		return !StickyUtil.SeenLive(e, b, ValuableItemSync.BlenderState) && !Handled(e, b);
 	}
 
 	private static bool Ready(BlenderValuable b, JoinEntry e)

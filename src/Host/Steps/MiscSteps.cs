@@ -186,7 +186,7 @@ namespace LateJoin.Host.Steps
         /// </summary>
         static bool WreckShown(ItemVehicle v, JoinEntry e)
         {
-            return ValuableItemSync.Wrecked(v) && (StickyUtil.SeenLive(e, v, "vehicle:wreck")
+            return ValuableItemSync.Wrecked(v) && (StickyUtil.SeenLive(e, v, VehicleWreckRecord.Key)
                 || VehicleWreckRebuildStep.Handled(e, v));
         }
     }
