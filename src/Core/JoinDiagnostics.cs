@@ -450,7 +450,7 @@ internal static class JoinDiagnostics
             var rate = span > 0.1f ? delivered / span : 0f;
             var silent = r.Events == 0 ? inRoom : inRoom - r.LastAt;
             var hint = silent >= SilentSeconds ? $"FROZEN or cut off: nothing from them for {silent:0}s"
-                : rate < 2f ? "CRAWLING: their game is running only a few frames a second"
+                : rate < CrawlRate ? "CRAWLING: their game is running only a few frames a second"
                 : "their game is running";
             var line = $"loading status: {r.Name} ({r.Actor}) {inRoom:0}s in: {JoinTracker.Describe(e)}; "
                        + $"they sent {rate:0.0}/s ({r.Events} total, last {silent:0.0}s ago) -> {hint}; "
@@ -510,7 +510,7 @@ internal static class JoinDiagnostics
         // Averaged over the whole stay, unlike the 5s sampled Rate.
         var rate = inRoom > 0.1f ? r.Events / inRoom : 0f;
         if (e.ModulesReadyLevel != JoinTracker.LevelSerial)
-            return rate < 2f ? $"crawled while building the level ({rate:0.0} events/s)" : "left while building the level";
+            return rate < CrawlRate ? $"crawled while building the level ({rate:0.0} events/s)" : "left while building the level";
         if (HostHold.Holding(e)) return "left behind the held loading screen";
         return "left after their level was built";
     }
@@ -659,7 +659,7 @@ internal static class JoinDiagnostics
     private static string Phases(Record r)
     {
         var parts = new List<string>();
-        // Phases before SceneLoaded are never printed.
+        // Phases before InScene are never printed.
         for (var i = (int)JoinPhase.InScene; i < r.PhaseAt.Length; i++)
             if (r.PhaseAt[i] >= 0f) parts.Add($"{(JoinPhase)i} at {r.PhaseAt[i]:0.0}s");
         return string.Join(", ", parts);
