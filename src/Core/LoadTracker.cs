@@ -37,9 +37,9 @@ internal static class LoadTracker
         internal int Reached
         {
             // The highest step seen, not a count. Gaps are allowed: modules without scene gives 2.
-            get { for (var i = 4; i >= 0; i--) if (At[i] >= 0f) return i; return -1; }
+            get { for (var i = Steps - 1; i >= 0; i--) if (At[i] >= 0f) return i; return -1; }
         }
-        internal bool Playing => At[4] >= 0f;
+        internal bool Playing => At[(int)Step.Playing] >= 0f;
         internal float LastAt => Reached < 0 ? From : At[Reached];
     }
 
@@ -205,13 +205,13 @@ internal static class LoadTracker
         var sb = new System.Text.StringBuilder();
         sb.Append($"load summary: {c.Level} (load #{c.Serial}, {why}), host built at {(c.HostBuiltAt >= 0f ? (c.HostBuiltAt - c.StartedAt).ToString("0.0") + "s" : "never")}; ");
         // Ordered by time to playing, with unfinished players last.
-        var lines = c.Players.Values.OrderBy(p => p.Playing ? p.At[4] - p.From : float.MaxValue).Select(p =>
+        var lines = c.Players.Values.OrderBy(p => p.Playing ? p.At[(int)Step.Playing] - p.From : float.MaxValue).Select(p =>
         {
             var parts = new List<string>();
             for (var i = 0; i < Steps; i++)
                 if (p.At[i] >= 0f)
                     parts.Add($"{StepNames[i]} {p.At[i] - p.From:0.0}");
-            var tail = p.Playing ? $"{p.At[4] - p.From:0.0}s" : p.LeftAt >= 0f ? $"LEFT at {p.LeftAt - p.From:0.0}s" : $"NOT PLAYING after {now - p.From:0}s";
+            var tail = p.Playing ? $"{p.At[(int)Step.Playing] - p.From:0.0}s" : p.LeftAt >= 0f ? $"LEFT at {p.LeftAt - p.From:0.0}s" : $"NOT PLAYING after {now - p.From:0}s";
             return p.Name + (p.Entered ? " (joined late)" : "") + " " + tail + " [" + (parts.Count == 0 ? "no messages" : string.Join(", ", parts)) + "]";
         });
         sb.Append(string.Join("; ", lines));
