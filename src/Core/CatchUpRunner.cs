@@ -104,8 +104,7 @@ namespace LateJoin.Core
         void Queue(JoinEntry e, CatchUpStage stage, float delay)
         {
             if (!_pending.TryGetValue(e.Actor, out var queue)) _pending[e.Actor] = queue = new Queue<(CatchUpStage, float, int, int)>();
-            var markers = (stage, delay, JoinTracker.LevelSerial, e.Attempt);
-            queue.Enqueue(markers);
+            queue.Enqueue((stage, delay, JoinTracker.LevelSerial, e.Attempt));
             // Only one Drain runs per actor. Later phases only append, so stages always run in
             // arrival order.
             if (!_running.ContainsKey(e.Actor)) StartDrain(e);
