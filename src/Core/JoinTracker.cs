@@ -667,7 +667,7 @@ namespace LateJoin.Core {
             e.LoadingLent = true;
             PhotonView view = a.photonView;
             int n = 0;
-            foreach (Photon.Realtime.Player p in PhotonNetwork.PlayerListOthers) {
+            foreach (Player p in PhotonNetwork.PlayerListOthers) {
                 if (p.ActorNumber == e.Actor) continue;
                 JoinEntry o = Get(p);
                 // && binds tighter than ||, so players with no entry always get the message, while
@@ -799,8 +799,8 @@ namespace LateJoin.Core {
             LateJoin.Host.Gate.VoiceServerWatch.OnRoomChanged();
         }
 
-        public void OnRoomPropertiesUpdate(ExitGames.Client.Photon.Hashtable propertiesThatChanged) { }
-        public void OnPlayerPropertiesUpdate(Player targetPlayer, ExitGames.Client.Photon.Hashtable changedProps) { }
+        public void OnRoomPropertiesUpdate(Hashtable propertiesThatChanged) { }
+        public void OnPlayerPropertiesUpdate(Player targetPlayer, Hashtable changedProps) { }
         public void OnFriendListUpdate(List<FriendInfo> friendList) { }
         public void OnCreatedRoom() { }
         public void OnCreateRoomFailed(short returnCode, string message) { }
