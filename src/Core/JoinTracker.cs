@@ -775,11 +775,11 @@ namespace LateJoin.Core {
         public void OnPlayerLeftRoom(Player otherPlayer) {
             JoinEntry e = Get(otherPlayer);
             LoadTracker.OnPlayerLeft(otherPlayer);
-            bool quietToolDown = JoinDiagnostics.OnPlayerLeft(otherPlayer, e);
+            bool quiet = JoinDiagnostics.OnPlayerLeft(otherPlayer, e);
             LateJoin.Host.Gate.VoiceServerWatch.OnPlayerLeft(otherPlayer);
             // Drop is quiet when the diagnostics ask for it; the per-level records are cleared
             // even for players without an entry.
-            if (e != null) Drop(e, "left the room", quietToolDown);
+            if (e != null) Drop(e, "left the room", quiet);
             if (otherPlayer != null) { _lateArrivals.Remove(otherPlayer.ActorNumber); _menuArrivals.Remove(otherPlayer.ActorNumber); _modulesReadyAt.Remove(otherPlayer.ActorNumber); }
         }
 
