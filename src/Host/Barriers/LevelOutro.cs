@@ -9,7 +9,7 @@ using UnityEngine;
 
 namespace LateJoin.Host.Barriers
 {
-    // R1: when the host restarts the scene, a pending joiner's outro counts as already played, so
+    // When the host restarts the scene, a pending joiner's outro counts as already played, so
     // the level change does not wait for it.
     [HarmonyPatch(typeof(RunManager), nameof(RunManager.RestartScene))]
     internal static class RestartSceneOutro
@@ -33,11 +33,11 @@ namespace LateJoin.Host.Barriers
                         a.photonView?.Owner?.NickName);
                 }
             }
-            catch (Exception e) { Log.Warn("R1 outro relax failed: " + e.GetBaseException().Message); }
+            catch (Exception e) { Log.Warn("outro relax failed: " + e.GetBaseException().Message); }
         }
     }
 
-    // P7: pending avatars that still count as alive are marked disabled while the all-dead check
+    // Pending avatars that still count as alive are marked disabled while the all-dead check
     // runs, so it does not wait on them.
     [HarmonyPatch(typeof(RunManager), "Update")]
     internal static class AllDeadIgnoresPending
@@ -64,7 +64,7 @@ namespace LateJoin.Host.Barriers
             }
             catch (Exception e)
             {
-                Log.Warn("P7 all-dead relax failed: " + e.GetBaseException().Message);
+                Log.Warn("all-dead relax failed: " + e.GetBaseException().Message);
                 // Disable may have failed halfway, so the avatars are restored before __state is
                 // cleared and the finalizer skips them.
                 Restore(__state);
@@ -76,7 +76,7 @@ namespace LateJoin.Host.Barriers
         [HarmonyFinalizer]
         static void Finalizer(List<PlayerAvatar> __state) => Restore(__state);
 
-        private static void Restore(List<PlayerAvatar> flipped) => Pending.Restore(flipped, "P7");
+        private static void Restore(List<PlayerAvatar> flipped) => Pending.Restore(flipped, "all-dead");
     }
 
     internal static class Pending
@@ -200,7 +200,7 @@ namespace LateJoin.Host.Barriers
         }
     }
 
-    // R2: the reload agreement normally includes pending players and must drop them.
+    // The reload agreement normally includes pending players and must drop them.
     [HarmonyPatch(typeof(ReloadScene), nameof(ReloadScene.AllPlayersReady))]
     internal static class ReloadAllPlayersReady
     {
@@ -216,11 +216,11 @@ namespace LateJoin.Host.Barriers
                     Pending.Note("Reload ready check");
                 }
             }
-            catch (Exception e) { Log.Warn("R2 relax failed: " + e.GetBaseException().Message); }
+            catch (Exception e) { Log.Warn("reload ready relax failed: " + e.GetBaseException().Message); }
         }
     }
 
-    // R3: the avatar instantiation check must not wait for pending players.
+    // The avatar instantiation check must not wait for pending players.
     [HarmonyPatch(typeof(NetworkManager), nameof(NetworkManager.PlayerAvatarsReady))]
     internal static class AvatarsReady
     {
@@ -236,11 +236,11 @@ namespace LateJoin.Host.Barriers
                     Pending.Note("Avatar spawn check");
                 }
             }
-            catch (Exception e) { Log.Warn("R3 relax failed: " + e.GetBaseException().Message); }
+            catch (Exception e) { Log.Warn("avatar spawn relax failed: " + e.GetBaseException().Message); }
         }
     }
 
-    // R4: the level-generation barrier.
+    // The level-generation barrier.
     [HarmonyPatch(typeof(LevelGenerator), "PlayersReadyCheck")]
     internal static class LevelPlayersReady
     {
@@ -256,12 +256,12 @@ namespace LateJoin.Host.Barriers
                     Pending.Note("Level generation ready check");
                 }
             }
-            catch (Exception e) { Log.Warn("R4 relax failed: " + e.GetBaseException().Message); }
+            catch (Exception e) { Log.Warn("level generation relax failed: " + e.GetBaseException().Message); }
         }
     }
 
-    // The player spawn barrier of level generation, relaxed the same way as R4 while someone is
-    // pending.
+    // The player spawn barrier of level generation, relaxed the same way as the level-generation
+    // barrier while someone is pending.
     [HarmonyPatch(typeof(LevelGenerator), nameof(LevelGenerator.PlayerSpawnReadyCheck))]
     internal static class LevelPlayerSpawnReady
     {
@@ -277,7 +277,7 @@ namespace LateJoin.Host.Barriers
                     Pending.Note("Player spawn ready check");
                 }
             }
-            catch (Exception e) { Log.Warn("R4 spawn relax failed: " + e.GetBaseException().Message); }
+            catch (Exception e) { Log.Warn("player spawn relax failed: " + e.GetBaseException().Message); }
         }
     }
 
@@ -297,7 +297,7 @@ namespace LateJoin.Host.Barriers
                     Pending.Note("Valuable setup ready check");
                 }
             }
-            catch (Exception e) { Log.Warn("R4 valuable relax failed: " + e.GetBaseException().Message); }
+            catch (Exception e) { Log.Warn("valuable setup relax failed: " + e.GetBaseException().Message); }
         }
     }
 
