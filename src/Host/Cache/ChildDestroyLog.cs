@@ -112,7 +112,7 @@ internal static class ChildDestroyLog
         // A repeated destroy of the same view keeps its first record.
         if (_recs.Count >= MaxRecords || !_ids.Add(pv.ViewID)) return;
         _recs.Add(new Rec(pv.ViewID, pv.InstantiationId, pv.Prefix, JoinTracker.LevelSerial));
-        Log.Debug($"W4: recorded destroyed view {pv.ViewID} ({pv.gameObject.name})");
+        Log.Debug($"recorded destroyed view {pv.ViewID} ({pv.gameObject.name})");
     }
 
     internal static void OnHostBreak(PhotonView pv, PhotonMessageInfo info)
@@ -160,7 +160,7 @@ internal static class ChildDestroyLog
             _ids.Clear();
             foreach (var r in _recs) _ids.Add(r.ViewId);
         }
-        Log.Debug($"W4: removed cache of destroyed root {inst} ({root.gameObject.name})");
+        Log.Debug($"removed cache of destroyed root {inst} ({root.gameObject.name})");
     }
 
     internal static void Replay(Rec r, Player target)
@@ -218,7 +218,7 @@ static class RecordPhysGrabDestroy
             if (!__runOriginal || __instance == null) return;
             ChildDestroyLog.OnHostDestroy(__instance.photonView, _info);
         }
-        catch (Exception ex) { Log.Warn($"W4 record (PhysGrabObject) failed: {ex.GetBaseException().Message}"); }
+        catch (Exception ex) { Log.Warn($"destroy record (PhysGrabObject) failed: {ex.GetBaseException().Message}"); }
     }
 }
 
@@ -233,7 +233,7 @@ static class RecordStaticGrabDestroy
             if (!__runOriginal || __instance == null) return;
             ChildDestroyLog.OnHostDestroy(__instance.photonView, _info);
         }
-        catch (Exception ex) { Log.Warn($"W4 record (StaticGrabObject) failed: {ex.GetBaseException().Message}"); }
+        catch (Exception ex) { Log.Warn($"destroy record (StaticGrabObject) failed: {ex.GetBaseException().Message}"); }
     }
 }
 
@@ -252,7 +252,7 @@ static class RecordBreakOnDestroy
             if (!__runOriginal || __instance == null) return;
             ChildDestroyLog.OnHostBreak(__instance.GetComponent<PhotonView>(), _info);
         }
-        catch (Exception ex) { Log.Warn($"[27] record (DestroyObjectRPC) failed: {ex.GetBaseException().Message}"); }
+        catch (Exception ex) { Log.Warn($"break record (DestroyObjectRPC) failed: {ex.GetBaseException().Message}"); }
     }
 }
 
@@ -298,13 +298,13 @@ static class WithholdBreakDestroy
             // These players get the destroy now, so their catch-up does not replay it.
             foreach (var p in missed)
                 if (entries.TryGetValue(p.ActorNumber, out var je))
-                    je.Once("W4:" + level + ":" + pv.ViewID);
+                    je.Once("child-destroy:" + level + ":" + pv.ViewID);
         }
         catch (Exception ex)
         {
             // Nothing has been sent yet when this is reached, so the original destroy reaches
             // every player once.
-            Log.Warn("[7] destroy hold failed, sending it to everyone: " + ex.GetBaseException().Message);
+            Log.Warn("destroy hold failed, sending it to everyone: " + ex.GetBaseException().Message);
             return true;
         }
         foreach (var p in missed)
@@ -312,14 +312,14 @@ static class WithholdBreakDestroy
         foreach (var p in reached)
         {
             try { pv.RPC(ChildDestroyLog.Method, p); }
-            catch (Exception ex) { Log.Warn($"[7] destroy to {p.ActorNumber} failed: {ex.GetBaseException().Message}"); }
+            catch (Exception ex) { Log.Warn($"destroy to {p.ActorNumber} failed: {ex.GetBaseException().Message}"); }
         }
         // Running the RPC locally triggers the recording prefix with the master as sender; that
         // record is what loading players are replayed later, which is why ReplaysBreak checks for
         // room.
         try { pv.RPC(ChildDestroyLog.Method, PhotonNetwork.LocalPlayer); }
-        catch (Exception ex) { Log.Warn("[7] local destroy failed: " + ex.GetBaseException().Message); }
-        Log.Debug($"W4: destroy of broken {pv.name} ({pv.ViewID}) held back from {loading} loading joiner(s), break replayed to {missed.Count}");
+        catch (Exception ex) { Log.Warn("local destroy failed: " + ex.GetBaseException().Message); }
+        Log.Debug($"destroy of broken {pv.name} ({pv.ViewID}) held back from {loading} loading joiner(s), break replayed to {missed.Count}");
         // Skipping the original keeps its destroy away from loading players.
         return false;
     }
@@ -348,7 +348,7 @@ internal sealed class ChildDestroyReplayStep : ICatchUpStep
             {
                 // Once makes the replay happen at most once per player, level and view, shared
                 // with WithholdBreakDestroy.
-                if (e.Once("W4:" + level + ":" + rec.ViewId))
+                if (e.Once("child-destroy:" + level + ":" + rec.ViewId))
                     ChildDestroyLog.Replay(rec, e.Player);
             };
         }
