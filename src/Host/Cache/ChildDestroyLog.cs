@@ -24,7 +24,7 @@ internal static class ChildDestroyLog
     /// patched methods' names.
     /// </summary>
     internal const string Method = "DestroyPhysGrabObjectRPC";
-    const string OnDestroyMethod = "DestroyObjectRPC";
+    const string BreakMethod = "DestroyObjectRPC";
     /// <summary>
     /// Caps the destroy records and the break map separately; at the cap, new entries are dropped
     /// and existing ones stay.
@@ -58,7 +58,7 @@ internal static class ChildDestroyLog
     /// View ID of a broken object mapped to the actors that received its break at break time; the
     /// array is never updated afterwards.
     /// </summary>
-    static readonly Dictionary<int, int[]> _onDestroy = new Dictionary<int, int[]>();
+    static readonly Dictionary<int, int[]> _breakRecipients = new Dictionary<int, int[]>();
 
     static bool _hooked;
 
@@ -76,7 +76,7 @@ internal static class ChildDestroyLog
     {
         _recs.Clear();
         _ids.Clear();
-        _onDestroy.Clear();
+        _breakRecipients.Clear();
     }
 
     /// <summary>
@@ -89,12 +89,12 @@ internal static class ChildDestroyLog
     internal static bool ReplaysBreak(PhotonView pv) =>
         Net.IsHost && pv != null && pv.ViewID != 0
         && !(pv.isRuntimeInstantiated && pv.InstantiationId > 0 && pv.ViewID == pv.InstantiationId)
-        && _onDestroy.ContainsKey(pv.ViewID)
+        && _breakRecipients.ContainsKey(pv.ViewID)
         && (_ids.Contains(pv.ViewID) || _recs.Count < MaxRecords);
 
     // Whether the break of this object already reached this player.
     internal static bool BreakReached(int viewId, int actor) =>
-        _onDestroy.TryGetValue(viewId, out var recipients) && Array.IndexOf(recipients, actor) >= 0;
+        _breakRecipients.TryGetValue(viewId, out var recipients) && Array.IndexOf(recipients, actor) >= 0;
 
     internal static void OnHostDestroy(PhotonView pv, PhotonMessageInfo info)
     {
@@ -125,7 +125,7 @@ internal static class ChildDestroyLog
         Hook();
         // The first break of a view fixes its recipients; later breaks of the same view change
         // nothing.
-        if (_onDestroy.Count >= MaxRecords || _onDestroy.ContainsKey(pv.ViewID)) return;
+        if (_breakRecipients.Count >= MaxRecords || _breakRecipients.ContainsKey(pv.ViewID)) return;
         // The break reaches every other player except those still loading.
         var loading = new HashSet<int>();
         foreach (var je in JoinTracker.Entries)
@@ -135,7 +135,7 @@ internal static class ChildDestroyLog
             if (p != null && !loading.Contains(p.ActorNumber)) recipients.Add(p.ActorNumber);
         // Players who join after this point are not in the array, so BreakReached is false for
         // them.
-        _onDestroy[pv.ViewID] = recipients.ToArray();
+        _breakRecipients[pv.ViewID] = recipients.ToArray();
     }
 
     // Removes a destroyed instantiated root's instantiate event from the room cache, plus the cached RPCs of its own
@@ -169,7 +169,7 @@ internal static class ChildDestroyLog
         if (PhotonNetwork.GetPhotonView(r.ViewId) != null) return;
         // The break is included whenever one was recorded, regardless of who received it at break
         // time.
-        Send(r.ViewId, r.Prefix, target, _onDestroy.ContainsKey(r.ViewId));
+        Send(r.ViewId, r.Prefix, target, _breakRecipients.ContainsKey(r.ViewId));
     }
 
     // Sends PUN RPC events (200) straight to one player. Keys: 0 view ID, 1 prefix, 2 server time, 3 method name,
@@ -183,7 +183,7 @@ internal static class ChildDestroyLog
             {
                 { (byte)0, viewId },
                 { (byte)2, PhotonNetwork.ServerTimestamp },
-                { (byte)3, OnDestroyMethod },
+                { (byte)3, BreakMethod },
                 { (byte)4, new object[] { false } }
             };
             if (prefix > 0) rpc[(byte)1] = (short)prefix;
