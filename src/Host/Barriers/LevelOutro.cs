@@ -113,7 +113,7 @@ namespace LateJoin.Host.Barriers
             entry = JoinTracker.Get(a.photonView.Owner);
             // Players with no join entry are not tracked, so they count as able to play.
             if (entry == null) return false;
-            // Before the Loading phase, or before the level animation has finished, the avatar
+            // Before the ModulesReady phase, or before the level animation has finished, the avatar
             // cannot play.
             if (entry.Phase < JoinPhase.ModulesReady || !a.levelAnimationCompleted) return true;
             // After that, it stays unplayable only while its own load has not finished and it is

@@ -79,10 +79,10 @@ namespace LateJoin.Host.Spawn
                 // Iterates over a copy, so the entry list can change while RPCs are sent.
                 foreach (JoinEntry entry in JoinTracker.Entries.ToList())
                 {
-                    // Skips the avatar's own owner and joiners in phase 0. The Once key holds the
+                    // Skips the avatar's own owner and joiners still Entered. The Once key holds the
                     // level serial and view id, so each joiner gets this RPC once per avatar per
                     // level.
-                    if (entry.Actor == ownerActor || (int)entry.Phase < 1) continue;
+                    if (entry.Actor == ownerActor || entry.Phase < JoinPhase.InScene) continue;
                     if (entry.LevelSerial != serial || !entry.Once("loading-done:" + serial + ":" + pv.ViewID)) continue;
                     Net.RpcAsOwner(pv, "LoadingLevelAnimationCompletedRPC", entry.Player);
                 }
