@@ -169,7 +169,7 @@ namespace LateJoin.Host.Barriers
                 // Example: host 80 ms plus joiner 120 ms gives 0.2s. An unread joiner ping counts
                 // as the host's.
                 float rawMs = Mathf.Clamp(hostPing + remotePing, 0, 3000);
-                return (float)(rawMs / 1000f);
+                return rawMs / 1000f;
             } catch { return 0.3f; }
         }
 
@@ -282,7 +282,7 @@ namespace LateJoin.Host.Barriers
         public CatchUpStage Stage => CatchUpStage.Generated;
         public int Order => 10000;
         public string Name => "Hold.StageEnd";
-        public System.Collections.Generic.IEnumerable<Action> Build(JoinEntry e)
+        public IEnumerable<Action> Build(JoinEntry e)
         {
             // Build is lazy. The action reads the hold state only when it runs, not when it is
             // built.

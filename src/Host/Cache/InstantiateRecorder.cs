@@ -31,7 +31,7 @@ internal static class InstantiateRecorder
         var list = new List<(int, Hashtable)>();
         foreach (int root in SwitchFillers)
             if (PhotonView.Find(root) == null && Events.TryGetValue(root, out var ev))
-                list.Add((root, Host.Cache.InstantiateRecorder.Copy(ev)));
+                list.Add((root, Copy(ev)));
         return list;
     }
 
@@ -158,7 +158,7 @@ static class LevelCacheWipe
     }
 
     // Removes one instantiate event from the room cache again, unless it is marked persistent.
-    internal static void Uncache(ExitGames.Client.Photon.Hashtable instantiateEvent)
+    internal static void Uncache(Hashtable instantiateEvent)
     {
         if (instantiateEvent == null || !Net.IsHost) return;
         // Instantiations flagged persistent stay in the cache.

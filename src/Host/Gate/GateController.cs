@@ -472,7 +472,7 @@ namespace LateJoin.Host.Gate
 
             if (!hasProperty)
             {
-                ExitGames.Client.Photon.Hashtable props = new ExitGames.Client.Photon.Hashtable();
+                Hashtable props = new Hashtable();
                 props.Add(RoomListTag, "1.2.1");
                 room.SetCustomProperties(props);
             }

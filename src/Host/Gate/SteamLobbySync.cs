@@ -270,12 +270,12 @@ internal static class GateSendJoinSteamLobby
             }
             else if (GateController.IsOpen)
             {
-                GateController.UnlockSteam(LateJoin.Core.Compat.SharePermissionsWhoCanJoin());
+                GateController.UnlockSteam(Compat.SharePermissionsWhoCanJoin());
             }
 
             // PUN replays buffered RPCs to every player who joins later. Removing them means the
             // lobby reaches players only through the targeted sends in SteamLobbySync.
-            Photon.Pun.PhotonNetwork.RemoveBufferedRPCs(__instance.photonView.ViewID,
+            PhotonNetwork.RemoveBufferedRPCs(__instance.photonView.ViewID,
                 "JoinSteamLobbyRPC");
 
             if (menu || GateController.IsOpen)
@@ -309,14 +309,14 @@ internal static class GateLobbyMenuSteamLobby
 }
 
 /// <summary>Sends the Steam lobby at the InScene stage, to late joiners.</summary>
-internal sealed class SteamLobbyStep : LateJoin.Core.ICatchUpStep
+internal sealed class SteamLobbyStep : ICatchUpStep
 {
-    public LateJoin.Core.CatchUpStage Stage => LateJoin.Core.CatchUpStage.InScene;
+    public CatchUpStage Stage => CatchUpStage.InScene;
     public int Order => 200;
     public string Name => "SteamLobby";
 
-    public System.Collections.Generic.IEnumerable<System.Action> Build(
-        LateJoin.Core.JoinEntry e)
+    public IEnumerable<Action> Build(
+        JoinEntry e)
     {
         yield return () =>
         {
@@ -349,7 +349,7 @@ internal static class VoiceServerWatch
     private static int _roomMisses;
 
     /// <summary>The PUN voice client's inner Photon client, or null before it exists.</summary>
-    internal static Photon.Realtime.LoadBalancingClient VoiceClient()
+    internal static LoadBalancingClient VoiceClient()
     {
         var vc = Photon.Voice.PUN.PunVoiceClient.ExistingInstance;
         return vc != null ? vc.Client : null;
@@ -482,9 +482,9 @@ internal static class VoiceServerWatch
         catch (Exception e) { Log.Debug("voice watch tick failed: " + e.GetBaseException().Message); }
     }
 
-    private static bool InVoiceRoom(Photon.Realtime.LoadBalancingClient c, int punActor)
+    private static bool InVoiceRoom(LoadBalancingClient c, int punActor)
     {
-        foreach (Photon.Realtime.Player p in c.CurrentRoom.Players.Values)
+        foreach (Player p in c.CurrentRoom.Players.Values)
         {
             // Inactive voice players don't count. The punActorNumber property links a voice player
             // to their PUN actor.
@@ -636,7 +636,7 @@ internal static class VoiceServerWatch
 /// delay, a limited number of times.
 /// </summary>
 [LatePatch]
-[HarmonyLib.HarmonyPatch(typeof(Photon.Realtime.LoadBalancingClient), "OnOperationResponse")]
+[HarmonyLib.HarmonyPatch(typeof(LoadBalancingClient), "OnOperationResponse")]
 internal static class VoiceServerReroll
 {
     private const byte OpJoinGame = 226;
@@ -649,7 +649,7 @@ internal static class VoiceServerReroll
 
     // Fields the retry needs, looked up once; without any of them the retry is off.
     private static readonly System.Reflection.FieldInfo StateField =
-        HarmonyLib.AccessTools.Field(typeof(Photon.Realtime.LoadBalancingClient), "state");
+        HarmonyLib.AccessTools.Field(typeof(LoadBalancingClient), "state");
     private static readonly System.Reflection.FieldInfo MembershipField =
         HarmonyLib.AccessTools.Field(typeof(Photon.Voice.VoiceFollowClient), "voiceMembershipState");
     private static readonly System.Reflection.FieldInfo TimerField =
@@ -660,9 +660,9 @@ internal static class VoiceServerReroll
     private static string _room;
 
     [HarmonyLib.HarmonyPrefix]
-    private static bool Prefix(Photon.Realtime.LoadBalancingClient __instance,
+    private static bool Prefix(LoadBalancingClient __instance,
         ExitGames.Client.Photon.OperationResponse operationResponse,
-        Photon.Realtime.EnterRoomParams ___enterRoomParamsCache,
+        EnterRoomParams ___enterRoomParamsCache,
         bool __runOriginal)
     {
         // Another prefix already skipped the original; leave it skipped.
@@ -683,7 +683,7 @@ internal static class VoiceServerReroll
             // Only the voice client's own answers on the master server; game-server answers pass
             // through.
             if (vc == null || __instance != vc.Client ||
-                __instance.Server != Photon.Realtime.ServerConnection.MasterServer)
+                __instance.Server != ServerConnection.MasterServer)
             {
                 return true;
             }
@@ -743,7 +743,7 @@ internal static class VoiceServerReroll
             }
 
             // Back on the master server; the voice client's reconnect timer asks again.
-            StateField.SetValue(__instance, Photon.Realtime.ClientState.ConnectedToMasterServer);
+            StateField.SetValue(__instance, ClientState.ConnectedToMasterServer);
             MembershipField.SetValue(vc, Enum.ToObject(MembershipField.FieldType, 1));
             TimerField.SetValue(vc, RetryDelaySeconds);
             _rerolls++;

@@ -39,7 +39,7 @@ internal static class HotbarGuard
     /// player starts the next level as Unknown and is judged again.
     /// </summary>
     static HotbarGuard()
-        => Core.JoinTracker.NewLevel += () =>
+        => JoinTracker.NewLevel += () =>
         {
             States.Clear();
             EquippedAt.Clear();
@@ -59,7 +59,7 @@ internal static class HotbarGuard
         if (p == null || p.IsLocal) return false;
         if (p.IsLocal || !JoinTracker.ArrivedFromMenu(p.ActorNumber)) return false;
         var e = JoinTracker.Get(p.ActorNumber);
-        return !Core.ModChannel.ModdedActors.Contains(p.ActorNumber) && (e == null || !e.Modded);
+        return !ModChannel.ModdedActors.Contains(p.ActorNumber) && (e == null || !e.Modded);
     }
 
     private static SlotState StateOf(int actor)

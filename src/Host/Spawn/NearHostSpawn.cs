@@ -187,7 +187,7 @@ internal static class SpawnState
         {
             // Two frames are skipped: Caller itself and the method that called it. GetFrames may
             // return null, hence the empty fallback.
-            var frames = new System.Diagnostics.StackTrace(2).GetFrames() ?? System.Array.Empty<System.Diagnostics.StackFrame>();
+            var frames = new System.Diagnostics.StackTrace(2).GetFrames() ?? Array.Empty<System.Diagnostics.StackFrame>();
             return string.Join(" < ", frames
                 .Select(f => f.GetMethod())
                 .Where(m => m != null)
@@ -195,7 +195,7 @@ internal static class SpawnState
                             && m.DeclaringType != typeof(PlayerSpawnScope)
                             && m.DeclaringType != typeof(SpawnGate))
                 .Where(m => m.DeclaringType == null
-                            || m.DeclaringType.Assembly != typeof(HarmonyLib.Harmony).Assembly)
+                            || m.DeclaringType.Assembly != typeof(Harmony).Assembly)
                 .Select(m => (m.DeclaringType != null ? m.DeclaringType.Name + "." : "") + m.Name)
                 .Take(max));
         }
@@ -260,7 +260,7 @@ internal static class PlayerSpawnScope
             {
                 // Only a run that kept somebody in place, a repeat run, or one while a player
                 // is joining is logged.
-                if (Core.Net.IsHost && !SemiFunc.MenuLevel())
+                if (Net.IsHost && !SemiFunc.MenuLevel())
                 {
                     if (SpawnState.Kept > 0 || SpawnState.RepeatRun || JoinTracker.AnyPending)
                     {
@@ -388,7 +388,7 @@ internal static class SpawnRpcWatch
             if (!SemiFunc.IsMultiplayer() || SemiFunc.MenuLevel())
                 return;
 
-            var host = Core.Net.IsHost;
+            var host = Net.IsHost;
             var target = __instance.photonView;
             // A client reports only a move of its own character.
             if (!host && (target == null || !target.IsMine))
