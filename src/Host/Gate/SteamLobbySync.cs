@@ -249,7 +249,7 @@ internal static class GateSendJoinSteamLobby
 
         // Set once this replacement starts changing state; the original must not
         // run after that.
-        bool sentToJustLate = false;
+        bool stateChanged = false;
         try
         {
             if (!Net.IsHost || __instance == null || __instance.photonView == null) return true;
@@ -260,7 +260,7 @@ internal static class GateSendJoinSteamLobby
             bool menu = SemiFunc.RunIsLobbyMenu();
             // Set before the unlock, because from here on the original must not run, even on an
             // exception.
-            sentToJustLate = true;
+            stateChanged = true;
 
             // Outside the menu with the gate closed, nothing is unlocked or sent. The buffered
             // calls are still cleared, and the original is still skipped.
@@ -287,7 +287,7 @@ internal static class GateSendJoinSteamLobby
         catch (Exception e)
         {
             Log.Warn("SendJoinSteamLobby replacement failed: " + e.GetBaseException().Message);
-            return !sentToJustLate; // state already changed; don't run the original on top
+            return !stateChanged; // state already changed; don't run the original on top
         }
     }
 }

@@ -145,8 +145,8 @@ internal sealed class RejoinDeathStep : ICatchUpStep
         Log.Info(e.Name + " died earlier this level; keeping them dead on rejoin");
         // Each other player is sent PlayerDeathRPC separately, then the host runs it for itself
         // through its own LocalPlayer.
-        foreach (var playerListOthers in PhotonNetwork.PlayerListOthers)
-            Net.Rpc(photonView, "PlayerDeathRPC", playerListOthers, -1);
+        foreach (var other in PhotonNetwork.PlayerListOthers)
+            Net.Rpc(photonView, "PlayerDeathRPC", other, -1);
         photonView.RPC(nameof(PlayerAvatar.PlayerDeathRPC), PhotonNetwork.LocalPlayer, -1);
     }
 }
