@@ -24,7 +24,7 @@ internal static class ChildDestroyLog
     /// patched methods' names.
     /// </summary>
     internal const string Method = "DestroyPhysGrabObjectRPC";
-    const string OnDestroyMethod = "DestroyObjectRPC";
+    const string BreakMethod = "DestroyObjectRPC";
     /// <summary>
     /// Caps the destroy records and the break map separately; at the cap, new entries are dropped
     /// and existing ones stay.
@@ -58,7 +58,7 @@ internal static class ChildDestroyLog
     /// View ID of a broken object mapped to the actors that received its break at break time; the
     /// array is never updated afterwards.
     /// </summary>
-    static readonly Dictionary<int, int[]> _onDestroy = new Dictionary<int, int[]>();
+    static readonly Dictionary<int, int[]> _breakRecipients = new Dictionary<int, int[]>();
 
     static bool _hooked;
 
@@ -76,7 +76,7 @@ internal static class ChildDestroyLog
     {
         _recs.Clear();
         _ids.Clear();
-        _onDestroy.Clear();
+        _breakRecipients.Clear();
     }
 
     /// <summary>
@@ -89,12 +89,12 @@ internal static class ChildDestroyLog
     internal static bool ReplaysBreak(PhotonView pv) =>
         Net.IsHost && pv != null && pv.ViewID != 0
         && !(pv.isRuntimeInstantiated && pv.InstantiationId > 0 && pv.ViewID == pv.InstantiationId)
-        && _onDestroy.ContainsKey(pv.ViewID)
+        && _breakRecipients.ContainsKey(pv.ViewID)
         && (_ids.Contains(pv.ViewID) || _recs.Count < MaxRecords);
 
     // Whether the break of this object already reached this player.
     internal static bool BreakReached(int viewId, int actor) =>
-        _onDestroy.TryGetValue(viewId, out var recipients) && Array.IndexOf(recipients, actor) >= 0;
+        _breakRecipients.TryGetValue(viewId, out var recipients) && Array.IndexOf(recipients, actor) >= 0;
 
     internal static void OnHostDestroy(PhotonView pv, PhotonMessageInfo info)
     {
@@ -112,7 +112,7 @@ internal static class ChildDestroyLog
         // A repeated destroy of the same view keeps its first record.
         if (_recs.Count >= MaxRecords || !_ids.Add(pv.ViewID)) return;
         _recs.Add(new Rec(pv.ViewID, pv.InstantiationId, pv.Prefix, JoinTracker.LevelSerial));
-        Log.Debug($"W4: recorded destroyed view {pv.ViewID} ({pv.gameObject.name})");
+        Log.Debug($"recorded destroyed view {pv.ViewID} ({pv.gameObject.name})");
     }
 
     internal static void OnHostBreak(PhotonView pv, PhotonMessageInfo info)
@@ -125,7 +125,7 @@ internal static class ChildDestroyLog
         Hook();
         // The first break of a view fixes its recipients; later breaks of the same view change
         // nothing.
-        if (_onDestroy.Count >= MaxRecords || _onDestroy.ContainsKey(pv.ViewID)) return;
+        if (_breakRecipients.Count >= MaxRecords || _breakRecipients.ContainsKey(pv.ViewID)) return;
         // The break reaches every other player except those still loading.
         var loading = new HashSet<int>();
         foreach (var je in JoinTracker.Entries)
@@ -135,7 +135,7 @@ internal static class ChildDestroyLog
             if (p != null && !loading.Contains(p.ActorNumber)) recipients.Add(p.ActorNumber);
         // Players who join after this point are not in the array, so BreakReached is false for
         // them.
-        _onDestroy[pv.ViewID] = recipients.ToArray();
+        _breakRecipients[pv.ViewID] = recipients.ToArray();
     }
 
     // Removes a destroyed instantiated root's instantiate event from the room cache, plus the cached RPCs of its own
@@ -160,7 +160,7 @@ internal static class ChildDestroyLog
             _ids.Clear();
             foreach (var r in _recs) _ids.Add(r.ViewId);
         }
-        Log.Debug($"W4: removed cache of destroyed root {inst} ({root.gameObject.name})");
+        Log.Debug($"removed cache of destroyed root {inst} ({root.gameObject.name})");
     }
 
     internal static void Replay(Rec r, Player target)
@@ -169,7 +169,7 @@ internal static class ChildDestroyLog
         if (PhotonNetwork.GetPhotonView(r.ViewId) != null) return;
         // The break is included whenever one was recorded, regardless of who received it at break
         // time.
-        Send(r.ViewId, r.Prefix, target, _onDestroy.ContainsKey(r.ViewId));
+        Send(r.ViewId, r.Prefix, target, _breakRecipients.ContainsKey(r.ViewId));
     }
 
     // Sends PUN RPC events (200) straight to one player. Keys: 0 view ID, 1 prefix, 2 server time, 3 method name,
@@ -183,7 +183,7 @@ internal static class ChildDestroyLog
             {
                 { (byte)0, viewId },
                 { (byte)2, PhotonNetwork.ServerTimestamp },
-                { (byte)3, OnDestroyMethod },
+                { (byte)3, BreakMethod },
                 { (byte)4, new object[] { false } }
             };
             if (prefix > 0) rpc[(byte)1] = (short)prefix;
@@ -218,7 +218,7 @@ static class RecordPhysGrabDestroy
             if (!__runOriginal || __instance == null) return;
             ChildDestroyLog.OnHostDestroy(__instance.photonView, _info);
         }
-        catch (Exception ex) { Log.Warn($"W4 record (PhysGrabObject) failed: {ex.GetBaseException().Message}"); }
+        catch (Exception ex) { Log.Warn($"destroy record (PhysGrabObject) failed: {ex.GetBaseException().Message}"); }
     }
 }
 
@@ -233,7 +233,7 @@ static class RecordStaticGrabDestroy
             if (!__runOriginal || __instance == null) return;
             ChildDestroyLog.OnHostDestroy(__instance.photonView, _info);
         }
-        catch (Exception ex) { Log.Warn($"W4 record (StaticGrabObject) failed: {ex.GetBaseException().Message}"); }
+        catch (Exception ex) { Log.Warn($"destroy record (StaticGrabObject) failed: {ex.GetBaseException().Message}"); }
     }
 }
 
@@ -252,7 +252,7 @@ static class RecordBreakOnDestroy
             if (!__runOriginal || __instance == null) return;
             ChildDestroyLog.OnHostBreak(__instance.GetComponent<PhotonView>(), _info);
         }
-        catch (Exception ex) { Log.Warn($"[27] record (DestroyObjectRPC) failed: {ex.GetBaseException().Message}"); }
+        catch (Exception ex) { Log.Warn($"break record (DestroyObjectRPC) failed: {ex.GetBaseException().Message}"); }
     }
 }
 
@@ -298,13 +298,13 @@ static class WithholdBreakDestroy
             // These players get the destroy now, so their catch-up does not replay it.
             foreach (var p in missed)
                 if (entries.TryGetValue(p.ActorNumber, out var je))
-                    je.Once("W4:" + level + ":" + pv.ViewID);
+                    je.Once("child-destroy:" + level + ":" + pv.ViewID);
         }
         catch (Exception ex)
         {
             // Nothing has been sent yet when this is reached, so the original destroy reaches
             // every player once.
-            Log.Warn("[7] destroy hold failed, sending it to everyone: " + ex.GetBaseException().Message);
+            Log.Warn("destroy hold failed, sending it to everyone: " + ex.GetBaseException().Message);
             return true;
         }
         foreach (var p in missed)
@@ -312,14 +312,14 @@ static class WithholdBreakDestroy
         foreach (var p in reached)
         {
             try { pv.RPC(ChildDestroyLog.Method, p); }
-            catch (Exception ex) { Log.Warn($"[7] destroy to {p.ActorNumber} failed: {ex.GetBaseException().Message}"); }
+            catch (Exception ex) { Log.Warn($"destroy to {p.ActorNumber} failed: {ex.GetBaseException().Message}"); }
         }
         // Running the RPC locally triggers the recording prefix with the master as sender; that
         // record is what loading players are replayed later, which is why ReplaysBreak checks for
         // room.
         try { pv.RPC(ChildDestroyLog.Method, PhotonNetwork.LocalPlayer); }
-        catch (Exception ex) { Log.Warn("[7] local destroy failed: " + ex.GetBaseException().Message); }
-        Log.Debug($"W4: destroy of broken {pv.name} ({pv.ViewID}) held back from {loading} loading joiner(s), break replayed to {missed.Count}");
+        catch (Exception ex) { Log.Warn("local destroy failed: " + ex.GetBaseException().Message); }
+        Log.Debug($"destroy of broken {pv.name} ({pv.ViewID}) held back from {loading} loading joiner(s), break replayed to {missed.Count}");
         // Skipping the original keeps its destroy away from loading players.
         return false;
     }
@@ -348,7 +348,7 @@ internal sealed class ChildDestroyReplayStep : ICatchUpStep
             {
                 // Once makes the replay happen at most once per player, level and view, shared
                 // with WithholdBreakDestroy.
-                if (e.Once("W4:" + level + ":" + rec.ViewId))
+                if (e.Once("child-destroy:" + level + ":" + rec.ViewId))
                     ChildDestroyLog.Replay(rec, e.Player);
             };
         }
