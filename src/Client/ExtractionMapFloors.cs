@@ -518,8 +518,7 @@ namespace LateJoin.Client
     [ClientFix]
     internal static class ServerListLateJoinRooms
     {
-        static readonly HashSet<string> Tagged =
-            new HashSet<string>();
+        static readonly HashSet<string> Tagged = new HashSet<string>();
 
         internal static bool IsLateJoinHost(string roomName) =>
             !string.IsNullOrEmpty(roomName) && Tagged.Contains(roomName);

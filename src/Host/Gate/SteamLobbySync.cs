@@ -315,8 +315,7 @@ internal sealed class SteamLobbyStep : ICatchUpStep
     public int Order => 200;
     public string Name => "SteamLobby";
 
-    public IEnumerable<Action> Build(
-        JoinEntry e)
+    public IEnumerable<Action> Build(JoinEntry e)
     {
         yield return () =>
         {

@@ -17,7 +17,7 @@ internal sealed class DeathHeadCosmeticsStep : ICatchUpStep
         if (!Net.IsHost) yield break;
 
         float until = Time.realtimeSinceStartup + 5f;
-        // Avatars the host owns are skipped, and Send checks this again at apply time.
+        // Avatars the host owns, or with no view or owner, are skipped; Send checks this again at apply time.
         foreach (var a in PlayerLinks.Others(e)) { if (a == null || a.photonView == null || a.photonView.Owner?.IsLocal != false) continue;
             foreach (var step in PlayerLinks.AwaitLendable(a, until)) yield return step;
             yield return () => Send(a, e);

@@ -73,7 +73,7 @@ namespace LateJoin.Host.Steps
                 // The emptiness check comes before Once, so an empty list does not use up this
                 // level-and-attempt key. Brooms are sent at most once per attempt.
                 if (ids.Count == 0 || !e.Once(string.Format("GimmickBrooms:{0}:{1}", level, attempt))) return;
-                // Payload is the byte tag 2, the level name and the broom view ids.
+                // Payload is the brooms tag, the level name and the broom view ids.
                 if (ModChannel.Send(ModChannel.Kind.Gimmicks, new object[] { GimmickSync.SubBrooms, GimmickSync.LevelName(), ids.ToArray() }, e.Player))
                     Log.Debug(string.Format("sent {0} triggered brooms to {1}", ids.Count, e.Name));
             };
